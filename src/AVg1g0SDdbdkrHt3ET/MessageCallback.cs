@@ -1,0 +1,7 @@
+namespace AVg1g0SDdbdkrHt3ET
+{
+    /// <summary>
+    /// Gets one message as a plain object, which handlers must cast themselves.
+    /// </summary>
+    internal delegate void MessageCallback(object esbmsg);
+}
