@@ -12,7 +12,7 @@ namespace Pooling
     /// Pool of reusable disposable items, handed out oldest first; all list access goes through
     /// _syncRoot.
     /// </summary>
-    internal class ObjectPool<T> where T : IDisposable
+    internal partial class ObjectPool<T> where T : IDisposable
 
     {
 

@@ -1,6 +1,5 @@
 namespace TORREBEX.Communication
 {
-    using LogHelper;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;

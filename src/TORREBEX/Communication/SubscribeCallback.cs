@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using TORREBEX.Log;
 using System.Threading;
-using TORREBEX.Log.DataSerial;
 
 namespace TORREBEX.Communication
 {

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
-using TORREBEX.Communication.Common;
 
 namespace TORREBEX.Communication
 {

@@ -247,7 +247,7 @@ namespace TORREBEX.Communication
         {
             // The timeout handler receives the expired requests as its sender argument. A null or
             // empty list means there is nothing to fail.
-            List<PendingRequest> l = s as List<PendingRequest>;
+            List<Statistics.TrafficCounters> l = s as List<Statistics.TrafficCounters>;
             if (l == null || l.Count == 0) return;
 
             int err = -5;
@@ -261,7 +261,7 @@ namespace TORREBEX.Communication
             LogHelper.LogT2.LogWarn(errmsg, title);
         }
 
-        private void QueueReconnectRequest(PendingRequest request)
+        private void QueueReconnectRequest(Statistics.TrafficCounters request)
         {
             // The tracker is created and started before the request is added, so Add is never
             // called on a null tracker.

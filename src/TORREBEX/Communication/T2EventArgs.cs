@@ -54,8 +54,6 @@ public enum SessionStatus
 	KickedOut = 4
 }
 
-public delegate void SessionEventHandler(object sender, SessionEventArgs args);
-
 /// <summary>
 /// Every nonzero value is a single distinct bit, from 1 up to 0x40, and the enum has no Flags
 /// attribute.

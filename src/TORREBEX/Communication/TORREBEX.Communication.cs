@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using TORREBEX.NetProxy;
 using hundsun.t2sdk;
 using TORREBEX.Log;
 

@@ -1,0 +1,1 @@
+namespace hundsun.t2sdk { public class CT2Configinterface{} }

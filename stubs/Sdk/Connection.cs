@@ -1,0 +1,2 @@
+namespace hundsun.t2sdk { public class CClbT2sdk{} public class CT2Connection{} public class CT2SubRouteInfo{}
+public unsafe abstract class CT2CallbackInterface{ public abstract void OnConnect(CT2Connection c); public abstract void OnSafeConnect(CT2Connection c); public abstract void OnRegister(CT2Connection c); public abstract void OnClose(CT2Connection c); public abstract void OnReceived(CT2Connection c, int h, void* d, int n); public abstract void OnSent(CT2Connection c, int h, void* d, int n, int q);} }

@@ -1,0 +1,1 @@
+namespace hundsun.t2sdk { public class CT2Esbmsg{} public class CT2TagItem{} }

@@ -1,0 +1,1 @@
+namespace hundsun.fileupdate { public class CT2FileUpdateInterface{} public unsafe abstract class CT2FileUpdateCallbackInterface{ public abstract void OnRecvFileList(void* d, int n, string e); public abstract void OnShowProcessBar(int a, int b, string e); public abstract void OnCancel();} }
