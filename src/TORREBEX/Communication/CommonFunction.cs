@@ -8,6 +8,8 @@ namespace TORREBEX.Communication
 {
     public class CommonFunction
     {
+        internal static readonly string Sep = System.IO.Path.DirectorySeparatorChar.ToString();
+
         [DllImport("kernel32.dll", EntryPoint = "QueryPerformanceFrequency")]
         private static extern bool QueryPerformanceFrequency(ref long frequency);
         [DllImport("kernel32.dll", EntryPoint = "QueryPerformanceCounter")]

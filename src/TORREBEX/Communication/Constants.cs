@@ -4,6 +4,8 @@ namespace TORREBEX.Communication
 {
     public class Constants
     {
+        internal const string DOT_DIR = ".";
+
         /// <summary>
         /// Reconnect interval and timeout values are in milliseconds. Each DEFAULT sits inside its
         /// MIN to MAX range, for example 2000 &lt;= 3000 &lt;= 60000.

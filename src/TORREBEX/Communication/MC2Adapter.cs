@@ -429,6 +429,16 @@ namespace TORREBEX.Communication
             set { nErrorNo = value; }
         }
 
+        public MC2Exception()
+        {
+        }
+
+        public MC2Exception(int errorNo, string errorInfo) : base(errorInfo)
+        {
+            nErrorNo = errorNo;
+            szErrorInfo = errorInfo;
+        }
+
         private string szErrorInfo;
         /// <summary>
         /// 获取异常类型的错误提示信息。

@@ -177,7 +177,7 @@ namespace TORREBEX.Communication
             if (T2DataHandler.GetTraceEnabled())
             {
                 string logLocation = string.Format(StringTable.StringResources.GetString(6962), CommonFunction.FileLineNumber);
-                LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(7074), subscribeRecvData.TopicName, subscribeIndex), logLocation);
+                LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(7074), subscribeRecvData.TopicName, data.Length), logLocation);
             }
 
             // Handlers run on the thread that raised the native callback. GetCounter, when

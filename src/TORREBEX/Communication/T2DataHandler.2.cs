@@ -217,7 +217,7 @@ namespace TORREBEX.Communication
                     if (dispatcher == null)
                     {
                         dispatcher = new ByteQueueWorker();
-                        dispatcher.AddChunkHandler(new MessageCallback(MsgRecorder_OnMsgRecord));
+                        dispatcher.AddChunkHandler(new MessageCallback(SetBufferLoop));
                         dispatcher.Start();
                     }
                 }
@@ -631,7 +631,7 @@ namespace TORREBEX.Communication
                         args.Server = ServerAddress;
                         // A handler that returns true stops the remaining attempts. The last error
                         // is then thrown below.
-                        bool bBreak = connectErrorHandler(this, args);
+                        bool bBreak = connectErrorHandler(this, args) != 0;
                         if (bBreak)
                         {
                             strModule = "人工中断连接";
@@ -702,7 +702,7 @@ namespace TORREBEX.Communication
                         args.ErrorNo = iResult;
                         args.ErrorInfo = strModule;
                         args.Server = ServerAddress;
-                        bool bBreak = connectErrorHandler(this, args);
+                        bool bBreak = connectErrorHandler(this, args) != 0;
                         if (bBreak)
                         {
                             strModule = "人工中断连接";

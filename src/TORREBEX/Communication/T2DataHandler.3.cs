@@ -145,8 +145,8 @@ namespace TORREBEX.Communication
             {
                 if (entry == StringTable.StringResources.AVynxQFSHo(11882))
                 {
-                    if (J4dMuSIUB9 != null) J4dMuSIUB9.Clear();
-                    J4dMuSIUB9 = new List<string>(value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
+                    if (hiddenFieldNames != null) hiddenFieldNames.Clear();
+                    hiddenFieldNames = new List<string>(value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
                 }
                 else if (entry == StringTable.StringResources.AVynxQFSHo(11906))
                 {
@@ -164,7 +164,7 @@ namespace TORREBEX.Communication
             if (res != 0)
             {
                 errormsg = StringTable.StringResources.AVynxQFSHo(11952) + section + StringTable.StringResources.AVynxQFSHo(11984) + entry + StringTable.StringResources.AVynxQFSHo(11984) + value + StringTable.StringResources.AVynxQFSHo(11992);
-                Log.LogHelper.LogT2.LogError(errormsg, source);
+                LogHelper.LogT2.LogError(errormsg, source);
                 throw new T2CommunicationException(res, errormsg);
             }
             // The changed flag is set only after the active configuration accepts the value.
@@ -184,7 +184,7 @@ namespace TORREBEX.Communication
             if (res != 0)
             {
                 errormsg = StringTable.StringResources.AVynxQFSHo(11952) + section + StringTable.StringResources.AVynxQFSHo(11984) + entry + StringTable.StringResources.AVynxQFSHo(11984) + value.ToString() + StringTable.StringResources.AVynxQFSHo(11992);
-                Log.LogHelper.LogT2.LogError(errormsg, source);
+                LogHelper.LogT2.LogError(errormsg, source);
                 throw new T2CommunicationException(res, errormsg);
             }
             configChangedFlag = true;
@@ -214,7 +214,7 @@ namespace TORREBEX.Communication
             if (Configuration.Servers.Contains(StringTable.StringResources.AVynxQFSHo(12164)))
                 ServerCount = Configuration.Servers.Split(';').Length;
 
-            WriteInt(StringTable.StringResources.AVynxQFSHo(10978), StringTable.StringResources.AVynxQFSHo(12170), Configuration.InitRecvBufSize, Configuration.rIEHaghelf(), Configuration.InitRecvBufSizeSaveToFile);
+            WriteInt(StringTable.StringResources.AVynxQFSHo(10978), StringTable.StringResources.AVynxQFSHo(12170), Configuration.InitRecvBufSize, Configuration.GetInitRecvBufSizeChanged(), Configuration.InitRecvBufSizeSaveToFile);
             WriteInt(StringTable.StringResources.AVynxQFSHo(10978), StringTable.StringResources.AVynxQFSHo(12210), Configuration.InitSendBufSize, Configuration.GetInitSendBufSizeChanged(), Configuration.InitSendBufSizeSaveToFile);
             WriteInt(StringTable.StringResources.AVynxQFSHo(10978), StringTable.StringResources.AVynxQFSHo(12250), Configuration.SendQueueSize, Configuration.GetSendQueueSizeChanged(), Configuration.SendQueueSizeSaveToFile);
             WriteInt(StringTable.StringResources.AVynxQFSHo(10978), StringTable.StringResources.AVynxQFSHo(11544), Configuration.Lang, Configuration.GetLangChanged(), Configuration.LangSaveToFile);
@@ -308,7 +308,7 @@ namespace TORREBEX.Communication
             {
                 string errormsg = StringTable.StringResources.AVynxQFSHo(12550) + section + StringTable.StringResources.AVynxQFSHo(11984) + entry + StringTable.StringResources.AVynxQFSHo(11992);
                 string source = StringTable.StringResources.AVynxQFSHo(12592);
-                Log.LogHelper.LogT2.LogError(errormsg, source);
+                LogHelper.LogT2.LogError(errormsg, source);
                 throw new T2CommunicationException(res, errormsg);
             }
         }
@@ -383,7 +383,7 @@ namespace TORREBEX.Communication
                         {
                             errormsg = connection.GetErrorMsg(waitFunctionNo);
                             string errmsg = String.Format(StringTable.StringResources.AVynxQFSHo(12790), Properties.Resources.LocalizedString83(), esbmsg.FunctionID, waitFunctionNo, errormsg);
-                            Log.LogHelper.LogT2.LogError(errmsg, source);
+                            LogHelper.LogT2.LogError(errmsg, source);
                             // PacketID carries the request id so callers can match the failure to
                             // the request that was sent.
                             throw new T2CommunicationException(esbmsg.FunctionID, waitFunctionNo, waitFunctionNo, errormsg) { PacketID = requestID };
@@ -404,7 +404,7 @@ namespace TORREBEX.Communication
                             catch (Exception ex)
                             {
                                 errormsg = string.Format(StringTable.StringResources.AVynxQFSHo(12896), Properties.Resources.LocalizedString10(), esbmsg.FunctionID, ex.ToString());
-                                Log.LogHelper.LogT2.LogError(errormsg, source);
+                                LogHelper.LogT2.LogError(errormsg, source);
                                 // 10001 is the code used for failures in handling the reply
                                 // locally, as opposed to codes returned by the connection.
                                 throw new T2CommunicationException(esbmsg.FunctionID, 10001, errormsg);
@@ -431,7 +431,7 @@ namespace TORREBEX.Communication
                             }
                             catch (T2EsbMessageException t2e)
                             {
-                                Log.LogHelper.LogT2.LogError(t2e.ToShortString(), source);
+                                LogHelper.LogT2.LogError(t2e.ToShortString(), source);
                                 throw new T2CommunicationException(esbmsg.FunctionID, 10001, t2e.ToShortString());
                             }
                             finally
@@ -447,7 +447,7 @@ namespace TORREBEX.Communication
                     {
                         errormsg = connection.GetErrorMsg(requestID);
                         string errmsg = String.Format(StringTable.StringResources.AVynxQFSHo(12790), Properties.Resources.LocalizedString84(), esbmsg.FunctionID, requestID, errormsg);
-                        Log.LogHelper.LogT2.LogError(errmsg, source);
+                        LogHelper.LogT2.LogError(errmsg, source);
                         throw new T2CommunicationException(esbmsg.FunctionID, requestID, errormsg);
                     }
                 }

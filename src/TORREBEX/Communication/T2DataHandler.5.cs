@@ -216,13 +216,15 @@ namespace TORREBEX.Communication
             // never sees stale values.
             RefreshConnectionInfo();
 
-            // The tracker is freed on a separate thread. That thread also sets isDisconnecting, so
-            // the reconnect check just below may run before it and miss the new value.
+            // The pending requests are answered and the tracker is freed on a separate thread. That
+            // thread also sets isDisconnecting, so the reconnect check just below may run before it
+            // and miss the new value.
             if (ackTracker != null)
             {
                 Thread thread = new Thread(o =>
                 {
-                    this.ackTracker.Free();
+                    new PendingFlusher { owner = this, location = location }.FlushPending(null);
+                    this.ackTracker.Shutdown();
                     this.ackTracker = null;
                     this.isDisconnecting = true;
                 });
@@ -881,6 +883,22 @@ namespace TORREBEX.Communication
             string text = activeConfig.GetString(section, item, null);
             // An empty string counts as missing, so value keeps what the caller passed in.
             if (string.IsNullOrEmpty(text))
+            {
+                return false;
+            }
+
+            value = text;
+            return true;
+        }
+
+        /// <summary>
+        /// 检查int信息值
+        /// </summary>
+        private bool CheckConfigInt(string section, string item, ref string value)
+        {
+            string text = activeConfig.GetString(section, item, null);
+            int number;
+            if (!int.TryParse(text, out number))
             {
                 return false;
             }

@@ -28,9 +28,9 @@ namespace TORREBEX.Communication
             int iv = 0;
             string sv = string.Empty;
 
-            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_OPERATORNO, ref sv)) Configuration.LoginName = sv;
-            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_LICENSENO, ref sv)) Configuration.LicenseNo = sv;
-            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_LICENSEDIR, ref sv)) Configuration.LicenseDir = sv;
+            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_OPERATORNO, ref sv)) Configuration.LoginName = sv;
+            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_LICENSENO, ref sv)) Configuration.LicenseNo = sv;
+            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_LICENSEDIR, ref sv)) Configuration.LicenseDir = sv;
             // A separator is appended when the directory does not already end with one, so later
             // code can join file names directly. Paths ending in the dot-directory marker are left
             // unchanged.
@@ -42,8 +42,8 @@ namespace TORREBEX.Communication
                 }
                 CommonFunction.IsValidFilePath(Configuration.LicenseDir);
             }
-            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_LICENSEFILE, ref sv)) Configuration.LicenseFile = sv;
-            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_SERVER, ref sv)) Configuration.Servers = sv;
+            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_LICENSEFILE, ref sv)) Configuration.LicenseFile = sv;
+            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_SERVER, ref sv)) Configuration.Servers = sv;
 
             // The server list is separated by semicolons. Empty entries are still counted, so
             // "a;b;" gives 3.
@@ -59,13 +59,13 @@ namespace TORREBEX.Communication
             if (TryGetInt(T2Constant.SECT_ACN, T2Constant.F_SUPPORTMULTI, ref iv)) Configuration.SupportMulti = iv;
             // The exclusion list is emptied before it is re-read, so entries from a previous
             // configuration never survive a reload in which the key is missing.
-            if (clientSubjectExcludeFns != null) clientSubjectExcludeFns.Clear();
-            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_CLIENTSUBJECT_EXCLUDEFN, ref sv)) {
-                clientSubjectExcludeFns = new List<string>(sv.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
+            if (hiddenFieldNames != null) hiddenFieldNames.Clear();
+            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_CLIENTSUBJECT_EXCLUDEFN, ref sv)) {
+                hiddenFieldNames = new List<string>(sv.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
             }
             if (encryptFieldNames != null) { encryptFieldNames.Clear(); }
 
-            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_AUTORECONNECT_EXCLUDEFN, ref sv))
+            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_AUTORECONNECT_EXCLUDEFN, ref sv))
             {
                 encryptFieldNames = new List<string>(sv.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             }
@@ -108,6 +108,7 @@ namespace TORREBEX.Communication
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_USETHREADPOOL, ref iv))
             {
                 SetTraceEnabled2(iv > 0);
+                SubscribeCallback.SetThreadPoolEnabled(iv > 0);
                 Configuration.UseThreadPool = GetTraceEnabled2();
             }
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_NEEDPUSH, ref iv)) asyncRecvMultiThread = (iv == 1);
@@ -117,7 +118,7 @@ namespace TORREBEX.Communication
             NeedRecordMsg = activeConfig.GetInt(T2Constant.SECT_APPLICATION, T2Constant.F_RECORDMSG, 0) == 1;
             RecordCount = activeConfig.GetInt(T2Constant.SECT_APPLICATION, T2Constant.F_RECORDCOUNT, 100);
 
-            if (GetStr(T2Constant.SECT_APPLICATION, T2Constant.F_UPDATESERVER, ref sv)) Configuration.UpdateServer = sv;
+            if (TryGetString(T2Constant.SECT_APPLICATION, T2Constant.F_UPDATESERVER, ref sv)) Configuration.UpdateServer = sv;
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_LOBALARYHEARTBEAT, ref iv)) SetHeartbeatInterval(iv);
 
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_MCAYSNCPROCESSORCOUNT, ref iv))
@@ -137,21 +138,21 @@ namespace TORREBEX.Communication
                 keepAliveEnabled = (iv == 1);
             }
 
-            if (GetStr(T2Constant.SECT_PROXY, "proxy_type", ref sv)) Configuration.ProxyType = sv;
-            if (GetStr(T2Constant.SECT_PROXY, "proxy_server", ref sv)) Configuration.ProxyServer = sv;
+            if (TryGetString(T2Constant.SECT_PROXY, "proxy_type", ref sv)) Configuration.ProxyType = sv;
+            if (TryGetString(T2Constant.SECT_PROXY, "proxy_server", ref sv)) Configuration.ProxyServer = sv;
             if (TryGetInt(T2Constant.SECT_PROXY, "proxy_port", ref iv)) Configuration.ProxyPort = iv;
-            if (GetStr(T2Constant.SECT_PROXY, "proxy_username", ref sv)) Configuration.ProxyUsername = sv;
-            if (GetStr(T2Constant.SECT_PROXY, "proxy_password", ref sv)) Configuration.ProxyPassword = sv;
-            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_SAFELEVEL, ref sv)) Configuration.SafeLevel = sv;
-            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CLIENTID, ref sv)) Configuration.ClientId = sv;
-            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_COMMPWD, ref sv)) Configuration.CommPwd = sv;
-            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTFILE, ref sv)) Configuration.CertFile = sv;
-            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTPWD, ref sv)) Configuration.CertPwd = sv;
-            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_TOPICNO, ref sv)) Configuration.UpdateTopic = sv;
-            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_FILTERDIR, ref sv)) Configuration.UpdateFilterDir = sv;
-            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_SCANDIR, ref sv)) Configuration.UpdateScanDir = sv;
-            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_SAVEDIR, ref sv)) Configuration.UpdateSaveDir = sv;
-            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_MATCHVERSION, ref sv)) Configuration.UpdateMatchVersion = sv;
+            if (TryGetString(T2Constant.SECT_PROXY, "proxy_username", ref sv)) Configuration.ProxyUsername = sv;
+            if (TryGetString(T2Constant.SECT_PROXY, "proxy_password", ref sv)) Configuration.ProxyPassword = sv;
+            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_SAFELEVEL, ref sv)) Configuration.SafeLevel = sv;
+            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CLIENTID, ref sv)) Configuration.ClientId = sv;
+            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_COMMPWD, ref sv)) Configuration.CommPwd = sv;
+            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTFILE, ref sv)) Configuration.CertFile = sv;
+            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTPWD, ref sv)) Configuration.CertPwd = sv;
+            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_TOPICNO, ref sv)) Configuration.UpdateTopic = sv;
+            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_FILTERDIR, ref sv)) Configuration.UpdateFilterDir = sv;
+            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_SCANDIR, ref sv)) Configuration.UpdateScanDir = sv;
+            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_SAVEDIR, ref sv)) Configuration.UpdateSaveDir = sv;
+            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_MATCHVERSION, ref sv)) Configuration.UpdateMatchVersion = sv;
         }
 
         private void StartWorkers()
@@ -165,7 +166,7 @@ namespace TORREBEX.Communication
             for (int i = 0; i < asyncThreadCount; i++)
             {
                 MessageDispatcher w = new MessageDispatcher();
-                w.SetAsyncWorkerIndex(i);
+                w.Id = i;
                 subscriptions[i] = w;
             }
 
@@ -173,9 +174,9 @@ namespace TORREBEX.Communication
             {
                 // The handlers are attached only after every worker is in the map, and only then
                 // are the workers started.
-                worker.SetReceivedEventProc(new OnReceivedEventHandler(OnMessageReceived));
-                worker.SetRecvProcFinishedProc(new ReceivedMessageHandler(ReleaseDoneMessage));
-                worker.StartAsyncWorker();
+                worker.OnReceived += new OnReceivedEventHandler(OnMessageReceived);
+                worker.AfterReceived += new ReceivedMessageHandler(ReleaseDoneMessage);
+                worker.Start();
             }
         }
 
@@ -187,7 +188,7 @@ namespace TORREBEX.Communication
             for (int i = 0; i < asyncThreadCount; i++)
             {
                 MessageDispatcher worker = subscriptions[i];
-                worker.EndAsyncWorker();
+                worker.Stop();
                 worker.Dispose();
             }
             subscriptions.Clear();
@@ -224,7 +225,7 @@ namespace TORREBEX.Communication
                 // throws on a missing key as long as at least one worker exists.
                 w = subscriptions[0];
             }
-            w.EnqueueMsg(msg);
+            w.Enqueue(msg);
         }
 
         private void ReleaseDoneMessage(object s, IT2ESBMessage msg)
@@ -239,7 +240,7 @@ namespace TORREBEX.Communication
             if (ackTracker == null)
             {
                 ackTracker = new ExpiringItemCache(asyncMonitorInterval);
-                ackTracker.SetTimeoutHandler(new UnitsChangedHandler(OnReconnectFailed));
+                ackTracker.RemoveExpiredHandler += new UnitsChangedHandler(OnReconnectFailed);
             }
         }
 

@@ -25,7 +25,7 @@ namespace TORREBEX.Communication
             string loginfo = String.Empty;
             // The callback is looked up by packet ID plus a packet-type suffix. The sender must
             // register under the same key, or the reply is only logged as unhandled.
-            string callMapKey = e.PacketID.ToString() + ESBPacketType.DATATABLE.ToString();
+            string callMapKey = e.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
 
             //获取关联指定包ID的委托，进行回调
             OnReceivedDataTableDelegate cb = callbackContainer.GetOnReceivedCallbackHandler(callMapKey) as OnReceivedDataTableDelegate;
@@ -81,8 +81,8 @@ namespace TORREBEX.Communication
                     String stackinfo = unpacker.GetStrByIndex(0);
                     if ("ok" != stackinfo)
                     {
-                        ReleaseT2UnPacker(unpacker);
                         String errMsg = unpacker.GetStrByIndex(1);
+                        ReleaseT2UnPacker(unpacker);
                         loginfo = String.Format(Properties.Resources.IVYY2Aw1XSs(), Properties.Resources.LocalizedString77(), stackinfo, errMsg);
                         LogHelper.LogT2.LogError(loginfo, location);
                         if (GetInitialed())
@@ -126,7 +126,7 @@ namespace TORREBEX.Communication
         {
             string location = System.Reflection.MethodInfo.GetCurrentMethod().Name;
             string loginfo = String.Empty;
-            string callMapKey = e.PacketID.ToString() + ESBPacketType.DATATABLE.ToString();
+            string callMapKey = e.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
 
             //获取关联指定包ID的委托，进行回调
             OnReceivedDataSetDelegate cb = callbackContainer.GetOnReceivedCallbackHandler(callMapKey) as OnReceivedDataSetDelegate;
@@ -174,8 +174,8 @@ namespace TORREBEX.Communication
                     String stackinfo = unpacker.GetStrByIndex(0);
                     if ("ok" != stackinfo)
                     {
-                        ReleaseT2UnPacker(unpacker);
                         String errMsg = unpacker.GetStrByIndex(1);
+                        ReleaseT2UnPacker(unpacker);
                         loginfo = String.Format(Properties.Resources.IVYY2Aw1XSs(), Properties.Resources.LocalizedString77(), stackinfo, errMsg);
                         LogHelper.LogT2.LogError(loginfo, location);
                         if (GetInitialed())
@@ -215,7 +215,7 @@ namespace TORREBEX.Communication
         {
             string location = System.Reflection.MethodInfo.GetCurrentMethod().Name;
             string loginfo = String.Empty;
-            string callMapKey = e.PacketID.ToString() + ESBPacketType.DATATABLE.ToString();
+            string callMapKey = e.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
 
             //获取关联指定包ID的委托，进行回调
             OnReceivedObjectEventHandler cb = callbackContainer.GetOnReceivedCallbackHandler(callMapKey) as OnReceivedObjectEventHandler;
@@ -283,8 +283,8 @@ namespace TORREBEX.Communication
                     String stackinfo = unpacker.GetStrByIndex(0);
                     if ("ok" != stackinfo)
                     {
-                        ReleaseT2UnPacker(unpacker);
                         String errMsg = unpacker.GetStrByIndex(1);
+                        ReleaseT2UnPacker(unpacker);
                         loginfo = String.Format(Properties.Resources.IVYY2Aw1XSs(), Properties.Resources.LocalizedString77(), stackinfo, errMsg);
                         LogHelper.LogT2.LogError(loginfo, location);
                         if (GetInitialed())
@@ -343,7 +343,7 @@ namespace TORREBEX.Communication
         private bool ShouldRecord(string functionId)
         {
             // No filters, or a message without a function ID, means nothing is recorded.
-            if (J4dMuSIUB9 == null || J4dMuSIUB9.Count == 0)
+            if (hiddenFieldNames == null || hiddenFieldNames.Count == 0)
             {
                 return false;
             }
@@ -354,7 +354,7 @@ namespace TORREBEX.Communication
 
             // The first matching filter wins. Order does not matter because any match returns
             // true.
-            foreach (String filter in J4dMuSIUB9)
+            foreach (String filter in hiddenFieldNames)
             {
                 if (MatchesFilter(functionId, filter))
                 {
@@ -411,7 +411,7 @@ namespace TORREBEX.Communication
             instanceCount = 0;
             configDirectory = "";
             defaultLimit = 5;
-            U80Mrasiin = 1;
+            mcThresholdCount = 1;
             enabledByDefault = true;
             debugLogging = false;
             isTracing = false;
@@ -508,7 +508,7 @@ namespace TORREBEX.Communication
 
             // errorCount holds the date as month*100+day, for example 7 March gives 307. The file
             // name is therefore recomputed once per day, or whenever no name has been set yet.
-            if (String.IsNullOrWhiteSpace(IOAM8IWQHE) || now.Month * 100 + now.Day != errorCount)
+            if (String.IsNullOrWhiteSpace(lastMessage) || now.Month * 100 + now.Day != errorCount)
             {
                 String libsPath = defaultLabel;
                 if (String.IsNullOrWhiteSpace(libsPath))
@@ -536,10 +536,10 @@ namespace TORREBEX.Communication
                 // The file index starts at the number of today's files already present, or at 1
                 // when there are none. This reopens the last file of the day, and the size loop
                 // below moves on if it is full.
-                IOAM8IWQHE = String.Format(Properties.Resources.THfB2wuGTjiC6nbEJ9(), libsPath, DateTime.Now.ToString("yyyyMMdd"), files.Length != 0 ? files.Length : 1);
+                lastMessage = String.Format(Properties.Resources.THfB2wuGTjiC6nbEJ9(), libsPath, DateTime.Now.ToString("yyyyMMdd"), files.Length != 0 ? files.Length : 1);
             }
 
-            String final = IOAM8IWQHE;
+            String final = lastMessage;
 
             // The index keeps advancing past every existing file larger than maxFileSize. The
             // chosen name is remembered for later writes.
@@ -554,7 +554,7 @@ namespace TORREBEX.Communication
                     // next file is x_4.
                     int seq = int.Parse(final.Substring(pos + 1, final.Length - pos - 5));
                     final = String.Format(Properties.Resources.TeVza1FqLJH3bs_aHp(), final.Substring(0, pos), ++seq);
-                    IOAM8IWQHE = final;
+                    lastMessage = final;
                 }
                 else
                 {
@@ -574,7 +574,7 @@ namespace TORREBEX.Communication
             int length = buffer.Length;
             // The file is opened and closed per record in append mode, so earlier records are
             // never overwritten.
-            using (FileStream fs = File.Open(IOAM8IWQHE, FileMode.Append))
+            using (FileStream fs = File.Open(lastMessage, FileMode.Append))
             {
                 fs.WriteByte((byte)type);
                 fs.WriteByte((byte)((length >> 24) & 0xff));
@@ -690,7 +690,7 @@ namespace TORREBEX.Communication
                 {
                     logInfo = "";
                     LogHelper.LogT2.LogInfo(logInfo, location);
-                    var pending = owner.ackTracker.rqVvOLR8qL();
+                    var pending = owner.ackTracker.GetAllItems();
                     int errorCode = -17;
                     owner.DispatchPendingReplies(pending, errorCode, owner.connection.GetErrorMsg(errorCode));
                     logInfo = "";

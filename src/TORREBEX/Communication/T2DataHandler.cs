@@ -210,9 +210,9 @@ LogHelper.LogT2.LogInfo(message, category);
 TORREBEX.Communication.T2DataHandler t2Handler = (new TORREBEX.Communication.T2DataHandler());
 // The clone gets its own copy of the active configuration, made through a file, so disposing
 // either handler never disposes a configuration the other still uses.
-t2Handler.activeConfig = TORREBEX.Communication.T2DataHandler.CloneConfigViaFile(this.activeConfig);
+t2Handler.activeConfig = this.CloneConfigViaFile(this.activeConfig);
 t2Handler.LoadConfiguration();
-T2DataHandler.CopySettings(this, t2Handler);
+this.CopySettings(this, t2Handler);
 try
 {
 t2Handler.Connect(timeout);
@@ -533,7 +533,7 @@ get
 {
 // Connected only when the CS_REGISTERED bit is set in the status flags; a connection that is open
 // but not yet registered counts as disconnected.
-if (this.connection != null && (this.ConnectStatus & (int)TORREBEX.Communication.ConnectionStatus.CS_REGISTERED) == (int)TORREBEX.Communication.ConnectionStatus.CS_REGISTERED)
+if (this.connection != null && (this.ConnectStatus & (int)T2ConnectionStatus.Registered) == (int)T2ConnectionStatus.Registered)
 return true;
 else
 return false;
@@ -561,7 +561,7 @@ get
 try
 {
 if (this.connection == null)
-return (int)TORREBEX.Communication.ConnectionStatus.CS_NOTINIT;
+return (int)T2ConnectionStatus.Disconnected;
 return this.connection.GetStatus();
 }
 
