@@ -220,6 +220,7 @@ namespace TORREBEX.Communication
                         case 68:    // double
                         case 70:    // float
                         case 73:    // int
+                        case 76:    // long
                         case 83:    // 变长字符串
                             {
                                 string val = unpacker.GetStrByIndex(colIndex);
@@ -564,24 +565,24 @@ namespace TORREBEX.Communication
 
                 switch (fieldValueType.Name)
                 {
-                    case "string":
+                    case "String":
                         fieldType = (sbyte)'S';
                         break;
-                    case "int32":
+                    case "Int32":
                         fieldType = (sbyte)'I';
                         break;
                     // Null values are sent as empty strings typed 'S'. Any value whose type name
                     // matches none of the cases is sent as a string through ToString().
-                    case "char":
+                    case "Char":
                         fieldType = (sbyte)'C';
                         break;
-                    case "float":
+                    case "Single":
                         fieldType = (sbyte)'F';
                         break;
-                    case "double":
+                    case "Double":
                         fieldType = (sbyte)'D';
                         break;
-                    case "byte[]":
+                    case "Byte[]":
                         fieldType = (sbyte)'R';
                         break;
                     default:
@@ -896,6 +897,8 @@ namespace TORREBEX.Communication
                     {
                         this.packer.AddChar(Convert.ToSByte(fieldValue));
                     }
+                    else if (fieldValueType == typeof(byte))
+                        this.packer.AddChar(unchecked((sbyte)(byte)fieldValue));
                     else if (fieldValueType == typeof(byte[]))
                     {
                         // A byte array placed in a non-raw column is stored in its string field

@@ -1,1 +1,0 @@
-namespace TORREBEX.Communication { public class T2UnPacker : System.IDisposable { public void Dispose(){} } public partial class T2ESBMessage { public byte[] GetBuffer(){return null;} public byte[] GetInternalBuffer(){return null;} public IT2UnPacker GetUnPacker(int tag = 8){return null;} } }
