@@ -171,9 +171,10 @@ namespace Tests
             copy.BeginTour();
             for (IT2TagItem item = copy.GetItem(true); item != null; item = copy.GetItem(true))
                 tags.Add(item.Tag);
-            Assert.Contains(60, tags);
+            Assert.Equal(tags.OrderBy(t => t), tags);
+            Assert.Contains(5, tags);
             Assert.Contains(8, tags);
-            Assert.True(tags.IndexOf(5) < tags.IndexOf(60));
+            Assert.Contains(60, tags);
 
             IT2UnPacker unpacker = copy.GetUnPacker();
             Assert.Equal("A01", unpacker.GetStr("account"));

@@ -15,7 +15,7 @@ namespace hundsun.t2sdk
     {
         private readonly List<byte[]> m_values = new List<byte[]>();
 
-        public int Tag { get; private set; }
+        internal int Tag { get; private set; }
 
         internal CT2TagItem(int tag) { Tag = tag; }
 

@@ -171,12 +171,12 @@ namespace hundsun.t2sdk
             m_current.Name = datasetName ?? "";
         }
 
-        /// <summary>Starts another dataset; an untouched current dataset is reused under the new name.</summary>
+        /// <summary>Starts another dataset; an untouched, unnamed current dataset (as BeginPack leaves it) is reused.</summary>
         public int NewDataset(string datasetName, int returnCode)
         {
             if (m_current == null) BeginPack();
             if (m_column != 0) return -1;
-            if (m_current.Columns.Count != 0 || m_current.Rows.Count != 0)
+            if (m_current.Columns.Count != 0 || m_current.Rows.Count != 0 || m_current.Name.Length != 0)
             {
                 m_current = new PackDataset();
                 m_sets.Add(m_current);
@@ -421,17 +421,9 @@ namespace hundsun.t2sdk
 
         public string GetStr(string columnName) { return GetStrByIndex(FindColIndex(columnName)); }
 
-        public string GetStrUTF8(string columnName) { return GetStrByIndexUTF8(FindColIndex(columnName)); }
-
         public int GetInt(string columnName) { return GetIntByIndex(FindColIndex(columnName)); }
 
-        public long GetInt64(string columnName) { return GetInt64ByIndex(FindColIndex(columnName)); }
-
         public double GetDouble(string columnName) { return GetDoubleByIndex(FindColIndex(columnName)); }
-
-        public sbyte GetChar(string columnName) { return GetCharByIndex(FindColIndex(columnName)); }
-
-        public byte[] GetRawEx(string columnName) { return GetRawByIndexEx(FindColIndex(columnName)); }
 
         private PackColumn Column(int column)
         {

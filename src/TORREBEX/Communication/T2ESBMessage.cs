@@ -618,6 +618,7 @@ namespace TORREBEX.Communication
         {
             // Only on success, and only in UTF-8 mode, the tag 18 item gets value 1 at index 1.
             // Any tag 18 value set earlier at that index is overwritten.
+            WriteCache();
             int retCode = m_cT2Esbmsg.Prepare(packetType, funcID);
             if (retCode == 0)
             {

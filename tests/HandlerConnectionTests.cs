@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Threading;
+using StandInServer;
+using TORREBEX.Communication;
+using Xunit;
+
+namespace Tests
+{
+    public class HandlerConnectionTests
+    {
+        private static string Config(int port, string extra = "")
+        {
+            string file = Path.Combine(TestFiles.NewDir(), "t2sdk.ini");
+            File.WriteAllText(file, "[servers]\naddr_list=127.0.0.1:" + port + "\n" + extra);
+            return file;
+        }
+
+        [Fact]
+        public void Init_WithoutLicence_IsRefused()
+        {
+            T2DataHandler handler = new T2DataHandler();
+            T2CommunicationException ex = Assert.Throws<T2CommunicationException>(() => handler.Init(Config(19401)));
+            Assert.Equal(10002, ex.ErrorNo);
+        }
+
+        [Fact]
+        public void Connect_ReachesServer_AndReportsConnection()
+        {
+            using (T2Server server = new T2Server("127.0.0.1:19402"))
+            {
+                T2DataHandler handler = new T2DataHandler();
+                handler.Init(Config(19402), false);
+                int registered = 0;
+                handler.OnRegister += (s, e) => Interlocked.Increment(ref registered);
+                handler.Connect(3000);
+
+                Assert.True(handler.Connected);
+                Assert.Equal((int)T2ConnectionStatus.Registered, handler.ConnectStatus & (int)T2ConnectionStatus.Registered);
+                Assert.Contains("19402", handler.ServerAddress);
+                Assert.False(string.IsNullOrEmpty(handler.SelfAddress));
+                Assert.False(string.IsNullOrEmpty(handler.ServerID));
+                Assert.Equal(1, registered);
+                handler.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void SetConfigItem_SavedAndReadBackByFreshInit()
+        {
+            string file = Config(19403);
+            T2DataHandler handler = new T2DataHandler();
+            handler.Init(file, false);
+            handler.SetConfigItem("app", "desk", "blue", true);
+            handler.SetConfigItem("app", "count", 42, true);
+            handler.SaveConfiguration(true, file);
+
+            T2DataHandler fresh = new T2DataHandler();
+            fresh.Init(file, false);
+            Assert.Equal("blue", fresh.GetConfigItemString("app", "desk"));
+            Assert.Equal(42, fresh.GetConfigItemInt("app", "count"));
+        }
+
+        [Fact]
+        public void Disconnect_ThenReConnect()
+        {
+            using (T2Server server = new T2Server("127.0.0.1:19404"))
+            {
+                T2DataHandler handler = new T2DataHandler();
+                handler.Init(Config(19404), false);
+                handler.Connect(3000);
+                handler.Disconnect();
+                Assert.False(handler.Connected);
+                handler.ReConnect(3000);
+                Assert.True(handler.Connected);
+                handler.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void ServerDrop_RaisesClose_AndReconnectsByItself()
+        {
+            using (T2Server server = new T2Server("127.0.0.1:19405"))
+            {
+                T2DataHandler handler = new T2DataHandler();
+                handler.Init(Config(19405), false);
+                handler.NeedAutoReconnect = true;
+                handler.AutoReconnectInterval = 2000;
+                ManualResetEvent closed = new ManualResetEvent(false);
+                AutoResetEvent registered = new AutoResetEvent(false);
+                handler.OnClose += (s, e) => closed.Set();
+                handler.OnRegister += (s, e) => registered.Set();
+                handler.Connect(3000);
+                Assert.True(registered.WaitOne(1000));
+
+                server.DropConnections();
+
+                Assert.True(closed.WaitOne(5000));
+                Assert.True(registered.WaitOne(15000));
+                Assert.True(handler.Connected);
+                handler.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void Connect_WhereNoServerListens_RaisesConnectError()
+        {
+            T2DataHandler handler = new T2DataHandler();
+            handler.Init(Config(19406), false);
+            T2CommunicationException ex = Assert.Throws<T2CommunicationException>(() => handler.Connect(1000));
+            Assert.NotEqual(0, ex.ErrorNo);
+            Assert.False(handler.Connected);
+        }
+    }
+}
