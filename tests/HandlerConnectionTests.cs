@@ -111,5 +111,29 @@ namespace Tests
             Assert.NotEqual(0, ex.ErrorNo);
             Assert.False(handler.Connected);
         }
+        [Fact]
+        public void ConnectWithCertificate_AfterGenerateKey()
+        {
+            using (T2Server server = new T2Server("127.0.0.1:19407"))
+            {
+                T2DataHandler handler = new T2DataHandler();
+                handler.Init(Config(19407), false);
+                string key = handler.GenerateKey();
+                Assert.False(string.IsNullOrEmpty(key));
+                handler.Connect(new byte[] { 1, 2, 3 }, key, 3000);
+                Assert.True(handler.Connected);
+                handler.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void CheckSever_HandsTheServerListOnlyUnderHiddenNames()
+        {
+            string error;
+            T2Configuration config = new T2DataHandler().Configuration;
+            config.Servers = "127.0.0.1:19408";
+            Assert.False(T2DataHandler.CheckSever(config, out error, 1000));
+            Assert.False(string.IsNullOrEmpty(error));
+        }
     }
 }
