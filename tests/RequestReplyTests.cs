@@ -54,6 +54,11 @@ namespace Tests
                 h.SyncSend(ref msg, 3000, new SendSettings());
                 Assert.Equal(331101, msg.FunctionID);
                 Assert.Equal(7, h.GetT2UnPacker(msg.MsgBody).GetInt("qty"));
+
+                byte[] raw = h.GetT2Esbmsg(331102).MsgBuffer;
+                int packet;
+                unsafe { fixed (byte* b = raw) packet = h.Connection.Send(b, raw.Length, 0); }
+                Assert.Equal(331102, h.Receive(packet, 3000).FunctionID);
                 h.Dispose();
             }
         }
@@ -99,6 +104,24 @@ namespace Tests
                 Assert.True(got.WaitOne(8000));
                 Assert.Equal(-5, rc);
                 server.HoldReplies = false;
+                h.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ConnectionClosed_PendingAsyncRequestsGetMinus17()
+        {
+            using (T2Server server = new T2Server("127.0.0.1:19512"))
+            {
+                T2DataHandler h = Open(19512);
+                h.NeedAutoReconnect = false;
+                server.HoldReplies = true;
+                ManualResetEvent got = new ManualResetEvent(false);
+                int rc = 0;
+                h.AsyncSend(h.GetT2Esbmsg(331310), (s, m) => { rc = m.ReturnCode; got.Set(); }, 30000);
+                server.DropConnections();
+                Assert.True(got.WaitOne(5000));
+                Assert.Equal(-17, rc);
                 h.Dispose();
             }
         }
@@ -207,6 +230,9 @@ namespace Tests
                 h.NeedRecordMsg = true;
                 h.NeedRecordMsgToFile = true;
                 h.MsgRecordDirecotory = "t2records";
+                // The record file's name comes from a hidden format string; it lands in the current directory.
+                FileInfo file = new FileInfo(string.Format(TORREBEX.Communication.Properties.Resources.THfB2wuGTjiC6nbEJ9(), "", "", 1));
+                long before = file.Exists ? file.Length : 0;
                 h.SyncSend(331800, Pack(h, "code", "600000"));
                 List<IT2ESBMessage> records = null;
                 for (int i = 0; i < 50 && (records == null || records.Count < 2); i++)
@@ -216,6 +242,10 @@ namespace Tests
                 }
                 Assert.Equal(2, records.Count);
                 Assert.All(records, r => Assert.Equal(331800, r.FunctionID));
+                file.Refresh();
+                byte[] all = File.ReadAllBytes(file.FullName);
+                Assert.Equal(4, all[before]);
+                Assert.Equal(records[0].MsgBuffer.Length, (all[before + 3] << 8) | all[before + 4]);
 
                 h.PauseRecord = true;
                 h.SyncSend(331801);
