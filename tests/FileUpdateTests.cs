@@ -69,11 +69,32 @@ namespace Tests
         }
 
         [Fact]
+        public void List_CarriesFilesToDelete_AndFilesMissingOnTheServer()
+        {
+            using (Fixture f = new Fixture(19806))
+            {
+                File.WriteAllText(Path.Combine(f.Scan, "gone.txt"), "withdrawn");
+                File.WriteAllText(Path.Combine(f.Scan, "local.txt"), "only here");
+                f.Server.UpdateWithdrawn.Add("gone.txt");
+                T2FileUpdater updater = f.Open();
+                List<T2UpdateFileInfo> invalid = null;
+                ManualResetEvent invalidDone = new ManualResetEvent(false);
+                updater.OnReceiveInvalidFileList += (s, list) => { invalid = list; invalidDone.Set(); };
+                AwaitList(updater);
+
+                Assert.True(invalidDone.WaitOne(5000));
+                Assert.Equal(new[] { "local.txt" }, invalid.Select(i => i.FileName));
+                Assert.Equal(new[] { "gone.txt" }, updater.LastDeleteFilelist.Select(i => i.FileName));
+            }
+        }
+
+        [Fact]
         public void UpdateFile_FetchesIntoUpdateFolder_ThenNothingToUpdate()
         {
             using (Fixture f = new Fixture(19802))
             {
                 T2FileUpdater updater = f.Open();
+                AwaitList(updater);
                 List<T2UpdateFileInfo> list = updater.GetUpdateFileList();
                 Assert.Equal(2, list.Count);
                 Assert.Equal("18B", updater.GetTotalSize(list));
@@ -114,6 +135,7 @@ namespace Tests
             using (Fixture f = new Fixture(19804))
             {
                 T2FileUpdater updater = f.Open();
+                AwaitList(updater);
                 List<T2UpdateFileInfo> list = updater.GetUpdateFileList();
                 File.WriteAllText(Path.Combine(f.Catalogue, "a.txt"), "changed since the list");
 

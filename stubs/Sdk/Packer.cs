@@ -355,11 +355,12 @@ namespace hundsun.t2sdk
             return 0;
         }
 
+        /// <summary>1 when the dataset exists and is now current, 0 when there is none of that name.</summary>
         public int SetCurrentDataset(string datasetName)
         {
             for (int i = 0; i < m_sets.Count; i++)
-                if (m_sets[i].Name == datasetName) return SetCurrentDatasetByIndex(i);
-            return -1;
+                if (m_sets[i].Name == datasetName) return SetCurrentDatasetByIndex(i) == 0 ? 1 : 0;
+            return 0;
         }
 
         public string GetDatasetName() { return m_current == null ? "" : m_current.Name; }

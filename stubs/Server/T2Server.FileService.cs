@@ -34,7 +34,7 @@ namespace StandInServer
             CT2UnPacker u;
             try { u = new CT2UnPacker(body); }
             catch (hundsun.t2sdk.T2PackerException) { return false; }
-            if (u.SetCurrentDataset(ConstNames.DATASET_SHCH_FILESVR) != 0 || u.IsEOF() != 0) return false;
+            if (u.SetCurrentDataset(ConstNames.DATASET_SHCH_FILESVR) == 0 || u.IsEOF() != 0) return false;
             int content = u.FindColIndex(ConstNames.REQFIELD_BLOCK_CONTENT), offsetCol = u.FindColIndex(ConstNames.REQFIELD_FILE_OFFSET);
             if (offsetCol < 0 || (content < 0 && u.GetColCount() != 1)) return false;
             long offset = u.GetInt64ByIndex(offsetCol);
@@ -43,7 +43,7 @@ namespace StandInServer
             int len = content < 0 ? 0 : u.GetIntByIndex(u.FindColIndex(ConstNames.REQFIELD_BLOCK_SIZE));
             byte[] data = content < 0 ? null : u.GetRawByIndexEx(content);
             string name = "";
-            if (u.SetCurrentDataset(ConstNames.DATASET_SHCH_REQ_PACK) == 0 && u.FindColIndex(FileNameField) >= 0)
+            if (u.SetCurrentDataset(ConstNames.DATASET_SHCH_REQ_PACK) != 0 && u.FindColIndex(FileNameField) >= 0)
                 name = Path.GetFileName(u.GetStrByIndex(u.FindColIndex(FileNameField)));
             string path = Path.Combine(folder, name);
             try

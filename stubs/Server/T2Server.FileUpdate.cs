@@ -152,7 +152,7 @@ namespace StandInServer
                                 to.Write(buffer, 0, n);
                                 copied += n;
                                 done += n;
-                                sink.Progress(length == 0 ? 100 : (int)(copied * 100 / length), total == 0 ? 100 : (int)(done * 100 / total), r.Sub + r.Name);
+                                sink.Progress(length == 0 ? 100 : (int)(copied * 100 / length), total == 0 ? 100 : (int)(done * 100 / total), "");
                             } while (copied < length);
                         }
                         lock (sync) if (cancel) { File.Delete(target); return; }

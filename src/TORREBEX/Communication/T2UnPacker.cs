@@ -126,7 +126,7 @@ namespace TORREBEX.Communication
         /// </summary>
         public void SetCurrentDataset(string datasetName)
         {
-            if (this.m_unpacker.SetCurrentDataset(datasetName) != 0)
+            if (this.m_unpacker.SetCurrentDataset(datasetName) == 0)
                 throw new T2UnPackerException((int)T2UnPackerErrorNo.FieldNotExists, "Dataset not found: " + datasetName);
         }
 
