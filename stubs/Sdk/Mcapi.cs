@@ -128,16 +128,11 @@ namespace hundsun.mcapi
         private readonly CT2Connection conn;
         private readonly CT2SubCallbackInterface callback;
 
-        internal CT2SubscribeInterface(CT2Connection conn, CT2SubCallbackInterface callback, string name, CT2SubRouteInfo route)
+        internal CT2SubscribeInterface(CT2Connection conn, CT2SubCallbackInterface callback)
         {
             this.conn = conn;
             this.callback = callback;
-            Name = name;
-            Route = route;
         }
-
-        public string Name { get; private set; }
-        public CT2SubRouteInfo Route { get; private set; }
 
         public int SubscribeTopicEx(CT2SubscribeParamInterface param, uint timeout, ref CT2UnPacker bizUnPack, CT2Packer bizPack)
         {
@@ -241,13 +236,10 @@ namespace hundsun.mcapi
     {
         private readonly CT2Connection conn;
 
-        internal CT2PublishInterface(CT2Connection conn, string name)
+        internal CT2PublishInterface(CT2Connection conn)
         {
             this.conn = conn;
-            Name = name;
         }
-
-        public string Name { get; private set; }
 
         public int PubMsgEx(string topicName, CT2FilterInterface filter, byte[] data, int timeout, ref CT2UnPacker bizUnPack, bool addTimeStamp)
         {
@@ -314,7 +306,7 @@ namespace hundsun.t2sdk
                 mcLastError = GetErrorMsg(ERR_PARAM);
                 return null;
             }
-            return new CT2SubscribeInterface(this, callback, name, route);
+            return new CT2SubscribeInterface(this, callback);
         }
 
         public CT2PublishInterface NewPublisher(string name, int msgCount, int timeout, bool resetNo)
@@ -327,7 +319,7 @@ namespace hundsun.t2sdk
                 return null;
             }
             if (resetNo) mc.ResetMsgNo();
-            return new CT2PublishInterface(this, name);
+            return new CT2PublishInterface(this);
         }
 
         /// <summary>The server's topic list; null when it offers no message centre.</summary>

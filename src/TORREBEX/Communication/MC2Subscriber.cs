@@ -103,7 +103,7 @@ namespace TORREBEX.Communication
             string topicName = StringTable.StringResources.GetString(6124);
             if (subscribeRecvData != null && !string.IsNullOrEmpty(subscribeRecvData.TopicName))
                 topicName = subscribeRecvData.TopicName;
-            LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(6140), length, topicName, index), null);
+            LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(6140), data.Length, topicName, index), null);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace TORREBEX.Communication
             if (T2DataHandler.GetTraceEnabled())
             {
                 string logLocation = string.Format(StringTable.StringResources.GetString(6962), CommonFunction.FileLineNumber);
-                LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(7074), subscribeRecvData.TopicName, data.Length), logLocation);
+                LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(7074), subscribeRecvData.TopicName, subscribeIndex), logLocation);
             }
 
             // Handlers run on the thread that raised the native callback. GetCounter, when

@@ -302,14 +302,8 @@ namespace TORREBEX.Communication
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         private void StartAsyncProcessor()
         {
-            // If async handling is off at construction, _CallNumber is not incremented, yet
-            // Dispose still decrements it. Creating and disposing instances while the switch is
-            // off can drive the count below zero.
-            if (false == _IsUseAsyncDeal)
-            {
-                return;
-            }
-
+            // Started whatever the switch says, so every instance counts one start for its Dispose,
+            // and a per-topic override or a later switch can still queue to the workers.
             lock (_AsyncProcessorLockObject)
             {
                 // Interlocked is not needed inside the lock; the result is simply the incremented
@@ -397,8 +391,6 @@ namespace TORREBEX.Communication
 
             lock (_AsyncProcessorLockObject)
             {
-                // This throws if no workers exist, for example when the per-topic override asks
-                // for async handling while the global switch kept them from being created.
                 if (_AsyncProcessors.ContainsKey(index))
                 {
                     processer = _AsyncProcessors[index];
