@@ -196,6 +196,12 @@ namespace Tests
                     new List<string> { T2Constant.F_ERRORNO, T2Constant.F_ERRORINFO }, new List<object> { 47, "refused" }));
                 Assert.Equal(47, ex.ErrorNo);
                 Assert.Contains("refused", ex.ErrorInfo);
+
+                ManualResetEvent got = new ManualResetEvent(false);
+                DataTable table = new DataTable();
+                h.AsyncGetDataTable(331601, (e, t) => { table = t; got.Set(); }, new List<string> { "stackinfo", "msg" }, new List<object> { "bad", "x" });
+                Assert.True(got.WaitOne(3000));
+                Assert.Null(table);
                 h.Dispose();
             }
         }

@@ -5,8 +5,8 @@
 // Shortly after the updater is opened the list goes to the client's OnRecvFileList (field and dataset
 // names through the library's own accessors), or "nothing to update" (ERR_NOUPDATE). GetList answers
 // the same list under the names T2FileUpdater reads; Update copies the listed files from the catalogue
-// into the update folder on a thread of its own, checks their MD5 and reports progress up to 100;
-// Cancel stops that and reports OnCancel.
+// into the update folder on a thread of its own, checks their MD5 and reports progress, 100 once all
+// are done; Cancel stops that and reports OnCancel.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -152,7 +152,8 @@ namespace StandInServer
                                 to.Write(buffer, 0, n);
                                 copied += n;
                                 done += n;
-                                sink.Progress(length == 0 ? 100 : (int)(copied * 100 / length), total == 0 ? 100 : (int)(done * 100 / total), "");
+                                int all = total == 0 ? 100 : (int)(done * 100 / total);
+                                if (all < 100) sink.Progress(length == 0 ? 100 : (int)(copied * 100 / length), all, "");
                             } while (copied < length);
                         }
                         lock (sync) if (cancel) { File.Delete(target); return; }
@@ -163,6 +164,8 @@ namespace StandInServer
                             return;
                         }
                     }
+                    // 100 only once every file is written, closed and checked.
+                    sink.Progress(100, 100, "");
                 }
                 catch (Exception ex)
                 {

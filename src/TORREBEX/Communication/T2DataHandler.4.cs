@@ -391,20 +391,24 @@ namespace TORREBEX.Communication
 
                 // The reply is first routed to OnObjectReceived. The caller's typed callback is
                 // stored under a second key, the packet number plus a fixed suffix, so both
-                // handlers can be found for the same packet.
-                AsyncSend(esbmsg, new OnReceivedEventHandler(OnObjectReceived));
-
-                string callbackKey = esbmsg.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
-                callbackContainer.AddOnReceivedCallbackHandler(callbackKey, callback);
-
-                // A fresh TResp is parked under the packet number in pendingReplies, which is
-                // locked because replies can be handled on other threads. This is why TResp needs
-                // new().
-                TResp resp = new TResp();
-                object objResp = resp;
-                lock (this.pendingReplies)
+                // handlers can be found for the same packet. sendLock is held until both are
+                // registered, so a quick reply waits for them in OnMessageReceived.
+                lock (this.sendLock)
                 {
-                    pendingReplies[esbmsg.PacketID] = objResp;
+                    AsyncSend(esbmsg, new OnReceivedEventHandler(OnObjectReceived));
+
+                    string callbackKey = esbmsg.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
+                    callbackContainer.AddOnReceivedCallbackHandler(callbackKey, callback);
+
+                    // A fresh TResp is parked under the packet number in pendingReplies, which is
+                    // locked because replies can be handled on other threads. This is why TResp needs
+                    // new().
+                    TResp resp = new TResp();
+                    object objResp = resp;
+                    lock (this.pendingReplies)
+                    {
+                        pendingReplies[esbmsg.PacketID] = objResp;
+                    }
                 }
             }
             finally
@@ -762,10 +766,15 @@ namespace TORREBEX.Communication
 
             // OnDataTableReceived handles the raw reply. The DataTable callback is stored under
             // the packet number plus the suffix, the same key scheme the typed object path uses.
-            AsyncSend(esbmsg, new OnReceivedEventHandler(OnDataTableReceived));
+            // sendLock is held until the caller's callback is registered too, so a quick reply
+            // waits for it.
+            lock (this.sendLock)
+            {
+                AsyncSend(esbmsg, new OnReceivedEventHandler(OnDataTableReceived));
 
-            string callbackKey = esbmsg.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
-            callbackContainer.AddOnReceivedCallbackHandler(callbackKey, callback);
+                string callbackKey = esbmsg.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
+                callbackContainer.AddOnReceivedCallbackHandler(callbackKey, callback);
+            }
         }
         #endregion
 
@@ -886,10 +895,15 @@ namespace TORREBEX.Communication
                 ReleaseT2Packer(p);
             }
 
-            AsyncSend(esbmsg, new OnReceivedEventHandler(OnDataSetReceived));
+            // sendLock is held until the caller's callback is registered too, so a quick reply
+            // waits for it.
+            lock (this.sendLock)
+            {
+                AsyncSend(esbmsg, new OnReceivedEventHandler(OnDataSetReceived));
 
-            string callbackKey = esbmsg.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
-            callbackContainer.AddOnReceivedCallbackHandler(callbackKey, callback);
+                string callbackKey = esbmsg.PacketID.ToString() + StringTable.StringResources.AVynxQFSHo(13568);
+                callbackContainer.AddOnReceivedCallbackHandler(callbackKey, callback);
+            }
         }
         #endregion
 
