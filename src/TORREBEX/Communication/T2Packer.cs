@@ -898,7 +898,9 @@ namespace TORREBEX.Communication
                         this.packer.AddChar(Convert.ToSByte(fieldValue));
                     }
                     else if (fieldValueType == typeof(byte))
+                    {
                         this.packer.AddChar(unchecked((sbyte)(byte)fieldValue));
+                    }
                     else if (fieldValueType == typeof(byte[]))
                     {
                         // A byte array placed in a non-raw column is stored in its string field
