@@ -878,7 +878,7 @@ namespace TORREBEX.Communication
         /// 读取string信息值
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool TryGetString(string section, string item, ref string value)
+        private bool GetStr(string section, string item, ref string value)
         {
             string text = activeConfig.GetString(section, item, null);
             // An empty string counts as missing, so value keeps what the caller passed in.

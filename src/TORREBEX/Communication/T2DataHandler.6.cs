@@ -28,9 +28,9 @@ namespace TORREBEX.Communication
             int iv = 0;
             string sv = string.Empty;
 
-            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_OPERATORNO, ref sv)) Configuration.LoginName = sv;
-            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_LICENSENO, ref sv)) Configuration.LicenseNo = sv;
-            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_LICENSEDIR, ref sv)) Configuration.LicenseDir = sv;
+            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_OPERATORNO, ref sv)) Configuration.LoginName = sv;
+            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_LICENSENO, ref sv)) Configuration.LicenseNo = sv;
+            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_LICENSEDIR, ref sv)) Configuration.LicenseDir = sv;
             // A separator is appended when the directory does not already end with one, so later
             // code can join file names directly. Paths ending in the dot-directory marker are left
             // unchanged.
@@ -42,8 +42,8 @@ namespace TORREBEX.Communication
                 }
                 CommonFunction.IsValidFilePath(Configuration.LicenseDir);
             }
-            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_LICENSEFILE, ref sv)) Configuration.LicenseFile = sv;
-            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_SERVER, ref sv)) Configuration.Servers = sv;
+            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_LICENSEFILE, ref sv)) Configuration.LicenseFile = sv;
+            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_SERVER, ref sv)) Configuration.Servers = sv;
 
             // The server list is separated by semicolons. Empty entries are still counted, so
             // "a;b;" gives 3.
@@ -60,12 +60,12 @@ namespace TORREBEX.Communication
             // The exclusion list is emptied before it is re-read, so entries from a previous
             // configuration never survive a reload in which the key is missing.
             if (hiddenFieldNames != null) hiddenFieldNames.Clear();
-            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_CLIENTSUBJECT_EXCLUDEFN, ref sv)) {
+            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_CLIENTSUBJECT_EXCLUDEFN, ref sv)) {
                 hiddenFieldNames = new List<string>(sv.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
             }
             if (encryptFieldNames != null) { encryptFieldNames.Clear(); }
 
-            if (TryGetString(T2Constant.SECT_ACN, T2Constant.F_AUTORECONNECT_EXCLUDEFN, ref sv))
+            if (GetStr(T2Constant.SECT_ACN, T2Constant.F_AUTORECONNECT_EXCLUDEFN, ref sv))
             {
                 encryptFieldNames = new List<string>(sv.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             }
@@ -118,7 +118,7 @@ namespace TORREBEX.Communication
             NeedRecordMsg = activeConfig.GetInt(T2Constant.SECT_APPLICATION, T2Constant.F_RECORDMSG, 0) == 1;
             RecordCount = activeConfig.GetInt(T2Constant.SECT_APPLICATION, T2Constant.F_RECORDCOUNT, 100);
 
-            if (TryGetString(T2Constant.SECT_APPLICATION, T2Constant.F_UPDATESERVER, ref sv)) Configuration.UpdateServer = sv;
+            if (GetStr(T2Constant.SECT_APPLICATION, T2Constant.F_UPDATESERVER, ref sv)) Configuration.UpdateServer = sv;
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_LOBALARYHEARTBEAT, ref iv)) SetHeartbeatInterval(iv);
 
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_MCAYSNCPROCESSORCOUNT, ref iv))
@@ -138,21 +138,21 @@ namespace TORREBEX.Communication
                 keepAliveEnabled = (iv == 1);
             }
 
-            if (TryGetString(T2Constant.SECT_PROXY, "proxy_type", ref sv)) Configuration.ProxyType = sv;
-            if (TryGetString(T2Constant.SECT_PROXY, "proxy_server", ref sv)) Configuration.ProxyServer = sv;
+            if (GetStr(T2Constant.SECT_PROXY, "proxy_type", ref sv)) Configuration.ProxyType = sv;
+            if (GetStr(T2Constant.SECT_PROXY, "proxy_server", ref sv)) Configuration.ProxyServer = sv;
             if (TryGetInt(T2Constant.SECT_PROXY, "proxy_port", ref iv)) Configuration.ProxyPort = iv;
-            if (TryGetString(T2Constant.SECT_PROXY, "proxy_username", ref sv)) Configuration.ProxyUsername = sv;
-            if (TryGetString(T2Constant.SECT_PROXY, "proxy_password", ref sv)) Configuration.ProxyPassword = sv;
-            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_SAFELEVEL, ref sv)) Configuration.SafeLevel = sv;
-            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CLIENTID, ref sv)) Configuration.ClientId = sv;
-            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_COMMPWD, ref sv)) Configuration.CommPwd = sv;
-            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTFILE, ref sv)) Configuration.CertFile = sv;
-            if (TryGetString(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTPWD, ref sv)) Configuration.CertPwd = sv;
-            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_TOPICNO, ref sv)) Configuration.UpdateTopic = sv;
-            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_FILTERDIR, ref sv)) Configuration.UpdateFilterDir = sv;
-            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_SCANDIR, ref sv)) Configuration.UpdateScanDir = sv;
-            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_SAVEDIR, ref sv)) Configuration.UpdateSaveDir = sv;
-            if (TryGetString(T2Constant.SECT_UPDATE, T2Constant.F_MATCHVERSION, ref sv)) Configuration.UpdateMatchVersion = sv;
+            if (GetStr(T2Constant.SECT_PROXY, "proxy_username", ref sv)) Configuration.ProxyUsername = sv;
+            if (GetStr(T2Constant.SECT_PROXY, "proxy_password", ref sv)) Configuration.ProxyPassword = sv;
+            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_SAFELEVEL, ref sv)) Configuration.SafeLevel = sv;
+            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CLIENTID, ref sv)) Configuration.ClientId = sv;
+            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_COMMPWD, ref sv)) Configuration.CommPwd = sv;
+            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTFILE, ref sv)) Configuration.CertFile = sv;
+            if (GetStr(T2Constant.SECT_SELFDEFINESUBSCRIBER, T2Constant.F_CERTPWD, ref sv)) Configuration.CertPwd = sv;
+            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_TOPICNO, ref sv)) Configuration.UpdateTopic = sv;
+            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_FILTERDIR, ref sv)) Configuration.UpdateFilterDir = sv;
+            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_SCANDIR, ref sv)) Configuration.UpdateScanDir = sv;
+            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_SAVEDIR, ref sv)) Configuration.UpdateSaveDir = sv;
+            if (GetStr(T2Constant.SECT_UPDATE, T2Constant.F_MATCHVERSION, ref sv)) Configuration.UpdateMatchVersion = sv;
         }
 
         private void StartWorkers()
