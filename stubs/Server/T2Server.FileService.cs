@@ -11,7 +11,6 @@
 // DownloadPieceSize bytes from file_offset; an unknown file is an error reply.
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using hundsun.t2sdk;
 using TORREBEX.Communication;
 
@@ -70,7 +69,7 @@ namespace StandInServer
                 fs.Write(data ?? new byte[0], 0, len);
                 if (last) fs.SetLength(size);
             }
-            string sum = last ? Md5(path) : "";
+            string sum = last ? HashHelper.ComputeMD5(path) : "";
             if (last && !string.Equals(sum, md5, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(path);
@@ -121,13 +120,6 @@ namespace StandInServer
             p.AddInt64(size);
             p.EndPack();
             r.Answer(p.GetPackBufEx());
-        }
-
-        private static string Md5(string path)
-        {
-            using (MD5 md5 = MD5.Create())
-            using (FileStream fs = File.OpenRead(path))
-                return BitConverter.ToString(md5.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
         }
     }
 }

@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
 using System.Threading;
 using hundsun.fileupdate;
 using hundsun.t2sdk;
@@ -157,7 +156,7 @@ namespace StandInServer
                             } while (copied < length);
                         }
                         lock (sync) if (cancel) { File.Delete(target); return; }
-                        if (!string.Equals(Md5(target), r.Md5, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(HashHelper.ComputeMD5(target), r.Md5, StringComparison.OrdinalIgnoreCase))
                         {
                             File.Delete(target);
                             error = "MD5 check failed: " + r.Sub + r.Name;
@@ -189,7 +188,7 @@ namespace StandInServer
                 {
                     UpdateRow r = Row(Local(server.UpdateCatalogue, offered[i]), offered[i], i + 1);
                     string local = Local(scanDir, offered[i]);
-                    if (!File.Exists(local) || Md5(local) != r.Md5) lists[0].Add(r);
+                    if (!File.Exists(local) || HashHelper.ComputeMD5(local) != r.Md5) lists[0].Add(r);
                 }
                 int id = offered.Count;
                 foreach (string rel in Files(scanDir, new[] { updateDir, filterDir }))
@@ -209,7 +208,7 @@ namespace StandInServer
                 return new UpdateRow
                 {
                     Id = id, Sub = rel.Substring(0, slash), Name = rel.Substring(slash), LocalPath = rel, Size = f.Length,
-                    Time = (int)(f.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds, Md5 = Md5(path)
+                    Time = (int)(f.LastWriteTimeUtc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds, Md5 = HashHelper.ComputeMD5(path)
                 };
             }
 
@@ -258,13 +257,6 @@ namespace StandInServer
             private static string Local(string root, string rel)
             {
                 return Path.Combine(root.Replace('\\', Path.DirectorySeparatorChar), rel.Replace('\\', Path.DirectorySeparatorChar));
-            }
-
-            private static string Md5(string path)
-            {
-                using (MD5 md5 = MD5.Create())
-                using (FileStream s = File.OpenRead(path))
-                    return BitConverter.ToString(md5.ComputeHash(s)).Replace("-", "").ToLowerInvariant();
             }
         }
     }
