@@ -15,6 +15,18 @@ namespace Tests
         public int Qty { get; set; }
     }
 
+    public class ReqSize
+    {
+        public string Size { get; set; }
+        public byte Side { get; set; }
+    }
+
+    public class RespSize
+    {
+        public long Size { get; set; }
+        public byte Side { get; set; }
+    }
+
     public class RequestReplyTests
     {
         private static T2DataHandler Open(int port, string extra = "")
@@ -141,6 +153,37 @@ namespace Tests
                 h.AsyncSend<ReqQuote, ReqQuote>(331401, new ReqQuote { Code = "000002", Qty = 5 }, (s, o) => { obj = o; got.Set(); });
                 Assert.True(got.WaitOne(3000));
                 Assert.Equal("000002", ((ReqQuote)obj).Code);
+                h.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TypedReply_LongAndByte_ReadWithoutPretreatment()
+        {
+            using (new T2Server("127.0.0.1:19513"))
+            {
+                T2DataHandler h = Open(19513);
+                RespSize back = h.SyncSend<ReqSize, RespSize>(331402, new ReqSize { Size = "9000000000", Side = 66 });
+                Assert.Equal(9000000000L, back.Size);
+                Assert.Equal(66, back.Side);
+                h.Dispose();
+            }
+        }
+
+        [Fact]
+        public void SecondInit_MoreWorkers_StillAnswersAndDisposes()
+        {
+            using (new T2Server("127.0.0.1:19514"))
+            {
+                string app = "[" + T2Constant.SECT_APPLICATION + "]\n" + T2Constant.F_ASYNCTHREADCNT + "=";
+                T2DataHandler h = Open(19514, app + "7\n");
+                string file = Path.Combine(TestFiles.NewDir(), "t2sdk.ini");
+                File.WriteAllText(file, "[servers]\naddr_list=127.0.0.1:19514\n" + app + "9\n");
+                h.Init(file, false);
+                Assert.Equal(9, h.AsyncThreadCount);
+                ManualResetEvent got = new ManualResetEvent(false);
+                h.AsyncSend(331410, (s, m) => got.Set(), Pack(h, "code", "1"));
+                Assert.True(got.WaitOne(3000));
                 h.Dispose();
             }
         }

@@ -183,11 +183,8 @@ namespace TORREBEX.Communication
         private void StopWorkers()
         {
             if (subscriptions == null) return;
-            // This loop relies on asyncThreadCount being unchanged since StartWorkers; if the
-            // count grew in between, the indexer throws on a missing key.
-            for (int i = 0; i < asyncThreadCount; i++)
+            foreach (MessageDispatcher worker in subscriptions.Values)
             {
-                MessageDispatcher worker = subscriptions[i];
                 worker.Stop();
                 worker.Dispose();
             }

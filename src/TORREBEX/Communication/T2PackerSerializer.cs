@@ -1944,10 +1944,7 @@ namespace TORREBEX.Communication
 
                     if (proType.IsValueType)
                     {
-                        // In this branch only names starting with Int32 or Int16 reach the switch.
-                        // Other integer cases are listed in the switch, but with this prefix
-                        // filter only Int32 and Int16 match.
-                        if (StartsWith(proTypeName, "Int32") || StartsWith(proTypeName, "Int16"))
+                        if (StartsWith(proTypeName, "Int") || StartsWith(proTypeName, "UInt"))
                         {
                             switch (proTypeName)
                             {
@@ -1989,7 +1986,7 @@ namespace TORREBEX.Communication
                                                                       info.Name));
                             }
                         }
-                        else if (StartsWith(proTypeName, "Boolean") || StartsWith(proTypeName, "Char") || StartsWith(proTypeName, "SByte"))
+                        else if (StartsWith(proTypeName, "Boolean") || StartsWith(proTypeName, "Char") || StartsWith(proTypeName, "SByte") || StartsWith(proTypeName, "Byte"))
                         {
                             switch (proTypeName)
                             {
