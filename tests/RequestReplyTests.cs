@@ -29,12 +29,17 @@ namespace Tests
 
     public class RequestReplyTests
     {
-        private static T2DataHandler Open(int port, string extra = "")
+        private static string Config(int port, string extra)
         {
             string file = Path.Combine(TestFiles.NewDir(), "t2sdk.ini");
             File.WriteAllText(file, "[servers]\naddr_list=127.0.0.1:" + port + "\n" + extra);
+            return file;
+        }
+
+        private static T2DataHandler Open(int port, string extra = "")
+        {
             T2DataHandler handler = new T2DataHandler();
-            handler.Init(file, false);
+            handler.Init(Config(port, extra), false);
             handler.Connect(3000);
             return handler;
         }
@@ -177,9 +182,7 @@ namespace Tests
             {
                 string app = "[" + T2Constant.SECT_APPLICATION + "]\n" + T2Constant.F_ASYNCTHREADCNT + "=";
                 T2DataHandler h = Open(19514, app + "7\n");
-                string file = Path.Combine(TestFiles.NewDir(), "t2sdk.ini");
-                File.WriteAllText(file, "[servers]\naddr_list=127.0.0.1:19514\n" + app + "9\n");
-                h.Init(file, false);
+                h.Init(Config(19514, app + "9\n"), false);
                 Assert.Equal(9, h.AsyncThreadCount);
                 ManualResetEvent got = new ManualResetEvent(false);
                 h.AsyncSend(331410, (s, m) => got.Set(), Pack(h, "code", "1"));
