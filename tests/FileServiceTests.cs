@@ -67,6 +67,34 @@ namespace Tests
         }
 
         [Fact]
+        public void UpLoadFile_OfFileHeldOpenForReading()
+        {
+            string local = NewFile(dir, "held.bin", 9000);
+
+            using (File.OpenRead(local))
+                handler.FileService.UpLoadFile(600100, new FileReq { file_name = "held.bin" }, local, Record);
+
+            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(server.FileFolder, "held.bin")));
+        }
+
+        [Fact]
+        public void UpLoadFile_OfFileGrowingDuringUploadSendsTheRecordedSize()
+        {
+            string local = NewFile(dir, "grow.bin", 20000);
+            byte[] before = File.ReadAllBytes(local);
+
+            handler.FileService.UpLoadFile(600100, new FileReq { file_name = "grow.bin" }, local, info =>
+            {
+                if (pieces.Count == 0) using (FileStream fs = new FileStream(local, FileMode.Append)) fs.Write(new byte[5000], 0, 5000);
+                return Record(info);
+            });
+
+            Assert.Equal(before, File.ReadAllBytes(Path.Combine(server.FileFolder, "grow.bin")));
+            Assert.Equal(new long[] { 8192, 16384, 20000 }, pieces.ConvertAll(p => p.DoneLength));
+            Assert.True(pieces[2].AllPieceDone);
+        }
+
+        [Fact]
         public void TypedUpLoadFile_ReturnsServersReplyToLastPiece()
         {
             string local = NewFile(dir, "typed.bin", 9000);

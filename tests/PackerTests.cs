@@ -38,6 +38,24 @@ namespace Tests
         public int[] Slots { get; set; }
     }
 
+    public enum PackerSide { Buy, Sell }
+
+    public class PackerTagged
+    {
+        public string Code { get; set; }
+        public PackerSide Side { get; set; }
+        public Guid Ref { get; set; }
+    }
+
+    public class PackerWide
+    {
+        public long Id { get; set; }
+        public uint Count { get; set; }
+        public ushort Lot { get; set; }
+        public ulong Seq { get; set; }
+        public decimal Fee { get; set; }
+    }
+
     public class PackerTests
     {
         [Fact]
@@ -224,6 +242,29 @@ namespace Tests
             List<PackerLeg> legs = new List<PackerLeg>();
             serializer.DeserializeFromPacker(ref legs, serializer.SerializeToPacker(order.Legs));
             Assert.Equal(new[] { "a", "b" }, legs.ConvertAll(l => l.Symbol).ToArray());
+        }
+
+        [Fact]
+        public void Serializer_EnumGuidWhenPretreatedAndWideNumbersWithoutRoundTrip()
+        {
+            T2PackerSerializer pretreated = new T2PackerSerializer();
+            pretreated.PretreatFromType(typeof(PackerTagged));
+            Guid id = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e");
+            PackerTagged tagged = pretreated.DeserializeFromPacker<PackerTagged>(
+                pretreated.SerializeToPacker(new PackerTagged { Code = "c1", Side = PackerSide.Sell, Ref = id }));
+            Assert.Equal("c1", tagged.Code);
+            Assert.Equal(PackerSide.Sell, tagged.Side);
+            Assert.Equal(id, tagged.Ref);
+
+            T2PackerSerializer plain = new T2PackerSerializer();
+            PackerWide wide = plain.DeserializeFromPacker<PackerWide>(
+                plain.SerializeToPacker(new PackerWide { Id = 1L << 40, Count = 7, Lot = 9, Seq = 1UL << 50, Fee = 1.25m }));
+            Assert.Equal(0, plain.PreObjectCount);
+            Assert.Equal(1L << 40, wide.Id);
+            Assert.Equal(7u, wide.Count);
+            Assert.Equal((ushort)9, wide.Lot);
+            Assert.Equal(1UL << 50, wide.Seq);
+            Assert.Equal(1.25m, wide.Fee);
         }
 
         [Fact]

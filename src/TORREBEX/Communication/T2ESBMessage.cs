@@ -17,7 +17,7 @@ namespace TORREBEX.Communication
         private CT2Esbmsg m_cT2Esbmsg;
         /// <summary>
         /// Cached copy of the Block_Message bytes read through MsgBody. WriteCache clears it
-        /// whenever the buffer or body is replaced, so a stale body is never returned.
+        /// whenever the buffer or body is replaced or a tag removed, so a stale body is never returned.
         /// </summary>
         private byte[] m_strMsgBodyString;
         private bool m_blnIsDisposed;
@@ -660,6 +660,7 @@ namespace TORREBEX.Communication
 
         public void RemoveTag(int tag)
         {
+            WriteCache();
             int retCode = m_cT2Esbmsg.RemoveTag(tag);
             if (retCode == 0)
                 return;

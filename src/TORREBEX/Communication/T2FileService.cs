@@ -353,14 +353,14 @@ namespace TORREBEX.Communication
                 {
                     // The file is reopened for each piece and positioned at the current offset. No
                     // handle is held between network round trips.
-                    using(System.IO.FileStream fs = new FileStream(fileName, FileMode.Open))
+                    using(System.IO.FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                     {
                         fs.Seek(req.GetOffset(), System.IO.SeekOrigin.Begin);
                         // The retry-count slot of TransferState carries the number of bytes read
                         // for this piece, not a retry count. UpLoad sends it as the piece length,
-                        // and the offset is advanced by it. The last piece is shorter than
-                        // pieceSize; a zero-length file reads 0.
-                        req.SetRetryCount(fs.Read(pieceData, 0, pieceSize));
+                        // and the offset is advanced by it. No read goes past the recorded size,
+                        // so the last piece is shorter than pieceSize; a zero-length file reads 0.
+                        req.SetRetryCount(fs.Read(pieceData, 0, (int)Math.Min(pieceSize, req.GetFileSize() - req.GetOffset())));
                         req.SetData(pieceData);
                         fs.Close();
                     }
@@ -1205,7 +1205,7 @@ namespace TORREBEX.Communication
 
             IT2UnPacker unpacker = t2.GetT2UnPacker(esbmsg.MsgBody);
             // An empty or exhausted reply means there is no file dataset to read. The unpacker is
-            // released on this and on every error path below.
+            // released on this and on every path below.
             if (unpacker.IsEmpty || unpacker.IsEOF)
             {
                 t2.ReleaseT2UnPacker(unpacker);
@@ -1298,6 +1298,7 @@ namespace TORREBEX.Communication
             // As in upload, the retry-count slot carries this piece's length in bytes.
             pRt.SetRetryCount(pieceLength);
             pRt.SetData(pieceData);
+            t2.ReleaseT2UnPacker(unpacker);
         }
 
         /// <summary>

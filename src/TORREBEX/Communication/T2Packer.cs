@@ -435,9 +435,9 @@ namespace TORREBEX.Communication
         /// <param name="value"></param>
         public void AddValue(decimal value)
         {
-            // decimal is sent as text in the current culture's format. In a culture that uses a
-            // comma as the decimal separator, 1.5m becomes "1,5".
-            int retCode = this.packer.AddStr(value.ToString());
+            // decimal is sent as text in the invariant format, so 1.5m is "1.5" whatever the
+            // thread's culture.
+            int retCode = this.packer.AddStr(value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             if (retCode < 0)
             {
                 throw new T2PackerException(retCode, Resources.LocalizedString80(), null);
@@ -859,15 +859,16 @@ namespace TORREBEX.Communication
         /// <param name="fieldValue">值</param>
         private void AddValue(sbyte fieldType, object fieldValue)
         {
+            int retCode;
             // Raw columns write the bytes as given, and null is passed to the SDK as null rather
             // than as an empty array.
             if (fieldType == 82 || fieldType == 80)
             {
                 // byte[]
                 if (fieldValue != null)
-                    this.packer.AddRawEx((byte[])fieldValue);
+                    retCode = this.packer.AddRawEx((byte[])fieldValue);
                 else
-                    this.packer.AddRawEx(null);
+                    retCode = this.packer.AddRawEx(null);
             }
             else
             {
@@ -877,11 +878,11 @@ namespace TORREBEX.Communication
                 {
                     if (T2DataHandler.IsUseUTF8)
                     {
-                        this.packer.AddStrUTF8(string.Empty);
+                        retCode = this.packer.AddStrUTF8(string.Empty);
                     }
                     else
                     {
-                        this.packer.AddStr(string.Empty);
+                        retCode = this.packer.AddStr(string.Empty);
                     }
                 }
                 else
@@ -891,34 +892,39 @@ namespace TORREBEX.Communication
                     // which throws OverflowException for a char above 127.
                     if (fieldValueType == typeof(double) || fieldValueType == typeof(float))
                     {
-                        this.packer.AddDouble(Convert.ToDouble(fieldValue));
+                        retCode = this.packer.AddDouble(Convert.ToDouble(fieldValue));
                     }
                     else if (fieldValueType == typeof(char) || fieldValueType == typeof(sbyte))
                     {
-                        this.packer.AddChar(Convert.ToSByte(fieldValue));
+                        retCode = this.packer.AddChar(Convert.ToSByte(fieldValue));
                     }
                     else if (fieldValueType == typeof(byte))
                     {
-                        this.packer.AddChar(unchecked((sbyte)(byte)fieldValue));
+                        retCode = this.packer.AddChar(unchecked((sbyte)(byte)fieldValue));
                     }
                     else if (fieldValueType == typeof(byte[]))
                     {
                         // A byte array placed in a non-raw column is stored in its string field
                         // rather than as raw data.
-                        this.packer.AddBytesToStringField((byte[])fieldValue);
+                        retCode = this.packer.AddBytesToStringField((byte[])fieldValue);
                     }
                     else
                     {
                         if (T2DataHandler.IsUseUTF8)
                         {
-                            this.packer.AddStrUTF8(Convert.ToString(fieldValue));
+                            retCode = this.packer.AddStrUTF8(Convert.ToString(fieldValue));
                         }
                         else
                         {
-                            this.packer.AddStr(Convert.ToString(fieldValue));
+                            retCode = this.packer.AddStr(Convert.ToString(fieldValue));
                         }
                     }
                 }
+            }
+            // A value the SDK rejects stops the record here, as in the typed AddValue methods.
+            if (retCode < 0)
+            {
+                throw new T2PackerException(retCode, Resources.LocalizedString80(), null);
             }
             // The index wraps after the last column, so it reads 0 exactly when a whole record has
             // been written. AddFields and AutoCommit both depend on this.

@@ -457,13 +457,15 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PretreatFromAssembly(string path)
         {
-            // A relative path is resolved against the application base directory. Path.Combine
-            // returns the second argument unchanged when it is absolute, so absolute paths also
-            // work. A path that exists in neither place is ignored without error.
-            if (!File.Exists(path) && !File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path)))
+            // A relative path is resolved against the application base directory, else against
+            // the working directory. Path.Combine returns the second argument unchanged when it is
+            // absolute, so absolute paths also work. A path that exists in neither place is
+            // ignored without error.
+            string basePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path);
+            if (!File.Exists(path) && !File.Exists(basePath))
                 return;
             Assembly assemble = Assembly.LoadFile(
-                                        System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
+                                        File.Exists(basePath) ? basePath : System.IO.Path.GetFullPath(path));
             // GetTypes throws ReflectionTypeLoadException if any type in the assembly cannot be
             // loaded, and then no type from this call is cached.
             Type[] classes = assemble.GetTypes();
@@ -785,6 +787,7 @@ namespace TORREBEX.Communication
             byte[] buffer = tmpPacker.PackerBuffer;
             // The sub-pack is embedded as raw bytes with its exact length as the width.
             packer.AddField(proInfo.Name, T2_RAW, buffer.Length, buffer);
+            ReturnT2Packer(tmpPacker);
         }
 
         /// <summary>
@@ -996,8 +999,9 @@ namespace TORREBEX.Communication
                             case ProType.Guid:
                                 {
                                     // A null and an empty string are both sent as "". The reader
-                                    // cannot tell them apart and returns "".
-                                    string proValue = (string)info.GetValue(obj, BindingFlags.Public | BindingFlags.Instance, null, null, null);
+                                    // cannot tell them apart and returns "". An enum, Guid or other
+                                    // value type tagged String is sent as its text.
+                                    string proValue = Convert.ToString(info.GetValue(obj, BindingFlags.Public | BindingFlags.Instance, null, null, null));
                                     if (!string.IsNullOrEmpty(proValue))
                                         packer.AddField(info.Name, T2_STRING, int.MaxValue, proValue);
                                     else
@@ -1138,11 +1142,16 @@ namespace TORREBEX.Communication
                     if (proType.IsValueType)
                     {
                         #region 整型
-                        // Prefix matching on the type name means "Int16" and "Int32" are matched
-                        // here.
-                        if (StartsWith(proTypeName, "Int32") || StartsWith(proTypeName, "Int16"))
+                        // Prefix matching on the type name means "Int16", "Int32", "UInt16" and
+                        // "UInt32" go out through the 32-bit field, "Int64" and "UInt64" through the
+                        // 64-bit field, as in the cached path.
+                        if (StartsWith(proTypeName, "Int32") || StartsWith(proTypeName, "Int16") || StartsWith(proTypeName, "UInt32") || StartsWith(proTypeName, "UInt16"))
                         {
                             packer.AddField(proName, T2_INT32, info.GetValue(obj, BindingFlags.Public | BindingFlags.Instance, null, null, null));
+                        }
+                        else if (StartsWith(proTypeName, "Int64") || StartsWith(proTypeName, "UInt64"))
+                        {
+                            packer.AddField(proName, T2_INT64, info.GetValue(obj, BindingFlags.Public | BindingFlags.Instance, null, null, null));
                         }
                         #endregion
                         #region DateTime
@@ -1152,7 +1161,7 @@ namespace TORREBEX.Communication
                         }
                         #endregion
                         #region 浮点型
-                        else if (StartsWith(proTypeName, "Double"))
+                        else if (StartsWith(proTypeName, "Double") || StartsWith(proTypeName, "Decimal"))
                         {
                             packer.AddField(proName, T2_DOUBLE, info.GetValue(obj, BindingFlags.Public | BindingFlags.Instance, null, null, null));
                         }
@@ -1615,6 +1624,7 @@ namespace TORREBEX.Communication
                 ++count;
                 tmpPacker.Next();
             }
+            ReturnT2UnPacker(tmpPacker);
 
             proInfo.SetValue(obj, arrObj, null);
         }
@@ -1833,11 +1843,20 @@ namespace TORREBEX.Communication
                             #region string/Guid
                             case ProType.String:
                             case ProType.Guid:
-                                // String and Guid properties both take the raw string, so the
-                                // property must accept a string value.
-                                info.SetValue(obj, unpacker.GetStrByIndex(index),
+                                // A string property takes the raw string. An enum, Guid or other
+                                // value type tagged String is converted from it, and an empty
+                                // string leaves that property unchanged.
+                                {
+                                    string strValue = unpacker.GetStrByIndex(index);
+                                    if (info.PropertyType == typeof(string))
+                                        info.SetValue(obj, strValue,
                                                                BindingFlags.Public | BindingFlags.Instance, null, null,
                                                                null);
+                                    else if (!string.IsNullOrEmpty(strValue))
+                                        info.SetValue(obj, System.ComponentModel.TypeDescriptor.GetConverter(info.PropertyType).ConvertFromInvariantString(strValue),
+                                                               BindingFlags.Public | BindingFlags.Instance, null, null,
+                                                               null);
+                                }
                                 break;
                             #endregion
                             #region 内部类型
@@ -2625,7 +2644,7 @@ namespace TORREBEX.Communication
             // unset, so it must agree with the type used for a real value of the same property.
             if (type.IsValueType)
             {
-                if (StartsWith(proTypeName, "Int32") || StartsWith(proTypeName, "Int16"))
+                if (StartsWith(proTypeName, "Int") || StartsWith(proTypeName, "UInt"))
                 {
                     if (!proTypeName.Contains("64"))
                         return T2_INT32;
