@@ -62,6 +62,26 @@ namespace Tests
         }
 
         [Fact]
+        public void SaveConfiguration_ToBareFileName_KeepsSupportMulti()
+        {
+            string bare = "t2save_" + Guid.NewGuid().ToString("N") + ".ini";
+            T2DataHandler handler = new T2DataHandler();
+            handler.Init(Config(19403), false);
+            handler.Configuration.SupportMulti = 0;
+            try
+            {
+                handler.SaveConfiguration(true, bare);
+                T2DataHandler fresh = new T2DataHandler();
+                fresh.Init(Path.GetFullPath(bare), false);
+                Assert.Equal(0, fresh.Configuration.SupportMulti);
+            }
+            finally
+            {
+                File.Delete(bare);
+            }
+        }
+
+        [Fact]
         public void Disconnect_ThenReConnect()
         {
             using (T2Server server = new T2Server("127.0.0.1:19404"))
@@ -100,6 +120,42 @@ namespace Tests
                 Assert.True(handler.Connected);
                 handler.Disconnect();
             }
+        }
+
+        [Fact]
+        public void AutoReconnect_WithTwoServers_ConnectsOncePerPass()
+        {
+            using (T2Server server = new T2Server("127.0.0.1:19409"))
+            {
+                string file = Path.Combine(TestFiles.NewDir(), "t2sdk.ini");
+                string servers = "127.0.0.1:19409;127.0.0.1:19410";
+                File.WriteAllText(file, "[servers]\naddr_list=" + servers + "\n[" + T2Constant.SECT_ACN + "]\n" + T2Constant.F_SERVER + "=" + servers + "\n");
+                T2DataHandler handler = new T2DataHandler();
+                handler.Init(file, false);
+                handler.NeedAutoReconnect = true;
+                handler.Connect(3000);
+                // Each reconnect attempt is logged as this line; the pass ends with the line plus the success text.
+                string attempt = TORREBEX.Communication.Properties.Resources.LocalizedString82() + " 127.0.0.1:19409...";
+                string success = attempt + " " + TORREBEX.Communication.Properties.Resources.LocalizedString41();
+                int attempts = LogLines(attempt), passes = LogLines(success);
+
+                server.DropConnections();
+
+                for (int i = 0; i < 200 && LogLines(success) == passes; i++) Thread.Sleep(50);
+                Assert.Equal(passes + 1, LogLines(success));
+                Assert.Equal(attempts + 1, LogLines(attempt));
+                handler.Disconnect();
+            }
+        }
+
+        private static int LogLines(string ending)
+        {
+            int count = 0;
+            foreach (string log in Directory.GetFiles(LogHelper.LogT2.LogDir, "*.log"))
+                using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                        if (line.EndsWith(ending)) count++;
+            return count;
         }
 
         [Fact]

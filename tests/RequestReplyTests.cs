@@ -328,6 +328,15 @@ namespace Tests
                 Assert.True(beat.WaitOne(10000));
                 sm.Logout();
                 Assert.Equal(SessionStatus.LogedOut, sm.Status);
+
+                // A logout message whose header keeps the default function number goes out as a logout.
+                int logouts = 0;
+                server.AddHandler(r => { if (r.FunctionID == T2Server.LogoutFunction) logouts++; return false; });
+                sm.Login(ref login, 3000);
+                SessionMessage bye = new SessionMessage();
+                bye.Parameters["user_token"] = sm.UserToken;
+                sm.Logout(bye, 3000);
+                Assert.Equal(1, logouts);
                 h.Dispose();
             }
         }

@@ -93,9 +93,8 @@ namespace TORREBEX.Communication
             DateTime value = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             TimeSpan timeSpan = dateTime - value;
             // Subtracting 28800 seconds (8 hours) treats the input as UTC+8 local time, so
-            // 1970-01-01 08:00:00 gives 0. Math.Abs folds times before that instant to positive
-            // values, so a result does not map back to one date.
-            long result = Convert.ToInt64(Math.Abs(timeSpan.TotalSeconds - 28800.0));
+            // 1970-01-01 08:00:00 gives 0, and times before that instant give negative values.
+            long result = Convert.ToInt64(timeSpan.TotalSeconds - 28800.0);
             return result;
         }
 

@@ -311,8 +311,8 @@ namespace TORREBEX.Communication
 
         /// <summary>
         /// With no message, the stored router header and session parameters are used; with a
-        /// message, its header and its function number are used, and its parameters are replaced by
-        /// the reply.
+        /// message, its header and its function number above zero are used, and its parameters are
+        /// replaced by the reply.
         /// </summary>
         public void Logout(SessionMessage message=null, uint timeout=10000)
         {
@@ -332,7 +332,8 @@ namespace TORREBEX.Communication
             }
             else
             {
-                esb.FunctionID = (int)message.Header.FunctionNo;
+                if (message.Header.FunctionNo > 0)
+                    esb.FunctionID = (int)message.Header.FunctionNo;
                 this.AttachEsbHeader(esb, message.Header);
                 this.AttachParameters(ref packer, MergeDictionary(message.Parameters, this.mixParams));
             }

@@ -82,6 +82,7 @@ namespace TORREBEX.Communication
             InitSendBufSizeSaveToFile = true;
             SendQueueSizeSaveToFile = true;
             LangSaveToFile = true;
+            SupportMultiSaveToFile = true;
             MultiServersSaveToFile = true;
             AutoReconnectSaveToFile = true;
             AutoReconnectIntervalSaveToFile = true;

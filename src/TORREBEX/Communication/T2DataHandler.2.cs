@@ -25,7 +25,7 @@ namespace TORREBEX.Communication
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                ThreadPool.GetMaxThreads(out minThreads, out minThreads);
+                ThreadPool.GetMinThreads(out minThreads, out minThreads);
                 return (minThreads);
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -601,6 +601,7 @@ namespace TORREBEX.Communication
                 {
                     strModule = connection.GetErrorMsg(iResult);
                     LogHelper.LogT2.LogError(strModule, strMsgLog);
+                    ResumeReconnect();
                     throw new T2CommunicationException(iResult, strModule);
                 }
                 ConnectErrorEventArgs args = new ConnectErrorEventArgs();
@@ -677,6 +678,7 @@ namespace TORREBEX.Communication
                 {
                     strModule = connection.GetErrorMsg(iResult);
                     LogHelper.LogT2.LogError(strModule, strMsgLog);
+                    ResumeReconnect();
                     throw new T2CommunicationException(iResult, strModule);
                 }
                 ConnectErrorEventArgs args = new ConnectErrorEventArgs();

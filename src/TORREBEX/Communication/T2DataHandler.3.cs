@@ -260,7 +260,7 @@ namespace TORREBEX.Communication
             if (saveToFile)
             {
                 if (!string.IsNullOrEmpty(configFile)) {
-                    Directory.CreateDirectory(Path.GetDirectoryName(configFile));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(configFile)));
                     configFilePath = string.Copy(configFile);
                 }
                 SaveConfigs(configFilePath);

@@ -227,10 +227,10 @@ namespace TORREBEX.Communication
         /// <param name="esbmsg">业务请求消息对象</param>
         public unsafe void AsyncSend(IT2ESBMessage esbmsg, OnReceivedEventHandler callback)
         {
-            if (GetSuppressErrorLog())
+            if (GetSuppressErrorLog() && !esbmsg.IsExist(305))
             {
                 // This flag is written only when error-log suppression is on. The overloads that
-                // take a timeout write the value 3 instead of 2.
+                // take a timeout write the value 3 first, and it is kept instead of 2.
                 esbmsg.SetInt(305, 2, 0);
             }
 

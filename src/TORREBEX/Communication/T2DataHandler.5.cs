@@ -622,9 +622,9 @@ namespace TORREBEX.Communication
                     }
 
                     attempt++;
-                    // Tries the servers up to ServerCount times in one pass. On failure it moves
-                    // on only when MultiServers is set and reconnect has not been paused.
-                    // Otherwise it stops the pass, and ret keeps the last error.
+                    // Tries the servers up to ServerCount times in one pass, which a success ends.
+                    // On failure it moves on only when MultiServers is set and reconnect has not
+                    // been paused. Otherwise it stops the pass, and ret keeps the last error.
                     for (int index = 0; index < ServerCount; index++)
                     {
                         lock (connectLock)
@@ -645,6 +645,7 @@ namespace TORREBEX.Communication
                                 break;
                             }
                         }
+                        break;
                     }
 
                     // Only the first failed pass of each wake-up raises the auto-reconnect error

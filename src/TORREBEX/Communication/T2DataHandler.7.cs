@@ -429,7 +429,7 @@ namespace TORREBEX.Communication
         {
             byte[] buffer = state as byte[];
             // A fresh message object is taken before parsing. On a parse failure the method
-            // returns before queuing it.
+            // releases it and returns before queuing it.
             IT2ESBMessage esbMsg = GetT2Esbmsg(0, -1, -1, -1, -1);
             try
             {
@@ -448,6 +448,7 @@ namespace TORREBEX.Communication
                 }
                 sb.Append(strBuffer);//NOTE:此消息非常重要，请维护人员保留
                 LogHelper.LogT2.LogError(sb.ToString(), Properties.Resources.IX1lOUk5uj9OLbl06xv());
+                ReleaseT2Esbmsg(esbMsg);
                 return;
             }
 
@@ -457,12 +458,15 @@ namespace TORREBEX.Communication
                 {
                     // Only messages whose function ID matches a filter get their listed fields
                     // encrypted. After replacing the body, the full buffer is rebuilt from
-                    // MsgBuffer so the file holds the encrypted form.
-                    byte[] encryptBuffer = EncryptFields(esbMsg.MsgBody, encryptFieldNames);
+                    // MsgBuffer so the file holds the encrypted form; the plain body is then put
+                    // back, so the queued message keeps its fields.
+                    byte[] plainBody = esbMsg.MsgBody;
+                    byte[] encryptBuffer = EncryptFields(plainBody, encryptFieldNames);
                     if (encryptBuffer != null)
                     {
                         esbMsg.MsgBody = encryptBuffer;
                         buffer = esbMsg.MsgBuffer;
+                        esbMsg.MsgBody = plainBody;
                     }
                 }
 

@@ -208,17 +208,17 @@ const string category = @"T2HandlerClone";
 string message = string.Format(@"{0}正在Clone模式进入通讯服务器。。。", TORREBEX.Communication.Properties.Resources.LocalizedString45());
 LogHelper.LogT2.LogInfo(message, category);
 TORREBEX.Communication.T2DataHandler t2Handler = (new TORREBEX.Communication.T2DataHandler());
+try
+{
 // The clone gets its own copy of the active configuration, made through a file, so disposing
 // either handler never disposes a configuration the other still uses.
 t2Handler.activeConfig = this.CloneConfigViaFile(this.activeConfig);
 t2Handler.LoadConfiguration();
 this.CopySettings(this, t2Handler);
-try
-{
 t2Handler.Connect(timeout);
 }
 
-catch (T2CommunicationException ex)
+catch (Exception ex)
 {
 t2Handler.Dispose();
 // The partly built clone is disposed before rethrowing so its reconnect thread and instanceCount
