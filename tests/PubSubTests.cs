@@ -176,6 +176,46 @@ namespace Tests
         }
 
         [Fact]
+        public void NoWorkers_TopicAskingForThem_StillDelivered()
+        {
+            T2DataHandler.MCAsyncProcessorCount = 0;
+            MC2Subscriber.WhetherUseThreadPool = topic => true;
+            try
+            {
+                Assert.Equal(0, T2DataHandler.MCAsyncProcessorCount);
+                Run(19610, (server, h) =>
+                {
+                    using (MC2Subscriber sub = h.GetSubscriber("s"))
+                    {
+                        BlockingCollection<Got> inbox = Listen(sub);
+                        sub.Subscribe(Param("orders"));
+                        h.GetPublisher("pub").Publish("orders", Filter(), new byte[] { 4 });
+                        Assert.Equal(new byte[] { 4 }, Take(inbox)?.Data);
+                    }
+                });
+            }
+            finally
+            {
+                MC2Subscriber.WhetherUseThreadPool = null;
+                T2DataHandler.MCAsyncProcessorCount = 5;
+                SubscribeCallback.SetThreadPoolEnabled(true);
+            }
+        }
+
+        [Fact]
+        public unsafe void Received_WithoutNativeBuffers_ArrivesEmpty()
+        {
+            using (SubscribeCallback cb = new SubscribeCallback())
+            {
+                BlockingCollection<Got> inbox = new BlockingCollection<Got>();
+                cb.OnReceivedPubMsgEvent += (id, data, rd) => inbox.Add(new Got { Data = data, Filter = rd.FilterBuffer, App = rd.AppendBuffer });
+                cb.OnReceived(null, 1, null, 0, new hundsun.mcapi.tagSubscribeRecvData { szTopicName = "quotes" });
+                Got got = Take(inbox);
+                Assert.True(got.Data.Length == 0 && got.Filter.Length == 0 && got.App.Length == 0);
+            }
+        }
+
+        [Fact]
         public void BatchSubscribe_ReportsEachRow() => Run(19606, (server, h) =>
         {
             using (MC2Subscriber sub = h.GetSubscriber("s"))
@@ -224,6 +264,36 @@ namespace Tests
                 Assert.Null(Take(inbox, 300));
                 Assert.Equal(10809, Assert.Throws<MC2Exception>(() => sub.CancelSubscribe()).ErrorNo);
                 Assert.Equal(CT2Connection.ERR_NOSUBSCRIPTION, Assert.Throws<MC2Exception>(() => sub.CancelSubscribe(id1)).ErrorNo);
+            }
+        });
+
+        [Fact]
+        public void CancelSubscribe_ByTopicAndFilter_ForgetsItsIds() => Run(19611, (server, h) =>
+        {
+            using (MC2Subscriber sub = h.GetSubscriber("s"))
+            {
+                sub.Subscribe(Param("quotes", "code", "1"));
+                sub.Subscribe(Param("orders"));
+                sub.CancelSubscribe("quotes", Filter("code", "1"));
+                Assert.False(sub.HasSubscribed("quotes"));
+                sub.CancelSubscribe();
+                Assert.Empty(sub.SubscribedTopics);
+            }
+        });
+
+        [Fact]
+        public void SubscriberManager_IdSharedByTwo_RemovedTwiceFromOne() => Run(19612, (server, h) =>
+        {
+            using (MC2Subscriber a = h.GetSubscriber("a"))
+            using (MC2Subscriber b = h.GetSubscriber("b"))
+            {
+                MC2SubscriberManager manager = new MC2SubscriberManager();
+                manager.AddSubscriber(a, new TopicSummary(5, "quotes"));
+                manager.AddSubscriber(a, new TopicSummary(5, "quotes"));
+                manager.AddSubscriber(b, new TopicSummary(5, "quotes"));
+                Assert.Equal(1, manager.RemoveSubscriber(5, a));
+                Assert.False(manager.HasSubscribed(a, "quotes"));
+                Assert.Equal(1, manager.RemoveSubscriber(5, a));
             }
         });
 

@@ -115,14 +115,25 @@ namespace Tests
                 T2DataHandler h = Open(19503);
                 server.HoldReplies = true;
                 ManualResetEvent got = new ManualResetEvent(false);
-                int rc = 0;
+                int rc = 0, longRc = 0;
+                h.AsyncSend(331300, (s, m) => longRc = m.ReturnCode, 300000);
                 int packet = h.AsyncSend(331300, (s, m) => { rc = m.ReturnCode; got.Set(); }, 300);
                 Assert.True(packet > 0);
                 Assert.True(got.WaitOne(8000));
                 Assert.Equal(-5, rc);
+                Assert.Equal(0, longRc);
                 server.HoldReplies = false;
                 h.Dispose();
             }
+        }
+
+        [Fact]
+        public void TimeoutMonitor_LongTimeout_ExpiresThatLongAfter()
+        {
+            MonitorUnit unit = new MonitorUnit { PacketID = 1, Timeout = 300000 };
+            long now = DateTime.Now.Ticks / 1000000;
+            new TimeoutMonitor().Add(unit);
+            Assert.InRange(unit.TimeStamp - now, 3000, 3002);
         }
 
         [Fact]

@@ -30,10 +30,10 @@ namespace Pooling
         {
             lock (_syncRoot)
             {
-                // Removes the `number` oldest items only when more than that are held. For
-                // example, with 5 held, Trim(3) leaves 2 and Trim(5) removes none. Removed items
+                // Removes the `number` oldest items only when at least that many are held. For
+                // example, with 5 held, Trim(3) leaves 2 and Trim(5) removes all. Removed items
                 // are not disposed.
-                if (_items.Count > number)
+                if (_items.Count >= number)
                 {
                     for (int i = 0; i < number; i++)
                     {
@@ -51,8 +51,12 @@ namespace Pooling
                 _availableCount = 0;
                 if (_items.Count == 0)
                 {
-                    // Returns -1 when already empty. Cleared items are not disposed.
+                    // Returns -1 when already empty. Cleared items are disposed.
                     return -1;
+                }
+                foreach (T item in _items)
+                {
+                    item.Dispose();
                 }
                 _items.Clear();
             }

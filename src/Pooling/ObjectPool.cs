@@ -21,8 +21,8 @@ namespace Pooling
 
 
         /// <summary>
-        /// Auto-reset, so one Set wakes at most one waiter; it is signalled only when Release makes
-        /// the list go from empty to one item.
+        /// Auto-reset, so one Set wakes at most one waiter; it is signalled when Release makes the
+        /// list go from empty to one item, and again by a woken waiter that leaves items behind.
         /// </summary>
         public System.Threading.AutoResetEvent ItemAvailable ;
 
@@ -119,9 +119,9 @@ namespace Pooling
 
             {
 
-                // Nothing is removed unless more than count items are held, so asking to drop all
-                // of them leaves the list as it is.
-                if (this._items.Count > count)
+                // Nothing is removed unless at least count items are held, so asking to drop all
+                // of them empties the list.
+                if (this._items.Count >= count)
 
                 {
 
@@ -196,6 +196,16 @@ namespace Pooling
                         this._items.RemoveAt(0);
 
                         this._availableCount = this._items.Count;
+
+                        // Release signals only the first of several items, so the next waiter is
+                        // woken here.
+                        if (this._items.Count > 0)
+
+                        {
+
+                            this.ItemAvailable.Set();
+
+                        }
 
                         return waitedItem;
 
@@ -298,9 +308,17 @@ namespace Pooling
 
                 {
 
-                    // Returns -1 on an already empty pool; items are dropped without being
-                    // disposed.
+                    // Returns -1 on an already empty pool; held items are disposed before they
+                    // are dropped.
                     return -1;
+
+                }
+
+                foreach (T item in this._items)
+
+                {
+
+                    item.Dispose();
 
                 }
 

@@ -55,13 +55,14 @@ namespace Caching.Expiring {
 
         /// <summary>
         /// paused is set before stopping so a pass woken by the signal does not release items;
-        /// ClearAll then empties the cache but restarts the timer.
+        /// ClearAll then empties the cache and restarts the timer, which is then disposed.
         /// </summary>
         public void Shutdown() {
             paused = true;
             stopping = true;
             signal.Set();
             ClearAll();
+            timer.Dispose();
         }
 
         public uint IntervalSeconds {
@@ -149,8 +150,8 @@ namespace Caching.Expiring {
         }
 
         /// <summary>
-        /// Clears under bucketsLock then each bucket's SyncRoot, the same order AddItem never
-        /// nests, then empties the id index. Ends with the timer running and paused false.
+        /// Clears under bucketsLock then each bucket's SyncRoot, the same order AddItem nests,
+        /// then empties the id index. Ends with the timer running and paused false.
         /// </summary>
         public void ClearAll() {
             paused = true;
@@ -217,6 +218,9 @@ namespace Caching.Expiring {
         private int AddItem(TrafficCounters e) {
             TimeBucket o = null;
             long s = e.GetBytesSent();
+            int y = 0;
+            // The bucket is filled while bucketsLock is still held, so TakeExpired cannot drop it
+            // between the look-up and the add.
             lock (bucketsLock) {
                 if (buckets.ContainsKey(s)) {
                     o = buckets[s];
@@ -226,21 +230,20 @@ namespace Caching.Expiring {
                     o.Key = s;
                     buckets.Add(s, o);
                 }
-            }
 
-            int y = 0;
-            lock (o.SyncRoot) {
-                // Items are keyed by GetBytesReceived, both in the bucket and in itemsById.
-                if (!o.Items.ContainsKey(e.GetBytesReceived())) {
-                    o.Items.Add(e.GetBytesReceived(), e);
-                    itemsById.TryAdd(e.GetBytesReceived(), e);
-                }
-                else {
-                    string af = string.Format("快发报文{0}添加到字典中写缓存，但是发现该报文在字典中已经存在。", e.GetBytesReceived());
-                    TORREBEX.Communication.LogHelper.LogT2.LogError(af, "o0IAocK8BWpsPYADcY.FfwvPQSZOs");
-                }
+                lock (o.SyncRoot) {
+                    // Items are keyed by GetBytesReceived, both in the bucket and in itemsById.
+                    if (!o.Items.ContainsKey(e.GetBytesReceived())) {
+                        o.Items.Add(e.GetBytesReceived(), e);
+                        itemsById.TryAdd(e.GetBytesReceived(), e);
+                    }
+                    else {
+                        string af = string.Format("快发报文{0}添加到字典中写缓存，但是发现该报文在字典中已经存在。", e.GetBytesReceived());
+                        TORREBEX.Communication.LogHelper.LogT2.LogError(af, "o0IAocK8BWpsPYADcY.FfwvPQSZOs");
+                    }
 
-                y = o.Items.Count;
+                    y = o.Items.Count;
+                }
             }
 
             return y;
@@ -251,7 +254,7 @@ namespace Caching.Expiring {
             // 10000 ticks per unit, plus one so nothing lands in the current slot. With
             // timeSlotTicks 1000000 (0.1 s), a value of 500 adds 5 slots.
             long o = DateTime.Now.Ticks / (long)timeSlotTicks
-                + e.GetSampleCount() * 10000 / (long)timeSlotTicks + 1;
+                + (long)e.GetSampleCount() * 10000 / (long)timeSlotTicks + 1;
             e.SetLastTimestamp(o);
             // Bucket key is the slot divided by slotsPerBucket; with 10 slots per bucket, slots
             // 120 to 129 share bucket 12. RemoveItem and AddItem look the bucket up by this stored
@@ -305,11 +308,13 @@ namespace Caching.Expiring {
                     aa = z.Items.Count;
                 }
 
-                // Removing under bucketsLock again, after SyncRoot is released, keeps the lock
-                // order one-at-a-time and avoids holding both.
+                // Removed under bucketsLock then SyncRoot, the order AddItem takes them, and only
+                // if no add refilled the bucket since SyncRoot was released.
                 if (aa == 0) {
                     lock (bucketsLock) {
-                        buckets.Remove(z.Key);
+                        lock (z.SyncRoot) {
+                            if (z.Items.Count == 0) buckets.Remove(z.Key);
+                        }
                     }
                 }
                 else {

@@ -49,10 +49,19 @@ namespace TORREBEX.Communication
                 doEvent = null;
             }
 
-            if (pendingMsgs != null)
+            // Taken as the worker takes it to dequeue; messages still queued are disposed, because
+            // the worker will never deliver them.
+            lock (qLock)
             {
-                pendingMsgs.Clear();
-                pendingMsgs = null;
+                if (pendingMsgs != null)
+                {
+                    foreach (IT2ESBMessage msg in pendingMsgs)
+                    {
+                        msg.Dispose();
+                    }
+                    pendingMsgs.Clear();
+                    pendingMsgs = null;
+                }
             }
         }
 

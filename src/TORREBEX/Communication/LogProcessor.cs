@@ -41,10 +41,13 @@ namespace TORREBEX.Communication
                 doEvent = null;
             }
 
-            if (pendingMsgs != null)
+            lock (qLock)
             {
-                pendingMsgs.Clear();
-                pendingMsgs = null;
+                if (pendingMsgs != null)
+                {
+                    pendingMsgs.Clear();
+                    pendingMsgs = null;
+                }
             }
         }
 

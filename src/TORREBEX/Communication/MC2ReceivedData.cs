@@ -119,8 +119,9 @@ namespace TORREBEX.Communication
                 result.Buffer = new byte[this.Buffer.Length];
                 this.Buffer.CopyTo(result.Buffer, 0);
             }
+            // The AppendData setter stores its own clone.
             if (this.AppendData != null)
-                result.AppendData = this.AppendData.Clone();
+                result.AppendData = this.AppendData;
             return result;
         }
     }

@@ -177,7 +177,7 @@ namespace TORREBEX.Communication
             if (T2DataHandler.GetTraceEnabled())
             {
                 string logLocation = string.Format(StringTable.StringResources.GetString(6962), CommonFunction.FileLineNumber);
-                LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(7074), subscribeRecvData.TopicName, subscribeIndex), logLocation);
+                LogHelper.LogMC.LogInfo(string.Format(StringTable.StringResources.GetString(7074), subscribeRecvData != null ? subscribeRecvData.TopicName : null, subscribeIndex), logLocation);
             }
 
             // Handlers run on the thread that raised the native callback. GetCounter, when
@@ -503,6 +503,12 @@ namespace TORREBEX.Communication
                 throw new MC2Exception(errorNo, errorInfo);
             }
             RefreshSubscribedTopics();
+            // The ids the server cancelled under this topic are those no longer in its list.
+            foreach (int id in subscriptionMap.Keys.ToArray())
+            {
+                if (subscriptionMap[id].TopicName.Equals(topicName) && !subscribedTopics.Exists(info => info.SubcribeID == id))
+                    subscriptionMap.Remove(id);
+            }
         }
 
         /// <summary>
@@ -618,6 +624,7 @@ namespace TORREBEX.Communication
             }
             if (up.IsEmpty() == 1)
             {
+                up.Dispose();
                 return topics;
             }//备注：当原为空时，Str之类接口会报没记录错
             while (up.IsEOF() != 1)

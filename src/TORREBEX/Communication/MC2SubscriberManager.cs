@@ -155,13 +155,11 @@ namespace TORREBEX.Communication
                     subIDSuberTable.Remove(subscribeID);
                 }
 
-                // The indexer throws if the subscriber has no entry in the topic table, even when
-                // the id table lists it.
-                List<TopicSummary> lstTopic = subscriberTable[subscriber];
+                // A subscriber with no entry left in the topic table has no topic to remove.
+                List<TopicSummary> lstTopic = subscriberTable.Keys.Contains(subscriber) ? subscriberTable[subscriber] : new List<TopicSummary>();
                 TopicSummary tempTopic = null;
 
-                // Only the first topic with this id is removed; any further topics with the same
-                // id stay.
+                // Every topic with this id is removed, so none is left behind under the id.
                 foreach (TopicSummary topicSummary in lstTopic)
                 {
                     if (topicSummary.SubcribeID == subscribeID)
@@ -172,7 +170,7 @@ namespace TORREBEX.Communication
                 }
                 if (tempTopic != null)
                 {
-                    lstTopic.Remove(tempTopic);
+                    lstTopic.RemoveAll(topic => topic.SubcribeID == subscribeID);
                 }
 
                 if (lstTopic.Count == 0)

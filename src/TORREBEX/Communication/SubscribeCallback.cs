@@ -184,8 +184,10 @@ namespace TORREBEX.Communication
                 Byte[] buffer = new Byte[nLength];
                 IntPtr ptr = new IntPtr(lpData);
                 // The native buffer is only valid during this callback, so it is copied first. The
-                // copy is what gets queued when the message is handled later on a worker.
-                Marshal.Copy(ptr, buffer, 0, nLength);
+                // copy is what gets queued when the message is handled later on a worker. Empty
+                // data may come without a buffer, and then stays an empty array.
+                if (ptr != IntPtr.Zero)
+                    Marshal.Copy(ptr, buffer, 0, nLength);
 
                 SubscribeRecvData recvData = new SubscribeRecvData(lpRecvData);
 
@@ -215,11 +217,11 @@ namespace TORREBEX.Communication
                 {
                     // A per-topic decision from MC2Subscriber overrides the global switch. If it
                     // returns true while async handling was turned off, the message is still sent
-                    // to the workers.
+                    // to the workers, unless a worker count of 0 left none to send it to.
                     isUseAsyncThread = MC2Subscriber.WhetherUseThreadPool(recvData.TopicName);
                 }
 
-                if (isUseAsyncThread)
+                if (isUseAsyncThread && _AsyncProcessorCount > 0)
                 {
                     // 异步处理通知
                     MC2ReceivedData data1 = new MC2ReceivedData(subscribeIndex, buffer, recvData);

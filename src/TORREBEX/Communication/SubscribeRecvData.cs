@@ -28,12 +28,15 @@ namespace TORREBEX.Communication
 
             this.FilterBuffer = new Byte[lpRecvData.iFilterDataLen];
             IntPtr ptr = new IntPtr(lpRecvData.lpFilterData);
-            // A length of 0 yields an empty array rather than null.
-            Marshal.Copy(ptr, this.FilterBuffer, 0, lpRecvData.iFilterDataLen);
+            // A length of 0 yields an empty array rather than null, also when no native buffer
+            // comes with it.
+            if (ptr != IntPtr.Zero)
+                Marshal.Copy(ptr, this.FilterBuffer, 0, lpRecvData.iFilterDataLen);
 
             ptr = new IntPtr(lpRecvData.lpAppData);
             this.AppendBuffer = new Byte[lpRecvData.iAppDataLen];
-            Marshal.Copy(ptr, this.AppendBuffer, 0, lpRecvData.iAppDataLen);
+            if (ptr != IntPtr.Zero)
+                Marshal.Copy(ptr, this.AppendBuffer, 0, lpRecvData.iAppDataLen);
         }
 
         /// <summary>

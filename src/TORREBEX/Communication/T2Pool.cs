@@ -48,9 +48,9 @@ namespace TORREBEX.Communication
         {
             lock (_monitor)
             {
-                // Removes only when more than count items are present; with count or fewer,
-                // nothing is removed.
-                if (_ItemList.Count > count)
+                // Removes only when at least count items are present; with fewer, nothing is
+                // removed.
+                if (_ItemList.Count >= count)
                 {
                     for (int i = 0; i < count; i++)
                     {
@@ -87,6 +87,12 @@ namespace TORREBEX.Communication
                             T retItem = _ItemList[0];
                             _ItemList.RemoveAt(0);
                             this.count = _ItemList.Count;
+                            // Push signals only the first of several items, so the next waiting
+                            // Pop is woken here.
+                            if (_ItemList.Count > 0)
+                            {
+                                _Event.Set();
+                            }
                             return retItem;
                         }
                     }
@@ -131,7 +137,7 @@ namespace TORREBEX.Communication
                 }
                 
                 // Signals only when the pool goes from empty to one item, which wakes one waiting
-                // Pop.
+                // Pop; that Pop wakes the next while items are left.
                 if (_ItemList.Count == 1)
                 {
                     _Event.Set();
@@ -151,8 +157,12 @@ namespace TORREBEX.Communication
                 if (_ItemList.Count == 0)
                 {
                     // -1 means the pool was already empty; 0 means items were cleared, and cleared
-                    // items are not disposed.
+                    // items are disposed.
                     return -1;
+                }
+                foreach (T item in _ItemList)
+                {
+                    item.Dispose();
                 }
                 _ItemList.Clear();
             }

@@ -82,7 +82,9 @@ namespace TORREBEX.Communication
             _isStop = true;
             _monitorEvent.Set();
 
+            // Clear restarts the timer, so it is disposed after.
             Clear();
+            _timer.Dispose();
         }
 
         /// <summary>
@@ -296,6 +298,7 @@ namespace TORREBEX.Communication
         {
             Header header = null;
             long tIndex = unit.Index;
+            int unitCount = 0;
 
             lock (_listLock)
             {
@@ -306,32 +309,31 @@ namespace TORREBEX.Communication
                 else
                 {
                     // New buckets go into the sorted list under the list lock; units are added
-                    // under the bucket's own lock.
+                    // under the bucket's own lock, still inside the list lock so a sweep cannot
+                    // drop the bucket in between.
                     header = new Header(128);
                     header.Index = tIndex;
                     _monitorList.Add(tIndex, header);
                 }
-            }
 
-            int unitCount = 0;
-
-            lock (header.Locker)
-            {
-                if (!header.Units.ContainsKey(unit.PacketID))
-                {                    
-                    header.Units.Add(unit.PacketID, unit);
-
-                    // A PacketID already in the bucket is logged and not replaced; a PacketID in
-                    // another bucket can still overwrite the dictionary entry.
-                    _monitorDict.TryAdd(unit.PacketID, unit);
-                }
-                else
+                lock (header.Locker)
                 {
-                    string msg = string.Format("Found repetitive monitor unit id, id is :{0}", unit.PacketID);
-                    LogHelper.LogT2.LogError(msg, "TimeoutMonitor.Push");
-                }
+                    if (!header.Units.ContainsKey(unit.PacketID))
+                    {                    
+                        header.Units.Add(unit.PacketID, unit);
 
-                unitCount = header.Units.Count;
+                        // A PacketID already in the bucket is logged and not replaced; a PacketID
+                        // in another bucket can still overwrite the dictionary entry.
+                        _monitorDict.TryAdd(unit.PacketID, unit);
+                    }
+                    else
+                    {
+                        string msg = string.Format("Found repetitive monitor unit id, id is :{0}", unit.PacketID);
+                        LogHelper.LogT2.LogError(msg, "TimeoutMonitor.Push");
+                    }
+
+                    unitCount = header.Units.Count;
+                }
             }
 
             return unitCount;
@@ -342,7 +344,7 @@ namespace TORREBEX.Communication
             // Timeout is in ms. Example: Now.Ticks 6,380,000,000,000 gives 6,380,000; a 3000 ms
             // timeout adds 30,000,000/1,000,000 = 30; plus 1 gives 6,380,031, Index 638,003. The
             // +1 rounds up so that a unit never expires early.
-            long t = DateTime.Now.Ticks / scale + unit.Timeout * 10000 / scale + 1;
+            long t = DateTime.Now.Ticks / scale + (long)unit.Timeout * 10000 / scale + 1;
             unit.TimeStamp = t;
             unit.Index = t / Step;
         }
@@ -410,9 +412,13 @@ namespace TORREBEX.Communication
                     break;
                 }
 
+                // Removed only if no Push refilled the bucket since its lock was released.
                 lock (_listLock)
                 {
-                    _monitorList.Remove(header.Index);
+                    lock (header.Locker)
+                    {
+                        if (header.Units.Count == 0) _monitorList.Remove(header.Index);
+                    }
                 }
             }
             
