@@ -1,4 +1,4 @@
-namespace AVg1g0SDdbdkrHt3ET
+namespace Messaging
 {
     /// <summary>
     /// Gets one message as a plain object, which handlers must cast themselves.
