@@ -1,4 +1,3 @@
-using TORREBEX.Log;
 namespace Callbacks
 {
     /// <summary>
