@@ -117,27 +117,27 @@ namespace Caching.Expiring {
         }
 
         public void Remove(long id) {
-            TrafficCounters o;
-            if (itemsById.TryGetValue(id, out o)) RemoveItem(o);
+            TrafficCounters item;
+            if (itemsById.TryGetValue(id, out item)) RemoveItem(item);
         }
 
         public bool Contains(long id) {
-            TrafficCounters o;
-            return itemsById.TryGetValue(id, out o);
+            TrafficCounters item;
+            return itemsById.TryGetValue(id, out item);
         }
 
         public List<TrafficCounters> GetAllItems() {
-            List<TrafficCounters> e = new List<TrafficCounters>();
+            List<TrafficCounters> items = new List<TrafficCounters>();
 
-            TimeBucket o = null;
+            TimeBucket bucket = null;
             lock (bucketsLock) {
-                if (buckets == null || buckets.Count == 0) return e;
-                foreach (KeyValuePair<long, TimeBucket> ac in buckets) {
-                    o = ac.Value;
-                    if (o == null) continue;
-                    lock (o.SyncRoot) {
-                        foreach (TrafficCounters ah in o.Items.Values) {
-                            e.Add(ah);
+                if (buckets == null || buckets.Count == 0) return items;
+                foreach (KeyValuePair<long, TimeBucket> entry in buckets) {
+                    bucket = entry.Value;
+                    if (bucket == null) continue;
+                    lock (bucket.SyncRoot) {
+                        foreach (TrafficCounters item in bucket.Items.Values) {
+                            items.Add(item);
                         }
                     }
                 }
@@ -146,7 +146,7 @@ namespace Caching.Expiring {
                 ClearAll();
             }
 
-            return e;
+            return items;
         }
 
         /// <summary>
@@ -157,12 +157,12 @@ namespace Caching.Expiring {
             paused = true;
             timer.Stop();
 
-            TimeBucket e = null;
+            TimeBucket bucket = null;
             lock (bucketsLock) {
-                foreach (KeyValuePair<long, TimeBucket> z in buckets) {
-                    e = z.Value;
-                    lock (e.SyncRoot) {
-                        e.Items.Clear();
+                foreach (KeyValuePair<long, TimeBucket> entry in buckets) {
+                    bucket = entry.Value;
+                    lock (bucket.SyncRoot) {
+                        bucket.Items.Clear();
                     }
                 }
                 buckets.Clear();
@@ -178,36 +178,36 @@ namespace Caching.Expiring {
         /// Returns the item count left in its bucket, or 0 when the bucket key is unknown. An empty
         /// bucket is left in place here and removed later by TakeExpired.
         /// </summary>
-        private int RemoveItem(TrafficCounters e) {
-            TimeBucket o = null;
-            long s = e.GetBytesSent();
+        private int RemoveItem(TrafficCounters item) {
+            TimeBucket bucket = null;
+            long bucketKey = item.GetBytesSent();
             lock (bucketsLock) {
-                if (buckets.ContainsKey(s)) {
-                    o = buckets[s];
+                if (buckets.ContainsKey(bucketKey)) {
+                    bucket = buckets[bucketKey];
                 }
             }
 
-            if (o == null) {
-                string ad = string.Format("快发列表键{0}报文{1}从缓存队列移除，但是发现列表键不存在", s, e.GetBytesReceived());
-                TORREBEX.Communication.LogHelper.LogT2.LogWarn(ad, "o0IAocK8BWpsPYADcY.qyBvFUe2yT");
+            if (bucket == null) {
+                string message = string.Format("快发列表键{0}报文{1}从缓存队列移除，但是发现列表键不存在", bucketKey, item.GetBytesReceived());
+                TORREBEX.Communication.LogHelper.LogT2.LogWarn(message, "ExpiringItemCache.RemoveItem");
                 return 0;
             }
             else {
-                int y = 0;
-                lock (o.SyncRoot) {
-                    if (o.Items.ContainsKey(e.GetBytesReceived())) {
-                        o.Items.Remove(e.GetBytesReceived());
-                        TrafficCounters ai;
-                        itemsById.TryRemove(e.GetBytesReceived(), out ai);
+                int remaining = 0;
+                lock (bucket.SyncRoot) {
+                    if (bucket.Items.ContainsKey(item.GetBytesReceived())) {
+                        bucket.Items.Remove(item.GetBytesReceived());
+                        TrafficCounters removed;
+                        itemsById.TryRemove(item.GetBytesReceived(), out removed);
                     }
                     else {
-                        string aj = string.Format("快发列表键{0}报文{1}从缓存队列移除，报文ID不存在", s, e.GetBytesReceived());
-                        TORREBEX.Communication.LogHelper.LogT2.LogError(aj, "o0IAocK8BWpsPYADcY.qyBvFUe2yT");
+                        string message = string.Format("快发列表键{0}报文{1}从缓存队列移除，报文ID不存在", bucketKey, item.GetBytesReceived());
+                        TORREBEX.Communication.LogHelper.LogT2.LogError(message, "ExpiringItemCache.RemoveItem");
                     }
-                    y = o.Items.Count;
+                    remaining = bucket.Items.Count;
                 }
 
-                return y;
+                return remaining;
             }
         }
 
@@ -215,51 +215,51 @@ namespace Caching.Expiring {
         /// Returns the bucket's item count after the add. A duplicate id is logged and not stored,
         /// so the first item with that id stays.
         /// </summary>
-        private int AddItem(TrafficCounters e) {
-            TimeBucket o = null;
-            long s = e.GetBytesSent();
-            int y = 0;
+        private int AddItem(TrafficCounters item) {
+            TimeBucket bucket = null;
+            long bucketKey = item.GetBytesSent();
+            int count = 0;
             // The bucket is filled while bucketsLock is still held, so TakeExpired cannot drop it
             // between the look-up and the add.
             lock (bucketsLock) {
-                if (buckets.ContainsKey(s)) {
-                    o = buckets[s];
+                if (buckets.ContainsKey(bucketKey)) {
+                    bucket = buckets[bucketKey];
                 }
                 else {
-                    o = new TimeBucket(128);
-                    o.Key = s;
-                    buckets.Add(s, o);
+                    bucket = new TimeBucket(128);
+                    bucket.Key = bucketKey;
+                    buckets.Add(bucketKey, bucket);
                 }
 
-                lock (o.SyncRoot) {
+                lock (bucket.SyncRoot) {
                     // Items are keyed by GetBytesReceived, both in the bucket and in itemsById.
-                    if (!o.Items.ContainsKey(e.GetBytesReceived())) {
-                        o.Items.Add(e.GetBytesReceived(), e);
-                        itemsById.TryAdd(e.GetBytesReceived(), e);
+                    if (!bucket.Items.ContainsKey(item.GetBytesReceived())) {
+                        bucket.Items.Add(item.GetBytesReceived(), item);
+                        itemsById.TryAdd(item.GetBytesReceived(), item);
                     }
                     else {
-                        string af = string.Format("快发报文{0}添加到字典中写缓存，但是发现该报文在字典中已经存在。", e.GetBytesReceived());
-                        TORREBEX.Communication.LogHelper.LogT2.LogError(af, "o0IAocK8BWpsPYADcY.FfwvPQSZOs");
+                        string message = string.Format("快发报文{0}添加到字典中写缓存，但是发现该报文在字典中已经存在。", item.GetBytesReceived());
+                        TORREBEX.Communication.LogHelper.LogT2.LogError(message, "ExpiringItemCache.AddItem");
                     }
 
-                    y = o.Items.Count;
+                    count = bucket.Items.Count;
                 }
             }
 
-            return y;
+            return count;
         }
 
-        private void AssignTimeSlot(TrafficCounters e) {
+        private void AssignTimeSlot(TrafficCounters item) {
             // Slot = current ticks / timeSlotTicks, plus the delay from GetSampleCount scaled by
             // 10000 ticks per unit, plus one so nothing lands in the current slot. With
             // timeSlotTicks 1000000 (0.1 s), a value of 500 adds 5 slots.
-            long o = DateTime.Now.Ticks / (long)timeSlotTicks
-                + (long)e.GetSampleCount() * 10000 / (long)timeSlotTicks + 1;
-            e.SetLastTimestamp(o);
+            long slot = DateTime.Now.Ticks / (long)timeSlotTicks
+                + (long)item.GetSampleCount() * 10000 / (long)timeSlotTicks + 1;
+            item.SetLastTimestamp(slot);
             // Bucket key is the slot divided by slotsPerBucket; with 10 slots per bucket, slots
             // 120 to 129 share bucket 12. RemoveItem and AddItem look the bucket up by this stored
             // key.
-            e.SetBytesSent(o / (long)slotsPerBucket);
+            item.SetBytesSent(slot / (long)slotsPerBucket);
         }
 
         /// <summary>
@@ -267,53 +267,53 @@ namespace Caching.Expiring {
         /// from the lowest key. A bucket is dropped only once it is empty; a partly expired bucket
         /// stops the scan, since later buckets hold only later slots.
         /// </summary>
-        private List<TrafficCounters> TakeExpired(long e) {
-            long o = e / (long)timeSlotTicks;
-            long s = o / (long)slotsPerBucket;
+        private List<TrafficCounters> TakeExpired(long ticks) {
+            long slot = ticks / (long)timeSlotTicks;
+            long bucketKey = slot / (long)slotsPerBucket;
 
-            List<TrafficCounters> y = new List<TrafficCounters>();
+            List<TrafficCounters> expired = new List<TrafficCounters>();
 
             while (true) {
-                TimeBucket z = null;
+                TimeBucket bucket = null;
                 lock (bucketsLock) {
-                    if (buckets == null || buckets.Count == 0) return y;
+                    if (buckets == null || buckets.Count == 0) return expired;
                     // SortedList keeps keys ascending, so index 0 is always the earliest bucket.
-                    if (buckets.Keys[0] <= s) {
-                        z = buckets.Values[0];
+                    if (buckets.Keys[0] <= bucketKey) {
+                        bucket = buckets.Values[0];
                     }
                 }
 
-                if (z == null) {
+                if (bucket == null) {
                     break;
                 }
 
-                int aa = 0;
-                lock (z.SyncRoot) {
-                    List<TrafficCounters> aj = new List<TrafficCounters>();
-                    foreach (KeyValuePair<long, TrafficCounters> al in z.Items) {
+                int remaining = 0;
+                lock (bucket.SyncRoot) {
+                    List<TrafficCounters> due = new List<TrafficCounters>();
+                    foreach (KeyValuePair<long, TrafficCounters> entry in bucket.Items) {
                         // A due bucket may still hold items in later slots of the same bucket, so
                         // each item's own slot is checked.
-                        if (al.Value.GetLastTimestamp() <= o) {
-                            aj.Add(al.Value);
+                        if (entry.Value.GetLastTimestamp() <= slot) {
+                            due.Add(entry.Value);
                         }
                     }
 
-                    foreach (TrafficCounters ao in aj) {
-                        y.Add(ao);
-                        z.Items.Remove(ao.GetBytesReceived());
-                        TrafficCounters ap;
-                        itemsById.TryRemove(ao.GetBytesReceived(), out ap);
+                    foreach (TrafficCounters item in due) {
+                        expired.Add(item);
+                        bucket.Items.Remove(item.GetBytesReceived());
+                        TrafficCounters removed;
+                        itemsById.TryRemove(item.GetBytesReceived(), out removed);
                     }
 
-                    aa = z.Items.Count;
+                    remaining = bucket.Items.Count;
                 }
 
                 // Removed under bucketsLock then SyncRoot, the order AddItem takes them, and only
                 // if no add refilled the bucket since SyncRoot was released.
-                if (aa == 0) {
+                if (remaining == 0) {
                     lock (bucketsLock) {
-                        lock (z.SyncRoot) {
-                            if (z.Items.Count == 0) buckets.Remove(z.Key);
+                        lock (bucket.SyncRoot) {
+                            if (bucket.Items.Count == 0) buckets.Remove(bucket.Key);
                         }
                     }
                 }
@@ -322,7 +322,7 @@ namespace Caching.Expiring {
                 }
             }
 
-            return y;
+            return expired;
         }
 
         private void ReleaseLoop() {
@@ -337,15 +337,15 @@ namespace Caching.Expiring {
                 if (paused) continue;
                 if (stopping) return;
 
-                List<TrafficCounters> e = TakeExpired(DateTime.Now.Ticks);
-                if (e != null && e.Count > 0) {
+                List<TrafficCounters> expired = TakeExpired(DateTime.Now.Ticks);
+                if (expired != null && expired.Count > 0) {
                     if (RemoveExpiredHandler != null) {
                         // A failing subscriber is logged so the release thread keeps running.
                         try {
-                            RemoveExpiredHandler(e, new EventArgs());
+                            RemoveExpiredHandler(expired, new EventArgs());
                         }
-                        catch (Exception ac) {
-                            TORREBEX.Communication.LogHelper.LogT2.LogException(ac, "ReleaseQueue.Run", TORREBEX.Log.HSLogLevel.Debug);
+                        catch (Exception ex) {
+                            TORREBEX.Communication.LogHelper.LogT2.LogException(ex, "ExpiringItemCache.ReleaseLoop", TORREBEX.Log.HSLogLevel.Debug);
                         }
                     }
                 }
