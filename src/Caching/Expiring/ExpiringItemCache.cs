@@ -253,13 +253,13 @@ namespace Caching.Expiring {
             // Slot = current ticks / timeSlotTicks, plus the delay from GetSampleCount scaled by
             // 10000 ticks per unit, plus one so nothing lands in the current slot. With
             // timeSlotTicks 1000000 (0.1 s), a value of 500 adds 5 slots.
-            long slot = DateTime.Now.Ticks / (long)timeSlotTicks
-                + (long)item.GetSampleCount() * 10000 / (long)timeSlotTicks + 1;
+            long slot = DateTime.Now.Ticks / timeSlotTicks
+                + (long)item.GetSampleCount() * 10000 / timeSlotTicks + 1;
             item.SetLastTimestamp(slot);
             // Bucket key is the slot divided by slotsPerBucket; with 10 slots per bucket, slots
             // 120 to 129 share bucket 12. RemoveItem and AddItem look the bucket up by this stored
             // key.
-            item.SetBytesSent(slot / (long)slotsPerBucket);
+            item.SetBytesSent(slot / slotsPerBucket);
         }
 
         /// <summary>
@@ -268,8 +268,8 @@ namespace Caching.Expiring {
         /// stops the scan, since later buckets hold only later slots.
         /// </summary>
         private List<TrafficCounters> TakeExpired(long ticks) {
-            long slot = ticks / (long)timeSlotTicks;
-            long bucketKey = slot / (long)slotsPerBucket;
+            long slot = ticks / timeSlotTicks;
+            long bucketKey = slot / slotsPerBucket;
 
             List<TrafficCounters> expired = new List<TrafficCounters>();
 
