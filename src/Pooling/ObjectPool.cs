@@ -302,9 +302,7 @@ namespace Pooling
 
                 this._availableCount = 0;
 
-                int num = this._items.Count;
-
-                if (num == 0)
+                if (this._items.Count == 0)
 
                 {
 

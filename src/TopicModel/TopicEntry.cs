@@ -83,9 +83,7 @@ namespace TopicModel
 
         {
 
-            var temptp = new TopicEntry(GetKey(), TopicName);
-
-            return temptp;
+            return new TopicEntry(GetKey(), TopicName);
 
         }
 

@@ -117,10 +117,8 @@ namespace TORREBEX.Communication
             {
                 // The host name is the fallback passed to GetString when the configured client ID
                 // key is absent.
-                string xaId = this.t2.GetActiveConfig().GetString(TORREBEX.Communication.Properties.Resources.Gr911K3ZvQ(),
+                return this.t2.GetActiveConfig().GetString(TORREBEX.Communication.Properties.Resources.Gr911K3ZvQ(),
                                                         TORREBEX.Communication.Properties.Resources.Rr911K3ZvQ(), Dns.GetHostName());
-                
-                return xaId;
             }
         }
 
