@@ -258,7 +258,7 @@ namespace TORREBEX.Communication
             // GetMCLastError and is raised as 10803.
             if (sub == null)
             {
-                errorNo = 10803;
+                errorNo = (int)MC2AdapterErrorNo.CreateSubscriberError;
                 errorInfo = this.t2.Connection.GetMCLastError();
                 log = string.Format(TORREBEX.Communication.Properties.Resources.bCPNA0ThFq(), 
                     TORREBEX.Communication.Properties.Resources.a9TZSkkKcJ1YXZE4p4(), errorNo, errorInfo);
@@ -315,7 +315,7 @@ namespace TORREBEX.Communication
 
             if (sub == null)
             {
-                errorNo = 10803;
+                errorNo = (int)MC2AdapterErrorNo.CreateSubscriberError;
                 errorInfo = this.t2.Connection.GetMCLastError();
                 log = string.Format(TORREBEX.Communication.Properties.Resources.bCPNA0ThFq(), 
                     TORREBEX.Communication.Properties.Resources.a9TZSkkKcJ1YXZE4p4(), errorNo, errorInfo);
@@ -355,7 +355,7 @@ namespace TORREBEX.Communication
 
             if (pub == null)
             {
-                errorNo = 10804;
+                errorNo = (int)MC2AdapterErrorNo.CreatePublisherError;
                 errorInfo = this.t2.Connection.GetMCLastError();
                 log = string.Format(TORREBEX.Communication.Properties.Resources.m2cj1YB1ep(), 
                     TORREBEX.Communication.Properties.Resources.oBpKaddjj7dcjOsjJC(), errorNo, errorInfo);
@@ -398,7 +398,7 @@ namespace TORREBEX.Communication
             {
                 // 10802 is raised here for a lost connection and logged as a warning rather than
                 // an error.
-                errorNo = 10802;
+                errorNo = (int)MC2AdapterErrorNo.IstConnected;
                 errorInfo = TORREBEX.Communication.Properties.Resources.Ug0SCHU7Vc();
                 log = string.Format(TORREBEX.Communication.Properties.Resources.WtCY69psiS(), 
                     TORREBEX.Communication.Properties.Resources.IOEXJcWIDrV1WEiYh(), errorNo, errorInfo);

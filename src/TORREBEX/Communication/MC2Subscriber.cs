@@ -527,7 +527,7 @@ namespace TORREBEX.Communication
             // dropped from the map fails with 10808 without a server call.
             if (!HasSubscribed(topicName))
             {
-                errorNo = 10808;
+                errorNo = (int)MC2AdapterErrorNo.HastSubscribed;
                 errorInfo = TORREBEX.Communication.Properties.Resources.LocalizedString30();
                 message = string.Format("{0} {1} 取消订阅异常，错误码：{2}，错误信息： {3}", Resources.LocalizedString29(), topicName, errorNo, errorInfo);
                 LogHelper.LogMC.LogError(message, inerrorinfo);
@@ -565,7 +565,7 @@ namespace TORREBEX.Communication
             if (this.subscriptionMap == null ||
                 this.subscriptionMap.Keys.Count == 0)
             {
-                errorNo = 10809;
+                errorNo = (int)MC2AdapterErrorNo.NoneIsSubscribed;
                 errorInfo = TORREBEX.Communication.Properties.Resources.LocalizedString31();
                 throw new MC2Exception(errorNo, errorInfo);
             }
