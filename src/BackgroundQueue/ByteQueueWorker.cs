@@ -65,36 +65,36 @@ namespace BackgroundQueue
         {
             return this.stopRequested;
         }
-        internal void SetStopRequested(bool e)
+        internal void SetStopRequested(bool value)
         {
-            this.stopRequested = e;
+            this.stopRequested = value;
         }
 
-        public void AddChunkHandler(App.Callbacks.MessageCallback e)
+        public void AddChunkHandler(App.Callbacks.MessageCallback handler)
         {
-            this.ChunkReceived += e;
+            this.ChunkReceived += handler;
         }
-        public void RemoveChunkHandler(App.Callbacks.MessageCallback e)
+        public void RemoveChunkHandler(App.Callbacks.MessageCallback handler)
         {
-            this.ChunkReceived -= e;
+            this.ChunkReceived -= handler;
         }
 
         public int GetWaitTimeout()
         {
             return this.waitTimeout;
         }
-        public void SetWaitTimeout(int e)
+        public void SetWaitTimeout(int value)
         {
-            this.waitTimeout = e;
+            this.waitTimeout = value;
         }
 
         public int GetBufferLimit()
         {
             return this.bufferLimit;
         }
-        public void SetBufferLimit(int e)
+        public void SetBufferLimit(int value)
         {
-            this.bufferLimit = e;
+            this.bufferLimit = value;
         }
 
         private void ProcessQueue()

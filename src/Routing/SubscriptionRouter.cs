@@ -57,12 +57,12 @@ namespace Routing
             if (this.subscriptionsBySubscriber.Keys.Contains<IMC2Subscriber>(subscriber))
             {
                 List<TopicEntry> collection = this.subscriptionsBySubscriber[subscriber];
-                List<TopicEntry> list2 = new List<TopicEntry>(collection.Count);
+                List<TopicEntry> clones = new List<TopicEntry>(collection.Count);
                 foreach (TopicEntry entry in collection)
                 {
-                    list2.Add(entry.Clone());
+                    clones.Add(entry.Clone());
                 }
-                return list2;
+                return clones;
             }
             return null;
         }
@@ -177,13 +177,13 @@ namespace Routing
                 {
                     this.subscribersById.Remove(key);
                 }
-                List<TopicEntry> list2;
-                if (this.subscriptionsBySubscriber.TryGetValue(subscriber, out list2))
+                List<TopicEntry> entries;
+                if (this.subscriptionsBySubscriber.TryGetValue(subscriber, out entries))
                 {
                     TopicEntry found = null;
                     // Only the first entry whose key matches is removed. Any other entries with
                     // the same key stay in the list.
-                    foreach (TopicEntry entry in list2)
+                    foreach (TopicEntry entry in entries)
                     {
                         if (entry.GetKey() == key)
                         {
@@ -193,9 +193,9 @@ namespace Routing
                     }
                     if (found != null)
                     {
-                        list2.Remove(found);
+                        entries.Remove(found);
                     }
-                    if (list2.Count == 0)
+                    if (entries.Count == 0)
                     {
                         this.subscriptionsBySubscriber.Remove(subscriber);
                     }

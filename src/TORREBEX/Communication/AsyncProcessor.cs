@@ -67,9 +67,9 @@ namespace TORREBEX.Communication
             {
                 if (this.queue != null)
                 {
-                    foreach (T local in this.queue)
+                    foreach (T message in this.queue)
                     {
-                        local.Dispose();
+                        message.Dispose();
                     }
                     this.queue.Clear();
                     this.queue = null;
@@ -238,24 +238,24 @@ namespace TORREBEX.Communication
         {
             // A null message is not queued or signalled. In that case the returned count is read
             // without taking the lock.
-            int num = this.queue.Count;
+            int count = this.queue.Count;
             if (message != null)
             {
                 lock (this.syncRoot)
                 {
                     this.queue.Enqueue(message);
-                    num = this.queue.Count;
+                    count = this.queue.Count;
                 }
-                if (num > this.threshold)
+                if (count > this.threshold)
                 {
-                    string text = string.Format(StringTable.StringResources.AVynxQFSHo(0x1e92), new object[] { this.Name, num, this.Index, this.ManagedThreadId });
-                    LogHelper.LogT2.LogWarn(text, StringTable.StringResources.AVynxQFSHo(0x1f26));
+                    string warning = string.Format(StringTable.StringResources.AVynxQFSHo(0x1e92), new object[] { this.Name, count, this.Index, this.ManagedThreadId });
+                    LogHelper.LogT2.LogWarn(warning, StringTable.StringResources.AVynxQFSHo(0x1f26));
                 }
                 // AutoResetEvent merges several Set calls into a single wake-up. This is why the
                 // worker drains the whole queue each time it wakes.
                 this.signal.Set();
             }
-            return num;
+            return count;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -265,8 +265,8 @@ namespace TORREBEX.Communication
             this.ManagedThreadId = Thread.CurrentThread.ManagedThreadId;
             while (!this.IsStopped())
             {
-                T local = default(T);
-                int num = 0;
+                T message = default(T);
+                int count = 0;
                 if (this.signal.WaitOne(this.Timeout))
                 {
                     if (this.IsStopped())
@@ -287,32 +287,32 @@ namespace TORREBEX.Communication
                                     // that point.
                                     break;
                                 }
-                                num = this.queue.Count;
-                                if (num > 0)
+                                count = this.queue.Count;
+                                if (count > 0)
                                 {
-                                    local = this.queue.Dequeue();
+                                    message = this.queue.Dequeue();
                                     // This is the number still waiting after this dequeue. At 0
                                     // the drain ends and the worker goes back to waiting.
-                                    num--;
+                                    count--;
                                 }
                             }
-                            if (local != null)
+                            if (message != null)
                             {
-                                this.receivedHandler(this, local);
+                                this.receivedHandler(this, message);
                                 if (this.messageDoneHandler != null)
                                 {
-                                    this.messageDoneHandler(this, local);
+                                    this.messageDoneHandler(this, message);
                                 }
                                 else
                                 {
                                     // With no OnMessageDone handler the worker owns the message
                                     // and disposes it. Otherwise that handler takes over
                                     // ownership.
-                                    local.Dispose();
+                                    message.Dispose();
                                 }
                             }
                         }
-                        while (num > 0);
+                        while (count > 0);
                     }
                 }
             }

@@ -201,14 +201,14 @@ namespace TORREBEX.Communication
                 {
                     _TestSubscriberCount = _TestSubscriberCount + 1;
 
-                    String szTemp = T2DataHandler.ContextLogMsg.LogMsg_NoData;
+                    String topicName = T2DataHandler.ContextLogMsg.LogMsg_NoData;
                     // recvData is never null at this point; the null check only guards the
                     // topic-name fallback.
                     if (null != recvData && false == String.IsNullOrEmpty(recvData.TopicName))
                     {
-                        szTemp = recvData.TopicName;
+                        topicName = recvData.TopicName;
                     }
-                    LogHelper.LogMC.LogInfo(String.Format("已接收到主题 [Index:{0}] 【 {1} 】数据【 {2} 】次", subscribeIndex, szTemp, _TestSubscriberCount), null);
+                    LogHelper.LogMC.LogInfo(String.Format("已接收到主题 [Index:{0}] 【 {1} 】数据【 {2} 】次", subscribeIndex, topicName, _TestSubscriberCount), null);
                 }
                 // --------------------------------------------[测试接收端消息]
 
@@ -224,10 +224,10 @@ namespace TORREBEX.Communication
                 if (isUseAsyncThread && _AsyncProcessorCount > 0)
                 {
                     // 异步处理通知
-                    MC2ReceivedData data1 = new MC2ReceivedData(subscribeIndex, buffer, recvData);
+                    MC2ReceivedData receivedData = new MC2ReceivedData(subscribeIndex, buffer, recvData);
 
                     Buffering.ReceivedDataHolder context = new Buffering.ReceivedDataHolder();
-                    context.SetData(data1);
+                    context.SetData(receivedData);
                     context.OnDataReceived = new OnAsyncDealHandler<MC2ReceivedData>(DealMessageWithAsync);
 
                     // Messages with the same topic name always go to the same worker, so their
