@@ -254,7 +254,7 @@ namespace Caching.Expiring {
             // 10000 ticks per unit, plus one so nothing lands in the current slot. With
             // timeSlotTicks 1000000 (0.1 s), a value of 500 adds 5 slots.
             long slot = DateTime.Now.Ticks / timeSlotTicks
-                + (long)item.GetSampleCount() * 10000 / timeSlotTicks + 1;
+                + item.GetSampleCount() * TimeSpan.TicksPerMillisecond / timeSlotTicks + 1;
             item.SetLastTimestamp(slot);
             // Bucket key is the slot divided by slotsPerBucket; with 10 slots per bucket, slots
             // 120 to 129 share bucket 12. RemoveItem and AddItem look the bucket up by this stored

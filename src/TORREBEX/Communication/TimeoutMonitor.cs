@@ -344,7 +344,7 @@ namespace TORREBEX.Communication
             // Timeout is in ms. Example: Now.Ticks 6,380,000,000,000 gives 6,380,000; a 3000 ms
             // timeout adds 30,000,000/1,000,000 = 30; plus 1 gives 6,380,031, Index 638,003. The
             // +1 rounds up so that a unit never expires early.
-            long t = DateTime.Now.Ticks / scale + (long)unit.Timeout * 10000 / scale + 1;
+            long t = DateTime.Now.Ticks / scale + unit.Timeout * TimeSpan.TicksPerMillisecond / scale + 1;
             unit.TimeStamp = t;
             unit.Index = t / Step;
         }
