@@ -2,8 +2,6 @@ using System;
 
 using System.Collections.Generic;
 
-using Pooling;
-
 namespace Pooling
 
 {
@@ -302,9 +300,7 @@ namespace Pooling
 
                 this._availableCount = 0;
 
-                int num = this._items.Count;
-
-                if (num == 0)
+                if (this._items.Count == 0)
 
                 {
 
