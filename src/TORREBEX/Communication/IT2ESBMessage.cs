@@ -115,7 +115,7 @@ public interface IT2ESBMessage : IDisposable
 	/// </summary>
 	bool Equals(IT2ESBMessage dest, bool compareContent);
 
-	IT2UnPacker GetUnPacker(int tag = 8);
+	IT2UnPacker GetUnPacker(int tag = (int)T2ESBTag.Block_Message);
 
 	string GetErrorInfoUTF8();
 }

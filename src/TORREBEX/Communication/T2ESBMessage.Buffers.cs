@@ -21,7 +21,7 @@ namespace TORREBEX.Communication
         /// <summary>
         /// 指定标签（默认为消息体）中的打包数据的解包器；标签不存在时为空解包器。
         /// </summary>
-        public IT2UnPacker GetUnPacker(int tag = 8)
+        public IT2UnPacker GetUnPacker(int tag = (int)T2ESBTag.Block_Message)
         {
             if (tag == (int)T2ESBTag.Block_Message)
                 return new T2UnPacker(MsgBody);

@@ -16,17 +16,17 @@ namespace TORREBEX.Communication
         /// </summary>
         private CT2Esbmsg m_cT2Esbmsg;
         /// <summary>
-        /// Cached copy of the Block_Message bytes read through MsgBody. WriteCache clears it
+        /// Cached copy of the Block_Message bytes read through MsgBody. ClearBodyCache clears it
         /// whenever the buffer or body is replaced or a tag removed, so a stale body is never returned.
         /// </summary>
-        private byte[] m_strMsgBodyString;
+        private byte[] m_msgBodyCache;
         private bool m_blnIsDisposed;
 
         #region Construct and derevative
         public T2ESBMessage() : base()
         {
             m_cT2Esbmsg = null;
-            m_strMsgBodyString = null;
+            m_msgBodyCache = null;
             m_blnIsDisposed = false;
 
             m_cT2Esbmsg = new CT2Esbmsg();
@@ -70,9 +70,9 @@ namespace TORREBEX.Communication
                 // The body is fetched from the native message once and then served from the cache.
                 // When Block_Message is absent, GetBody returns null, nothing is cached, and every
                 // later read asks the native message again.
-                if (m_strMsgBodyString == null)
-                    m_strMsgBodyString = GetBody();
-                return m_strMsgBodyString;
+                if (m_msgBodyCache == null)
+                    m_msgBodyCache = GetBody();
+                return m_msgBodyCache;
             }
             set
             {
@@ -568,7 +568,7 @@ namespace TORREBEX.Communication
         {
             // The cache is cleared before parsing, so even when the new buffer is rejected the old
             // body is not served again.
-            WriteCache();
+            ClearBodyCache();
 
             // 直接从内存缓存，对数据进行设置。
             fixed(byte* pointer = messageBuffer)
@@ -591,7 +591,7 @@ namespace TORREBEX.Communication
         /// </summary>
         internal unsafe void SetBufferRaw(void* addr, int length)
         {
-            WriteCache();
+            ClearBodyCache();
 
             // 直接从内存缓存，对数据进行设置。
             int retCode = m_cT2Esbmsg.SetBuffer(addr,length);
@@ -618,7 +618,7 @@ namespace TORREBEX.Communication
         {
             // Only on success, and only in UTF-8 mode, the tag 18 item gets value 1 at index 1.
             // Any tag 18 value set earlier at that index is overwritten.
-            WriteCache();
+            ClearBodyCache();
             int retCode = m_cT2Esbmsg.Prepare(packetType, funcID);
             if (retCode == 0)
             {
@@ -660,7 +660,7 @@ namespace TORREBEX.Communication
 
         public void RemoveTag(int tag)
         {
-            WriteCache();
+            ClearBodyCache();
             int retCode = m_cT2Esbmsg.RemoveTag(tag);
             if (retCode == 0)
                 return;
@@ -732,15 +732,15 @@ namespace TORREBEX.Communication
         }
         private void SetBody(byte[] value)
         {
-            WriteCache();
+            ClearBodyCache();
             // The cache is cleared first, so the MsgBody getter cannot keep returning the previous
             // body.
             GetItem((int)T2ESBTag.Block_Message).SetRawData(value);
         }
-        private void WriteCache()
+        private void ClearBodyCache()
         {
-            if (m_strMsgBodyString != null)
-                m_strMsgBodyString = null;
+            if (m_msgBodyCache != null)
+                m_msgBodyCache = null;
         }
 
         private bool JudgeTwoMessageIsSame(IT2ESBMessage dest)
