@@ -14,8 +14,8 @@ namespace TORREBEX.Communication
         {
             m_strName = fieldName;
             m_chrType = T2FieldType.TYPE_STRING;
-            m_intWidth = 255;
-            m_intScale = 4;
+            m_intWidth = Constants.DEFAULT_FIELDWIDTH;
+            m_intScale = Constants.DEFAULT_FIELDSCALE;
         }
 
         public T2Field(string fieldName, sbyte fieldType)

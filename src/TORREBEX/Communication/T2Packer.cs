@@ -29,7 +29,7 @@ namespace TORREBEX.Communication
         /// 构造一个2.0版本的CT2Packer实例。
         /// </summary>
         public T2Packer()
-            : this(2)
+            : this(T2PackerVersion.PACK_VERSION2)
         {
         }
 
@@ -216,19 +216,19 @@ namespace TORREBEX.Communication
                     // begun but not ended.
                     switch (unpacker.GetColType(colIndex))
                     {
-                        case 67:    // char
-                        case 68:    // double
-                        case 70:    // float
-                        case 73:    // int
-                        case 76:    // long
-                        case 83:    // 变长字符串
+                        case T2FieldType.TYPE_CHAR:    // char
+                        case T2FieldType.TYPE_DOUBLE:    // double
+                        case T2FieldType.TYPE_FLOAT:    // float
+                        case T2FieldType.TYPE_INT:    // int
+                        case T2FieldType.TYPE_LONG:    // long
+                        case T2FieldType.TYPE_STRING:    // 变长字符串
                             {
                                 string val = unpacker.GetStrByIndex(colIndex);
                                 this.packer.AddStr(val);
                                 break;
                             }
-                        case 80:		// 可变长二进制
-                        case 82:		// LONGRAW
+                        case T2FieldType.TYPE_PACKER:		// 可变长二进制
+                        case T2FieldType.TYPE_RAW:		// LONGRAW
                             {
                                 byte[] val = unpacker.GetRawByIndex(colIndex);
                                 this.packer.AddRawEx(val);
@@ -285,7 +285,7 @@ namespace TORREBEX.Communication
         {
             // Width 255 and scale 4 are passed for every fixed-size type here. Only the string and
             // raw helpers take a caller-chosen width.
-            this.AddField(fieldName, T2PackerFieldType.TYPE_INT, 255, 4);
+            this.AddField(fieldName, T2PackerFieldType.TYPE_INT, Constants.DEFAULT_FIELDWIDTH, Constants.DEFAULT_FIELDSCALE);
         }
 
         /// <summary>
@@ -294,7 +294,7 @@ namespace TORREBEX.Communication
         /// <param name="fieldName">字段名</param>
         public void AddFieldInt64(string fieldName)
         {
-            this.AddField(fieldName, T2PackerFieldType.TYPE_INT64, 255, 4);
+            this.AddField(fieldName, T2PackerFieldType.TYPE_INT64, Constants.DEFAULT_FIELDWIDTH, Constants.DEFAULT_FIELDSCALE);
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace TORREBEX.Communication
         /// <param name="fieldScale">小数位数</param>
         public void AddFieldDouble(string fieldName, int fieldScale = 4)
         {
-            this.AddField(fieldName, T2PackerFieldType.TYPE_DOUBLE, 255, fieldScale);
+            this.AddField(fieldName, T2PackerFieldType.TYPE_DOUBLE, Constants.DEFAULT_FIELDWIDTH, fieldScale);
         }
 
         /// <summary>
@@ -323,7 +323,7 @@ namespace TORREBEX.Communication
         /// <param name="fieldName">字段名</param>
         public void AddFieldChar(string fieldName)
         {
-            this.AddField(fieldName, T2PackerFieldType.TYPE_CHARACTER, 255, 4);
+            this.AddField(fieldName, T2PackerFieldType.TYPE_CHARACTER, Constants.DEFAULT_FIELDWIDTH, Constants.DEFAULT_FIELDSCALE);
         }
 
         /// <summary>
@@ -526,7 +526,7 @@ namespace TORREBEX.Communication
             // 上一条记录的字段值尚未全部添加时，不允许继续添加
             if (this.m_currentFieldIndex != 0)
             {
-                retCode = 10209;
+                retCode = (int)T2PackerErrorNo.CurrentRowNotDone;
                 errorMsg = Resources.NoEndCommitField();
                 // Dynamic-field errors are logged with their numeric code in brackets before the
                 // exception is thrown, so the code shows up both in the log and on the exception.
@@ -539,7 +539,7 @@ namespace TORREBEX.Communication
                 // 检查现阶段字段信息与之前字段信息是否一致
                 if (fieldNames.Count != this.m_fieldCount)
                 {
-                    retCode = 10208;
+                    retCode = (int)T2PackerErrorNo.FieldCountMismatching;
                     errorMsg = Resources.NotEquFieldCountAndDefinition();
                     LogHelper.LogT2.LogError(string.Format("[{0}]{1}", retCode, errorMsg), logPath);
                     throw new T2PackerException(retCode, errorMsg, null);
@@ -653,11 +653,11 @@ namespace TORREBEX.Communication
 
             // Columns 82 and 80 ('R' and 'P') accept only byte arrays or null. Any other value
             // fails with 10205.
-            if (fieldType == 82 || fieldType == 80)
+            if (fieldType == T2FieldType.TYPE_RAW || fieldType == T2FieldType.TYPE_PACKER)
             {
                 if (fieldValue != null && !(fieldValue is byte[]))
                 {
-                    retCode = 10205;
+                    retCode = (int)T2PackerErrorNo.FieldValueMismatching;
                     errorMsg = Resources.LocalizedString08();
                     LogHelper.LogT2.LogError(string.Format("[{0}]{1}", retCode, errorMsg), logPath);
                     throw new T2PackerException(retCode, errorMsg, null);
@@ -672,7 +672,7 @@ namespace TORREBEX.Communication
                     // check. Other reference types fail with 10204.
                     if (fieldValueType.IsValueType == false && fieldValueType != typeof(string) && fieldValueType != typeof(byte[]))
                     {
-                        retCode = 10204;
+                        retCode = (int)T2PackerErrorNo.TypeValueNotMatch;
                         errorMsg = "No support of type:";
                         LogHelper.LogT2.LogError(string.Format("[{0}]{1}", retCode, errorMsg), logPath);
                         throw new T2PackerException(retCode, errorMsg, null);
@@ -686,7 +686,7 @@ namespace TORREBEX.Communication
                 // 已经提交字段信息后，不允许再添加新字段
                 if (this.m_hasCommitField)
                 {
-                    retCode = 10206;
+                    retCode = (int)T2PackerErrorNo.FieldNameMismatching;
                     errorMsg = Resources.LocalizedString06();
                     LogHelper.LogT2.LogError(string.Format("[{0}]{1}", retCode, errorMsg), logPath);
                     throw new T2PackerException(retCode, errorMsg, null);
@@ -712,7 +712,7 @@ namespace TORREBEX.Communication
                 // 必须按顺序插入各个字段
                 if (this.m_fieldNames[this.m_currentFieldIndex].Equals(fieldName) == false)
                 {
-                    retCode = 10207;
+                    retCode = (int)T2PackerErrorNo.FieldOrderMismatching;
                     errorMsg = Resources.LocalizedString07();
                     LogHelper.LogT2.LogError(string.Format("[{0}]{1}", retCode, errorMsg), logPath);
                     throw new T2PackerException(retCode, errorMsg, null);
@@ -830,7 +830,7 @@ namespace TORREBEX.Communication
                 string errorMsg = Resources.LocalizedString13();
                 string logPath = "AddField";
                 LogHelper.LogT2.LogError(errorMsg, logPath);
-                throw new T2PackerException(10202, errorMsg, null);
+                throw new T2PackerException((int)T2PackerErrorNo.RowAlignError, errorMsg, null);
             }
         }
 
@@ -862,7 +862,7 @@ namespace TORREBEX.Communication
             int retCode;
             // Raw columns write the bytes as given, and null is passed to the SDK as null rather
             // than as an empty array.
-            if (fieldType == 82 || fieldType == 80)
+            if (fieldType == T2FieldType.TYPE_RAW || fieldType == T2FieldType.TYPE_PACKER)
             {
                 // byte[]
                 if (fieldValue != null)
