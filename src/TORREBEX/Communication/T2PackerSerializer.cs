@@ -217,29 +217,26 @@ namespace TORREBEX.Communication
             }
             // The constructor rents and returns packers and unpackers once, so the pools hold
             // instances before the first real call.
-            TracePackerType();
+            WarmUpPools();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void TracePackerType()
+        private void WarmUpPools()
         {
-            T2Packer uPacker = null;
-            uPacker = RentT2Packer();
-            uPacker.BeginPack();
-            uPacker.EndPack();
+            T2Packer firstPacker = RentT2Packer();
+            firstPacker.BeginPack();
+            firstPacker.EndPack();
 
-            T2Packer bPacker = RentT2Packer();
+            T2Packer secondPacker = RentT2Packer();
 
-            byte[] uStreamBuffer = uPacker.PackerBuffer;
-            IT2UnPacker uc = RentT2UnPacker(uStreamBuffer);
+            IT2UnPacker firstUnpacker = RentT2UnPacker(firstPacker.PackerBuffer);
 
-            byte[] bStreamBuffer = uPacker.PackerBuffer;
-            IT2UnPacker bc = RentT2UnPacker(bStreamBuffer);
+            IT2UnPacker secondUnpacker = RentT2UnPacker(firstPacker.PackerBuffer);
 
-            ReturnT2Packer(uPacker);
-            ReturnT2Packer(bPacker);
-            ReturnT2UnPacker(uc);
-            ReturnT2UnPacker(bc);
+            ReturnT2Packer(firstPacker);
+            ReturnT2Packer(secondPacker);
+            ReturnT2UnPacker(firstUnpacker);
+            ReturnT2UnPacker(secondUnpacker);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -493,13 +490,13 @@ namespace TORREBEX.Communication
         /// <summary>
         /// 异步预处理对象类型属性
         /// </summary>
-        /// <param name="e"></param>
+        /// <param name="state"></param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void PushArrTypes(Object e)
+        private void PretreatQueuedType(object state)
         {
             // This is a ThreadPool callback, so it takes object. Anything other than a Type is
             // ignored.
-            Type objType = e as Type;
+            Type objType = state as Type;
             if (objType != null)
             {
                 PretreatFromType(objType);
@@ -878,7 +875,7 @@ namespace TORREBEX.Communication
             // not wait for that work.
             if (m_AutoPreprocObject && properties == null)//自动处理
             {
-                ThreadPool.QueueUserWorkItem(PushArrTypes, columnType);
+                ThreadPool.QueueUserWorkItem(PretreatQueuedType, columnType);
             }
             if (properties != null)
             {
@@ -980,12 +977,12 @@ namespace TORREBEX.Communication
                         {
                             #region bool
 
-                            bool tmpBoo = (bool)info.GetValue(obj, BindingFlags.Public | BindingFlags.Instance,
+                            bool boolValue = (bool)info.GetValue(obj, BindingFlags.Public | BindingFlags.Instance,
                                                null, null, null);
                             // A bool travels as the string "1" or "0". On read, only "1" is true,
                             // and an empty string leaves the property unchanged.
                             packer.AddField(info.Name, T2_STRING,
-                                                tmpBoo ? "1" : "0");
+                                                boolValue ? "1" : "0");
                             #endregion
                         }
 
@@ -1115,8 +1112,8 @@ namespace TORREBEX.Communication
                 string proName = string.Empty;
                 Type proType = null;
                 PropertyInfo specifiedInfo = null;
-                PropertyInfo[] properties2 = obj.GetType().GetProperties();
-                foreach (PropertyInfo info in properties2)
+                PropertyInfo[] reflectedProperties = obj.GetType().GetProperties();
+                foreach (PropertyInfo info in reflectedProperties)
                 {
                     proName = info.Name;
                     #region 值类型
@@ -1133,7 +1130,7 @@ namespace TORREBEX.Communication
                     // never read.
                     if (!HasLastProSpecified(obj, proName, out specifiedInfo))
                     {
-                        packer.AddField(proName, GetSerializerType2(info.PropertyType), int.MaxValue, null);
+                        packer.AddField(proName, GetSerializerType(info.PropertyType), int.MaxValue, null);
                         continue;
                     }
 
@@ -1641,7 +1638,7 @@ namespace TORREBEX.Communication
             List<PrePropertyInfo> properties = GetObjInfo(columnType);
             if (m_AutoPreprocObject && properties == null)//自动处理
             {
-                ThreadPool.QueueUserWorkItem(PushArrTypes, columnType);
+                ThreadPool.QueueUserWorkItem(PretreatQueuedType, columnType);
             }
 
             // The cached path and the reflection path must read the same wire layout that
@@ -1931,8 +1928,8 @@ namespace TORREBEX.Communication
                 Type proType = null;
                 string lastProName = null;
                 string proTypeName = string.Empty;
-                PropertyInfo[] properties2 = obj.GetType().GetProperties();
-                foreach (PropertyInfo info in properties2)
+                PropertyInfo[] reflectedProperties = obj.GetType().GetProperties();
+                foreach (PropertyInfo info in reflectedProperties)
                 {
                     #region 值类型
                     lastProName = info.Name;
@@ -2637,7 +2634,7 @@ namespace TORREBEX.Communication
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private sbyte GetSerializerType2(Type type)
+        private sbyte GetSerializerType(Type type)
         {
             string proTypeName = type.Name;
             // This picks the wire type for the placeholder written when an optional field is
@@ -2870,7 +2867,7 @@ namespace TORREBEX.Communication
                 return packer;
 
             #endregion
-            return new T2Packer(2);
+            return new T2Packer(T2PackerVersion.PACK_VERSION2);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
