@@ -4,7 +4,7 @@ namespace Transfers
 {
 	/// <summary>
 	/// Holds the progress of one file transfer: the target name and path, the total size, the byte
-	/// offset reached so far, the retry count, the current data buffer and a label.
+	/// offset reached so far, the piece length, the current data buffer and a label.
 	/// </summary>
 	internal class TransferState
 	{
@@ -12,7 +12,7 @@ namespace Transfers
 
 		private long fileSize;
 
-		private int retryCount;
+		private int pieceLength;
 
 		private byte[] data;
 
@@ -55,16 +55,16 @@ namespace Transfers
 
 		[SpecialName]
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public int GetRetryCount()
+		public int GetPieceLength()
 		{
-			return this.retryCount;
+			return this.pieceLength;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		[SpecialName]
-		public void SetRetryCount(int value)
+		public void SetPieceLength(int value)
 		{
-			this.retryCount = value;
+			this.pieceLength = value;
 		}
 
 		[SpecialName]
@@ -128,7 +128,7 @@ namespace Transfers
 		{
 			this.fileName = string.Empty;
 			this.fileSize = 0L;
-			this.retryCount = 0;
+			this.pieceLength = 0;
 			// Data starts as null until a piece is assigned, and label is left null. Callers must
 			// handle null for both.
 			this.data = null;

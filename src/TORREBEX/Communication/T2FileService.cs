@@ -356,11 +356,11 @@ namespace TORREBEX.Communication
                     using(System.IO.FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                     {
                         fs.Seek(req.GetOffset(), System.IO.SeekOrigin.Begin);
-                        // The retry-count slot of TransferState carries the number of bytes read
-                        // for this piece, not a retry count. UpLoad sends it as the piece length,
+                        // The piece length of TransferState is the number of bytes read
+                        // for this piece. UpLoad sends it as the piece length,
                         // and the offset is advanced by it. No read goes past the recorded size,
                         // so the last piece is shorter than pieceSize; a zero-length file reads 0.
-                        req.SetRetryCount(fs.Read(pieceData, 0, (int)Math.Min(pieceSize, req.GetFileSize() - req.GetOffset())));
+                        req.SetPieceLength(fs.Read(pieceData, 0, (int)Math.Min(pieceSize, req.GetFileSize() - req.GetOffset())));
                         req.SetData(pieceData);
                         fs.Close();
                     }
@@ -388,7 +388,7 @@ namespace TORREBEX.Communication
                 // piece is never counted. For example, a 70000-byte file with 32768-byte pieces is
                 // sent at offsets 0, 32768 and 65536. The last piece is 4464 bytes, which brings
                 // the offset to 70000.
-                req.SetOffset(req.GetOffset() + req.GetRetryCount());
+                req.SetOffset(req.GetOffset() + req.GetPieceLength());
 
                 if (pieceDoneCallback != null)
                 {
@@ -426,7 +426,7 @@ namespace TORREBEX.Communication
                 // no stale data or length.
                 req.SetFilePath(string.Empty);
                 req.SetData(null);
-                req.SetRetryCount(0);
+                req.SetPieceLength(0);
             }
         }
 
@@ -792,7 +792,7 @@ namespace TORREBEX.Communication
 
                 // A piece of zero length while the file size is not zero would never advance the
                 // offset, and the loop would not end. It is treated as an error.
-                if (req.GetRetryCount() == 0 && req.GetFileSize() != 0)
+                if (req.GetPieceLength() == 0 && req.GetFileSize() != 0)
                 {
                     PreDownLoad(saveAsFileName);
 
@@ -806,7 +806,7 @@ namespace TORREBEX.Communication
 
                 // This running total is kept separately from the offset, which only advances after
                 // the piece has been written.
-                allDoneLen += req.GetRetryCount();
+                allDoneLen += req.GetPieceLength();
 
                 // More bytes received than the server's file size means the pieces no longer line
                 // up with the file. The partial file is deleted.
@@ -889,11 +889,11 @@ namespace TORREBEX.Communication
                 // Advancing the offset here, after the write, makes the next request ask for the
                 // bytes that follow. For example, with pieces of 32768 bytes, the requests go out
                 // for 0, 32768, 65536 and so on.
-                req.SetOffset(req.GetOffset() + req.GetRetryCount());
+                req.SetOffset(req.GetOffset() + req.GetPieceLength());
 
                 req.SetFilePath(string.Empty);
                 req.SetData(null);
-                req.SetRetryCount(0);
+                req.SetPieceLength(0);
             }
         }
 
@@ -937,13 +937,13 @@ namespace TORREBEX.Communication
                 packer.AddField(Fields.PIECELEN, T2PackerFieldType.LONG_FIELD, 16000000, 4);
                 // The binary field is sized to this piece's actual length, so only the read bytes
                 // of the reused buffer are packed.
-                packer.AddField(Fields.PIECEDATA, T2PackerFieldType.BIN_FIELD, pRt.GetRetryCount(), 4);
+                packer.AddField(Fields.PIECEDATA, T2PackerFieldType.BIN_FIELD, pRt.GetPieceLength(), 4);
 
                 packer.AddValue(pRt.GetFileSize().ToString());
                 packer.AddValue(pRt.GetLabel());
 
                 packer.AddValue(pRt.GetOffset().ToString());
-                packer.AddValue(pRt.GetRetryCount().ToString());
+                packer.AddValue(pRt.GetPieceLength().ToString());
                 packer.AddValue(pRt.GetData());
 
 
@@ -1021,7 +1021,7 @@ namespace TORREBEX.Communication
                 // Only the reply to the final piece is copied back into the caller's message. That
                 // reply carries the server's result for the whole file, which the two-type
                 // overloads deserialize.
-                if ((pRt.GetOffset() + pRt.GetRetryCount()) == pRt.GetFileSize())
+                if ((pRt.GetOffset() + pRt.GetPieceLength()) == pRt.GetFileSize())
                 {
                     if (esbmsg != null && msg.IsExist(8))
                     {
@@ -1295,8 +1295,7 @@ namespace TORREBEX.Communication
             // The file size is taken from the server on every piece. The download loop compares
             // against the latest value.
             pRt.SetFileSize(fileSize);
-            // As in upload, the retry-count slot carries this piece's length in bytes.
-            pRt.SetRetryCount(pieceLength);
+            pRt.SetPieceLength(pieceLength);
             pRt.SetData(pieceData);
             t2.ReleaseT2UnPacker(unpacker);
         }
