@@ -300,7 +300,7 @@ namespace TORREBEX.Communication
                 errInfo = Properties.Resources.LocalizedString59();
                 errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                 LogHelper.LogT2.LogError(errLog, logTitle);
-                throw new FileServiceException(10700, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.FileNotExistsError, errInfo);
             }
 
             string md5 = string.Empty;
@@ -316,7 +316,7 @@ namespace TORREBEX.Communication
                 errInfo = string.Format(Properties.Resources.OtswFormat1, Properties.Resources.LocalizedString49(), ex.Message);
                 errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                 LogHelper.LogT2.LogError(errLog, logTitle);
-                throw new FileServiceException(10703, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.ComputeMD5Error, errInfo);
             }
 
             System.IO.FileInfo fileInfo = new System.IO.FileInfo(fileName);
@@ -370,7 +370,7 @@ namespace TORREBEX.Communication
                     errInfo = string.Format(Properties.Resources.OtswFormat1, Properties.Resources.LocalizedString53(), ex.Message);
                     errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                     LogHelper.LogT2.LogError(errLog, logTitle);
-                    throw new FileServiceException(10702, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.ReadFilePieceError, errInfo);
                 }
 
                 try
@@ -411,7 +411,7 @@ namespace TORREBEX.Communication
                         errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                         LogHelper.LogT2.LogWarn(errLog, logTitle);
 
-                        throw new FileServiceException(10706, errInfo);
+                        throw new FileServiceException((int)FileServiceErrorNo.UploadCanceled, errInfo);
                     }
                 }
 
@@ -747,7 +747,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat8, errInfo, saveAsFileName);
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10600, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.SaveAsFileNameError, errInfo);
             }
 
             // An existing file at the target path is deleted first. SaveToFile opens with
@@ -801,7 +801,7 @@ namespace TORREBEX.Communication
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10604, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.RecvedEmptyPiece, errInfo);
                 }
 
                 // This running total is kept separately from the offset, which only advances after
@@ -819,7 +819,7 @@ namespace TORREBEX.Communication
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10603, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.ReceivedDataLenError, errInfo);
                 }
 
                 if (pieceDoneCallback != null)
@@ -843,7 +843,7 @@ namespace TORREBEX.Communication
                         errLog = string.Format(Properties.Resources.OtswFormat8, errInfo, saveAsFileName);
                         LogHelper.LogT2.LogWarn(errLog, logTitle);
              
-                        throw new FileServiceException(10616, errInfo);
+                        throw new FileServiceException((int)FileServiceErrorNo.DownloadCanceled, errInfo);
                     }
                 }
 
@@ -863,7 +863,7 @@ namespace TORREBEX.Communication
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10605, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.SaveFileDataError, errInfo);
                 }
 
                 // Completion needs the running total to equal the file size exactly. The MD5 check
@@ -880,7 +880,7 @@ namespace TORREBEX.Communication
 
                         LogHelper.LogT2.LogError(errLog, logTitle);
 
-                        throw new FileServiceException(10606, errInfo);
+                        throw new FileServiceException((int)FileServiceErrorNo.FileMD5UnmatchedError, errInfo);
                     }
 
                     break;
@@ -961,7 +961,7 @@ namespace TORREBEX.Communication
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
                 
-                throw new FileServiceException(10704, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.BuildUpLoadReqFail, errInfo);
             }
 
             IT2ESBMessage msg = t2.GetT2Esbmsg(0,-1,-1,-1,-1);
@@ -1015,7 +1015,7 @@ namespace TORREBEX.Communication
                     t2.ReleaseT2Packer(packer);
 
                     t2.ReleaseT2Esbmsg(msg);
-                    throw new FileServiceException(10705, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.UpLoadPieceFail, errInfo);
                 }
 
                 // Only the reply to the final piece is copied back into the caller's message. That
@@ -1044,7 +1044,7 @@ namespace TORREBEX.Communication
             errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, pRt.GetFileName());
             LogHelper.LogT2.LogError(errLog, logTitle);
 
-            throw new FileServiceException(10705, errInfo);  
+            throw new FileServiceException((int)FileServiceErrorNo.UpLoadPieceFail, errInfo);  
         }
 
         /// <summary>
@@ -1092,7 +1092,7 @@ namespace TORREBEX.Communication
                 errInfo = string.Format(Properties.Resources.OtswFormat10, Properties.Resources.LocalizedString61(), ex.ToShortString());
                 errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
-                throw new FileServiceException(10607, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.BuildDownloadReqFail, errInfo);
             }
 
             IT2ESBMessage msg = t2.GetT2Esbmsg(0,-1,-1,-1,-1);
@@ -1139,7 +1139,7 @@ namespace TORREBEX.Communication
                     
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10608, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.DownloadPieceFail, errInfo);
                 }
 
                 break;
@@ -1156,7 +1156,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10608, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.DownloadPieceFail, errInfo);
             }
         }
 
@@ -1200,7 +1200,7 @@ namespace TORREBEX.Communication
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10601, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.RespBodyEmpty, errInfo);
             }
 
             IT2UnPacker unpacker = t2.GetT2UnPacker(esbmsg.MsgBody);
@@ -1214,7 +1214,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10602, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.RespResolveFail, errInfo);
             }
 
             try
@@ -1229,7 +1229,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10609, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.SetCurrentDatasetError, errInfo);
             }
 
             byte[] pieceData = null;
@@ -1245,7 +1245,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10610, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.GetPieceDataFail, errInfo);
             }
 
             int pieceLength = 0;
@@ -1261,7 +1261,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10611, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.GetPieceSizeFail, errInfo);
             }
             // The piece length must match the raw data length. When no data field value comes
             // back, the check is skipped and the length alone is used.
@@ -1273,7 +1273,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10612, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.PieceDataAsWrongSize, errInfo);
             }
 
             long fileSize = 0;
@@ -1289,7 +1289,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10615, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.GetFileSizeFail, errInfo);
             }
 
             // The file size is taken from the server on every piece. The download loop compares
