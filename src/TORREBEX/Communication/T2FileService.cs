@@ -28,13 +28,13 @@ namespace TORREBEX.Communication
         internal T2FileService(IT2DataHandler t2)
         {
             // These defaults already sit inside the ranges that the setters enforce.
-            upLoadPieceSize = 32768;
+            upLoadPieceSize = Constants.DEFAULT_UPLOADPIECESIZE;
 
-            upLoadPieceTimeout = 10000;
+            upLoadPieceTimeout = Constants.DEFAULT_UPLOADTIMEOUT;
 
-            downloadPieceTimeout = 10000;
+            downloadPieceTimeout = Constants.DEFAULT_DOWNLOADTIMEOUT;
 
-            fileServicePriority = 4;
+            fileServicePriority = Constants.DEFAULT_FILESERVICE_PRIORITY;
 
             this.t2 = t2;
         }
@@ -66,13 +66,13 @@ namespace TORREBEX.Communication
             {
                 // Out-of-range sizes are clamped rather than rejected, so the piece size always
                 // stays between 8192 and 524288 bytes.
-                if (value < 8192)
+                if (value < Constants.MIN_UPLOADPIECESIZE)
                 {
-                    upLoadPieceSize = 8192;
+                    upLoadPieceSize = Constants.MIN_UPLOADPIECESIZE;
                 }
-                else if (value > 524288)
+                else if (value > Constants.MAX_UPLOADPIECESIZE)
                 {
-                    upLoadPieceSize = 524288;
+                    upLoadPieceSize = Constants.MAX_UPLOADPIECESIZE;
                 }
                 else
                 {
@@ -99,13 +99,13 @@ namespace TORREBEX.Communication
             {
                 // The timeout is clamped to between 3000 and 600000 ms. It is passed to SyncSend
                 // as a uint, so it never goes negative.
-                if (value < 3000)
+                if (value < Constants.MIN_UPLOADTIMEOUT)
                 {
-                    upLoadPieceTimeout = 3000;
+                    upLoadPieceTimeout = Constants.MIN_UPLOADTIMEOUT;
                 }
-                else if (value > 600000)
+                else if (value > Constants.MAX_UPLOADTIMEOUT)
                 {
-                    upLoadPieceTimeout = 600000;
+                    upLoadPieceTimeout = Constants.MAX_UPLOADTIMEOUT;
                 }
                 else
                 {
@@ -132,13 +132,13 @@ namespace TORREBEX.Communication
             {
                 // This uses the same 3000 to 600000 ms clamp as the upload timeout, applied to
                 // each download request.
-                if (value < 3000)
+                if (value < Constants.MIN_DOWNLOADTIMEOUT)
                 {
-                    downloadPieceTimeout = 3000;
+                    downloadPieceTimeout = Constants.MIN_DOWNLOADTIMEOUT;
                 }
-                else if (value > 600000)
+                else if (value > Constants.MAX_DOWNLOADTIMEOUTT)
                 {
-                    downloadPieceTimeout = 600000;
+                    downloadPieceTimeout = Constants.MAX_DOWNLOADTIMEOUTT;
                 }
                 else
                 {
@@ -161,13 +161,13 @@ namespace TORREBEX.Communication
             set
             {
                 // The priority is kept between 4 and 13 and is set on every request message.
-                if (value < 4)
+                if (value < Constants.MIN_FILESERVICE_PRIORITY)
                 {
-                    fileServicePriority = 4;
+                    fileServicePriority = Constants.MIN_FILESERVICE_PRIORITY;
                 }
-                else if (value > 13)
+                else if (value > Constants.MAX_FILESERVICE_PRIORITY)
                 {
-                    fileServicePriority = 13;
+                    fileServicePriority = Constants.MAX_FILESERVICE_PRIORITY;
                 }
                 else
                 {
@@ -198,7 +198,7 @@ namespace TORREBEX.Communication
         public void UpLoadFile<T>(int functionNo, T ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback)
         {
             // Overloads without a retry count use 3.
-            UpLoadFile<T>(functionNo, ulFileReq, fileName, pieceDoneCallback, 3);
+            UpLoadFile<T>(functionNo, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpLoadFile<T>(IT2ESBMessage esbmsg, T ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback)
         {
-            UpLoadFile<T>(esbmsg, ulFileReq, fileName, pieceDoneCallback, 3);
+            UpLoadFile<T>(esbmsg, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -342,9 +342,9 @@ namespace TORREBEX.Communication
 
             // Out-of-range retry counts, including 0, fall back to 3. Every piece then gets
             // between 1 and 6 send attempts.
-            if (retryTime < 1 || retryTime > 6)
+            if (retryTime < Constants.MIN_UPLOADRETRYTIME || retryTime > Constants.MAX_UPLOADRETRYTIME)
             {
-                retryTime = 3;
+                retryTime = Constants.DEFAULT_UPLOADRETRYTIME;
             }
 
             while (true)
@@ -457,7 +457,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TResp UpLoadFile<TReq, TResp>(int functionNo, TReq ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback) where TResp : new()
         {
-            return UpLoadFile<TReq, TResp>(functionNo, ulFileReq, fileName, pieceDoneCallback, 3);
+            return UpLoadFile<TReq, TResp>(functionNo, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TResp UpLoadFile<TReq, TResp>(IT2ESBMessage esbmsg, TReq ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback) where TResp : new()
         {
-            return UpLoadFile<TReq, TResp>(esbmsg, ulFileReq, fileName, pieceDoneCallback, 3);
+            return UpLoadFile<TReq, TResp>(esbmsg, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -634,7 +634,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DownLoadFile<T>(int functionNo, T dlFileReq, string saveAsFileName, OnFilePieceDoneDelegate pieceDoneCallback, string fileMD5)
         {
-            DownLoadFile<T>(functionNo, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, 3);
+            DownLoadFile<T>(functionNo, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, Constants.DEFAULT_DOWNLOADRETRYTIME);
         }
 
         /// <summary>
@@ -705,7 +705,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DownLoadFile<T>(IT2ESBMessage esbmsg, T dlFileReq, string saveAsFileName, OnFilePieceDoneDelegate pieceDoneCallback, string fileMD5)
         {
-            DownLoadFile<T>(esbmsg, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, 3);
+            DownLoadFile<T>(esbmsg, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, Constants.DEFAULT_DOWNLOADRETRYTIME);
         }
 
         /// <summary>
@@ -768,9 +768,9 @@ namespace TORREBEX.Communication
             long allDoneLen = 0;
 
             // The same clamp as upload applies: outside 1 to 6, the count becomes 3.
-            if (retryTime < 1 || retryTime > 6)
+            if (retryTime < Constants.MIN_DOWNLOADRETRYTIME || retryTime > Constants.MAX_DOWNLOADRETRYTIME)
             {
-                retryTime = 3;
+                retryTime = Constants.DEFAULT_DOWNLOADRETRYTIME;
             }
 
             while (true)
