@@ -909,14 +909,14 @@ namespace TORREBEX.Communication
         /// <param name="req">
         /// 请求附属信息.
         /// </param>
-        /// <param name="pRt">
+        /// <param name="transfer">
         /// TransferState实例.
         /// </param>
         /// <param name="retryTime">
         /// 块传输失败后重传次数.
         /// </param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void UpLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState pRt, uint retryTime)
+        void UpLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState transfer, uint retryTime)
         {
             string errInfo = string.Empty;
             string errLog = string.Empty;
@@ -937,14 +937,14 @@ namespace TORREBEX.Communication
                 packer.AddField(Fields.PIECELEN, T2PackerFieldType.LONG_FIELD, 16000000, 4);
                 // The binary field is sized to this piece's actual length, so only the read bytes
                 // of the reused buffer are packed.
-                packer.AddField(Fields.PIECEDATA, T2PackerFieldType.BIN_FIELD, pRt.GetPieceLength(), 4);
+                packer.AddField(Fields.PIECEDATA, T2PackerFieldType.BIN_FIELD, transfer.GetPieceLength(), 4);
 
-                packer.AddValue(pRt.GetFileSize().ToString());
-                packer.AddValue(pRt.GetLabel());
+                packer.AddValue(transfer.GetFileSize().ToString());
+                packer.AddValue(transfer.GetLabel());
 
-                packer.AddValue(pRt.GetOffset().ToString());
-                packer.AddValue(pRt.GetPieceLength().ToString());
-                packer.AddValue(pRt.GetData());
+                packer.AddValue(transfer.GetOffset().ToString());
+                packer.AddValue(transfer.GetPieceLength().ToString());
+                packer.AddValue(transfer.GetData());
 
 
                 packer.EndPack();
@@ -957,7 +957,7 @@ namespace TORREBEX.Communication
 
                 errInfo = string.Format(Properties.Resources.OtswFormat10, Properties.Resources.LocalizedString62(), ex.ToShortString());
 
-                errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, pRt.GetFileName());
+                errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, transfer.GetFileName());
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
                 
@@ -966,7 +966,7 @@ namespace TORREBEX.Communication
 
             IT2ESBMessage msg = t2.GetT2Esbmsg(0,-1,-1,-1,-1);
 
-            uint sTimes = retryTime;
+            uint totalAttempts = retryTime;
 
             // Reaching the end of this loop means every attempt failed in transport. The packer
             // and the message are released on this path too, before throwing.
@@ -996,7 +996,7 @@ namespace TORREBEX.Communication
                 catch (T2CommunicationException ex)
                 {
                     errInfo = string.Format(Properties.Resources.OtswFormat14, Properties.Resources.LocalizedString60(), retryTime, ex.ToShortString());
-                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                     LogHelper.LogT2.LogError(errLog, logTitle);
                     // Only transport failures use up a retry. A reply carrying an error code or
                     // text fails the piece at once below, without retrying.
@@ -1009,7 +1009,7 @@ namespace TORREBEX.Communication
                 if (msg.ReturnCode != 0 || msg.ErrorNo != 0 || msg.ErrorInfo != "")
                 {
                     errInfo = string.Format(Properties.Resources.OtswFormat4, Properties.Resources.LocalizedString67(), msg.ReturnCode, msg.ErrorNo, msg.ErrorInfo);
-                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
                     t2.ReleaseT2Packer(packer);
@@ -1021,7 +1021,7 @@ namespace TORREBEX.Communication
                 // Only the reply to the final piece is copied back into the caller's message. That
                 // reply carries the server's result for the whole file, which the two-type
                 // overloads deserialize.
-                if ((pRt.GetOffset() + pRt.GetPieceLength()) == pRt.GetFileSize())
+                if ((transfer.GetOffset() + transfer.GetPieceLength()) == transfer.GetFileSize())
                 {
                     if (esbmsg != null && msg.IsExist(8))
                     {
@@ -1040,8 +1040,8 @@ namespace TORREBEX.Communication
 
             // 请求块重传次数.
 
-            errInfo = string.Format(Properties.Resources.OtswFormat16, Properties.Resources.LocalizedString67(), sTimes);
-            errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, pRt.GetFileName());
+            errInfo = string.Format(Properties.Resources.OtswFormat16, Properties.Resources.LocalizedString67(), totalAttempts);
+            errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, transfer.GetFileName());
             LogHelper.LogT2.LogError(errLog, logTitle);
 
             throw new FileServiceException((int)FileServiceErrorNo.UpLoadPieceFail, errInfo);  
@@ -1059,14 +1059,14 @@ namespace TORREBEX.Communication
         /// <param name="req">
         /// 请求附属信息.
         /// </param>
-        /// <param name="pRt">
+        /// <param name="transfer">
         /// TransferState实例.
         /// </param>
         /// <param name="retryTime">
         /// 块传输失败后重传次数.
         /// </param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void DownLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState pRt, uint retryTime)
+        void DownLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState transfer, uint retryTime)
         {
             string errInfo = string.Empty;
             string errLog = string.Empty;
@@ -1082,7 +1082,7 @@ namespace TORREBEX.Communication
                 // Only the requested offset is sent. The server picks the piece size and reports
                 // it back in PIECELEN.
                 packer.AddField(Fields.DONELENGTH, T2PackerFieldType.LONG_FIELD, 16000000, 4);
-                packer.AddValue(pRt.GetOffset().ToString());
+                packer.AddValue(transfer.GetOffset().ToString());
                 packer.EndPack();
             }
             catch (T2PackerException ex)
@@ -1090,14 +1090,14 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2Packer(packer);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat10, Properties.Resources.LocalizedString61(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
                 throw new FileServiceException((int)FileServiceErrorNo.BuildDownloadReqFail, errInfo);
             }
 
             IT2ESBMessage msg = t2.GetT2Esbmsg(0,-1,-1,-1,-1);
 
-            uint sTimes = retryTime;
+            uint totalAttempts = retryTime;
 
             // Only T2CommunicationException, including server error replies, uses up a retry. Any
             // FileServiceException from a malformed reply fails at once.
@@ -1119,12 +1119,12 @@ namespace TORREBEX.Communication
 
                 try
                 {
-                    GetDownLoadPieceInfo(ref msg, ref pRt);
+                    GetDownLoadPieceInfo(ref msg, ref transfer);
                 }
                 catch (T2CommunicationException)
                 {
                     errInfo = string.Format(Properties.Resources.OtswFormat14, Properties.Resources.LocalizedString50(), retryTime);
-                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                     LogHelper.LogT2.LogError(errLog, logTitle);
                     retryTime--;
                     continue;
@@ -1135,7 +1135,7 @@ namespace TORREBEX.Communication
                     t2.ReleaseT2Esbmsg(msg);
 
                     errInfo = string.Format(Properties.Resources.OtswFormat19, Properties.Resources.LocalizedString63(), ex.ToShortString());
-                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                     
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
@@ -1152,8 +1152,8 @@ namespace TORREBEX.Communication
             // at least one attempt left.
             if (retryTime == 0)
             {
-                errInfo = string.Format(Properties.Resources.OtswFormat20, Properties.Resources.LocalizedString63(), sTimes);
-                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                errInfo = string.Format(Properties.Resources.OtswFormat20, Properties.Resources.LocalizedString63(), totalAttempts);
+                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
                 throw new FileServiceException((int)FileServiceErrorNo.DownloadPieceFail, errInfo);
@@ -1166,11 +1166,11 @@ namespace TORREBEX.Communication
         /// <param name="esbmsg">
         /// IT2ESBMessage实例.
         /// </param>
-        /// <param name="pRt">
+        /// <param name="transfer">
         /// TransferState实例.
         /// </param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void GetDownLoadPieceInfo(ref IT2ESBMessage esbmsg, ref TransferState pRt)
+        void GetDownLoadPieceInfo(ref IT2ESBMessage esbmsg, ref TransferState transfer)
         {
             string errInfo = string.Empty;
             string errLog = string.Empty;
@@ -1184,7 +1184,7 @@ namespace TORREBEX.Communication
             {
                 errInfo = string.Format(Properties.Resources.OtswFormat4, Properties.Resources.LocalizedString63(), esbmsg.ReturnCode, esbmsg.ErrorNo, esbmsg.ErrorInfo);
 
-                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
@@ -1196,7 +1196,7 @@ namespace TORREBEX.Communication
             if (esbmsg.MsgBody == null)
             {
                 errInfo = Properties.Resources.LocalizedString56();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
@@ -1211,7 +1211,7 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = Properties.Resources.LocalizedString70();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
                 throw new FileServiceException((int)FileServiceErrorNo.RespResolveFail, errInfo);
@@ -1226,7 +1226,7 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = ex.ToShortString();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
                 throw new FileServiceException((int)FileServiceErrorNo.SetCurrentDatasetError, errInfo);
@@ -1242,7 +1242,7 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat22, Properties.Resources.LocalizedString65(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
                 throw new FileServiceException((int)FileServiceErrorNo.GetPieceDataFail, errInfo);
@@ -1258,7 +1258,7 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat22, Properties.Resources.LocalizedString66(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
                 throw new FileServiceException((int)FileServiceErrorNo.GetPieceSizeFail, errInfo);
@@ -1270,7 +1270,7 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
                 
                 errInfo = Properties.Resources.LocalizedString52();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
                 throw new FileServiceException((int)FileServiceErrorNo.PieceDataAsWrongSize, errInfo);
@@ -1286,7 +1286,7 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat22, Properties.Resources.LocalizedString64(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
                 throw new FileServiceException((int)FileServiceErrorNo.GetFileSizeFail, errInfo);
@@ -1294,9 +1294,9 @@ namespace TORREBEX.Communication
 
             // The file size is taken from the server on every piece. The download loop compares
             // against the latest value.
-            pRt.SetFileSize(fileSize);
-            pRt.SetPieceLength(pieceLength);
-            pRt.SetData(pieceData);
+            transfer.SetFileSize(fileSize);
+            transfer.SetPieceLength(pieceLength);
+            transfer.SetData(pieceData);
             t2.ReleaseT2UnPacker(unpacker);
         }
 
