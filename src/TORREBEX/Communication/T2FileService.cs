@@ -578,7 +578,7 @@ namespace TORREBEX.Communication
             // A missing body is logged and default(TResp) is returned instead of throwing. A
             // failed deserialization below does the same, so callers must handle a null or default
             // result.
-            if (!esbmsg.IsExist(8))
+            if (!esbmsg.IsExist((int)T2ESBTag.Block_Message))
             {
                 errInfo = string.Format(Properties.Resources.OtswFormat4
                                         , Properties.Resources.FileOutParamsEmpty
@@ -1023,7 +1023,7 @@ namespace TORREBEX.Communication
                 // overloads deserialize.
                 if ((transfer.GetOffset() + transfer.GetPieceLength()) == transfer.GetFileSize())
                 {
-                    if (esbmsg != null && msg.IsExist(8))
+                    if (esbmsg != null && msg.IsExist((int)T2ESBTag.Block_Message))
                     {
                         esbmsg.MsgBody = msg.MsgBody;
                     }
@@ -1107,7 +1107,7 @@ namespace TORREBEX.Communication
                 {
                     // Without a caller message, the request uses the fixed download function
                     // number. Otherwise the caller's header is reused on every attempt.
-                    msg.Prepare(0, Convert.ToInt32(909999));
+                    msg.Prepare(0, 909999);
                 }
                 else
                 {
