@@ -16,115 +16,115 @@ namespace FileUpdate
         public FileUpdateCallback() { }
 
         internal T2FileUpdater GetUpdater() { return updater; }
-        internal void SetUpdater(T2FileUpdater e) { updater = e; }
+        internal void SetUpdater(T2FileUpdater value) { updater = value; }
 
-        internal void AddFileListReceived(OnRecvFileListEventHandler e)
+        internal void AddFileListReceived(OnRecvFileListEventHandler handler)
         {
             OnRecvFileListEventHandler prev;
             OnRecvFileListEventHandler curr;
             do
             {
                 prev = fileListReceived;
-                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Combine(prev, e);
+                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Combine(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref fileListReceived, next, prev);
             } while (curr != prev);
         }
-        internal void RemoveFileListReceived(OnRecvFileListEventHandler e)
+        internal void RemoveFileListReceived(OnRecvFileListEventHandler handler)
         {
             OnRecvFileListEventHandler prev;
             OnRecvFileListEventHandler curr;
             do
             {
                 prev = fileListReceived;
-                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Remove(prev, e);
+                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Remove(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref fileListReceived, next, prev);
             } while (curr != prev);
         }
-        internal void AddMissingFileListReceived(OnRecvFileListEventHandler e)
+        internal void AddMissingFileListReceived(OnRecvFileListEventHandler handler)
         {
             OnRecvFileListEventHandler prev;
             OnRecvFileListEventHandler curr;
             do
             {
                 prev = missingFileListReceived;
-                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Combine(prev, e);
+                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Combine(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref missingFileListReceived, next, prev);
             } while (curr != prev);
         }
-        internal void RemoveMissingFileListReceived(OnRecvFileListEventHandler e)
+        internal void RemoveMissingFileListReceived(OnRecvFileListEventHandler handler)
         {
             OnRecvFileListEventHandler prev;
             OnRecvFileListEventHandler curr;
             do
             {
                 prev = missingFileListReceived;
-                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Remove(prev, e);
+                OnRecvFileListEventHandler next = (OnRecvFileListEventHandler)System.Delegate.Remove(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref missingFileListReceived, next, prev);
             } while (curr != prev);
         }
-        internal void AddUpdateError(OnUpdateErrorEventHandler e)
+        internal void AddUpdateError(OnUpdateErrorEventHandler handler)
         {
             OnUpdateErrorEventHandler prev;
             OnUpdateErrorEventHandler curr;
             do
             {
                 prev = updateError;
-                OnUpdateErrorEventHandler next = (OnUpdateErrorEventHandler)System.Delegate.Combine(prev, e);
+                OnUpdateErrorEventHandler next = (OnUpdateErrorEventHandler)System.Delegate.Combine(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref updateError, next, prev);
             } while (curr != prev);
         }
-        internal void RemoveUpdateError(OnUpdateErrorEventHandler e)
+        internal void RemoveUpdateError(OnUpdateErrorEventHandler handler)
         {
             OnUpdateErrorEventHandler prev;
             OnUpdateErrorEventHandler curr;
             do
             {
                 prev = updateError;
-                OnUpdateErrorEventHandler next = (OnUpdateErrorEventHandler)System.Delegate.Remove(prev, e);
+                OnUpdateErrorEventHandler next = (OnUpdateErrorEventHandler)System.Delegate.Remove(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref updateError, next, prev);
             } while (curr != prev);
         }
-        internal void AddProgressChanged(OnProgressChangeEventHandler e)
+        internal void AddProgressChanged(OnProgressChangeEventHandler handler)
         {
             OnProgressChangeEventHandler prev;
             OnProgressChangeEventHandler curr;
             do
             {
                 prev = progressChanged;
-                OnProgressChangeEventHandler next = (OnProgressChangeEventHandler)System.Delegate.Combine(prev, e);
+                OnProgressChangeEventHandler next = (OnProgressChangeEventHandler)System.Delegate.Combine(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref progressChanged, next, prev);
             } while (curr != prev);
         }
-        internal void RemoveProgressChanged(OnProgressChangeEventHandler e)
+        internal void RemoveProgressChanged(OnProgressChangeEventHandler handler)
         {
             OnProgressChangeEventHandler prev;
             OnProgressChangeEventHandler curr;
             do
             {
                 prev = progressChanged;
-                OnProgressChangeEventHandler next = (OnProgressChangeEventHandler)System.Delegate.Remove(prev, e);
+                OnProgressChangeEventHandler next = (OnProgressChangeEventHandler)System.Delegate.Remove(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref progressChanged, next, prev);
             } while (curr != prev);
         }
-        internal void AddCanceled(OnCanceldEventHandler e)
+        internal void AddCanceled(OnCanceldEventHandler handler)
         {
             OnCanceldEventHandler prev;
             OnCanceldEventHandler curr;
             do
             {
                 prev = canceled;
-                OnCanceldEventHandler next = (OnCanceldEventHandler)System.Delegate.Combine(prev, e);
+                OnCanceldEventHandler next = (OnCanceldEventHandler)System.Delegate.Combine(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref canceled, next, prev);
             } while (curr != prev);
         }
-        internal void RemoveCanceled(OnCanceldEventHandler e)
+        internal void RemoveCanceled(OnCanceldEventHandler handler)
         {
             OnCanceldEventHandler prev;
             OnCanceldEventHandler curr;
             do
             {
                 prev = canceled;
-                OnCanceldEventHandler next = (OnCanceldEventHandler)System.Delegate.Remove(prev, e);
+                OnCanceldEventHandler next = (OnCanceldEventHandler)System.Delegate.Remove(prev, handler);
                 curr = System.Threading.Interlocked.CompareExchange(ref canceled, next, prev);
             } while (curr != prev);
         }

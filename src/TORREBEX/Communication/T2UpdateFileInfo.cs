@@ -69,8 +69,8 @@ namespace TORREBEX.Communication
             // returning a sign.
             if (obj is T2UpdateFileInfo)
             {
-                T2UpdateFileInfo o = obj as T2UpdateFileInfo;
-                return this.FileId.CompareTo(o.FileId);
+                T2UpdateFileInfo other = obj as T2UpdateFileInfo;
+                return this.FileId.CompareTo(other.FileId);
             }
             else
                 throw new NotImplementedException("obj is not a TUpdateFileInfo");
