@@ -123,7 +123,7 @@ namespace TORREBEX.Communication
         {
             if (updateFiles == null || updateFiles.Count == 0)
             {
-                throw new T2FileUpdateException(11002, TORREBEX.Communication.Properties.Resources.LocalizedString86());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.UpdateListEmpty, TORREBEX.Communication.Properties.Resources.LocalizedString86());
             }
 
             // Packs one row per file: the eight AddField calls define the columns, and each file
