@@ -1514,7 +1514,7 @@ namespace TORREBEX.Communication
             // The raw sub-buffer holds one element per row, written by PushArray. Only column 0 of
             // each row is read.
             byte[] buff = unpacker.GetRawByIndex(index);
-            IT2UnPacker tmpPacker = RentT2UnPacker(buff);
+            IT2UnPacker subUnpacker = RentT2UnPacker(buff);
 
             // 泛型数组类型
             Type columnType = proInfo.PropertyType.GetElementType();
@@ -1522,29 +1522,29 @@ namespace TORREBEX.Communication
             // number of rows the writer emitted.
             if (columnType.Name.Equals("String"))
             {
-                arrObj = Array.CreateInstance(typeof (string), tmpPacker.RowCount);
+                arrObj = Array.CreateInstance(typeof (string), subUnpacker.RowCount);
             }
             else
             {
                 tmpObj = Activator.CreateInstance(columnType);
-                arrObj = Array.CreateInstance(tmpObj.GetType(), tmpPacker.RowCount);
+                arrObj = Array.CreateInstance(tmpObj.GetType(), subUnpacker.RowCount);
             }
 
             // The switch picks the reader for each proType. Int64, decimal, single and UInt64 are
             // read as text because that is how those kinds come back from the unpacker here.
-            while (!tmpPacker.IsEOF)
+            while (!subUnpacker.IsEOF)
             {
                 switch (proType)
                 {
                     #region int[]
                     case ProType.Int32s:
-                        arrObj.SetValue(tmpPacker.GetIntByIndex(0), count);
+                        arrObj.SetValue(subUnpacker.GetIntByIndex(0), count);
                         break;
                     #endregion
                     #region long[]
                     case ProType.Int64s:
                         {
-                            string strValue = tmpPacker.GetStrByIndex(0);
+                            string strValue = subUnpacker.GetStrByIndex(0);
                             // An empty string means a missing value, and the slot gets a zero
                             // default instead of failing in Convert.
                             if (!string.IsNullOrEmpty(strValue))
@@ -1556,18 +1556,18 @@ namespace TORREBEX.Communication
                     #endregion
                     #region string[]
                     case ProType.Strings:
-                        arrObj.SetValue(tmpPacker.GetStrByIndex(0), count);
+                        arrObj.SetValue(subUnpacker.GetStrByIndex(0), count);
                         break;
                     #endregion
                     #region double[]
                     case ProType.Doubles:
-                        arrObj.SetValue(tmpPacker.GetDoubleByIndex(0), count);
+                        arrObj.SetValue(subUnpacker.GetDoubleByIndex(0), count);
                         break;
                     #endregion
                     #region decimal[]
                     case ProType.Decimals:
                         {
-                            string strValue = tmpPacker.GetStrByIndex(0);
+                            string strValue = subUnpacker.GetStrByIndex(0);
                             if (!string.IsNullOrEmpty(strValue))
                                 arrObj.SetValue(Convert.ToDecimal(strValue), count);
                             else
@@ -1578,7 +1578,7 @@ namespace TORREBEX.Communication
                     #region single[]
                     case ProType.Singles:
                         {
-                            string strValue = tmpPacker.GetStrByIndex(0);
+                            string strValue = subUnpacker.GetStrByIndex(0);
                             if (!string.IsNullOrEmpty(strValue))
                                 arrObj.SetValue(Convert.ToSingle(strValue), count);
                             else
@@ -1590,21 +1590,21 @@ namespace TORREBEX.Communication
                     #region short[]
                     case ProType.Int16s:
                         {
-                            arrObj.SetValue((short)tmpPacker.GetIntByIndex(0), count);
+                            arrObj.SetValue((short)subUnpacker.GetIntByIndex(0), count);
                         }
                         break;
                     #endregion
                     #region uint[]
                     case ProType.UInt32s:
                         {
-                            arrObj.SetValue((uint)tmpPacker.GetIntByIndex(0), count);
+                            arrObj.SetValue((uint)subUnpacker.GetIntByIndex(0), count);
                         }
                         break;
                     #endregion
                     #region ulong[]
                     case ProType.UInt64s:
                         {
-                            string strValue = tmpPacker.GetStrByIndex(0);
+                            string strValue = subUnpacker.GetStrByIndex(0);
                             if (!string.IsNullOrEmpty(strValue))
                                 arrObj.SetValue(Convert.ToUInt64(strValue), count);
                             else
@@ -1614,14 +1614,14 @@ namespace TORREBEX.Communication
                     #endregion
                     #region ushort[]
                     case ProType.UInt16s:
-                        arrObj.SetValue((ushort)tmpPacker.GetIntByIndex(0), count);
+                        arrObj.SetValue((ushort)subUnpacker.GetIntByIndex(0), count);
                         break;
                     #endregion
                 }
                 ++count;
-                tmpPacker.Next();
+                subUnpacker.Next();
             }
-            ReturnT2UnPacker(tmpPacker);
+            ReturnT2UnPacker(subUnpacker);
 
             proInfo.SetValue(obj, arrObj, null);
         }
@@ -2156,12 +2156,12 @@ namespace TORREBEX.Communication
             // left unchanged instead of raising an error, unlike the top-level deserialize calls,
             // which throw on the same condition.
             if (buff.Length < 20) return;
-            IT2UnPacker tmpPacker = null;
+            IT2UnPacker subUnpacker = null;
             Array arrObj = null;
             int count = 0;
             try
             {
-                tmpPacker = RentT2UnPacker(buff);
+                subUnpacker = RentT2UnPacker(buff);
 
 #region 数组
                 // 泛型数组类型
@@ -2171,29 +2171,29 @@ namespace TORREBEX.Communication
                     // The array is sized from RowCount before reading, and one slot is filled per
                     // row. Nested arrays were written one element per row, so RowCount equals the
                     // element count.
-                    if (arrObj == null) arrObj = Array.CreateInstance(typeof (string), tmpPacker.RowCount);
-                    while (!tmpPacker.IsEOF)
+                    if (arrObj == null) arrObj = Array.CreateInstance(typeof (string), subUnpacker.RowCount);
+                    while (!subUnpacker.IsEOF)
                     {
-                        arrObj.SetValue(tmpPacker.GetStrByIndex(0), count++);
+                        arrObj.SetValue(subUnpacker.GetStrByIndex(0), count++);
 
-                        tmpPacker.Next();
+                        subUnpacker.Next();
                     }
                 }
                 else
                 {
-                    if (arrObj == null) arrObj = Array.CreateInstance(columnType, tmpPacker.RowCount);
+                    if (arrObj == null) arrObj = Array.CreateInstance(columnType, subUnpacker.RowCount);
                     if (columnType.IsValueType)
                     {
                         switch (columnType.Name)
                         {
                             #region int[]
                             case "Int32":
-                                while (!tmpPacker.IsEOF)
+                                while (!subUnpacker.IsEOF)
                                 {
-                                    int value = tmpPacker.GetIntByIndex(0);
+                                    int value = subUnpacker.GetIntByIndex(0);
                                     arrObj.SetValue(value, count++);
 
-                                    tmpPacker.Next();
+                                    subUnpacker.Next();
                                 }
                                 break;
                             #endregion
@@ -2202,9 +2202,9 @@ namespace TORREBEX.Communication
                                 {
                                     long value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         // The 64-bit, single and decimal values travel as text and
                                         // are parsed with Convert, which uses the current culture.
                                         // A row with an empty string repeats the value of the
@@ -2213,7 +2213,7 @@ namespace TORREBEX.Communication
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToInt64(strValue);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2222,12 +2222,12 @@ namespace TORREBEX.Communication
                             case "Double":
                                 {
                                     double value = 0f;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        value = tmpPacker.GetDoubleByIndex(0);
+                                        value = subUnpacker.GetDoubleByIndex(0);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2237,13 +2237,13 @@ namespace TORREBEX.Communication
                                 {
                                     float value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToSingle(strValue);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
 
@@ -2253,15 +2253,15 @@ namespace TORREBEX.Communication
                             case "UInt32":
                                 {
                                     uint value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
                                         // Unsigned 32-bit values are written through the 32-bit
                                         // field and cast back without a check. For example, an int
                                         // of -1 read here becomes 4294967295.
-                                        value = (uint)tmpPacker.GetIntByIndex(0);
+                                        value = (uint)subUnpacker.GetIntByIndex(0);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2271,13 +2271,13 @@ namespace TORREBEX.Communication
                                 {
                                     ulong value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToUInt64(strValue);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2286,15 +2286,15 @@ namespace TORREBEX.Communication
                             case "Int16":
                                 {
                                     short value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
                                         // The short and ushort casts truncate to the low 16 bits
                                         // without a check. For example, 70000 read as short gives
                                         // 4464.
-                                        value = (short)tmpPacker.GetIntByIndex(0);
+                                        value = (short)subUnpacker.GetIntByIndex(0);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2303,12 +2303,12 @@ namespace TORREBEX.Communication
                             case "UInt16":
                                 {
                                     ushort value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        value = (ushort)tmpPacker.GetIntByIndex(0);
+                                        value = (ushort)subUnpacker.GetIntByIndex(0);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2318,13 +2318,13 @@ namespace TORREBEX.Communication
                                 {
                                     decimal value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToDecimal(strValue);
                                         arrObj.SetValue(value, count++);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2334,27 +2334,27 @@ namespace TORREBEX.Communication
                     }
                     else if (columnType.IsGenericType)
                     {
-                        while (!tmpPacker.IsEOF)
+                        while (!subUnpacker.IsEOF)
                         {
                             // Class and generic elements are rebuilt row by row. Each row's
                             // columns feed PopObject, so the element type needs a public
                             // parameterless constructor for Activator.CreateInstance.
                             object tmpObj = Activator.CreateInstance(columnType);
 
-                            PopObject(ref tmpObj, tmpPacker);
+                            PopObject(ref tmpObj, subUnpacker);
                             arrObj.SetValue(tmpObj, count++);
-                            tmpPacker.Next();
+                            subUnpacker.Next();
                         }
                     }
                     else if (columnType.IsClass)
                     {
-                        while (!tmpPacker.IsEOF)
+                        while (!subUnpacker.IsEOF)
                         {
                             object tmpObj = Activator.CreateInstance(columnType);
 
-                            PopObject(ref tmpObj, tmpPacker);
+                            PopObject(ref tmpObj, subUnpacker);
                             arrObj.SetValue(tmpObj, count++);
-                            tmpPacker.Next();
+                            subUnpacker.Next();
                         }
                     }
 
@@ -2370,7 +2370,7 @@ namespace TORREBEX.Communication
             }
             finally
             {
-                if (tmpPacker != null) ReturnT2UnPacker(tmpPacker);
+                if (subUnpacker != null) ReturnT2UnPacker(subUnpacker);
             }
         }
 
@@ -2387,10 +2387,10 @@ namespace TORREBEX.Communication
                 return;
 
             if (buff.Length < 20) return;
-            IT2UnPacker tmpPacker = null;
+            IT2UnPacker subUnpacker = null;
             try
             {
-                tmpPacker = RentT2UnPacker(buff);
+                subUnpacker = RentT2UnPacker(buff);
 
 #region 泛型
                 // The list is created from the declared property type, so that type must be a
@@ -2403,10 +2403,10 @@ namespace TORREBEX.Communication
                 Type columnType = proInfo.PropertyType.GetGenericArguments()[0];
                 if (columnType.Name.Equals("String"))
                 {
-                    while (!tmpPacker.IsEOF)
+                    while (!subUnpacker.IsEOF)
                     {
-                        objs.Add(tmpPacker.GetStrByIndex(0));
-                        tmpPacker.Next();
+                        objs.Add(subUnpacker.GetStrByIndex(0));
+                        subUnpacker.Next();
                     }
                 }
                 else
@@ -2419,12 +2419,12 @@ namespace TORREBEX.Communication
                             case "Int32":
                                 {
                                     int value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        value = tmpPacker.GetIntByIndex(0);
+                                        value = subUnpacker.GetIntByIndex(0);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2434,16 +2434,16 @@ namespace TORREBEX.Communication
                                 {
                                     long value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
                                         // An empty row repeats the previous row's value, because
                                         // value is carried across iterations; before the first
                                         // non-empty row it is 0.
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToInt64(strValue);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2452,12 +2452,12 @@ namespace TORREBEX.Communication
                             case "Double":
                                 {
                                     double value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        value = tmpPacker.GetDoubleByIndex(0);
+                                        value = subUnpacker.GetDoubleByIndex(0);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2467,13 +2467,13 @@ namespace TORREBEX.Communication
                                 {
                                     Single value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToSingle(strValue);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2482,12 +2482,12 @@ namespace TORREBEX.Communication
                             case "UInt32":
                                 {
                                     uint value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        value = (uint)tmpPacker.GetIntByIndex(0);
+                                        value = (uint)subUnpacker.GetIntByIndex(0);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2497,13 +2497,13 @@ namespace TORREBEX.Communication
                                 {
                                     ulong value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToUInt64(strValue);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2512,12 +2512,12 @@ namespace TORREBEX.Communication
                             case "Int16":
                                 {
                                     short value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        value = (short)tmpPacker.GetIntByIndex(0);
+                                        value = (short)subUnpacker.GetIntByIndex(0);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2526,12 +2526,12 @@ namespace TORREBEX.Communication
                             case "UInt16":
                                 {
                                     ushort value = 0;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        value = (ushort)tmpPacker.GetIntByIndex(0);
+                                        value = (ushort)subUnpacker.GetIntByIndex(0);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2541,13 +2541,13 @@ namespace TORREBEX.Communication
                                 {
                                     decimal value = 0;
                                     string strValue;
-                                    while (!tmpPacker.IsEOF)
+                                    while (!subUnpacker.IsEOF)
                                     {
-                                        strValue = tmpPacker.GetStrByIndex(0);
+                                        strValue = subUnpacker.GetStrByIndex(0);
                                         if (!string.IsNullOrEmpty(strValue)) value = Convert.ToDecimal(strValue);
                                         objs.Add(value);
 
-                                        tmpPacker.Next();
+                                        subUnpacker.Next();
                                     }
                                 }
                                 break;
@@ -2556,24 +2556,24 @@ namespace TORREBEX.Communication
                     }
                     else if (columnType.IsGenericType)//里层再套泛型需要特殊处理
                     {
-                        while (!tmpPacker.IsEOF)
+                        while (!subUnpacker.IsEOF)
                         {
                             object tmp = Activator.CreateInstance(columnType);
 
-                            PopObject(ref tmp, tmpPacker);
+                            PopObject(ref tmp, subUnpacker);
                             objs.Add(tmp);
-                            tmpPacker.Next();
+                            subUnpacker.Next();
                         }
                     }
                     else if (columnType.IsClass)
                     {
-                        while (!tmpPacker.IsEOF)
+                        while (!subUnpacker.IsEOF)
                         {
                             object tmp = Activator.CreateInstance(columnType);
 
-                            PopObject(ref tmp, tmpPacker);
+                            PopObject(ref tmp, subUnpacker);
                             objs.Add(tmp);
-                            tmpPacker.Next();
+                            subUnpacker.Next();
                         }
                     }
                 }
@@ -2589,7 +2589,7 @@ namespace TORREBEX.Communication
             }
             finally
             {
-                if (tmpPacker != null) ReturnT2UnPacker(tmpPacker);
+                if (subUnpacker != null) ReturnT2UnPacker(subUnpacker);
             }
         }
 
@@ -2606,18 +2606,18 @@ namespace TORREBEX.Communication
                 return;
 
             if (buff.Length < 20) return;
-            IT2UnPacker tmpPacker = null;
+            IT2UnPacker subUnpacker = null;
             try
             {
                 if (buff == null || buff.Length < 20)
                     return;
 
-                tmpPacker = RentT2UnPacker(buff);
+                subUnpacker = RentT2UnPacker(buff);
                 // The nested object is always a new instance of the declared property type, not
                 // the runtime type it was written from. Fields the declared type lacks are ignored
                 // because FindColIndex misses them.
                 object tmpObj = Activator.CreateInstance(proInfo.PropertyType);
-                PopObject(ref tmpObj, tmpPacker);
+                PopObject(ref tmpObj, subUnpacker);
 
                 proInfo.SetValue(obj, tmpObj, null);
 
@@ -2629,7 +2629,7 @@ namespace TORREBEX.Communication
             }
             finally
             {
-                if (tmpPacker != null) ReturnT2UnPacker(tmpPacker);
+                if (subUnpacker != null) ReturnT2UnPacker(subUnpacker);
             }
         }
 
@@ -2875,11 +2875,11 @@ namespace TORREBEX.Communication
         {
             // A pooled unpacker is reopened on the new buffer before use, so no state from its
             // last buffer is carried over.
-            T2UnPacker packer = _unpackerPool.Acquire();
-            if (packer != null)
+            T2UnPacker unpacker = _unpackerPool.Acquire();
+            if (unpacker != null)
             {
-                packer.Open(buffer);
-                return packer;
+                unpacker.Open(buffer);
+                return unpacker;
             }
 
             return new T2UnPacker(buffer);
@@ -2895,13 +2895,13 @@ namespace TORREBEX.Communication
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ReturnT2UnPacker(IT2UnPacker packer)
+        private void ReturnT2UnPacker(IT2UnPacker unpacker)
         {
-            if (packer != null)
+            if (unpacker != null)
             {
                 // Only concrete T2UnPacker instances can go back into the pool. Another
                 // IT2UnPacker implementation throws InvalidCastException here.
-                _unpackerPool.Release((T2UnPacker)packer);
+                _unpackerPool.Release((T2UnPacker)unpacker);
             }
         }
         #endregion
