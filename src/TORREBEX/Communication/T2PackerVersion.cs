@@ -9,31 +9,31 @@ namespace TORREBEX.Communication
 		public const int PACK_VERSION3 = 3;
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static int ResolvePackVersion(int e)
+		internal static int ResolvePackVersion(int versionCode)
 		{
 			// Codes 1 to 3 are already pack versions and pass through; 32 and 48-63 map to 1,
 			// 33-47 to 2, 65-79 to 3. For example 40 gives 2 and 70 gives 3.
-			if (!(e >= 1 && !(e > 3)))
+			if (!(versionCode >= 1 && !(versionCode > 3)))
 			{
-				if (e == 32 || (e >= 48 && !(e > 63)))
+				if (versionCode == 32 || (versionCode >= 48 && !(versionCode > 63)))
 				{
-					return 1;
+					return PACK_VERSION1;
 				}
-				else if (e >= 33 && !(e > 47))
+				else if (versionCode >= 33 && !(versionCode > 47))
 				{
-					return 2;
+					return PACK_VERSION2;
 				}
-				else if (e >= 65 && !(e > 79))
+				else if (versionCode >= 65 && !(versionCode > 79))
 				{
-					return 3;
+					return PACK_VERSION3;
 				}
 
 				// Any other code, such as 0, 64 or 80, is returned as it is, so callers can get
 				// values outside 1 to 3.
-				return e;
+				return versionCode;
 			}
 
-			return e;
+			return versionCode;
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
