@@ -623,7 +623,7 @@ namespace TORREBEX.Communication
             if (retCode == 0)
             {
                 if (T2DataHandler.IsUseUTF8)
-                    this.GetItem(18).SetInt(1,1);
+                    this.GetItem(T2TagDef.TAG_SAFE_TYPE).SetInt(1,1);
 
                 return ;
             }
