@@ -317,23 +317,23 @@ namespace TORREBEX.Communication
             // gives "5M"; under 1024 the byte count is shown as a whole number.
             if (size < 1024)
                 return size + "B";
-            double M = 1024;
-            double tmp = size / M;
-            if (tmp < 1024)
+            double unit = 1024;
+            double scaledSize = size / unit;
+            if (scaledSize < 1024)
             {
-                return tmp.ToString("0.##") + "K";
+                return scaledSize.ToString("0.##") + "K";
             }
             else
             {
-                tmp /= 1024;
-                if (tmp < 1024)
+                scaledSize /= 1024;
+                if (scaledSize < 1024)
                 {
-                    return tmp.ToString("0.##") + "M";
+                    return scaledSize.ToString("0.##") + "M";
                 }
                 else
                 {
-                    tmp /= 1024;
-                    return tmp.ToString("0.##") + "G";
+                    scaledSize /= 1024;
+                    return scaledSize.ToString("0.##") + "G";
                 }
             }
         }
