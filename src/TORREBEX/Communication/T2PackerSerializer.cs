@@ -1478,8 +1478,8 @@ namespace TORREBEX.Communication
             T2Packer tmpPacker = null;
             try
             {
-                object temProObj = proInfo.GetValue(obj, null);
-                if (temProObj == null)
+                object propertyValue = proInfo.GetValue(obj, null);
+                if (propertyValue == null)
                     return;
 
                 tmpPacker = RentT2Packer();
@@ -1487,7 +1487,7 @@ namespace TORREBEX.Communication
                 // The nested object is packed into its own buffer, recursively with the same
                 // rules, and then embedded in the parent as a single raw field. A null property
                 // writes nothing, so the reader keeps its constructed value.
-                PushObject(temProObj, ref tmpPacker);
+                PushObject(propertyValue, ref tmpPacker);
                 tmpPacker.EndPack();
 
                 byte[] buffer = tmpPacker.PackerBuffer;
