@@ -28,13 +28,13 @@ namespace TORREBEX.Communication
         internal T2FileService(IT2DataHandler t2)
         {
             // These defaults already sit inside the ranges that the setters enforce.
-            upLoadPieceSize = 32768;
+            upLoadPieceSize = Constants.DEFAULT_UPLOADPIECESIZE;
 
-            upLoadPieceTimeout = 10000;
+            upLoadPieceTimeout = Constants.DEFAULT_UPLOADTIMEOUT;
 
-            downloadPieceTimeout = 10000;
+            downloadPieceTimeout = Constants.DEFAULT_DOWNLOADTIMEOUT;
 
-            fileServicePriority = 4;
+            fileServicePriority = Constants.DEFAULT_FILESERVICE_PRIORITY;
 
             this.t2 = t2;
         }
@@ -66,13 +66,13 @@ namespace TORREBEX.Communication
             {
                 // Out-of-range sizes are clamped rather than rejected, so the piece size always
                 // stays between 8192 and 524288 bytes.
-                if (value < 8192)
+                if (value < Constants.MIN_UPLOADPIECESIZE)
                 {
-                    upLoadPieceSize = 8192;
+                    upLoadPieceSize = Constants.MIN_UPLOADPIECESIZE;
                 }
-                else if (value > 524288)
+                else if (value > Constants.MAX_UPLOADPIECESIZE)
                 {
-                    upLoadPieceSize = 524288;
+                    upLoadPieceSize = Constants.MAX_UPLOADPIECESIZE;
                 }
                 else
                 {
@@ -99,13 +99,13 @@ namespace TORREBEX.Communication
             {
                 // The timeout is clamped to between 3000 and 600000 ms. It is passed to SyncSend
                 // as a uint, so it never goes negative.
-                if (value < 3000)
+                if (value < Constants.MIN_UPLOADTIMEOUT)
                 {
-                    upLoadPieceTimeout = 3000;
+                    upLoadPieceTimeout = Constants.MIN_UPLOADTIMEOUT;
                 }
-                else if (value > 600000)
+                else if (value > Constants.MAX_UPLOADTIMEOUT)
                 {
-                    upLoadPieceTimeout = 600000;
+                    upLoadPieceTimeout = Constants.MAX_UPLOADTIMEOUT;
                 }
                 else
                 {
@@ -132,13 +132,13 @@ namespace TORREBEX.Communication
             {
                 // This uses the same 3000 to 600000 ms clamp as the upload timeout, applied to
                 // each download request.
-                if (value < 3000)
+                if (value < Constants.MIN_DOWNLOADTIMEOUT)
                 {
-                    downloadPieceTimeout = 3000;
+                    downloadPieceTimeout = Constants.MIN_DOWNLOADTIMEOUT;
                 }
-                else if (value > 600000)
+                else if (value > Constants.MAX_DOWNLOADTIMEOUTT)
                 {
-                    downloadPieceTimeout = 600000;
+                    downloadPieceTimeout = Constants.MAX_DOWNLOADTIMEOUTT;
                 }
                 else
                 {
@@ -161,13 +161,13 @@ namespace TORREBEX.Communication
             set
             {
                 // The priority is kept between 4 and 13 and is set on every request message.
-                if (value < 4)
+                if (value < Constants.MIN_FILESERVICE_PRIORITY)
                 {
-                    fileServicePriority = 4;
+                    fileServicePriority = Constants.MIN_FILESERVICE_PRIORITY;
                 }
-                else if (value > 13)
+                else if (value > Constants.MAX_FILESERVICE_PRIORITY)
                 {
-                    fileServicePriority = 13;
+                    fileServicePriority = Constants.MAX_FILESERVICE_PRIORITY;
                 }
                 else
                 {
@@ -198,7 +198,7 @@ namespace TORREBEX.Communication
         public void UpLoadFile<T>(int functionNo, T ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback)
         {
             // Overloads without a retry count use 3.
-            UpLoadFile<T>(functionNo, ulFileReq, fileName, pieceDoneCallback, 3);
+            UpLoadFile<T>(functionNo, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpLoadFile<T>(IT2ESBMessage esbmsg, T ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback)
         {
-            UpLoadFile<T>(esbmsg, ulFileReq, fileName, pieceDoneCallback, 3);
+            UpLoadFile<T>(esbmsg, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace TORREBEX.Communication
                 errInfo = Properties.Resources.LocalizedString59();
                 errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                 LogHelper.LogT2.LogError(errLog, logTitle);
-                throw new FileServiceException(10700, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.FileNotExistsError, errInfo);
             }
 
             string md5 = string.Empty;
@@ -316,7 +316,7 @@ namespace TORREBEX.Communication
                 errInfo = string.Format(Properties.Resources.OtswFormat1, Properties.Resources.LocalizedString49(), ex.Message);
                 errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                 LogHelper.LogT2.LogError(errLog, logTitle);
-                throw new FileServiceException(10703, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.ComputeMD5Error, errInfo);
             }
 
             System.IO.FileInfo fileInfo = new System.IO.FileInfo(fileName);
@@ -342,9 +342,9 @@ namespace TORREBEX.Communication
 
             // Out-of-range retry counts, including 0, fall back to 3. Every piece then gets
             // between 1 and 6 send attempts.
-            if (retryTime < 1 || retryTime > 6)
+            if (retryTime < Constants.MIN_UPLOADRETRYTIME || retryTime > Constants.MAX_UPLOADRETRYTIME)
             {
-                retryTime = 3;
+                retryTime = Constants.DEFAULT_UPLOADRETRYTIME;
             }
 
             while (true)
@@ -356,11 +356,11 @@ namespace TORREBEX.Communication
                     using(System.IO.FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                     {
                         fs.Seek(req.GetOffset(), System.IO.SeekOrigin.Begin);
-                        // The retry-count slot of TransferState carries the number of bytes read
-                        // for this piece, not a retry count. UpLoad sends it as the piece length,
+                        // The piece length of TransferState is the number of bytes read
+                        // for this piece. UpLoad sends it as the piece length,
                         // and the offset is advanced by it. No read goes past the recorded size,
                         // so the last piece is shorter than pieceSize; a zero-length file reads 0.
-                        req.SetRetryCount(fs.Read(pieceData, 0, (int)Math.Min(pieceSize, req.GetFileSize() - req.GetOffset())));
+                        req.SetPieceLength(fs.Read(pieceData, 0, (int)Math.Min(pieceSize, req.GetFileSize() - req.GetOffset())));
                         req.SetData(pieceData);
                         fs.Close();
                     }
@@ -370,7 +370,7 @@ namespace TORREBEX.Communication
                     errInfo = string.Format(Properties.Resources.OtswFormat1, Properties.Resources.LocalizedString53(), ex.Message);
                     errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                     LogHelper.LogT2.LogError(errLog, logTitle);
-                    throw new FileServiceException(10702, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.ReadFilePieceError, errInfo);
                 }
 
                 try
@@ -388,7 +388,7 @@ namespace TORREBEX.Communication
                 // piece is never counted. For example, a 70000-byte file with 32768-byte pieces is
                 // sent at offsets 0, 32768 and 65536. The last piece is 4464 bytes, which brings
                 // the offset to 70000.
-                req.SetOffset(req.GetOffset() + req.GetRetryCount());
+                req.SetOffset(req.GetOffset() + req.GetPieceLength());
 
                 if (pieceDoneCallback != null)
                 {
@@ -411,7 +411,7 @@ namespace TORREBEX.Communication
                         errLog = string.Format(Properties.Resources.OtswFormat3, errInfo, fileName);
                         LogHelper.LogT2.LogWarn(errLog, logTitle);
 
-                        throw new FileServiceException(10706, errInfo);
+                        throw new FileServiceException((int)FileServiceErrorNo.UploadCanceled, errInfo);
                     }
                 }
 
@@ -426,7 +426,7 @@ namespace TORREBEX.Communication
                 // no stale data or length.
                 req.SetFilePath(string.Empty);
                 req.SetData(null);
-                req.SetRetryCount(0);
+                req.SetPieceLength(0);
             }
         }
 
@@ -457,7 +457,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TResp UpLoadFile<TReq, TResp>(int functionNo, TReq ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback) where TResp : new()
         {
-            return UpLoadFile<TReq, TResp>(functionNo, ulFileReq, fileName, pieceDoneCallback, 3);
+            return UpLoadFile<TReq, TResp>(functionNo, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public TResp UpLoadFile<TReq, TResp>(IT2ESBMessage esbmsg, TReq ulFileReq, string fileName, OnFilePieceDoneDelegate pieceDoneCallback) where TResp : new()
         {
-            return UpLoadFile<TReq, TResp>(esbmsg, ulFileReq, fileName, pieceDoneCallback, 3);
+            return UpLoadFile<TReq, TResp>(esbmsg, ulFileReq, fileName, pieceDoneCallback, Constants.DEFAULT_UPLOADRETRYTIME);
         }
 
         /// <summary>
@@ -578,7 +578,7 @@ namespace TORREBEX.Communication
             // A missing body is logged and default(TResp) is returned instead of throwing. A
             // failed deserialization below does the same, so callers must handle a null or default
             // result.
-            if (!esbmsg.IsExist(8))
+            if (!esbmsg.IsExist((int)T2ESBTag.Block_Message))
             {
                 errInfo = string.Format(Properties.Resources.OtswFormat4
                                         , Properties.Resources.FileOutParamsEmpty
@@ -634,7 +634,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DownLoadFile<T>(int functionNo, T dlFileReq, string saveAsFileName, OnFilePieceDoneDelegate pieceDoneCallback, string fileMD5)
         {
-            DownLoadFile<T>(functionNo, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, 3);
+            DownLoadFile<T>(functionNo, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, Constants.DEFAULT_DOWNLOADRETRYTIME);
         }
 
         /// <summary>
@@ -705,7 +705,7 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DownLoadFile<T>(IT2ESBMessage esbmsg, T dlFileReq, string saveAsFileName, OnFilePieceDoneDelegate pieceDoneCallback, string fileMD5)
         {
-            DownLoadFile<T>(esbmsg, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, 3);
+            DownLoadFile<T>(esbmsg, dlFileReq, saveAsFileName, pieceDoneCallback, fileMD5, Constants.DEFAULT_DOWNLOADRETRYTIME);
         }
 
         /// <summary>
@@ -747,7 +747,7 @@ namespace TORREBEX.Communication
                 errLog = string.Format(Properties.Resources.OtswFormat8, errInfo, saveAsFileName);
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10600, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.SaveAsFileNameError, errInfo);
             }
 
             // An existing file at the target path is deleted first. SaveToFile opens with
@@ -768,9 +768,9 @@ namespace TORREBEX.Communication
             long allDoneLen = 0;
 
             // The same clamp as upload applies: outside 1 to 6, the count becomes 3.
-            if (retryTime < 1 || retryTime > 6)
+            if (retryTime < Constants.MIN_DOWNLOADRETRYTIME || retryTime > Constants.MAX_DOWNLOADRETRYTIME)
             {
-                retryTime = 3;
+                retryTime = Constants.DEFAULT_DOWNLOADRETRYTIME;
             }
 
             while (true)
@@ -792,7 +792,7 @@ namespace TORREBEX.Communication
 
                 // A piece of zero length while the file size is not zero would never advance the
                 // offset, and the loop would not end. It is treated as an error.
-                if (req.GetRetryCount() == 0 && req.GetFileSize() != 0)
+                if (req.GetPieceLength() == 0 && req.GetFileSize() != 0)
                 {
                     PreDownLoad(saveAsFileName);
 
@@ -801,12 +801,12 @@ namespace TORREBEX.Communication
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10604, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.RecvedEmptyPiece, errInfo);
                 }
 
                 // This running total is kept separately from the offset, which only advances after
                 // the piece has been written.
-                allDoneLen += req.GetRetryCount();
+                allDoneLen += req.GetPieceLength();
 
                 // More bytes received than the server's file size means the pieces no longer line
                 // up with the file. The partial file is deleted.
@@ -819,7 +819,7 @@ namespace TORREBEX.Communication
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10603, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.ReceivedDataLenError, errInfo);
                 }
 
                 if (pieceDoneCallback != null)
@@ -843,7 +843,7 @@ namespace TORREBEX.Communication
                         errLog = string.Format(Properties.Resources.OtswFormat8, errInfo, saveAsFileName);
                         LogHelper.LogT2.LogWarn(errLog, logTitle);
              
-                        throw new FileServiceException(10616, errInfo);
+                        throw new FileServiceException((int)FileServiceErrorNo.DownloadCanceled, errInfo);
                     }
                 }
 
@@ -863,7 +863,7 @@ namespace TORREBEX.Communication
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10605, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.SaveFileDataError, errInfo);
                 }
 
                 // Completion needs the running total to equal the file size exactly. The MD5 check
@@ -880,7 +880,7 @@ namespace TORREBEX.Communication
 
                         LogHelper.LogT2.LogError(errLog, logTitle);
 
-                        throw new FileServiceException(10606, errInfo);
+                        throw new FileServiceException((int)FileServiceErrorNo.FileMD5UnmatchedError, errInfo);
                     }
 
                     break;
@@ -889,11 +889,11 @@ namespace TORREBEX.Communication
                 // Advancing the offset here, after the write, makes the next request ask for the
                 // bytes that follow. For example, with pieces of 32768 bytes, the requests go out
                 // for 0, 32768, 65536 and so on.
-                req.SetOffset(req.GetOffset() + req.GetRetryCount());
+                req.SetOffset(req.GetOffset() + req.GetPieceLength());
 
                 req.SetFilePath(string.Empty);
                 req.SetData(null);
-                req.SetRetryCount(0);
+                req.SetPieceLength(0);
             }
         }
 
@@ -909,14 +909,14 @@ namespace TORREBEX.Communication
         /// <param name="req">
         /// 请求附属信息.
         /// </param>
-        /// <param name="pRt">
+        /// <param name="transfer">
         /// TransferState实例.
         /// </param>
         /// <param name="retryTime">
         /// 块传输失败后重传次数.
         /// </param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void UpLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState pRt, uint retryTime)
+        void UpLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState transfer, uint retryTime)
         {
             string errInfo = string.Empty;
             string errLog = string.Empty;
@@ -937,14 +937,14 @@ namespace TORREBEX.Communication
                 packer.AddField(Fields.PIECELEN, T2PackerFieldType.LONG_FIELD, 16000000, 4);
                 // The binary field is sized to this piece's actual length, so only the read bytes
                 // of the reused buffer are packed.
-                packer.AddField(Fields.PIECEDATA, T2PackerFieldType.BIN_FIELD, pRt.GetRetryCount(), 4);
+                packer.AddField(Fields.PIECEDATA, T2PackerFieldType.BIN_FIELD, transfer.GetPieceLength(), 4);
 
-                packer.AddValue(pRt.GetFileSize().ToString());
-                packer.AddValue(pRt.GetLabel());
+                packer.AddValue(transfer.GetFileSize().ToString());
+                packer.AddValue(transfer.GetLabel());
 
-                packer.AddValue(pRt.GetOffset().ToString());
-                packer.AddValue(pRt.GetRetryCount().ToString());
-                packer.AddValue(pRt.GetData());
+                packer.AddValue(transfer.GetOffset().ToString());
+                packer.AddValue(transfer.GetPieceLength().ToString());
+                packer.AddValue(transfer.GetData());
 
 
                 packer.EndPack();
@@ -957,16 +957,16 @@ namespace TORREBEX.Communication
 
                 errInfo = string.Format(Properties.Resources.OtswFormat10, Properties.Resources.LocalizedString62(), ex.ToShortString());
 
-                errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, pRt.GetFileName());
+                errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, transfer.GetFileName());
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
                 
-                throw new FileServiceException(10704, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.BuildUpLoadReqFail, errInfo);
             }
 
             IT2ESBMessage msg = t2.GetT2Esbmsg(0,-1,-1,-1,-1);
 
-            uint sTimes = retryTime;
+            uint totalAttempts = retryTime;
 
             // Reaching the end of this loop means every attempt failed in transport. The packer
             // and the message are released on this path too, before throwing.
@@ -996,7 +996,7 @@ namespace TORREBEX.Communication
                 catch (T2CommunicationException ex)
                 {
                     errInfo = string.Format(Properties.Resources.OtswFormat14, Properties.Resources.LocalizedString60(), retryTime, ex.ToShortString());
-                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                     LogHelper.LogT2.LogError(errLog, logTitle);
                     // Only transport failures use up a retry. A reply carrying an error code or
                     // text fails the piece at once below, without retrying.
@@ -1009,21 +1009,21 @@ namespace TORREBEX.Communication
                 if (msg.ReturnCode != 0 || msg.ErrorNo != 0 || msg.ErrorInfo != "")
                 {
                     errInfo = string.Format(Properties.Resources.OtswFormat4, Properties.Resources.LocalizedString67(), msg.ReturnCode, msg.ErrorNo, msg.ErrorInfo);
-                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat15, errInfo, msg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
 
                     LogHelper.LogT2.LogError(errLog, logTitle);
                     t2.ReleaseT2Packer(packer);
 
                     t2.ReleaseT2Esbmsg(msg);
-                    throw new FileServiceException(10705, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.UpLoadPieceFail, errInfo);
                 }
 
                 // Only the reply to the final piece is copied back into the caller's message. That
                 // reply carries the server's result for the whole file, which the two-type
                 // overloads deserialize.
-                if ((pRt.GetOffset() + pRt.GetRetryCount()) == pRt.GetFileSize())
+                if ((transfer.GetOffset() + transfer.GetPieceLength()) == transfer.GetFileSize())
                 {
-                    if (esbmsg != null && msg.IsExist(8))
+                    if (esbmsg != null && msg.IsExist((int)T2ESBTag.Block_Message))
                     {
                         esbmsg.MsgBody = msg.MsgBody;
                     }
@@ -1040,11 +1040,11 @@ namespace TORREBEX.Communication
 
             // 请求块重传次数.
 
-            errInfo = string.Format(Properties.Resources.OtswFormat16, Properties.Resources.LocalizedString67(), sTimes);
-            errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, pRt.GetFileName());
+            errInfo = string.Format(Properties.Resources.OtswFormat16, Properties.Resources.LocalizedString67(), totalAttempts);
+            errLog = string.Format(Properties.Resources.OtswFormat11, errInfo, transfer.GetFileName());
             LogHelper.LogT2.LogError(errLog, logTitle);
 
-            throw new FileServiceException(10705, errInfo);  
+            throw new FileServiceException((int)FileServiceErrorNo.UpLoadPieceFail, errInfo);  
         }
 
         /// <summary>
@@ -1059,14 +1059,14 @@ namespace TORREBEX.Communication
         /// <param name="req">
         /// 请求附属信息.
         /// </param>
-        /// <param name="pRt">
+        /// <param name="transfer">
         /// TransferState实例.
         /// </param>
         /// <param name="retryTime">
         /// 块传输失败后重传次数.
         /// </param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void DownLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState pRt, uint retryTime)
+        void DownLoad<T>(IT2ESBMessage esbmsg, T req, ref TransferState transfer, uint retryTime)
         {
             string errInfo = string.Empty;
             string errLog = string.Empty;
@@ -1082,7 +1082,7 @@ namespace TORREBEX.Communication
                 // Only the requested offset is sent. The server picks the piece size and reports
                 // it back in PIECELEN.
                 packer.AddField(Fields.DONELENGTH, T2PackerFieldType.LONG_FIELD, 16000000, 4);
-                packer.AddValue(pRt.GetOffset().ToString());
+                packer.AddValue(transfer.GetOffset().ToString());
                 packer.EndPack();
             }
             catch (T2PackerException ex)
@@ -1090,14 +1090,14 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2Packer(packer);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat10, Properties.Resources.LocalizedString61(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
-                throw new FileServiceException(10607, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.BuildDownloadReqFail, errInfo);
             }
 
             IT2ESBMessage msg = t2.GetT2Esbmsg(0,-1,-1,-1,-1);
 
-            uint sTimes = retryTime;
+            uint totalAttempts = retryTime;
 
             // Only T2CommunicationException, including server error replies, uses up a retry. Any
             // FileServiceException from a malformed reply fails at once.
@@ -1107,7 +1107,7 @@ namespace TORREBEX.Communication
                 {
                     // Without a caller message, the request uses the fixed download function
                     // number. Otherwise the caller's header is reused on every attempt.
-                    msg.Prepare(0, Convert.ToInt32(909999));
+                    msg.Prepare(0, 909999);
                 }
                 else
                 {
@@ -1119,12 +1119,12 @@ namespace TORREBEX.Communication
 
                 try
                 {
-                    GetDownLoadPieceInfo(ref msg, ref pRt);
+                    GetDownLoadPieceInfo(ref msg, ref transfer);
                 }
                 catch (T2CommunicationException)
                 {
                     errInfo = string.Format(Properties.Resources.OtswFormat14, Properties.Resources.LocalizedString50(), retryTime);
-                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                     LogHelper.LogT2.LogError(errLog, logTitle);
                     retryTime--;
                     continue;
@@ -1135,11 +1135,11 @@ namespace TORREBEX.Communication
                     t2.ReleaseT2Esbmsg(msg);
 
                     errInfo = string.Format(Properties.Resources.OtswFormat19, Properties.Resources.LocalizedString63(), ex.ToShortString());
-                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                    errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                     
                     LogHelper.LogT2.LogError(errLog, logTitle);
 
-                    throw new FileServiceException(10608, errInfo);
+                    throw new FileServiceException((int)FileServiceErrorNo.DownloadPieceFail, errInfo);
                 }
 
                 break;
@@ -1152,11 +1152,11 @@ namespace TORREBEX.Communication
             // at least one attempt left.
             if (retryTime == 0)
             {
-                errInfo = string.Format(Properties.Resources.OtswFormat20, Properties.Resources.LocalizedString63(), sTimes);
-                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                errInfo = string.Format(Properties.Resources.OtswFormat20, Properties.Resources.LocalizedString63(), totalAttempts);
+                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10608, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.DownloadPieceFail, errInfo);
             }
         }
 
@@ -1166,11 +1166,11 @@ namespace TORREBEX.Communication
         /// <param name="esbmsg">
         /// IT2ESBMessage实例.
         /// </param>
-        /// <param name="pRt">
+        /// <param name="transfer">
         /// TransferState实例.
         /// </param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void GetDownLoadPieceInfo(ref IT2ESBMessage esbmsg, ref TransferState pRt)
+        void GetDownLoadPieceInfo(ref IT2ESBMessage esbmsg, ref TransferState transfer)
         {
             string errInfo = string.Empty;
             string errLog = string.Empty;
@@ -1184,7 +1184,7 @@ namespace TORREBEX.Communication
             {
                 errInfo = string.Format(Properties.Resources.OtswFormat4, Properties.Resources.LocalizedString63(), esbmsg.ReturnCode, esbmsg.ErrorNo, esbmsg.ErrorInfo);
 
-                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat18, errInfo, transfer.GetFileName(), transfer.GetOffset());
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
@@ -1196,11 +1196,11 @@ namespace TORREBEX.Communication
             if (esbmsg.MsgBody == null)
             {
                 errInfo = Properties.Resources.LocalizedString56();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
 
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10601, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.RespBodyEmpty, errInfo);
             }
 
             IT2UnPacker unpacker = t2.GetT2UnPacker(esbmsg.MsgBody);
@@ -1211,10 +1211,10 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = Properties.Resources.LocalizedString70();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10602, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.RespResolveFail, errInfo);
             }
 
             try
@@ -1226,10 +1226,10 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = ex.ToShortString();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10609, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.SetCurrentDatasetError, errInfo);
             }
 
             byte[] pieceData = null;
@@ -1242,10 +1242,10 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat22, Properties.Resources.LocalizedString65(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10610, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.GetPieceDataFail, errInfo);
             }
 
             int pieceLength = 0;
@@ -1258,10 +1258,10 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat22, Properties.Resources.LocalizedString66(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10611, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.GetPieceSizeFail, errInfo);
             }
             // The piece length must match the raw data length. When no data field value comes
             // back, the check is skipped and the length alone is used.
@@ -1270,10 +1270,10 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
                 
                 errInfo = Properties.Resources.LocalizedString52();
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10612, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.PieceDataAsWrongSize, errInfo);
             }
 
             long fileSize = 0;
@@ -1286,18 +1286,17 @@ namespace TORREBEX.Communication
                 t2.ReleaseT2UnPacker(unpacker);
 
                 errInfo = string.Format(Properties.Resources.OtswFormat22, Properties.Resources.LocalizedString64(), ex.ToShortString());
-                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, pRt.GetFileName(), pRt.GetOffset());
+                errLog = string.Format(Properties.Resources.OtswFormat21, errInfo, esbmsg.SerialNumber, transfer.GetFileName(), transfer.GetOffset());
                 LogHelper.LogT2.LogError(errLog, logTitle);
 
-                throw new FileServiceException(10615, errInfo);
+                throw new FileServiceException((int)FileServiceErrorNo.GetFileSizeFail, errInfo);
             }
 
             // The file size is taken from the server on every piece. The download loop compares
             // against the latest value.
-            pRt.SetFileSize(fileSize);
-            // As in upload, the retry-count slot carries this piece's length in bytes.
-            pRt.SetRetryCount(pieceLength);
-            pRt.SetData(pieceData);
+            transfer.SetFileSize(fileSize);
+            transfer.SetPieceLength(pieceLength);
+            transfer.SetData(pieceData);
             t2.ReleaseT2UnPacker(unpacker);
         }
 
