@@ -412,10 +412,10 @@ namespace TORREBEX.Communication
             configDirectory = "";
             defaultLimit = 5;
             mcThresholdCount = 1;
-            enabledByDefault = true;
-            debugLogging = false;
-            isTracing = false;
-            isDiagnostic = false;
+            threadPoolEnabled = true;
+            traceEnabled = false;
+            verboseEnabled = false;
+            useUTF8 = false;
         }
 
         #endregion

@@ -23,45 +23,45 @@ namespace TORREBEX.Communication
         public static bool IsUseUTF8
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get { return isDiagnostic; }
+            get { return useUTF8; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set { isDiagnostic = value; }
+            set { useUTF8 = value; }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool GetTraceEnabled()
         {
-            return debugLogging;
+            return traceEnabled;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void SetTraceEnabled(bool value)
         {
-            debugLogging = value;
+            traceEnabled = value;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool GetVerboseEnabled()
         {
-            return isTracing;
+            return verboseEnabled;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void SetVerboseEnabled(bool value)
         {
-            isTracing = value;
+            verboseEnabled = value;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool GetSuppressErrorLog()
         {
-            return autoFlush;
+            return suppressErrorLog;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void SetSuppressErrorLog(bool value)
         {
-            autoFlush = value;
+            suppressErrorLog = value;
         }
 
         #endregion

@@ -107,9 +107,9 @@ namespace TORREBEX.Communication
             }
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_USETHREADPOOL, ref iv))
             {
-                SetTraceEnabled2(iv > 0);
+                SetThreadPoolEnabled(iv > 0);
                 SubscribeCallback.SetThreadPoolEnabled(iv > 0);
-                Configuration.UseThreadPool = GetTraceEnabled2();
+                Configuration.UseThreadPool = GetThreadPoolEnabled();
             }
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_NEEDPUSH, ref iv)) asyncRecvMultiThread = (iv == 1);
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_ASYNCTHREADCNT, ref iv)) AsyncThreadCount = iv;

@@ -57,7 +57,7 @@ private bool asyncRecvMultiThread;
 private int asyncThreadCount;
 private static int defaultLimit;
 private static int mcThresholdCount;
-private static bool enabledByDefault;
+private static bool threadPoolEnabled;
 private static int minThreads;
 private static int maxThreads;
 private bool autoReconnectEnabled;
@@ -82,10 +82,10 @@ private bool keepAliveEnabled;
 private uint asyncMonitorInterval;
 private bool keyGenerated;
 private T2PackerSerializer packerSerializer;
-private static bool debugLogging;
-private static bool isTracing;
-private static bool isDiagnostic;
-private bool autoFlush;
+private static bool traceEnabled;
+private static bool verboseEnabled;
+private static bool useUTF8;
+private bool suppressErrorLog;
 private List<string> hiddenFieldNames;
 private List<string> encryptFieldNames;
 public T2DataHandler()
@@ -132,7 +132,7 @@ this.maxFileSize = 10485760;
 this.keepAliveEnabled = false;
 this.asyncMonitorInterval = 2;
 this.keyGenerated = false;
-this.autoFlush = true;
+this.suppressErrorLog = true;
 // The pools are static and shared by all handlers; each is created lazily by the first
 // constructor. These null checks are not synchronized, so two handlers constructed at the same
 // moment may each create a pool.
@@ -748,14 +748,14 @@ TORREBEX.Communication.T2DataHandler.mcThresholdCount = value;
 }
 }
 
-internal static bool GetTraceEnabled2()
+internal static bool GetThreadPoolEnabled()
 {
-return TORREBEX.Communication.T2DataHandler.enabledByDefault;
+return TORREBEX.Communication.T2DataHandler.threadPoolEnabled;
 }
 
-internal static void SetTraceEnabled2(bool value)
+internal static void SetThreadPoolEnabled(bool value)
 {
-TORREBEX.Communication.T2DataHandler.enabledByDefault = value;
+TORREBEX.Communication.T2DataHandler.threadPoolEnabled = value;
 }
 }
 }
