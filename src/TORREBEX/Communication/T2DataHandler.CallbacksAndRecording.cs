@@ -330,20 +330,20 @@ namespace TORREBEX.Communication
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void RecordMessage(byte[] buffer)
         {
-            // Raw buffers are queued for the dispatcher only while closing is set and no record
-            // clearing is under way. Otherwise they are discarded.
-            if (!closing || isClearingRecords)
+            // Raw buffers are queued for the record worker only while recordMessages is set and
+            // recording is not paused. Otherwise they are discarded.
+            if (!recordMessages || recordPaused)
             {
                 return;
             }
-            dispatcher.Enqueue(buffer);
+            recordWorker.Enqueue(buffer);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ShouldRecord(string functionId)
         {
             // No filters, or a message without a function ID, means nothing is recorded.
-            if (hiddenFieldNames == null || hiddenFieldNames.Count == 0)
+            if (recordFunctionFilters == null || recordFunctionFilters.Count == 0)
             {
                 return false;
             }
@@ -354,7 +354,7 @@ namespace TORREBEX.Communication
 
             // The first matching filter wins. Order does not matter because any match returns
             // true.
-            foreach (String filter in hiddenFieldNames)
+            foreach (String filter in recordFunctionFilters)
             {
                 if (MatchesFilter(functionId, filter))
                 {
@@ -510,40 +510,40 @@ namespace TORREBEX.Communication
         {
             DateTime now = DateTime.Now;
 
-            // errorCount holds the date as month*100+day, for example 7 March gives 307. The file
+            // recordFileDay holds the date as month*100+day, for example 7 March gives 307. The file
             // name is therefore recomputed once per day, or whenever no name has been set yet.
-            if (String.IsNullOrWhiteSpace(lastMessage) || now.Month * 100 + now.Day != errorCount)
+            if (String.IsNullOrWhiteSpace(recordFilePath) || now.Month * 100 + now.Day != recordFileDay)
             {
-                String libsPath = defaultLabel;
-                if (String.IsNullOrWhiteSpace(libsPath))
+                String directory = recordDirectory;
+                if (String.IsNullOrWhiteSpace(directory))
                 {
-                    libsPath = Environment.CurrentDirectory;
+                    directory = Environment.CurrentDirectory;
                 }
-                else if (libsPath.Length < 2 || libsPath[1] != ':')
+                else if (directory.Length < 2 || directory[1] != ':')
                 {
-                    libsPath = Environment.CurrentDirectory + @"\" + libsPath;
-                }
-
-                if (!libsPath.EndsWith(@"\"))
-                {
-                    libsPath += @"\";
+                    directory = Environment.CurrentDirectory + @"\" + directory;
                 }
 
-                if (!Directory.Exists(libsPath))
+                if (!directory.EndsWith(@"\"))
                 {
-                    Directory.CreateDirectory(libsPath);
+                    directory += @"\";
+                }
+
+                if (!Directory.Exists(directory))
+                {
+                    Directory.CreateDirectory(directory);
                 }
 
                 String fileMask = String.Format(Properties.Resources.TestzX0XGG6Fz97GEuPdsz(), now.ToString("yyyyMMdd"));
-                String[] files = Directory.GetFiles(libsPath, fileMask + "_*.gdt");
-                errorCount = now.Month * 100 + now.Day;
+                String[] files = Directory.GetFiles(directory, fileMask + "_*.gdt");
+                recordFileDay = now.Month * 100 + now.Day;
                 // The file index starts at the number of today's files already present, or at 1
                 // when there are none. This reopens the last file of the day, and the size loop
                 // below moves on if it is full.
-                lastMessage = String.Format(Properties.Resources.THfB2wuGTjiC6nbEJ9(), libsPath, DateTime.Now.ToString("yyyyMMdd"), files.Length != 0 ? files.Length : 1);
+                recordFilePath = String.Format(Properties.Resources.THfB2wuGTjiC6nbEJ9(), directory, DateTime.Now.ToString("yyyyMMdd"), files.Length != 0 ? files.Length : 1);
             }
 
-            String final = lastMessage;
+            String final = recordFilePath;
 
             // The index keeps advancing past every existing file larger than maxFileSize. The
             // chosen name is remembered for later writes.
@@ -558,7 +558,7 @@ namespace TORREBEX.Communication
                     // next file is x_4.
                     int seq = int.Parse(final.Substring(pos + 1, final.Length - pos - 5));
                     final = String.Format(Properties.Resources.TeVza1FqLJH3bs_aHp(), final.Substring(0, pos), ++seq);
-                    lastMessage = final;
+                    recordFilePath = final;
                 }
                 else
                 {
@@ -578,7 +578,7 @@ namespace TORREBEX.Communication
             int length = buffer.Length;
             // The file is opened and closed per record in append mode, so earlier records are
             // never overwritten.
-            using (FileStream fs = File.Open(lastMessage, FileMode.Append))
+            using (FileStream fs = File.Open(recordFilePath, FileMode.Append))
             {
                 fs.WriteByte((byte)type);
                 fs.WriteByte((byte)((length >> 24) & 0xff));

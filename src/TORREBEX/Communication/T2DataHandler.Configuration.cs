@@ -145,8 +145,8 @@ namespace TORREBEX.Communication
             {
                 if (entry == StringTable.StringResources.AVynxQFSHo(11882))
                 {
-                    if (hiddenFieldNames != null) hiddenFieldNames.Clear();
-                    hiddenFieldNames = new List<string>(value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
+                    if (recordFunctionFilters != null) recordFunctionFilters.Clear();
+                    recordFunctionFilters = new List<string>(value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
                 }
                 else if (entry == StringTable.StringResources.AVynxQFSHo(11906))
                 {
@@ -393,7 +393,7 @@ namespace TORREBEX.Communication
                         // bytes and then replaces MsgBuffer. The other branch hands the raw
                         // pointer to SetBufferRaw instead. Either way, result must not be used
                         // after RecycleDataBuf.
-                        if (closing)
+                        if (recordMessages)
                         {
                             sendBuffer = new byte[receiveLen];
                             IntPtr intPtr = new IntPtr(result);

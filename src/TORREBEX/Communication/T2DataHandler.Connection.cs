@@ -205,20 +205,20 @@ namespace TORREBEX.Communication
         public bool NeedRecordMsg
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return closing; }
+            get { return recordMessages; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                closing = value;
-                if (closing)
+                recordMessages = value;
+                if (recordMessages)
                 {
                     // The recording worker is created and started only once. Setting the flag back
                     // to false does not stop or remove it.
-                    if (dispatcher == null)
+                    if (recordWorker == null)
                     {
-                        dispatcher = new ByteQueueWorker();
-                        dispatcher.AddChunkHandler(new MessageCallback(SetBufferLoop));
-                        dispatcher.Start();
+                        recordWorker = new ByteQueueWorker();
+                        recordWorker.AddChunkHandler(new MessageCallback(SetBufferLoop));
+                        recordWorker.Start();
                     }
                 }
             }
@@ -247,9 +247,9 @@ namespace TORREBEX.Communication
         public bool PauseRecord
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return isClearingRecords; }
+            get { return recordPaused; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { isClearingRecords = value; }
+            set { recordPaused = value; }
         }
         /// <summary>
         /// 是否需要将交互消息记录到文件中
@@ -257,9 +257,9 @@ namespace TORREBEX.Communication
         public bool NeedRecordMsgToFile
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return fileTransferActive; }
+            get { return recordToFile; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { fileTransferActive = value; }
+            set { recordToFile = value; }
         }
         /// <summary>
         /// 消息记录存放目录，可以是绝对路径也可以是相对路径
@@ -267,9 +267,9 @@ namespace TORREBEX.Communication
         public string MsgRecordDirecotory
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return defaultLabel; }
+            get { return recordDirectory; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { defaultLabel = value; }
+            set { recordDirectory = value; }
         }
         /// <summary>
         /// 每个消息记录文件的大小，单位是KByte

@@ -53,9 +53,9 @@ namespace TORREBEX.Communication
                     throw new T2CommunicationException(0, ret, ret, errTxt) { PacketID = packetId };
                 }
 
-                // While the handler is closing, the reply is first copied into a managed array.
+                // While messages are recorded, the reply is first copied into a managed array.
                 // The new message then holds only managed bytes and never points at native memory.
-                if (this.closing)
+                if (this.recordMessages)
                 {
                     byte[] msgBuffer = new byte[size];
                     IntPtr msgPointer = new IntPtr(buff);
@@ -960,10 +960,10 @@ namespace TORREBEX.Communication
         {
             lock (receivedMessages)
             {
-                // The clearing flag's earlier value is saved and restored, so a nested call under
+                // The pause flag's earlier value is saved and restored, so a nested call under
                 // the same lock does not turn it off early.
-                bool cacheIsModified = isClearingRecords;
-                isClearingRecords = true;
+                bool wasPaused = recordPaused;
+                recordPaused = true;
 
                 // Each cached message is returned to the pool before its record is removed. This
                 // applies to both the snapshot list and the received list.
@@ -981,7 +981,7 @@ namespace TORREBEX.Communication
                     receivedMessages.RemoveAt(0);
                 }
 
-                isClearingRecords = cacheIsModified;
+                recordPaused = wasPaused;
             }
         }
 

@@ -59,9 +59,9 @@ namespace TORREBEX.Communication
             if (TryGetInt(T2Constant.SECT_ACN, T2Constant.F_SUPPORTMULTI, ref iv)) Configuration.SupportMulti = iv;
             // The exclusion list is emptied before it is re-read, so entries from a previous
             // configuration never survive a reload in which the key is missing.
-            if (hiddenFieldNames != null) hiddenFieldNames.Clear();
+            if (recordFunctionFilters != null) recordFunctionFilters.Clear();
             if (GetStr(T2Constant.SECT_ACN, T2Constant.F_CLIENTSUBJECT_EXCLUDEFN, ref sv)) {
-                hiddenFieldNames = new List<string>(sv.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
+                recordFunctionFilters = new List<string>(sv.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
             }
             if (encryptFieldNames != null) { encryptFieldNames.Clear(); }
 

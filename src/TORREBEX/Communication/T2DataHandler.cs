@@ -34,7 +34,7 @@ private List<QueuedMessage> receivedMessages;
 private List<QueuedMessage> lastRecords;
 private List<IT2ESBMessage> esbMessageQueue;
 private bool isSyncingRecords;
-private BackgroundQueue.ByteQueueWorker dispatcher;
+private BackgroundQueue.ByteQueueWorker recordWorker;
 private IDictionary<int, App.Dispatching.MessageDispatcher> subscriptions;
 private MC2Adapter mc2Adapter;
 private Caching.Expiring.ExpiringItemCache ackTracker;
@@ -70,13 +70,13 @@ private T2FileService fileService;
 private T2FileUpdater fileUpdater;
 private SessionManager sessionManager;
 private int compressType;
-private bool closing;
+private bool recordMessages;
 private int queueCapacity;
-private bool isClearingRecords;
-private string lastMessage;
-private int errorCount;
-private bool fileTransferActive;
-private string defaultLabel;
+private bool recordPaused;
+private string recordFilePath;
+private int recordFileDay;
+private bool recordToFile;
+private string recordDirectory;
 private int maxFileSize;
 private bool keepAliveEnabled;
 private uint asyncMonitorInterval;
@@ -86,7 +86,7 @@ private static bool traceEnabled;
 private static bool verboseEnabled;
 private static bool useUTF8;
 private bool suppressErrorLog;
-private List<string> hiddenFieldNames;
+private List<string> recordFunctionFilters;
 private List<string> encryptFieldNames;
 public T2DataHandler()
 {
@@ -103,7 +103,7 @@ this.receivedMessages = null;
 this.lastRecords = null;
 this.esbMessageQueue = null;
 this.isSyncingRecords = false;
-this.dispatcher = null;
+this.recordWorker = null;
 this.subscriptions = null;
 this.callback = null;
 this.connection = null;
@@ -121,12 +121,12 @@ this.recvTimeoutMs = 10000;
 this.initialed = true;
 this.heartbeatInterval = 30000;
 this.compressType = 1;
-this.closing = false;
+this.recordMessages = false;
 this.queueCapacity = 100;
-this.lastMessage = null;
-this.errorCount = 0;
-this.fileTransferActive = false;
-this.defaultLabel = string.Empty;
+this.recordFilePath = null;
+this.recordFileDay = 0;
+this.recordToFile = false;
+this.recordDirectory = string.Empty;
 // 10485760 bytes is 10 MiB, that is 10 × 1024 × 1024.
 this.maxFileSize = 10485760;
 this.keepAliveEnabled = false;
@@ -302,7 +302,7 @@ this.pendingReplies = null;
 
 // Set before ClearRecord so any record-syncing work in progress can see that clearing is under
 // way.
-this.isClearingRecords = true;
+this.recordPaused = true;
 this.ClearRecord();
 if (this.receivedMessages != null)
 {
@@ -322,11 +322,11 @@ this.esbMessageQueue.Clear();
 this.esbMessageQueue = null;
 }
 
-if (this.dispatcher != null)
+if (this.recordWorker != null)
 {
-this.dispatcher.Stop();
-this.dispatcher.Dispose();
-this.dispatcher = null;
+this.recordWorker.Stop();
+this.recordWorker.Dispose();
+this.recordWorker = null;
 }
 
 if (this.fileUpdater != null)
