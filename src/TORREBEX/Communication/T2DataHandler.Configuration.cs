@@ -354,12 +354,12 @@ namespace TORREBEX.Communication
             unsafe {
                 fixed (void *p = sendBuffer) {
                     Int32 requestID = 0;
-                    // With keep-alive enabled, the request is sent with flag 2048u. The reply
+                    // With manual recycling enabled, the request is sent with flag 2048u. The reply
                     // buffer handed back by Receive must then be returned with RecycleDataBuf once
                     // it has been copied or consumed. Both reply branches below do this in their
                     // finally blocks, so the buffer is released even when copying fails.
-                    bool SendAndReciveAsync = this.keepAliveEnabled;
-                    if (!SendAndReciveAsync)
+                    bool recycleUsed = this.manualRecycle;
+                    if (!recycleUsed)
                     {
                         requestID = connection.Send((void*)p, sendBuffer.Length, 0);
                     }
@@ -411,7 +411,7 @@ namespace TORREBEX.Communication
                             }
                             finally
                             {
-                                if (SendAndReciveAsync)
+                                if (recycleUsed)
                                 {
                                     connection.RecycleDataBuf(result);
                                 }
@@ -436,7 +436,7 @@ namespace TORREBEX.Communication
                             }
                             finally
                             {
-                                if (SendAndReciveAsync)
+                                if (recycleUsed)
                                 {
                                     connection.RecycleDataBuf(result);
                                 }

@@ -78,7 +78,7 @@ namespace TORREBEX.Communication
         public uint AutoReconnectInterval
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return connectTimeoutMs; }
+            get { return reconnectInterval; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
@@ -86,7 +86,7 @@ namespace TORREBEX.Communication
                 // Values outside 2000..60000 are ignored and the previous interval is kept.
                 // Accepted values are rounded down to a multiple of 500 ms, so 2750 becomes 2500
                 // and 59999 becomes 59500.
-                connectTimeoutMs = value / 500 * 500;
+                reconnectInterval = value / 500 * 500;
             }
         }
         /// <summary>
@@ -287,9 +287,9 @@ namespace TORREBEX.Communication
         public bool ManualRecycleSyncAnswer
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return keepAliveEnabled; }
+            get { return manualRecycle; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { keepAliveEnabled = value; }
+            set { manualRecycle = value; }
         }
         /// <summary>
         /// 设置SDK与MC2连接上的消息监测周期
@@ -748,7 +748,7 @@ namespace TORREBEX.Communication
             string strMsgLog = Resources.LocalizedString20();
             LogHelper.LogT2.LogInfo(strMsgLog, strModule);
             // The flag is cleared before the connect attempt.
-            isDisconnecting = false;
+            reconnectOnClose = false;
             PauseReconnect();
             lock (connectLock)
             {
@@ -790,7 +790,7 @@ namespace TORREBEX.Communication
             LogHelper.LogT2.LogInfo(strModule, strMsgLog);
             // Nothing is paused or closed if no connection exists yet.
             if (Connection == null) return;
-            isDisconnecting = false;
+            reconnectOnClose = false;
             // Automatic reconnect is paused first so a deliberate close is not immediately undone.
             PauseReconnect();
             Connection.Close();

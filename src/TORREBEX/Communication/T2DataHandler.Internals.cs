@@ -217,7 +217,7 @@ namespace TORREBEX.Communication
             RefreshConnectionInfo();
 
             // The pending requests are answered and the tracker is freed on a separate thread. That
-            // thread also sets isDisconnecting, so the reconnect check just below may run before it
+            // thread also sets reconnectOnClose, so the reconnect check just below may run before it
             // and miss the new value.
             if (ackTracker != null)
             {
@@ -226,16 +226,16 @@ namespace TORREBEX.Communication
                     new PendingFlusher { owner = this, location = location }.FlushPending(null);
                     this.ackTracker.Shutdown();
                     this.ackTracker = null;
-                    this.isDisconnecting = true;
+                    this.reconnectOnClose = true;
                 });
                 thread.Start();
             }
 
-            // Reconnect starts only when a prior registration set isDisconnecting. The flag is
+            // Reconnect starts only when a prior registration set reconnectOnClose. The flag is
             // cleared first, so a repeated close does not trigger a second reconnect.
-            if (isDisconnecting && NeedAutoReconnect)
+            if (reconnectOnClose && NeedAutoReconnect)
             {
-                isDisconnecting = false;
+                reconnectOnClose = false;
                 ResumeReconnect();
             }
 
@@ -260,7 +260,7 @@ namespace TORREBEX.Communication
         {
             // Marks the link as once registered, so a later close event is allowed to start
             // automatic reconnect.
-            isDisconnecting = true;
+            reconnectOnClose = true;
             string logInfo = Properties.Resources.CAQ4lduaVN();
             string location = "T2DataHandler.cs#T2Callback_OnRegisterEvents";
             LogHelper.LogT2.LogInfo(logInfo, location);
@@ -570,10 +570,10 @@ namespace TORREBEX.Communication
             string location = "T2DataHandler.cs#DoAutoReconnect";
             LogHelper.LogT2.LogInfo(logInfo, location);
             
-            // Clears isActive before setting the signal, so the woken loop does not see the pause
+            // Clears reconnectPaused before setting the signal, so the woken loop does not see the pause
             // flag and exit at once.
             reconnectSignal.Reset();
-            isActive = false;
+            reconnectPaused = false;
 
             reconnectSignal.Set();
         }
@@ -590,7 +590,7 @@ namespace TORREBEX.Communication
 
             // The running loop checks this flag before each pass and exits. Resetting the signal
             // keeps the thread blocked on its next wait.
-            isActive = true;
+            reconnectPaused = true;
             reconnectSignal.Reset();
         }
 
@@ -616,7 +616,7 @@ namespace TORREBEX.Communication
                 // 如果未连接成功，则一直连接
                 while ((ConnectStatus & 32) != 32)
                 {
-                    if (isActive)
+                    if (reconnectPaused)
                     {
                         break;
                     }
@@ -640,7 +640,7 @@ namespace TORREBEX.Communication
                             {
                                 logInfo = string.Format("{0} {1}... {2} [{3}]{4}", Properties.Resources.LocalizedString82(), ServerAddress, Properties.Resources.LocalizedString09(), ret, Connection.GetErrorMsg(ret));
                                 LogHelper.LogT2.LogError(logInfo, location);
-                                if (MultiServers && !isActive)
+                                if (MultiServers && !reconnectPaused)
                                     continue;
                                 break;
                             }

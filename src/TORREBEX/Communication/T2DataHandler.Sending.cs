@@ -30,7 +30,7 @@ namespace TORREBEX.Communication
             int packetId = packetID;
             // The flag is read once at entry, so both branches recycle under the same setting even
             // if it changes during the receive.
-            bool recycleUsed = this.keepAliveEnabled;
+            bool recycleUsed = this.manualRecycle;
 
             unsafe
             {
@@ -71,7 +71,7 @@ namespace TORREBEX.Communication
                     }
                     finally
                     {
-                        // The native buffer is handed back to the connection only when keep-alive
+                        // The native buffer is handed back to the connection only when manual recycling
                         // was enabled on entry. This runs in finally, so the buffer goes back even
                         // if the copy throws.
                         if (recycleUsed) this.connection.RecycleDataBuf(buff);

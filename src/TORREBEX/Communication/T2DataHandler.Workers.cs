@@ -135,7 +135,7 @@ namespace TORREBEX.Communication
             }
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_NEEDCONFIGUPDATE, ref iv))
             {
-                keepAliveEnabled = (iv == 1);
+                manualRecycle = (iv == 1);
             }
 
             if (GetStr(T2Constant.SECT_PROXY, "proxy_type", ref sv)) Configuration.ProxyType = sv;

@@ -15,9 +15,9 @@ private readonly object connectLock;
 private DelegateContainer callbackContainer;
 private readonly object sendLock;
 private Hashtable pendingReplies;
-private bool isDisconnecting;
+private bool reconnectOnClose;
 private bool configChangedFlag;
-private bool isActive;
+private bool reconnectPaused;
 private Thread workerThread;
 private AutoResetEvent reconnectSignal;
 private static int instanceCount;
@@ -61,7 +61,7 @@ private static bool threadPoolEnabled;
 private static int minThreads;
 private static int maxThreads;
 private bool autoReconnectEnabled;
-private uint connectTimeoutMs;
+private uint reconnectInterval;
 private uint reconnectTimeout;
 private uint recvTimeoutMs;
 private bool initialed;
@@ -78,7 +78,7 @@ private int recordFileDay;
 private bool recordToFile;
 private string recordDirectory;
 private int maxFileSize;
-private bool keepAliveEnabled;
+private bool manualRecycle;
 private uint asyncMonitorInterval;
 private bool keyGenerated;
 private T2PackerSerializer packerSerializer;
@@ -94,9 +94,9 @@ this.isDisposed = false;
 this.roundRobinCounter = 0;
 this.connectLock = new object();
 this.sendLock = new object();
-this.isDisconnecting = false;
+this.reconnectOnClose = false;
 this.configChangedFlag = false;
-this.isActive = true;
+this.reconnectPaused = true;
 this.workerThread = null;
 this.reconnectSignal = null;
 this.receivedMessages = null;
@@ -115,7 +115,7 @@ this.connectId = 0;
 this.asyncRecvMultiThread = true;
 this.asyncThreadCount = 2;
 this.autoReconnectEnabled = true;
-this.connectTimeoutMs = 3000;
+this.reconnectInterval = 3000;
 this.reconnectTimeout = 5000;
 this.recvTimeoutMs = 10000;
 this.initialed = true;
@@ -129,7 +129,7 @@ this.recordToFile = false;
 this.recordDirectory = string.Empty;
 // 10485760 bytes is 10 MiB, that is 10 × 1024 × 1024.
 this.maxFileSize = 10485760;
-this.keepAliveEnabled = false;
+this.manualRecycle = false;
 this.asyncMonitorInterval = 2;
 this.keyGenerated = false;
 this.suppressErrorLog = true;
@@ -190,7 +190,7 @@ this.FileService = new TORREBEX.Communication.T2FileService(this);
 this.esbMessageQueue = (new List<IT2ESBMessage>(this.queueCapacity));
 this.receivedMessages = (new List<QueuedMessage>(this.queueCapacity));
 this.lastRecords = (new List<QueuedMessage>(this.queueCapacity));
-this.isActive = true;
+this.reconnectPaused = true;
 this.reconnectSignal = (new AutoResetEvent(false));
 // Background thread, so a handler that is never disposed does not keep the process alive; it waits
 // on reconnectSignal between attempts.
@@ -236,7 +236,7 @@ public void Dispose()
 if (this.isDisposed == true)
 return;
 this.isDisposed = true;
-this.isDisconnecting = false;
+this.reconnectOnClose = false;
 // Auto-reconnect is turned off and paused before the connection is closed, so the reconnect thread
 // does not reopen a connection that is being torn down.
 this.NeedAutoReconnect = false;
