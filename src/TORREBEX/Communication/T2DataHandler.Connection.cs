@@ -302,7 +302,7 @@ namespace TORREBEX.Communication
             set
             {
                 // This makes sure the tracker exists before its interval is set.
-                EnsureAutoReconnector();
+                EnsureAckTracker();
                 ackTracker.IntervalSeconds = value;
                 // The value read back is whatever the tracker kept, which can differ from the
                 // value passed in.

@@ -295,12 +295,12 @@ namespace TORREBEX.Communication
                 AsyncSend(esbmsg, callback);
                 // A counter record is filled from the packet number, the function number and the
                 // timeout, then queued. The setter names do not match the values they receive, so
-                // check QueueReconnectRequest before changing the order or types.
-                Statistics.TrafficCounters et = new Statistics.TrafficCounters();
-                et.SetBytesReceived(esbmsg.PacketID);
-                et.SetElapsedMilliseconds(functionNo);
-                et.SetSampleCount(timeout);
-                QueueReconnectRequest(et);
+                // check TrackRequest before changing the order or types.
+                Statistics.TrafficCounters request = new Statistics.TrafficCounters();
+                request.SetBytesReceived(esbmsg.PacketID);
+                request.SetElapsedMilliseconds(functionNo);
+                request.SetSampleCount(timeout);
+                TrackRequest(request);
                 // PacketID is read before the finally returns the message to the pool. Reading it
                 // after release could return a value from another user of the pooled message.
                 return esbmsg.PacketID;
@@ -328,11 +328,11 @@ namespace TORREBEX.Communication
             }
 
             AsyncSend(esbmsg, callback);
-            Statistics.TrafficCounters pk = new Statistics.TrafficCounters();
-            pk.SetBytesReceived(esbmsg.PacketID);
-            pk.SetElapsedMilliseconds(esbmsg.FunctionID);
-            pk.SetSampleCount(timeout);
-            QueueReconnectRequest(pk);
+            Statistics.TrafficCounters request = new Statistics.TrafficCounters();
+            request.SetBytesReceived(esbmsg.PacketID);
+            request.SetElapsedMilliseconds(esbmsg.FunctionID);
+            request.SetSampleCount(timeout);
+            TrackRequest(request);
             return esbmsg.PacketID;
         }
 

@@ -159,18 +159,18 @@ namespace TORREBEX.Communication
         {
             if (!AsyncRecvMultiThread) return;
             // Workers are created only once; a second call does nothing until StopWorkers sets
-            // subscriptions back to null.
-            if (subscriptions != null) return;
+            // receiveWorkers back to null.
+            if (receiveWorkers != null) return;
 
-            subscriptions = new Dictionary<int, MessageDispatcher>(asyncThreadCount);
+            receiveWorkers = new Dictionary<int, MessageDispatcher>(asyncThreadCount);
             for (int i = 0; i < asyncThreadCount; i++)
             {
-                MessageDispatcher w = new MessageDispatcher();
-                w.Id = i;
-                subscriptions[i] = w;
+                MessageDispatcher worker = new MessageDispatcher();
+                worker.Id = i;
+                receiveWorkers[i] = worker;
             }
 
-            foreach (MessageDispatcher worker in subscriptions.Values)
+            foreach (MessageDispatcher worker in receiveWorkers.Values)
             {
                 // The handlers are attached only after every worker is in the map, and only then
                 // are the workers started.
@@ -182,19 +182,19 @@ namespace TORREBEX.Communication
 
         private void StopWorkers()
         {
-            if (subscriptions == null) return;
-            foreach (MessageDispatcher worker in subscriptions.Values)
+            if (receiveWorkers == null) return;
+            foreach (MessageDispatcher worker in receiveWorkers.Values)
             {
                 worker.Stop();
                 worker.Dispose();
             }
-            subscriptions.Clear();
-            subscriptions = null;
+            receiveWorkers.Clear();
+            receiveWorkers = null;
         }
 
         internal void DispatchMessage(IT2ESBMessage msg)
         {
-            MessageDispatcher w = null;
+            MessageDispatcher worker = null;
             int i = 0;
             if (msg.IsExist(11))
             {
@@ -209,20 +209,20 @@ namespace TORREBEX.Communication
                 // Messages without field 11 are spread round-robin; the counter is 64-bit and only
                 // ever grows, so the modulo result stays non-negative until it wraps after about
                 // 9.2e18 messages.
-                long cntF = Interlocked.Increment(ref this.roundRobinCounter);
-                i = (int)(cntF % AsyncThreadCount);
+                long count = Interlocked.Increment(ref this.roundRobinCounter);
+                i = (int)(count % AsyncThreadCount);
             }
-            if (subscriptions.ContainsKey(i))
+            if (receiveWorkers.ContainsKey(i))
             {
-                w = subscriptions[i];
+                worker = receiveWorkers[i];
             }
             else
             {
                 // Worker 0 is the fallback for any index that is not in the map, so routing never
                 // throws on a missing key as long as at least one worker exists.
-                w = subscriptions[0];
+                worker = receiveWorkers[0];
             }
-            w.Enqueue(msg);
+            worker.Enqueue(msg);
         }
 
         private void ReleaseDoneMessage(object s, IT2ESBMessage msg)
@@ -232,21 +232,21 @@ namespace TORREBEX.Communication
             if (msg != null && !msg.IsDisposed) ReleaseT2Esbmsg(msg);
         }
 
-        private void EnsureAutoReconnector()
+        private void EnsureAckTracker()
         {
             if (ackTracker == null)
             {
                 ackTracker = new ExpiringItemCache(asyncMonitorInterval);
-                ackTracker.RemoveExpiredHandler += new UnitsChangedHandler(OnReconnectFailed);
+                ackTracker.RemoveExpiredHandler += new UnitsChangedHandler(OnRequestsExpired);
             }
         }
 
-        private void OnReconnectFailed(object s, EventArgs e)
+        private void OnRequestsExpired(object s, EventArgs e)
         {
             // The timeout handler receives the expired requests as its sender argument. A null or
             // empty list means there is nothing to fail.
-            List<Statistics.TrafficCounters> l = s as List<Statistics.TrafficCounters>;
-            if (l == null || l.Count == 0) return;
+            List<Statistics.TrafficCounters> expired = s as List<Statistics.TrafficCounters>;
+            if (expired == null || expired.Count == 0) return;
 
             int err = -5;
             string errmsg = "CancelSubscribeInfo... ";
@@ -254,29 +254,29 @@ namespace TORREBEX.Communication
             LogHelper.LogT2.LogWarn(errmsg, title);
             // Every pending request is failed with error -5 and the connection's text for that
             // error.
-            DispatchPendingReplies(l, err, connection.GetErrorMsg(err));
+            DispatchPendingReplies(expired, err, connection.GetErrorMsg(err));
             errmsg = "CancelSubscribeInfo Success!";
             LogHelper.LogT2.LogWarn(errmsg, title);
         }
 
-        private void QueueReconnectRequest(Statistics.TrafficCounters request)
+        private void TrackRequest(Statistics.TrafficCounters request)
         {
             // The tracker is created and started before the request is added, so Add is never
             // called on a null tracker.
-            StartAutoReconnect();
+            StartAckTracker();
             ackTracker.Add(request);
         }
 
-        private void StartAutoReconnect()
+        private void StartAckTracker()
         {
-            EnsureAutoReconnector();
+            EnsureAckTracker();
             if (ackTracker != null)
             {
                 ackTracker.Start();
             }
         }
 
-        private void PauseAutoReconnect()
+        private void PauseAckTracker()
         {
             if (ackTracker != null)
             {
