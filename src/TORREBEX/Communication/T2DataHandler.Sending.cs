@@ -483,7 +483,7 @@ namespace TORREBEX.Communication
         {
             
             T2Packer p = null;
-            p = outgoingPackerPool.AcquireWithTimeout(0);
+            p = packerPoolV2.AcquireWithTimeout(0);
             if (null != p)
                 return p;
 
@@ -504,7 +504,7 @@ namespace TORREBEX.Communication
 
             if (1 == packerVer)
             {
-                T2Packer p = packerPool.AcquireWithTimeout(0);
+                T2Packer p = packerPoolV1.AcquireWithTimeout(0);
                 if (null != p)
                     return p;
 
@@ -550,15 +550,15 @@ namespace TORREBEX.Communication
                 int ver = T2PackerVersion.ResolvePackVersion(buffer[0]);
 
                 if (ver == 1)
-                    unpacker = incomingUnPackerPool.AcquireWithTimeout(0);
+                    unpacker = unPackerPoolV1.AcquireWithTimeout(0);
                 else if (ver == 2)
-                    unpacker = unPackerPool.AcquireWithTimeout(0);
+                    unpacker = unPackerPoolV2.AcquireWithTimeout(0);
                 else if (ver == 3)
-                    unpacker = syncUnPackerPool.AcquireWithTimeout(0);
+                    unpacker = unPackerPoolV3.AcquireWithTimeout(0);
             }
             else
             {
-                unpacker = unPackerPool.AcquireWithTimeout(0);
+                unpacker = unPackerPoolV2.AcquireWithTimeout(0);
             }
            
             if (null != unpacker)
@@ -606,9 +606,9 @@ namespace TORREBEX.Communication
                 int packerVersion = T2PackerVersion.ResolvePackVersion(packer.PackerVersion);
 
                 if (1 == packerVersion)
-                    packerPool.Release(packer as T2Packer);
+                    packerPoolV1.Release(packer as T2Packer);
                 else if (2 == packerVersion)
-                    outgoingPackerPool.Release(packer as T2Packer);
+                    packerPoolV2.Release(packer as T2Packer);
                 else if (3 == packerVersion)
                     packerPoolV3.Release(packer as T2Packer);
             }
@@ -625,11 +625,11 @@ namespace TORREBEX.Communication
                 int packerVersion = T2PackerVersion.ResolvePackVersion(unpacker.PackerVersion);
 
                 if (1 == packerVersion)
-                    incomingUnPackerPool.Release(unpacker as T2UnPacker);
+                    unPackerPoolV1.Release(unpacker as T2UnPacker);
                 else if (2 == packerVersion)
-                    unPackerPool.Release(unpacker as T2UnPacker);
+                    unPackerPoolV2.Release(unpacker as T2UnPacker);
                 else if (3 == packerVersion)
-                    syncUnPackerPool.Release(unpacker as T2UnPacker);
+                    unPackerPoolV3.Release(unpacker as T2UnPacker);
             }
         }
         #endregion

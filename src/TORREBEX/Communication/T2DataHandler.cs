@@ -23,12 +23,12 @@ private AutoResetEvent reconnectSignal;
 private static int instanceCount;
 private static Pooling.ObjectPool<T2DataHandler> handlerPool;
 private static Pooling.ObjectPool<T2ESBMessage> esbMessagePool;
-private static Pooling.ObjectPool<T2Packer> packerPool;
-private static Pooling.ObjectPool<T2Packer> outgoingPackerPool;
-private static Pooling.ObjectPool<T2UnPacker> unPackerPool;
-private static Pooling.ObjectPool<T2UnPacker> incomingUnPackerPool;
+private static Pooling.ObjectPool<T2Packer> packerPoolV1;
+private static Pooling.ObjectPool<T2Packer> packerPoolV2;
+private static Pooling.ObjectPool<T2UnPacker> unPackerPoolV2;
+private static Pooling.ObjectPool<T2UnPacker> unPackerPoolV1;
 private static Pooling.ObjectPool<T2Packer> packerPoolV3;
-private static Pooling.ObjectPool<T2UnPacker> syncUnPackerPool;
+private static Pooling.ObjectPool<T2UnPacker> unPackerPoolV3;
 private long sequenceId;
 private List<QueuedMessage> receivedMessages;
 private List<QueuedMessage> lastRecords;
@@ -141,24 +141,24 @@ if (esbMessagePool == null)
 esbMessagePool = new Pooling.ObjectPool<T2ESBMessage>();
 }
 
-if (packerPool == null)
+if (packerPoolV1 == null)
 {
-packerPool = new Pooling.ObjectPool<T2Packer>();
+packerPoolV1 = new Pooling.ObjectPool<T2Packer>();
 }
 
-if (outgoingPackerPool == null)
+if (packerPoolV2 == null)
 {
-outgoingPackerPool = new Pooling.ObjectPool<T2Packer>();
+packerPoolV2 = new Pooling.ObjectPool<T2Packer>();
 }
 
-if (incomingUnPackerPool == null)
+if (unPackerPoolV1 == null)
 {
-incomingUnPackerPool = new Pooling.ObjectPool<T2UnPacker>();
+unPackerPoolV1 = new Pooling.ObjectPool<T2UnPacker>();
 }
 
-if (unPackerPool == null)
+if (unPackerPoolV2 == null)
 {
-unPackerPool = new Pooling.ObjectPool<T2UnPacker>();
+unPackerPoolV2 = new Pooling.ObjectPool<T2UnPacker>();
 }
 
 if (handlerPool == null)
@@ -172,9 +172,9 @@ if (packerPoolV3 == null)
 packerPoolV3 = new Pooling.ObjectPool<T2Packer>();
 }
 
-if (syncUnPackerPool == null)
+if (unPackerPoolV3 == null)
 {
-syncUnPackerPool = new Pooling.ObjectPool<T2UnPacker>();
+unPackerPoolV3 = new Pooling.ObjectPool<T2UnPacker>();
 }
 
 // The mirror configuration is rebuilt before the file configuration and defaults are loaded, so
