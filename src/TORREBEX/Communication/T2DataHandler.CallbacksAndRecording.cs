@@ -409,8 +409,8 @@ namespace TORREBEX.Communication
         static T2DataHandler()
         {
             instanceCount = 0;
-            configDirectory = "";
-            defaultLimit = 5;
+            t2SdkLogDir = "";
+            mcAsyncProcessorCount = 5;
             mcThresholdCount = 1;
             threadPoolEnabled = true;
             traceEnabled = false;

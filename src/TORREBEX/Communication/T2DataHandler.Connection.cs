@@ -537,7 +537,7 @@ namespace TORREBEX.Communication
                 LogHelper.LogT2.LogWarn(strMsgLog, strModule);
             }
             ConfigFile = configFile;
-            EnsureDefaultValue(configDirectory, false);
+            EnsureDefaultValue(t2SdkLogDir, false);
             LoadConfiguration();
             bool bChanged = SyncLanguage();
             // The configuration is saved when loading failed or the language changed, so the

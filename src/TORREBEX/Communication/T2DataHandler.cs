@@ -47,7 +47,7 @@ private OnCloseEventHandler closeHandler;
 private OnReceivedEventHandler receivedHandler;
 private OnAutoReconnectErrorEventHandler autoReconnectErrorHandler;
 private OnConnectErrorEventHandler connectErrorHandler;
-private static string configDirectory;
+private static string t2SdkLogDir;
 private T2Configuration configuration;
 private bool initialized;
 private string configFilePath;
@@ -55,7 +55,7 @@ private string serverId;
 private int connectId;
 private bool asyncRecvMultiThread;
 private int asyncThreadCount;
-private static int defaultLimit;
+private static int mcAsyncProcessorCount;
 private static int mcThresholdCount;
 private static bool threadPoolEnabled;
 private static int minThreads;
@@ -182,7 +182,7 @@ unPackerPoolV3 = new Pooling.ObjectPool<T2UnPacker>();
 this.RecreateMirrorConfig();
 this.fileConfig = new CT2Configinterface();
 this.configuration = new T2Configuration();
-this.EnsureDefaultValue(TORREBEX.Communication.T2DataHandler.configDirectory, false);
+this.EnsureDefaultValue(TORREBEX.Communication.T2DataHandler.t2SdkLogDir, false);
 this.callbackContainer = new DelegateContainer();
 this.pendingReplies = (new Hashtable(100));
 this.packerSerializer = new T2PackerSerializer();
@@ -492,12 +492,12 @@ public static string T2SdkLogDir
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.configDirectory;
+return TORREBEX.Communication.T2DataHandler.t2SdkLogDir;
 }
 
 set
 {
-TORREBEX.Communication.T2DataHandler.configDirectory = value;
+TORREBEX.Communication.T2DataHandler.t2SdkLogDir = value;
 }
 }
 
@@ -720,7 +720,7 @@ public static int MCAsyncProcessorCount
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.defaultLimit;
+return TORREBEX.Communication.T2DataHandler.mcAsyncProcessorCount;
 }
 
 set
@@ -728,7 +728,7 @@ set
 // The stored value is read back from SubscribeCallback rather than copied from the input, so it
 // reflects any adjustment made there.
 SubscribeCallback.SetWorkerCount(value);
-TORREBEX.Communication.T2DataHandler.defaultLimit = SubscribeCallback.GetWorkerCount();
+TORREBEX.Communication.T2DataHandler.mcAsyncProcessorCount = SubscribeCallback.GetWorkerCount();
 }
 
 }
