@@ -614,7 +614,7 @@ namespace TORREBEX.Communication
                 int attempt = 0;
 
                 // 如果未连接成功，则一直连接
-                while ((ConnectStatus & 32) != 32)
+                while ((ConnectStatus & (int)T2ConnectionStatus.Registered) != (int)T2ConnectionStatus.Registered)
                 {
                     if (reconnectPaused)
                     {
@@ -777,11 +777,11 @@ namespace TORREBEX.Communication
             switch (cultureName)
             {
                 case "zh-CN"://中文
-                    return 2052;
+                    return LanguageCode.zh_CN;
                 case "en-US"://英文
-                    return 1033;
+                    return LanguageCode.en;
                 default:
-                    return 2052;
+                    return LanguageCode.zh_CN;
             }
         }
 
@@ -797,7 +797,7 @@ namespace TORREBEX.Communication
 
             // A missing language item counts as 2052, so a Chinese UI finds no difference and
             // writes nothing.
-            int T2ConfigLang = activeConfig.GetInt(CONFIG_SECTION_CONNECTION, CONFIG_ITEM_LANG, 2052);
+            int T2ConfigLang = activeConfig.GetInt(CONFIG_SECTION_CONNECTION, CONFIG_ITEM_LANG, LanguageCode.zh_CN);
             // On a change the language goes to Configuration, the live config and the file config
             // together. The return value tells the caller that something changed.
             if (intLang != T2ConfigLang)
