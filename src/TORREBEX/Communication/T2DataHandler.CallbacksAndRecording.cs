@@ -410,7 +410,7 @@ namespace TORREBEX.Communication
         {
             instanceCount = 0;
             t2SdkLogDir = "";
-            mcAsyncProcessorCount = 5;
+            mcAsyncProcessorCount = Constants.DEFAULT_MCASYTHREADCOUNT;
             mcThresholdCount = 1;
             threadPoolEnabled = true;
             traceEnabled = false;

@@ -33,8 +33,8 @@ namespace TORREBEX.Communication
             {
                 // The value is clamped to 1..1000 before the same number is applied to both worker
                 // and I/O threads.
-                if (value < 1) minThreads = 1;
-                else if (value > 1000) minThreads = 1000;
+                if (value < Constants.MIN_THREADPOOLSIZE) minThreads = Constants.MIN_THREADPOOLSIZE;
+                else if (value > Constants.MAX_THREADPOOLSIZE) minThreads = Constants.MAX_THREADPOOLSIZE;
                 else minThreads = value;
                 ThreadPool.SetMinThreads(minThreads, minThreads);
             }
@@ -56,8 +56,8 @@ namespace TORREBEX.Communication
             {
                 // The value is clamped to 1..1000 before the same number is applied to both worker
                 // and I/O threads.
-                if (value < 1) maxThreads = 1;
-                else if (value > 1000) maxThreads = 1000;
+                if (value < Constants.MIN_THREADPOOLSIZE) maxThreads = Constants.MIN_THREADPOOLSIZE;
+                else if (value > Constants.MAX_THREADPOOLSIZE) maxThreads = Constants.MAX_THREADPOOLSIZE;
                 else maxThreads = value;
                 ThreadPool.SetMaxThreads(maxThreads, maxThreads);
             }
@@ -82,7 +82,7 @@ namespace TORREBEX.Communication
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                if (value < 2000 || value > 60000) return;
+                if (value < Constants.MIN_AUTO_RECONNECT_INTERVAL || value > Constants.MAX_AUTO_RECONNECT_INTERVAL) return;
                 // Values outside 2000..60000 are ignored and the previous interval is kept.
                 // Accepted values are rounded down to a multiple of 500 ms, so 2750 becomes 2500
                 // and 59999 becomes 59500.
@@ -99,7 +99,7 @@ namespace TORREBEX.Communication
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                if (value < 1000 || value > 60000) return;
+                if (value < Constants.MIN_AUTO_RECONNECT_TIMEOUT || value > Constants.MAX_AUTO_RECONNECT_TIMEOUT) return;
                 // Values outside 1000..60000 are ignored and the previous timeout is kept.
                 // Accepted values are rounded down to a multiple of 500 ms, so 1999 becomes 1500.
                 reconnectTimeout = value / 500 * 500;
@@ -117,7 +117,7 @@ namespace TORREBEX.Communication
             set
             {
                 // Values outside 1000..120000 ms are ignored and the previous value is kept.
-                if (value < 1000 || value > 120000) return;
+                if (value < Constants.MIN_SYNSEND_TIMEOUT || value > Constants.MAX_SYNSEND_TIMEOUT) return;
                 recvTimeoutMs = value;
             }
         }

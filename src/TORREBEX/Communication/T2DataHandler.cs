@@ -113,11 +113,11 @@ this.configFilePath = null;
 this.serverId = string.Empty;
 this.connectId = 0;
 this.asyncRecvMultiThread = true;
-this.asyncThreadCount = 2;
+this.asyncThreadCount = Constants.DEFAULT_ASYTHREADCOUNT;
 this.autoReconnectEnabled = true;
-this.reconnectInterval = 3000;
-this.reconnectTimeout = 5000;
-this.recvTimeoutMs = 10000;
+this.reconnectInterval = Constants.DEFAULT_AUTO_RECONNECT_INTERVAL;
+this.reconnectTimeout = Constants.DEFAULT_AUTO_RECONNECT_TIMEOUT;
+this.recvTimeoutMs = Constants.DEFAULT_SYNSEND_TIMEOUT;
 this.initialed = true;
 this.heartbeatInterval = 30000;
 this.compressType = 1;
@@ -707,10 +707,10 @@ return this.asyncThreadCount;
 internal set
 {
 // Clamped to the range 1 to 500; for example, 0 becomes 1 and 800 becomes 500.
-if (value < 1)
-this.asyncThreadCount = 1;
-else if (value > 500)
-this.asyncThreadCount = 500;
+if (value < Constants.MIN_ASYTHREADCOUNT)
+this.asyncThreadCount = Constants.MIN_ASYTHREADCOUNT;
+else if (value > Constants.MAX_ASYTHREADCOUNT)
+this.asyncThreadCount = Constants.MAX_ASYTHREADCOUNT;
 else
 this.asyncThreadCount = value;
 }
