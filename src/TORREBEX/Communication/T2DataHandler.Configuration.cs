@@ -407,7 +407,7 @@ namespace TORREBEX.Communication
                                 LogHelper.LogT2.LogError(errormsg, source);
                                 // 10001 is the code used for failures in handling the reply
                                 // locally, as opposed to codes returned by the connection.
-                                throw new T2CommunicationException(esbmsg.FunctionID, 10001, errormsg);
+                                throw new T2CommunicationException(esbmsg.FunctionID, (int)T2DataHandlerErrorNo.ReceivedDataCopyError, errormsg);
                             }
                             finally
                             {
@@ -432,7 +432,7 @@ namespace TORREBEX.Communication
                             catch (T2EsbMessageException t2e)
                             {
                                 LogHelper.LogT2.LogError(t2e.ToShortString(), source);
-                                throw new T2CommunicationException(esbmsg.FunctionID, 10001, t2e.ToShortString());
+                                throw new T2CommunicationException(esbmsg.FunctionID, (int)T2DataHandlerErrorNo.ReceivedDataCopyError, t2e.ToShortString());
                             }
                             finally
                             {

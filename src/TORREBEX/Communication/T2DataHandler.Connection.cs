@@ -334,11 +334,11 @@ namespace TORREBEX.Communication
             // File update needs a live connection, and this case fails with code 11000.
             if (!Connected)
             {
-                throw new T2FileUpdateException(11000, Resources.LocalizedString85());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.T2UnConnected, Resources.LocalizedString85());
             }
             if (string.IsNullOrWhiteSpace(updateDir))
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
             }
             try
             {
@@ -348,7 +348,7 @@ namespace TORREBEX.Communication
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             try
             {
@@ -356,7 +356,7 @@ namespace TORREBEX.Communication
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             CT2SubRouteInfo pInfo = null;
             // When no route info is given, null is passed and the SDK uses its default routing.
@@ -376,7 +376,7 @@ namespace TORREBEX.Communication
             // the message for code 11001.
             if (ptr == null)
             {
-                throw new T2FileUpdateException(11001, connection.GetFileUpdateLastError());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.CreateFileUpdateError, connection.GetFileUpdateLastError());
             }
             fileUpdater = new T2FileUpdater(this, ptr, cb);
             // The callback is linked after the updater exists because the updater is built from
@@ -401,7 +401,7 @@ namespace TORREBEX.Communication
             }
             if (!Connected)
             {
-                throw new T2FileUpdateException(11000, Resources.LocalizedString85());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.T2UnConnected, Resources.LocalizedString85());
             }
             // The topic falls back to "secu.file_update" when it is missing from the [secu]
             // section.
@@ -414,7 +414,7 @@ namespace TORREBEX.Communication
             string path3 = activeConfig.GetString("secu", "filter_dir");
             if (string.IsNullOrEmpty(path2))
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
             }
             try
             {
@@ -422,7 +422,7 @@ namespace TORREBEX.Communication
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             try
             {
@@ -430,7 +430,7 @@ namespace TORREBEX.Communication
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             FileUpdateCallback cb = new FileUpdateCallback();
             hundsun.fileupdate.CT2FileUpdateInterface ptr = null;
@@ -450,7 +450,7 @@ namespace TORREBEX.Communication
             
             if (ptr == null)
             {
-                throw new T2FileUpdateException(11001, connection.GetFileUpdateLastError());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.CreateFileUpdateError, connection.GetFileUpdateLastError());
             }
             fileUpdater = new T2FileUpdater(this, ptr, cb);
             cb.SetUpdater(fileUpdater);

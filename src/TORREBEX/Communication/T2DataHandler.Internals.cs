@@ -110,7 +110,7 @@ namespace TORREBEX.Communication
             string logInfo = string.Format("{0} {1}", Properties.Resources.LocalizedString44(), Properties.Resources.LocalizedString09());
             LogHelper.LogT2.LogError(logInfo, location);
 
-            throw new T2CommunicationException(10007, logInfo);
+            throw new T2CommunicationException((int)T2DataHandlerErrorNo.CloneMgrConfig, logInfo);
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace TORREBEX.Communication
                     {
                         errTxt = string.Format(StringTable.StringResources.AVynxQFSHo(13202), Properties.Resources.LocalizedString10(), 0, oe.ToString());
                         LogHelper.LogT2.LogError(errTxt, errSourceName);
-                        throw new T2CommunicationException(10001, errTxt);
+                        throw new T2CommunicationException((int)T2DataHandlerErrorNo.ReceivedDataCopyError, errTxt);
                     }
                     finally
                     {
@@ -101,7 +101,7 @@ namespace TORREBEX.Communication
                         LogHelper.LogT2.LogError(oe.ToShortString(), errSourceName);
                         // The parse failure is rethrown as a communication error carrying the
                         // function number that the message holds at that point.
-                        throw new T2CommunicationException(recvMsg.FunctionID, 10001, oe.ToShortString());
+                        throw new T2CommunicationException(recvMsg.FunctionID, (int)T2DataHandlerErrorNo.ReceivedDataCopyError, oe.ToShortString());
                     }
                     finally
                     {
@@ -353,7 +353,7 @@ namespace TORREBEX.Communication
             // has to be released on this path.
             if (req == null || callback == null)
             {
-                throw new T2CommunicationException(10004, StringTable.StringResources.AVynxQFSHo(13554));
+                throw new T2CommunicationException((int)T2DataHandlerErrorNo.IllegalInparameter, StringTable.StringResources.AVynxQFSHo(13554));
             }
 
             IT2ESBMessage esbmsg = GetT2Esbmsg(functionNo, systemNo, subSystemNo, branchNo, companyNo);
@@ -379,7 +379,7 @@ namespace TORREBEX.Communication
         {
             if (req == null || callback == null)
             {
-                throw new T2CommunicationException(10004, Properties.Resources.LocalizedString73());
+                throw new T2CommunicationException((int)T2DataHandlerErrorNo.IllegalInparameter, Properties.Resources.LocalizedString73());
             }
 
             esbmsg.SetCompressID(CompressType);
@@ -731,7 +731,7 @@ namespace TORREBEX.Communication
             // Otherwise nothing is sent and error 10004 is raised.
             if (esbmsg == null || esbmsg.FunctionID < 0 || callback == null || ((fieldNames == null && fieldValues != null) || (fieldNames != null && fieldValues == null) || (fieldNames != null && fieldValues != null && fieldNames.Count != fieldValues.Count)))
             {
-                errNo = 10004;
+                errNo = (int)T2DataHandlerErrorNo.IllegalInparameter;
                 errText = Properties.Resources.LocalizedString73();
                 logText = errText;
                 LogHelper.LogT2.LogWarn(logText, errSourceName);
@@ -753,7 +753,7 @@ namespace TORREBEX.Communication
                 catch (T2PackerException ex)
                 {
                     ReleaseT2Packer(p);
-                    errNo = 10005;
+                    errNo = (int)T2DataHandlerErrorNo.BuildPackerError;
                     errText = string.Format(StringTable.StringResources.AVynxQFSHo(13794), Properties.Resources.LocalizedString43(), ex.ToShortString());
                     logText = errText;
                     LogHelper.LogT2.LogError(logText, errSourceName);
@@ -864,7 +864,7 @@ namespace TORREBEX.Communication
             string logText = string.Empty;
             if (esbmsg == null || esbmsg.FunctionID < 0 || callback == null || ((fieldNames == null && fieldValues != null) || (fieldNames != null && fieldValues == null) || (fieldNames != null && fieldValues != null && fieldNames.Count != fieldValues.Count)))
             {
-                errNo = 10004;
+                errNo = (int)T2DataHandlerErrorNo.IllegalInparameter;
                 errText = Properties.Resources.LocalizedString73();
                 logText = errText;
                 LogHelper.LogT2.LogWarn(logText, errSourceName);
@@ -884,7 +884,7 @@ namespace TORREBEX.Communication
                 catch (T2PackerException ex)
                 {
                     ReleaseT2Packer(p);
-                    errNo = 10005;
+                    errNo = (int)T2DataHandlerErrorNo.BuildPackerError;
                     errText = string.Format(StringTable.StringResources.AVynxQFSHo(13794), Properties.Resources.LocalizedString43(), ex.ToShortString());
                     logText = errText;
                     LogHelper.LogT2.LogError(logText, errSourceName);

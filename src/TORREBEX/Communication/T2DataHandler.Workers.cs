@@ -300,7 +300,7 @@ namespace TORREBEX.Communication
             // counts. Failing any of these throws error 10004 before anything is sent.
             if (!(msg != null && msg.FunctionID > 0 && ((fieldNames != null || values == null) && (fieldNames == null || values != null) && (fieldNames == null || values == null || fieldNames.Count == values.Count)) && timeout > 0))
             {
-                errn = 10004;
+                errn = (int)T2DataHandlerErrorNo.IllegalInparameter;
                 errmsg = Resources.LocalizedString73();
                 errLog = errmsg;
                 LogHelper.LogT2.LogError(errLog, MethodName);
@@ -320,7 +320,7 @@ namespace TORREBEX.Communication
                     // The packer is released on both the failure path and the success path, so
                     // every packer taken from GetT2Packer is returned exactly once.
                     ReleaseT2Packer(packer);
-                    errn = 10005;
+                    errn = (int)T2DataHandlerErrorNo.BuildPackerError;
                     errmsg = string.Format("{0}:{1}", Resources.LocalizedString43(), e.ToShortString());
                     errLog = errmsg;
                     LogHelper.LogT2.LogError(errLog, MethodName);
@@ -364,7 +364,7 @@ namespace TORREBEX.Communication
                 // TryParseErrorPacket uses the same 20-byte floor.
                 if (msg.MsgBody == null || msg.MsgBody.Length < 20)
                 {
-                    errn = 10006;
+                    errn = (int)T2DataHandlerErrorNo.EmptyOrIllegalMsgBody;
                     errmsg = string.Format("{0}", Resources.LocalizedString47());
                     errLog = errmsg;
                     LogHelper.LogT2.LogError(errLog, MethodName);
