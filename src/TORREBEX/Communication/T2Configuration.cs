@@ -124,12 +124,12 @@ namespace TORREBEX.Communication
             set
             {
                 mLoginName = value;
-                mLoginName_SaveToFile = true;
+                mLoginNameChanged = true;
             }
         }
         string mLoginName;
 
-        bool mLoginName_SaveToFile;
+        bool mLoginNameChanged;
 
         /// <summary>
         /// This reports the flag that the setter raises. It stays true until
@@ -137,7 +137,7 @@ namespace TORREBEX.Communication
         /// </summary>
         internal bool GetLoginNameChanged()
         {
-            return mLoginName_SaveToFile;
+            return mLoginNameChanged;
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace TORREBEX.Communication
         /// </summary>
         internal void SetLoginNameChanged(bool value)
         {
-            mLoginName_SaveToFile = value;
+            mLoginNameChanged = value;
         }
 
         /// <summary>
@@ -288,21 +288,21 @@ namespace TORREBEX.Communication
             set
             {
                 mServers = value;
-                mServers_SaveToFile = true;
+                mServersChanged = true;
             }
         }
         string mServers;
 
-        bool mServers_SaveToFile;
+        bool mServersChanged;
 
         internal bool GetServersChanged()
         {
-            return mServers_SaveToFile;
+            return mServersChanged;
         }
 
         internal void SetServersChanged(bool value)
         {
-            mServers_SaveToFile = value;
+            mServersChanged = value;
         }
 
         public bool ServersSaveToFile
@@ -326,21 +326,21 @@ namespace TORREBEX.Communication
             set
             {
                 mInitRecvBufSize = value;
-                mInitRecvBufSize_SaveToFile = true;
+                mInitRecvBufSizeChanged = true;
             }
         }
         int mInitRecvBufSize;
 
-        bool mInitRecvBufSize_SaveToFile;
+        bool mInitRecvBufSizeChanged;
 
         internal bool GetInitRecvBufSizeChanged()
         {
-            return mInitRecvBufSize_SaveToFile;
+            return mInitRecvBufSizeChanged;
         }
 
         internal void SetInitRecvBufSizeChanged(bool value)
         {
-            mInitRecvBufSize_SaveToFile = value;
+            mInitRecvBufSizeChanged = value;
         }
 
         public bool InitRecvBufSizeSaveToFile
@@ -364,21 +364,21 @@ namespace TORREBEX.Communication
             set
             {
                 mInitSendBufSize = value;
-                mInitSendBufSize_SaveToFile = true;
+                mInitSendBufSizeChanged = true;
             }
         }
         int mInitSendBufSize;
 
-        bool mInitSendBufSize_SaveToFile;
+        bool mInitSendBufSizeChanged;
 
         internal bool GetInitSendBufSizeChanged()
         {
-            return mInitSendBufSize_SaveToFile;
+            return mInitSendBufSizeChanged;
         }
 
         internal void SetInitSendBufSizeChanged(bool value)
         {
-            mInitSendBufSize_SaveToFile = value;
+            mInitSendBufSizeChanged = value;
         }
 
         public bool InitSendBufSizeSaveToFile
@@ -402,21 +402,21 @@ namespace TORREBEX.Communication
             set
             {
                 mSendQueueSize = value;
-                mSendQueueSize_SaveToFile = true;
+                mSendQueueSizeChanged = true;
             }
         }
         int mSendQueueSize;
 
-        bool mSendQueueSize_SaveToFile;
+        bool mSendQueueSizeChanged;
 
         internal bool GetSendQueueSizeChanged()
         {
-            return mSendQueueSize_SaveToFile;
+            return mSendQueueSizeChanged;
         }
 
         internal void SetSendQueueSizeChanged(bool value)
         {
-            mSendQueueSize_SaveToFile = value;
+            mSendQueueSizeChanged = value;
         }
 
         public bool SendQueueSizeSaveToFile
@@ -440,21 +440,21 @@ namespace TORREBEX.Communication
             set
             {
                 mLang = value;
-                mLang_SaveToFile = true;
+                mLangChanged = true;
             }
         }
         int mLang;
 
-        bool mLang_SaveToFile;
+        bool mLangChanged;
 
         internal bool GetLangChanged()
         {
-            return mLang_SaveToFile;
+            return mLangChanged;
         }
 
         internal void SetLangChanged(bool value)
         {
-            mLang_SaveToFile = value;
+            mLangChanged = value;
         }
 
         public bool LangSaveToFile
@@ -478,21 +478,21 @@ namespace TORREBEX.Communication
             set
             {
                 mSupportMulti = value;
-                mSupportMulti_SaveToFile = true;
+                mSupportMultiChanged = true;
             }
         }
         int mSupportMulti;
 
-        bool mSupportMulti_SaveToFile;
+        bool mSupportMultiChanged;
 
         internal bool GetSupportMultiChanged()
         {
-            return mSupportMulti_SaveToFile;
+            return mSupportMultiChanged;
         }
 
         internal void SetSupportMultiChanged(bool value)
         {
-            mSupportMulti_SaveToFile = value;
+            mSupportMultiChanged = value;
         }
 
         public bool SupportMultiSaveToFile
@@ -520,21 +520,21 @@ namespace TORREBEX.Communication
                 // The value is normalised before the flag is raised, so the value marked as
                 // changed is already the clamped one.
                 mMultiServers = value > 0 ? 1 : 0;
-                mMultiServers_SaveToFile = true;
+                mMultiServersChanged = true;
             }
         }
         int mMultiServers;
 
-        bool mMultiServers_SaveToFile;
+        bool mMultiServersChanged;
 
         internal bool GetMultiServersChanged()
         {
-            return mMultiServers_SaveToFile;
+            return mMultiServersChanged;
         }
 
         internal void SetMultiServersChanged(bool value)
         {
-            mMultiServers_SaveToFile = value;
+            mMultiServersChanged = value;
         }
 
         public bool MultiServersSaveToFile
@@ -558,21 +558,21 @@ namespace TORREBEX.Communication
             set
             {
                 mAutoReconnect = value;
-                mAutoReconnect_SaveToFile = true;
+                mAutoReconnectChanged = true;
             }
         }
         int mAutoReconnect;
 
-        bool mAutoReconnect_SaveToFile;
+        bool mAutoReconnectChanged;
 
         internal bool GetAutoReconnectChanged()
         {
-            return mAutoReconnect_SaveToFile;
+            return mAutoReconnectChanged;
         }
 
         internal void SetAutoReconnectChanged(bool value)
         {
-            mAutoReconnect_SaveToFile = value;
+            mAutoReconnectChanged = value;
         }
 
         public bool AutoReconnectSaveToFile
@@ -599,21 +599,21 @@ namespace TORREBEX.Communication
             set
             {
                 mAutoReconnectInterval = value;
-                mAutoReconnectInterval_SaveToFile = true;
+                mAutoReconnectIntervalChanged = true;
             }
         }
         uint mAutoReconnectInterval;
 
-        bool mAutoReconnectInterval_SaveToFile;
+        bool mAutoReconnectIntervalChanged;
 
         internal bool GetAutoReconnectIntervalChanged()
         {
-            return mAutoReconnectInterval_SaveToFile;
+            return mAutoReconnectIntervalChanged;
         }
 
         internal void SetAutoReconnectIntervalChanged(bool value)
         {
-            mAutoReconnectInterval_SaveToFile = value;
+            mAutoReconnectIntervalChanged = value;
         }
 
         public bool AutoReconnectIntervalSaveToFile
@@ -641,21 +641,21 @@ namespace TORREBEX.Communication
             set
             {
                 mAutoReconnectTimeout = value;
-                mAutoReconnectTimeout_SaveToFile = true;
+                mAutoReconnectTimeoutChanged = true;
             }
         }
         uint mAutoReconnectTimeout;
 
-        bool mAutoReconnectTimeout_SaveToFile;
+        bool mAutoReconnectTimeoutChanged;
 
         internal bool GetAutoReconnectTimeoutChanged()
         {
-            return mAutoReconnectTimeout_SaveToFile;
+            return mAutoReconnectTimeoutChanged;
         }
 
         internal void SetAutoReconnectTimeoutChanged(bool value)
         {
-            mAutoReconnectTimeout_SaveToFile = value;
+            mAutoReconnectTimeoutChanged = value;
         }
 
         public bool AutoReconnectTimeoutSaveToFile
@@ -682,21 +682,21 @@ namespace TORREBEX.Communication
             set
             {
                 mSendTimeout = value;
-                mSendTimeout_SaveToFile = true;
+                mSendTimeoutChanged = true;
             }
         }
         uint mSendTimeout;
 
-        bool mSendTimeout_SaveToFile;
+        bool mSendTimeoutChanged;
 
         internal bool GetSendTimeoutChanged()
         {
-            return mSendTimeout_SaveToFile;
+            return mSendTimeoutChanged;
         }
 
         internal void SetSendTimeoutChanged(bool value)
         {
-            mSendTimeout_SaveToFile = value;
+            mSendTimeoutChanged = value;
         }
 
         public bool SendTimeoutSaveToFile
@@ -724,21 +724,21 @@ namespace TORREBEX.Communication
             set
             {
                 mUseThreadPool = value;
-                mUseThreadPool_SaveToFile = true;
+                mUseThreadPoolChanged = true;
             }
         }
         bool mUseThreadPool;
 
-        bool mUseThreadPool_SaveToFile;
+        bool mUseThreadPoolChanged;
 
         internal bool GetUseThreadPoolChanged()
         {
-            return mUseThreadPool_SaveToFile;
+            return mUseThreadPoolChanged;
         }
 
         internal void SetUseThreadPoolChanged(bool value)
         {
-            mUseThreadPool_SaveToFile = value;
+            mUseThreadPoolChanged = value;
         }
 
         public bool UseThreadPoolSaveToFile
@@ -762,21 +762,21 @@ namespace TORREBEX.Communication
             set
             {
                 mUpdateServer = value;
-                mUpdateServer_SaveToFile = true;
+                mUpdateServerChanged = true;
             }
         }
         string mUpdateServer;
 
-        bool mUpdateServer_SaveToFile;
+        bool mUpdateServerChanged;
 
         internal bool GetUpdateServerChanged()
         {
-            return mUpdateServer_SaveToFile;
+            return mUpdateServerChanged;
         }
 
         internal void SetUpdateServerChanged(bool value)
         {
-            mUpdateServer_SaveToFile = value;
+            mUpdateServerChanged = value;
         }
 
         public bool UpdateServerSaveToFile
@@ -800,21 +800,21 @@ namespace TORREBEX.Communication
             set
             {
                 mUpdateSafeLevel = value;
-                mUpdateSafeLevel_SaveToFile = true;
+                mUpdateSafeLevelChanged = true;
             }
         }
         string mUpdateSafeLevel;
 
-        bool mUpdateSafeLevel_SaveToFile;
+        bool mUpdateSafeLevelChanged;
 
         internal bool GetUpdateSafeLevelChanged()
         {
-            return mUpdateSafeLevel_SaveToFile;
+            return mUpdateSafeLevelChanged;
         }
 
         internal void SetUpdateSafeLevelChanged(bool value)
         {
-            mUpdateSafeLevel_SaveToFile = value;
+            mUpdateSafeLevelChanged = value;
         }
 
         public bool UpdateSafeLevelSaveToFile
@@ -838,21 +838,21 @@ namespace TORREBEX.Communication
             set
             {
                 mProxyType = value;
-                mProxyType_SaveToFile = true;
+                mProxyTypeChanged = true;
             }
         }
         string mProxyType;
 
-        bool mProxyType_SaveToFile;
+        bool mProxyTypeChanged;
 
         internal bool GetProxyTypeChanged()
         {
-            return mProxyType_SaveToFile;
+            return mProxyTypeChanged;
         }
 
         internal void SetProxyTypeChanged(bool value)
         {
-            mProxyType_SaveToFile = value;
+            mProxyTypeChanged = value;
         }
 
         public bool ProxyTypeSaveToFile
@@ -876,21 +876,21 @@ namespace TORREBEX.Communication
             set
             {
                 mProxyServer = value;
-                mProxyServer_SaveToFile = true;
+                mProxyServerChanged = true;
             }
         }
         string mProxyServer;
 
-        bool mProxyServer_SaveToFile;
+        bool mProxyServerChanged;
 
         internal bool GetProxyServerChanged()
         {
-            return mProxyServer_SaveToFile;
+            return mProxyServerChanged;
         }
 
         internal void SetProxyServerChanged(bool value)
         {
-            mProxyServer_SaveToFile = value;
+            mProxyServerChanged = value;
         }
 
         public bool ProxyServerSaveToFile
@@ -917,21 +917,21 @@ namespace TORREBEX.Communication
             set
             {
                 mProxyPort = value;
-                mProxyPort_SaveToFile = true;
+                mProxyPortChanged = true;
             }
         }
         int mProxyPort;
 
-        bool mProxyPort_SaveToFile;
+        bool mProxyPortChanged;
 
         internal bool GetProxyPortChanged()
         {
-            return mProxyPort_SaveToFile;
+            return mProxyPortChanged;
         }
 
         internal void SetProxyPortChanged(bool value)
         {
-            mProxyPort_SaveToFile = value;
+            mProxyPortChanged = value;
         }
 
         public bool ProxyPortSaveToFile
@@ -955,21 +955,21 @@ namespace TORREBEX.Communication
             set
             {
                 mProxyUsername = value;
-                mProxyUsername_SaveToFile = true;
+                mProxyUsernameChanged = true;
             }
         }
         string mProxyUsername;
 
-        bool mProxyUsername_SaveToFile;
+        bool mProxyUsernameChanged;
 
         internal bool GetProxyUsernameChanged()
         {
-            return mProxyUsername_SaveToFile;
+            return mProxyUsernameChanged;
         }
 
         internal void SetProxyUsernameChanged(bool value)
         {
-            mProxyUsername_SaveToFile = value;
+            mProxyUsernameChanged = value;
         }
 
         public bool ProxyUsernameSaveToFile
@@ -997,21 +997,21 @@ namespace TORREBEX.Communication
             set
             {
                 mProxyPassword = value;
-                mProxyPassword_SaveToFile = true;
+                mProxyPasswordChanged = true;
             }
         }
         string mProxyPassword;
 
-        bool mProxyPassword_SaveToFile;
+        bool mProxyPasswordChanged;
 
         internal bool GetProxyPasswordChanged()
         {
-            return mProxyPassword_SaveToFile;
+            return mProxyPasswordChanged;
         }
 
         internal void SetProxyPasswordChanged(bool value)
         {
-            mProxyPassword_SaveToFile = value;
+            mProxyPasswordChanged = value;
         }
 
         public bool ProxyPasswordSaveToFile
@@ -1039,21 +1039,21 @@ namespace TORREBEX.Communication
             set
             {
                 mSafeLevel = value;
-                mSafeLevel_SaveToFile = true;
+                mSafeLevelChanged = true;
             }
         }
         string mSafeLevel;
 
-        bool mSafeLevel_SaveToFile;
+        bool mSafeLevelChanged;
 
         internal bool GetSafeLevelChanged()
         {
-            return mSafeLevel_SaveToFile;
+            return mSafeLevelChanged;
         }
 
         internal void SetSafeLevelChanged(bool value)
         {
-            mSafeLevel_SaveToFile = value;
+            mSafeLevelChanged = value;
         }
 
         public bool SafeLevelSaveToFile
@@ -1077,21 +1077,21 @@ namespace TORREBEX.Communication
             set
             {
                 mClientId = value;
-                mClientId_SaveToFile = true;
+                mClientIdChanged = true;
             }
         }
         string mClientId;
 
-        bool mClientId_SaveToFile;
+        bool mClientIdChanged;
 
         internal bool GetClientIdChanged()
         {
-            return mClientId_SaveToFile;
+            return mClientIdChanged;
         }
 
         internal void SetClientIdChanged(bool value)
         {
-            mClientId_SaveToFile = value;
+            mClientIdChanged = value;
         }
 
         public bool ClientIdSaveToFile
@@ -1119,21 +1119,21 @@ namespace TORREBEX.Communication
             set
             {
                 mCommPwd = value;
-                mCommPwd_SaveToFile = true;
+                mCommPwdChanged = true;
             }
         }
         string mCommPwd;
 
-        bool mCommPwd_SaveToFile;
+        bool mCommPwdChanged;
 
         internal bool GetCommPwdChanged()
         {
-            return mCommPwd_SaveToFile;
+            return mCommPwdChanged;
         }
 
         internal void SetCommPwdChanged(bool value)
         {
-            mCommPwd_SaveToFile = value;
+            mCommPwdChanged = value;
         }
 
         public bool CommPwdSaveToFile
@@ -1157,21 +1157,21 @@ namespace TORREBEX.Communication
             set
             {
                 mCertFile = value;
-                mCertFile_SaveToFile = true;
+                mCertFileChanged = true;
             }
         }
         string mCertFile;
 
-        bool mCertFile_SaveToFile;
+        bool mCertFileChanged;
 
         internal bool GetCertFileChanged()
         {
-            return mCertFile_SaveToFile;
+            return mCertFileChanged;
         }
 
         internal void SetCertFileChanged(bool value)
         {
-            mCertFile_SaveToFile = value;
+            mCertFileChanged = value;
         }
 
         public bool CertFileSaveToFile
@@ -1199,21 +1199,21 @@ namespace TORREBEX.Communication
             set
             {
                 mCertPwd = value;
-                mCertPwd_SaveToFile = true;
+                mCertPwdChanged = true;
             }
         }
         string mCertPwd;
 
-        bool mCertPwd_SaveToFile;
+        bool mCertPwdChanged;
 
         internal bool GetCertPwdChanged()
         {
-            return mCertPwd_SaveToFile;
+            return mCertPwdChanged;
         }
 
         internal void SetCertPwdChanged(bool value)
         {
-            mCertPwd_SaveToFile = value;
+            mCertPwdChanged = value;
         }
 
         public bool CertPwdSaveToFile
@@ -1237,21 +1237,21 @@ namespace TORREBEX.Communication
             set
             {
                 mClienName = value;
-                mClienName_SaveToFile = true;
+                mClienNameChanged = true;
             }
         }
         string mClienName;
 
-        bool mClienName_SaveToFile;
+        bool mClienNameChanged;
 
         internal bool GetClienNameChanged()
         {
-            return mClienName_SaveToFile;
+            return mClienNameChanged;
         }
 
         internal void SetClienNameChanged(bool value)
         {
-            mClienName_SaveToFile = value;
+            mClienNameChanged = value;
         }
 
         public bool ClienNameSaveToFile
@@ -1275,21 +1275,21 @@ namespace TORREBEX.Communication
             set
             {
                 mUpdateTopic = value;
-                mUpdateTopic_SaveToFile = true;
+                mUpdateTopicChanged = true;
             }
         }
         string mUpdateTopic;
 
-        bool mUpdateTopic_SaveToFile;
+        bool mUpdateTopicChanged;
 
         internal bool GetUpdateTopicChanged()
         {
-            return mUpdateTopic_SaveToFile;
+            return mUpdateTopicChanged;
         }
 
         internal void SetUpdateTopicChanged(bool value)
         {
-            mUpdateTopic_SaveToFile = value;
+            mUpdateTopicChanged = value;
         }
 
         public bool UpdateTopicSaveToFile
@@ -1313,21 +1313,21 @@ namespace TORREBEX.Communication
             set
             {
                 mUpdateFilterDir = value;
-                mUpdateFilterDir_SaveToFile = true;
+                mUpdateFilterDirChanged = true;
             }
         }
         string mUpdateFilterDir;
 
-        bool mUpdateFilterDir_SaveToFile;
+        bool mUpdateFilterDirChanged;
 
         internal bool GetUpdateFilterDirChanged()
         {
-            return mUpdateFilterDir_SaveToFile;
+            return mUpdateFilterDirChanged;
         }
 
         internal void SetUpdateFilterDirChanged(bool value)
         {
-            mUpdateFilterDir_SaveToFile = value;
+            mUpdateFilterDirChanged = value;
         }
 
         public bool UpdateFilterDirSaveToFile
@@ -1351,21 +1351,21 @@ namespace TORREBEX.Communication
             set
             {
                 mUpdateScanDir = value;
-                mUpdateScanDir_SaveToFile = true;
+                mUpdateScanDirChanged = true;
             }
         }
         string mUpdateScanDir;
 
-        bool mUpdateScanDir_SaveToFile;
+        bool mUpdateScanDirChanged;
 
         internal bool GetUpdateScanDirChanged()
         {
-            return mUpdateScanDir_SaveToFile;
+            return mUpdateScanDirChanged;
         }
 
         internal void SetUpdateScanDirChanged(bool value)
         {
-            mUpdateScanDir_SaveToFile = value;
+            mUpdateScanDirChanged = value;
         }
 
         public bool UpdateScanDirSaveToFile
@@ -1393,21 +1393,21 @@ namespace TORREBEX.Communication
             set
             {
                 mUpdateSaveDir = value;
-                mUpdateSaveDir_SaveToFile = true;
+                mUpdateSaveDirChanged = true;
             }
         }
         string mUpdateSaveDir;
 
-        bool mUpdateSaveDir_SaveToFile;
+        bool mUpdateSaveDirChanged;
 
         internal bool GetUpdateSaveDirChanged()
         {
-            return mUpdateSaveDir_SaveToFile;
+            return mUpdateSaveDirChanged;
         }
 
         internal void SetUpdateSaveDirChanged(bool value)
         {
-            mUpdateSaveDir_SaveToFile = value;
+            mUpdateSaveDirChanged = value;
         }
 
         public bool UpdateSaveDirSaveToFile
@@ -1435,12 +1435,12 @@ namespace TORREBEX.Communication
             set
             {
                 mUpdateMatchVersion = value;
-                mUpdateMatchVersion_SaveToFile = true;
+                mUpdateMatchVersionChanged = true;
             }
         }
         string mUpdateMatchVersion;
 
-        bool mUpdateMatchVersion_SaveToFile;
+        bool mUpdateMatchVersionChanged;
 
         /// <summary>
         /// This returns true only after the property has been assigned or the flag has been raised
@@ -1448,12 +1448,12 @@ namespace TORREBEX.Communication
         /// </summary>
         internal bool GetUpdateMatchVersionChanged()
         {
-            return mUpdateMatchVersion_SaveToFile;
+            return mUpdateMatchVersionChanged;
         }
 
         internal void SetUpdateMatchVersionChanged(bool value)
         {
-            mUpdateMatchVersion_SaveToFile = value;
+            mUpdateMatchVersionChanged = value;
         }
 
     }
