@@ -31,13 +31,13 @@ namespace TORREBEX.Communication
             // return code and message instead, which are raised as T2CommunicationException.
             if (res == 0)
             {
-                T2SpeedInfo res_T2SpeedInfo = new T2SpeedInfo();
-                res_T2SpeedInfo.ConnectCount = unpack.GetInt(StringTable.StringResources.AVynxQFSHo(11380));
-                res_T2SpeedInfo.NetDelay = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11404));
-                res_T2SpeedInfo.NetSpeed = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11426));
+                T2SpeedInfo speedInfo = new T2SpeedInfo();
+                speedInfo.ConnectCount = unpack.GetInt(StringTable.StringResources.AVynxQFSHo(11380));
+                speedInfo.NetDelay = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11404));
+                speedInfo.NetSpeed = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11426));
 
                 if (result == null) resultpack.Dispose();
-                return res_T2SpeedInfo;
+                return speedInfo;
             }
             else
             {

@@ -406,19 +406,19 @@ namespace TORREBEX.Communication
             // The topic falls back to "secu.file_update" when it is missing from the [secu]
             // section.
             string szTopic = activeConfig.GetString("secu", "file_update", "secu.file_update");
-            string path1 = activeConfig.GetString("secu", "scan_dir");
+            string scanDir = activeConfig.GetString("secu", "scan_dir");
             // An empty scan directory defaults to the current directory. The update directory has
             // no default and is required.
-            if (string.IsNullOrEmpty(path1)) path1 = @".\";
-            string path2 = activeConfig.GetString("secu", "update_dir"); 
-            string path3 = activeConfig.GetString("secu", "filter_dir");
-            if (string.IsNullOrEmpty(path2))
+            if (string.IsNullOrEmpty(scanDir)) scanDir = @".\";
+            string updateDir = activeConfig.GetString("secu", "update_dir"); 
+            string filterDir = activeConfig.GetString("secu", "filter_dir");
+            if (string.IsNullOrEmpty(updateDir))
             {
                 throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
             }
             try
             {
-                NormalizeDirectory(ref path1);
+                NormalizeDirectory(ref scanDir);
             }
             catch (Exception ex)
             {
@@ -426,7 +426,7 @@ namespace TORREBEX.Communication
             }
             try
             {
-                NormalizeDirectory(ref path2);
+                NormalizeDirectory(ref updateDir);
             }
             catch (Exception ex)
             {
@@ -439,13 +439,13 @@ namespace TORREBEX.Communication
             int subSysNo = GetConfigItemInt("file_update", "SubSystemNo");
             if (subSysNo == 0)
             {
-                ptr = connection.NewFileUpdate(szTopic, cb, path1, path2, (uint)timeout, path3);
+                ptr = connection.NewFileUpdate(szTopic, cb, scanDir, updateDir, (uint)timeout, filterDir);
             }
             else
             {
                 hundsun.t2sdk.CT2SubRouteInfo subInfo = new hundsun.t2sdk.CT2SubRouteInfo();
                 subInfo.iSubSystemNo = subSysNo;
-                ptr = connection.NewFileUpdateEx(szTopic, cb, path1, path2, (uint)timeout, path3, subInfo);
+                ptr = connection.NewFileUpdateEx(szTopic, cb, scanDir, updateDir, (uint)timeout, filterDir, subInfo);
             }
             
             if (ptr == null)
@@ -454,8 +454,8 @@ namespace TORREBEX.Communication
             }
             fileUpdater = new T2FileUpdater(this, ptr, cb);
             cb.SetUpdater(fileUpdater);
-            fileUpdater.ScanPath = path1;
-            fileUpdater.SavePath = path2;
+            fileUpdater.ScanPath = scanDir;
+            fileUpdater.SavePath = updateDir;
             return fileUpdater;
         }
         /// <summary>

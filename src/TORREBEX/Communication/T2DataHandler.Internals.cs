@@ -677,12 +677,12 @@ namespace TORREBEX.Communication
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private unsafe string GetServerAddressInfo()
         {
-            int nValue = 0;
-            string powerIp = "";
+            int port = 0;
+            string host = "";
             // The server port is returned through a pointer, so this method must be unsafe. The
             // result takes the form "address:port".
-            powerIp = this.connection.GetServerAddress(&nValue);
-            return powerIp + ":" + nValue.ToString();
+            host = this.connection.GetServerAddress(&port);
+            return host + ":" + port.ToString();
         }
 
         /// <summary>

@@ -1038,10 +1038,10 @@ namespace TORREBEX.Communication
 
                     newest.SetBuffer(receivedMessages[lastRecords.Count].GetMessage().MsgBuffer);
 
-                    QueuedMessage yb = new QueuedMessage();
-                    yb.SetTimestamp(receivedMessages[lastRecords.Count].GetTimestamp());
-                    yb.SetMessage(newest);
-                    lastRecords.Add(yb);
+                    QueuedMessage record = new QueuedMessage();
+                    record.SetTimestamp(receivedMessages[lastRecords.Count].GetTimestamp());
+                    record.SetMessage(newest);
+                    lastRecords.Add(record);
 
                     esbMessageQueue.Add(newest);
                 }

@@ -380,8 +380,8 @@ namespace TORREBEX.Communication
                 // Only the first column is checked; a reply counts as an error result when its
                 // first column name, compared in lower case, is one of the two error-number field
                 // names.
-                string fnm = iUnPack.GetColName(0).ToLower();
-                if (fnm == T2Constant.F_T2RETERRNO || fnm == T2Constant.F_ERRORNO)
+                string columnName = iUnPack.GetColName(0).ToLower();
+                if (columnName == T2Constant.F_T2RETERRNO || columnName == T2Constant.F_ERRORNO)
                 {
                     int errn = iUnPack.GetIntByIndex(0);
                     if (errn != 0)
