@@ -865,8 +865,7 @@ namespace TORREBEX.Communication
             {
                 // Values that fail to convert, or are out of Int32 range, return false and leave
                 // value unchanged.
-                int i = Convert.ToInt32(text);
-                value = i;
+                value = Convert.ToInt32(text);
             }
             catch (Exception)
             {

@@ -186,8 +186,7 @@ namespace TORREBEX.Communication
                     return default(TResp);
                 }
 
-                TResp resp = DeserializeFromPacker<TResp>(esbmsg.MsgBody);
-                return resp;
+                return DeserializeFromPacker<TResp>(esbmsg.MsgBody);
             }
             finally
             {
@@ -386,8 +385,7 @@ namespace TORREBEX.Communication
 
             try
             {
-                byte[] packerBuf = SerializeToPacker<TReq>(req);
-                esbmsg.MsgBody = packerBuf;
+                esbmsg.MsgBody = SerializeToPacker<TReq>(req);
 
                 // The reply is first routed to OnObjectReceived. The caller's typed callback is
                 // stored under a second key, the packet number plus a fixed suffix, so both
@@ -404,10 +402,9 @@ namespace TORREBEX.Communication
                     // locked because replies can be handled on other threads. This is why TResp needs
                     // new().
                     TResp resp = new TResp();
-                    object objResp = resp;
                     lock (this.pendingReplies)
                     {
-                        pendingReplies[esbmsg.PacketID] = objResp;
+                        pendingReplies[esbmsg.PacketID] = resp;
                     }
                 }
             }
