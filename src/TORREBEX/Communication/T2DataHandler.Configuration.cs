@@ -361,11 +361,11 @@ namespace TORREBEX.Communication
                     bool recycleUsed = this.manualRecycle;
                     if (!recycleUsed)
                     {
-                        requestID = connection.Send((void*)p, sendBuffer.Length, 0);
+                        requestID = connection.Send(p, sendBuffer.Length, 0);
                     }
                     else
                     {
-                        requestID = connection.Send((void*)p, sendBuffer.Length, 2048u);
+                        requestID = connection.Send(p, sendBuffer.Length, 2048u);
                     }
 
                     // Send returns a positive request id on success and zero or a negative code on
