@@ -34,7 +34,7 @@ namespace TORREBEX.Communication
 
         private MessageHeader routerHeader = null;
         private IDictionary<string, object> mustParams = null;
-        private IDictionary<string, object> mixParams = null;
+        private IDictionary<string, object> checkParams = null;
 
         #endregion
 
@@ -57,7 +57,7 @@ namespace TORREBEX.Communication
 
             this.routerHeader = null;
             this.mustParams = new Dictionary<string, object>();
-            this.mixParams = new Dictionary<string, object>();
+            this.checkParams = new Dictionary<string, object>();
         }
 
         #endregion
@@ -81,7 +81,7 @@ namespace TORREBEX.Communication
             // handler already running on a pool thread may still finish.
             this.keepAliveTimer.Dispose();
             this.mustParams.Clear();
-            this.mixParams.Clear();
+            this.checkParams.Clear();
         }
 
         #endregion
@@ -182,7 +182,7 @@ namespace TORREBEX.Communication
         {
             get 
             { 
-                return this.mixParams; 
+                return this.checkParams; 
             }
         }
 
@@ -297,10 +297,10 @@ namespace TORREBEX.Communication
             // subsystem 1 but leaves the function id set by GetT2Esbmsg.
             this.routerHeader.FunctionNo = 0;
             this.routerHeader.SubSystemNo = 1;
-            this.mixParams.Clear();
+            this.checkParams.Clear();
             foreach (string key in message.CheckParams.Keys)
             {
-                this.mixParams.Add(key, message.CheckParams[key]);
+                this.checkParams.Add(key, message.CheckParams[key]);
             }
             this.status = SessionStatus.LogedIn;
             if (startKeepAlive) 
@@ -328,14 +328,14 @@ namespace TORREBEX.Communication
             if (message == null)
             {
                 this.AttachEsbHeader(esb, this.routerHeader);              
-                this.AttachParameters(ref packer, MergeDictionary(this.mustParams, this.mixParams));
+                this.AttachParameters(ref packer, MergeDictionary(this.mustParams, this.checkParams));
             }
             else
             {
                 if (message.Header.FunctionNo > 0)
                     esb.FunctionID = (int)message.Header.FunctionNo;
                 this.AttachEsbHeader(esb, message.Header);
-                this.AttachParameters(ref packer, MergeDictionary(message.Parameters, this.mixParams));
+                this.AttachParameters(ref packer, MergeDictionary(message.Parameters, this.checkParams));
             }
             esb.MsgBody = packer.PackerBuffer;
             this.t2.ReleaseT2Packer(packer);
@@ -406,7 +406,7 @@ namespace TORREBEX.Communication
             IT2ESBMessage esb = this.t2.GetT2Esbmsg((int)this.heartbeatFuncId, -1, -1, -1, -1);
             this.AttachEsbHeader(esb, this.routerHeader);
             IT2Packer packer = this.t2.GetT2Packer();
-            this.AttachParameters(ref packer, MergeDictionary(this.mustParams, this.mixParams));
+            this.AttachParameters(ref packer, MergeDictionary(this.mustParams, this.checkParams));
             esb.MsgBody = packer.PackerBuffer;
             this.t2.ReleaseT2Packer(packer);
             try
@@ -596,30 +596,30 @@ namespace TORREBEX.Communication
             }
         }
 
-        private void ConstructSessionParameters(IDictionary<string, object> body, IDictionary<string, object> aim, MessageHeader header)
+        private void ConstructSessionParameters(IDictionary<string, object> body, IDictionary<string, object> target, MessageHeader header)
         {
-            aim["user_token"] = this.userToken;
+            target["user_token"] = this.userToken;
             // A value from the reply body wins; otherwise the header value is used when positive,
             // else 0.
-            this.AttachValue("odm_org_code", body, aim,  (header.CompanyNo > 0) ? header.CompanyNo : 0);
-            this.AttachValue("second_source",body, aim, (header.SubSystemNo > 0) ? header.SubSystemNo : 0);
+            this.AttachValue("odm_org_code", body, target,  (header.CompanyNo > 0) ? header.CompanyNo : 0);
+            this.AttachValue("second_source",body, target, (header.SubSystemNo > 0) ? header.SubSystemNo : 0);
         }
 
-        private void AttachValue(string key, IDictionary<string, object> body, IDictionary<string, object> aim, object archor=null)
+        private void AttachValue(string key, IDictionary<string, object> body, IDictionary<string, object> target, object fallback=null)
         {
-            if (aim == null)
+            if (target == null)
                 return;
             else if (body == null || body.Keys.Count==0)
             {
-                if(archor!=null)
-                    this.AttachValue(aim, key, archor);
+                if(fallback!=null)
+                    this.AttachValue(target, key, fallback);
             }
             else if (body.Keys.Contains(key))
             {
-                this.AttachValue(aim, key, body[key]);
+                this.AttachValue(target, key, body[key]);
             }
-            else if(archor!=null)
-                this.AttachValue(aim, key, archor);
+            else if(fallback!=null)
+                this.AttachValue(target, key, fallback);
         }
 
         /// <summary>

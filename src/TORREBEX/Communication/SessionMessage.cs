@@ -69,9 +69,9 @@ public class SessionMessage
 		{
 			sessionMessage.Parameters.Add(key, Parameters[key]);
 		}
-		foreach (string key2 in CheckParams.Keys)
+		foreach (string key in CheckParams.Keys)
 		{
-			sessionMessage.CheckParams.Add(key2, CheckParams[key2]);
+			sessionMessage.CheckParams.Add(key, CheckParams[key]);
 		}
 		return sessionMessage;
 	}

@@ -103,9 +103,9 @@ namespace TORREBEX.Communication
                     }
                 }
             }
-            catch (T2EsbMessageException T2ESBEx)
+            catch (T2EsbMessageException ex)
             {
-                LogHelper.LogT2.LogError(string.Format("数据包解析出错! 错误编号:{0} 错误信息:{1}", T2ESBEx.ErrorNo, T2ESBEx.ErrorInfo), "T2SDK Rsp数据包");
+                LogHelper.LogT2.LogError(string.Format("数据包解析出错! 错误编号:{0} 错误信息:{1}", ex.ErrorNo, ex.ErrorInfo), "T2SDK Rsp数据包");
             }
         }
 
