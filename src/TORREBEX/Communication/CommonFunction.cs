@@ -21,8 +21,7 @@ namespace TORREBEX.Communication
             // True means the name contains a forbidden character such as a backslash, slash,
             // colon, star, question mark, quote, angle bracket or pipe. A null name throws.
             Regex regex = new Regex("[\\\\/:*?\"<>|]");
-            bool result = regex.IsMatch(fileName);
-            return result;
+            return regex.IsMatch(fileName);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -31,8 +30,7 @@ namespace TORREBEX.Communication
             // Unlike the file-name check, slashes and backslashes are allowed here so that
             // directory separators pass. True means a forbidden character was found.
             Regex regex = new Regex(":|\\*|\\?|\"|<|>|\\|");
-            bool result = regex.IsMatch(filePath);
-            return result;
+            return regex.IsMatch(filePath);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -45,10 +43,10 @@ namespace TORREBEX.Communication
             {
                 long counter = 0L;
                 CommonFunction.QueryPerformanceCounter(ref counter);
-                double secondsPerTick = 1.0 / (double)frequency;
+                double secondsPerTick = 1.0 / frequency;
                 // Scales ticks to microseconds through a double, which loses precision once the
                 // count passes about 2^53.
-                result = (ulong)((double)counter * secondsPerTick * 1000.0 * 1000.0);
+                result = (ulong)(counter * secondsPerTick * 1000.0 * 1000.0);
             }
             else
             {
@@ -94,8 +92,7 @@ namespace TORREBEX.Communication
             TimeSpan timeSpan = dateTime - value;
             // Subtracting 28800 seconds (8 hours) treats the input as UTC+8 local time, so
             // 1970-01-01 08:00:00 gives 0, and times before that instant give negative values.
-            long result = Convert.ToInt64(timeSpan.TotalSeconds - 28800.0);
-            return result;
+            return Convert.ToInt64(timeSpan.TotalSeconds - 28800.0);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -103,9 +100,8 @@ namespace TORREBEX.Communication
         {
             // Adds the 8-hour offset back, so 0 gives 1970-01-01 08:00:00. The result has
             // Unspecified kind and carries no zone.
-            double seconds = (double)(time_t + 28800L);
-            DateTime result = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Unspecified).AddSeconds(seconds);
-            return result;
+            double seconds = time_t + 28800L;
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Unspecified).AddSeconds(seconds);
         }
     }
 }
