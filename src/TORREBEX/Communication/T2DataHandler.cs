@@ -182,32 +182,32 @@ unPackerPoolV3 = new Pooling.ObjectPool<T2UnPacker>();
 this.RecreateMirrorConfig();
 this.fileConfig = new CT2Configinterface();
 this.configuration = new T2Configuration();
-this.EnsureDefaultValue(TORREBEX.Communication.T2DataHandler.t2SdkLogDir, false);
+this.EnsureDefaultValue(t2SdkLogDir, false);
 this.callbackContainer = new DelegateContainer();
-this.pendingReplies = (new Hashtable(100));
+this.pendingReplies = new Hashtable(100);
 this.packerSerializer = new T2PackerSerializer();
-this.FileService = new TORREBEX.Communication.T2FileService(this);
-this.esbMessageQueue = (new List<IT2ESBMessage>(this.queueCapacity));
-this.receivedMessages = (new List<QueuedMessage>(this.queueCapacity));
-this.lastRecords = (new List<QueuedMessage>(this.queueCapacity));
+this.FileService = new T2FileService(this);
+this.esbMessageQueue = new List<IT2ESBMessage>(this.queueCapacity);
+this.receivedMessages = new List<QueuedMessage>(this.queueCapacity);
+this.lastRecords = new List<QueuedMessage>(this.queueCapacity);
 this.reconnectPaused = true;
-this.reconnectSignal = (new AutoResetEvent(false));
+this.reconnectSignal = new AutoResetEvent(false);
 // Background thread, so a handler that is never disposed does not keep the process alive; it waits
 // on reconnectSignal between attempts.
-this.workerThread = (new Thread(this.ReconnectLoop));
-this.workerThread.IsBackground = (true);
+this.workerThread = new Thread(this.ReconnectLoop);
+this.workerThread.IsBackground = true;
 this.workerThread.Start();
 // Incremented last, so a constructor that throws earlier never counts toward the shared-pool
 // shutdown in Dispose.
-Interlocked.Increment(ref TORREBEX.Communication.T2DataHandler.instanceCount);
+Interlocked.Increment(ref instanceCount);
 }
 
 public IT2DataHandler Clone(uint timeout = 10000)
 {
 const string category = @"T2HandlerClone";
-string message = string.Format(@"{0}正在Clone模式进入通讯服务器。。。", TORREBEX.Communication.Properties.Resources.LocalizedString45());
+string message = string.Format(@"{0}正在Clone模式进入通讯服务器。。。", Properties.Resources.LocalizedString45());
 LogHelper.LogT2.LogInfo(message, category);
-TORREBEX.Communication.T2DataHandler t2Handler = (new TORREBEX.Communication.T2DataHandler());
+T2DataHandler t2Handler = new T2DataHandler();
 try
 {
 // The clone gets its own copy of the active configuration, made through a file, so disposing
@@ -335,20 +335,20 @@ this.fileUpdater.Dispose();
 this.fileUpdater = null;
 }
 
-Interlocked.Decrement(ref TORREBEX.Communication.T2DataHandler.instanceCount);
+Interlocked.Decrement(ref instanceCount);
 // instanceCount is incremented at the end of every constructor and decremented once per Dispose,
 // so reaching zero means no constructed handler is still undisposed.
-if (TORREBEX.Communication.T2DataHandler.instanceCount == 0)
+if (instanceCount == 0)
 {
 // Only the last live handler drains the shared static handler pool; AcquireWithTimeout(0) returns
 // null once the pool is empty, which ends the loop, so each pooled handler is disposed exactly
 // once here.
-TORREBEX.Communication.T2DataHandler t2Handler = TORREBEX.Communication.T2DataHandler.handlerPool.AcquireWithTimeout(0);
+T2DataHandler t2Handler = handlerPool.AcquireWithTimeout(0);
 while (t2Handler != null)
 {
 t2Handler.Dispose();
 t2Handler = null;
-t2Handler = TORREBEX.Communication.T2DataHandler.handlerPool.AcquireWithTimeout(0);
+t2Handler = handlerPool.AcquireWithTimeout(0);
 }
 }
 
@@ -492,12 +492,12 @@ public static string T2SdkLogDir
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.t2SdkLogDir;
+return t2SdkLogDir;
 }
 
 set
 {
-TORREBEX.Communication.T2DataHandler.t2SdkLogDir = value;
+t2SdkLogDir = value;
 }
 }
 
@@ -720,7 +720,7 @@ public static int MCAsyncProcessorCount
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.mcAsyncProcessorCount;
+return mcAsyncProcessorCount;
 }
 
 set
@@ -728,7 +728,7 @@ set
 // The stored value is read back from SubscribeCallback rather than copied from the input, so it
 // reflects any adjustment made there.
 SubscribeCallback.SetWorkerCount(value);
-TORREBEX.Communication.T2DataHandler.mcAsyncProcessorCount = SubscribeCallback.GetWorkerCount();
+mcAsyncProcessorCount = SubscribeCallback.GetWorkerCount();
 }
 
 }
@@ -737,25 +737,25 @@ public static int MCThresholdCnt
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.mcThresholdCount;
+return mcThresholdCount;
 }
 
 set
 {
 SubscribeCallback.SetWorkerThreshold(value);
 // Unlike MCAsyncProcessorCount, the threshold is stored exactly as given, not read back.
-TORREBEX.Communication.T2DataHandler.mcThresholdCount = value;
+mcThresholdCount = value;
 }
 }
 
 internal static bool GetThreadPoolEnabled()
 {
-return TORREBEX.Communication.T2DataHandler.threadPoolEnabled;
+return threadPoolEnabled;
 }
 
 internal static void SetThreadPoolEnabled(bool value)
 {
-TORREBEX.Communication.T2DataHandler.threadPoolEnabled = value;
+threadPoolEnabled = value;
 }
 }
 }
