@@ -340,7 +340,7 @@ namespace TORREBEX.Communication
             if (!esbmsg.IsExist(15))
                 esbmsg.GetItem(15).SetInt((Int32)timeout, 0);
 
-            Int32 waitFunctionNo = -1;
+            Int32 receiveCode = -1;
             Int32 receiveLen;
 
             byte[] sendBuffer = esbmsg.MsgBuffer;
@@ -375,18 +375,17 @@ namespace TORREBEX.Communication
                     {
                         void* result = null;
                         // Receive waits up to timeout milliseconds for the reply that matches
-                        // requestID. A nonzero return is an error code, not a function number,
-                        // despite the variable name.
-                        if (settingss == null) waitFunctionNo = connection.Receive(requestID, &result, &receiveLen, timeout, 0u);
-                        else waitFunctionNo = connection.Receive(requestID, &result, &receiveLen, timeout, (UInt32)settingss.ReceiveFlag);
-                        if (waitFunctionNo != 0)
+                        // requestID. A nonzero return is an error code, not a function number.
+                        if (settingss == null) receiveCode = connection.Receive(requestID, &result, &receiveLen, timeout, 0u);
+                        else receiveCode = connection.Receive(requestID, &result, &receiveLen, timeout, (UInt32)settingss.ReceiveFlag);
+                        if (receiveCode != 0)
                         {
-                            errormsg = connection.GetErrorMsg(waitFunctionNo);
-                            string errmsg = String.Format(StringTable.StringResources.AVynxQFSHo(12790), Properties.Resources.LocalizedString83(), esbmsg.FunctionID, waitFunctionNo, errormsg);
+                            errormsg = connection.GetErrorMsg(receiveCode);
+                            string errmsg = String.Format(StringTable.StringResources.AVynxQFSHo(12790), Properties.Resources.LocalizedString83(), esbmsg.FunctionID, receiveCode, errormsg);
                             LogHelper.LogT2.LogError(errmsg, source);
                             // PacketID carries the request id so callers can match the failure to
                             // the request that was sent.
-                            throw new T2CommunicationException(esbmsg.FunctionID, waitFunctionNo, waitFunctionNo, errormsg) { PacketID = requestID };
+                            throw new T2CommunicationException(esbmsg.FunctionID, receiveCode, receiveCode, errormsg) { PacketID = requestID };
                         }
 
                         // Here the reply is copied into a managed array of exactly receiveLen

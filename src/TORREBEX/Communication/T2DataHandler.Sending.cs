@@ -246,19 +246,19 @@ namespace TORREBEX.Communication
                     // code. The callback is registered inside the same lock, under the packet
                     // number as a string, so a send on another thread cannot slip in between the
                     // send and the registration.
-                    int packetQueue = this.connection.Send(pBuffer, buffer.Length, 1);
-                    if (packetQueue < 1)
+                    int packetId = this.connection.Send(pBuffer, buffer.Length, 1);
+                    if (packetId < 1)
                     {
-                        string errTxt = this.connection.GetErrorMsg(packetQueue);
-                        string msg = string.Format(StringTable.StringResources.AVynxQFSHo(13310), Properties.Resources.LocalizedString42(), packetQueue, errTxt, esbmsg.FunctionID);
+                        string errTxt = this.connection.GetErrorMsg(packetId);
+                        string msg = string.Format(StringTable.StringResources.AVynxQFSHo(13310), Properties.Resources.LocalizedString42(), packetId, errTxt, esbmsg.FunctionID);
                         string errSourceName = StringTable.StringResources.AVynxQFSHo(13416);
                         LogHelper.LogT2.LogError(msg, errSourceName);
-                        throw new T2CommunicationException(esbmsg.FunctionID, packetQueue, errTxt);
+                        throw new T2CommunicationException(esbmsg.FunctionID, packetId, errTxt);
                     }
                     // The packet number is stored on the message so wrapper overloads can build
                     // keys from it or return it.
-                    esbmsg.PacketID = packetQueue;
-                    this.callbackContainer.AddOnReceivedCallbackHandler(packetQueue.ToString(), callback);
+                    esbmsg.PacketID = packetId;
+                    this.callbackContainer.AddOnReceivedCallbackHandler(packetId.ToString(), callback);
                 }
             }
         }
