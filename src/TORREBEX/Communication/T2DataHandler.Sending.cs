@@ -27,7 +27,6 @@ namespace TORREBEX.Communication
             string errTxt = string.Empty;
             string errSourceName = StringTable.StringResources.AVynxQFSHo(12986);
 
-            int packetId = packetID;
             // The flag is read once at entry, so both branches recycle under the same setting even
             // if it changes during the receive.
             bool recycleUsed = this.manualRecycle;
@@ -40,7 +39,7 @@ namespace TORREBEX.Communication
 
                 // Blocks until the reply for this packet number arrives or the timeout passes. On
                 // success the native call sets buff to the reply bytes and size to their length.
-                ret = this.connection.Receive(packetId, &buff, &size, timeout, (uint)receiveTag);
+                ret = this.connection.Receive(packetID, &buff, &size, timeout, (uint)receiveTag);
 
                 // Any nonzero return is a failure. The connection's error text is logged, and the
                 // packet number is attached to the exception so the caller can tell which request
@@ -50,7 +49,7 @@ namespace TORREBEX.Communication
                     errTxt = this.connection.GetErrorMsg(ret);
                     string msg = string.Format(StringTable.StringResources.AVynxQFSHo(13074), Properties.Resources.LocalizedString83(), 0, ret, errTxt);
                     LogHelper.LogT2.LogError(msg, errSourceName);
-                    throw new T2CommunicationException(0, ret, ret, errTxt) { PacketID = packetId };
+                    throw new T2CommunicationException(0, ret, ret, errTxt) { PacketID = packetID };
                 }
 
                 // While messages are recorded, the reply is first copied into a managed array.
