@@ -131,7 +131,7 @@ namespace TORREBEX.Communication
         }
 
         /// <summary>
-        /// Two entries in the section read at 122 also hold ';'-separated lists that are cached in
+        /// Two entries of the connection section also hold ';'-separated lists that are cached in
         /// memory. Empty items are dropped, so "a;;b;" gives ["a", "b"]. value must not be null for
         /// these entries, because Split is called on it.
         /// </summary>
