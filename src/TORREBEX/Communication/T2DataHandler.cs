@@ -15,27 +15,27 @@ private readonly object connectLock;
 private DelegateContainer callbackContainer;
 private readonly object sendLock;
 private Hashtable pendingReplies;
-private bool isDisconnecting;
+private bool reconnectOnClose;
 private bool configChangedFlag;
-private bool isActive;
+private bool reconnectPaused;
 private Thread workerThread;
 private AutoResetEvent reconnectSignal;
 private static int instanceCount;
 private static Pooling.ObjectPool<T2DataHandler> handlerPool;
 private static Pooling.ObjectPool<T2ESBMessage> esbMessagePool;
-private static Pooling.ObjectPool<T2Packer> packerPool;
-private static Pooling.ObjectPool<T2Packer> outgoingPackerPool;
-private static Pooling.ObjectPool<T2UnPacker> unPackerPool;
-private static Pooling.ObjectPool<T2UnPacker> incomingUnPackerPool;
+private static Pooling.ObjectPool<T2Packer> packerPoolV1;
+private static Pooling.ObjectPool<T2Packer> packerPoolV2;
+private static Pooling.ObjectPool<T2UnPacker> unPackerPoolV2;
+private static Pooling.ObjectPool<T2UnPacker> unPackerPoolV1;
 private static Pooling.ObjectPool<T2Packer> packerPoolV3;
-private static Pooling.ObjectPool<T2UnPacker> syncUnPackerPool;
+private static Pooling.ObjectPool<T2UnPacker> unPackerPoolV3;
 private long sequenceId;
 private List<QueuedMessage> receivedMessages;
 private List<QueuedMessage> lastRecords;
 private List<IT2ESBMessage> esbMessageQueue;
 private bool isSyncingRecords;
-private BackgroundQueue.ByteQueueWorker dispatcher;
-private IDictionary<int, App.Dispatching.MessageDispatcher> subscriptions;
+private BackgroundQueue.ByteQueueWorker recordWorker;
+private IDictionary<int, App.Dispatching.MessageDispatcher> receiveWorkers;
 private MC2Adapter mc2Adapter;
 private Caching.Expiring.ExpiringItemCache ackTracker;
 private CT2Configinterface fileConfig;
@@ -47,7 +47,7 @@ private OnCloseEventHandler closeHandler;
 private OnReceivedEventHandler receivedHandler;
 private OnAutoReconnectErrorEventHandler autoReconnectErrorHandler;
 private OnConnectErrorEventHandler connectErrorHandler;
-private static string configDirectory;
+private static string t2SdkLogDir;
 private T2Configuration configuration;
 private bool initialized;
 private string configFilePath;
@@ -55,13 +55,13 @@ private string serverId;
 private int connectId;
 private bool asyncRecvMultiThread;
 private int asyncThreadCount;
-private static int defaultLimit;
+private static int mcAsyncProcessorCount;
 private static int mcThresholdCount;
-private static bool enabledByDefault;
+private static bool threadPoolEnabled;
 private static int minThreads;
 private static int maxThreads;
 private bool autoReconnectEnabled;
-private uint connectTimeoutMs;
+private uint reconnectInterval;
 private uint reconnectTimeout;
 private uint recvTimeoutMs;
 private bool initialed;
@@ -70,23 +70,23 @@ private T2FileService fileService;
 private T2FileUpdater fileUpdater;
 private SessionManager sessionManager;
 private int compressType;
-private bool closing;
+private bool recordMessages;
 private int queueCapacity;
-private bool isClearingRecords;
-private string lastMessage;
-private int errorCount;
-private bool fileTransferActive;
-private string defaultLabel;
+private bool recordPaused;
+private string recordFilePath;
+private int recordFileDay;
+private bool recordToFile;
+private string recordDirectory;
 private int maxFileSize;
-private bool keepAliveEnabled;
+private bool manualRecycle;
 private uint asyncMonitorInterval;
 private bool keyGenerated;
 private T2PackerSerializer packerSerializer;
-private static bool debugLogging;
-private static bool isTracing;
-private static bool isDiagnostic;
-private bool autoFlush;
-private List<string> hiddenFieldNames;
+private static bool traceEnabled;
+private static bool verboseEnabled;
+private static bool useUTF8;
+private bool suppressErrorLog;
+private List<string> recordFunctionFilters;
 private List<string> encryptFieldNames;
 public T2DataHandler()
 {
@@ -94,17 +94,17 @@ this.isDisposed = false;
 this.roundRobinCounter = 0;
 this.connectLock = new object();
 this.sendLock = new object();
-this.isDisconnecting = false;
+this.reconnectOnClose = false;
 this.configChangedFlag = false;
-this.isActive = true;
+this.reconnectPaused = true;
 this.workerThread = null;
 this.reconnectSignal = null;
 this.receivedMessages = null;
 this.lastRecords = null;
 this.esbMessageQueue = null;
 this.isSyncingRecords = false;
-this.dispatcher = null;
-this.subscriptions = null;
+this.recordWorker = null;
+this.receiveWorkers = null;
 this.callback = null;
 this.connection = null;
 this.configuration = null;
@@ -113,26 +113,26 @@ this.configFilePath = null;
 this.serverId = string.Empty;
 this.connectId = 0;
 this.asyncRecvMultiThread = true;
-this.asyncThreadCount = 2;
+this.asyncThreadCount = Constants.DEFAULT_ASYTHREADCOUNT;
 this.autoReconnectEnabled = true;
-this.connectTimeoutMs = 3000;
-this.reconnectTimeout = 5000;
-this.recvTimeoutMs = 10000;
+this.reconnectInterval = Constants.DEFAULT_AUTO_RECONNECT_INTERVAL;
+this.reconnectTimeout = Constants.DEFAULT_AUTO_RECONNECT_TIMEOUT;
+this.recvTimeoutMs = Constants.DEFAULT_SYNSEND_TIMEOUT;
 this.initialed = true;
 this.heartbeatInterval = 30000;
 this.compressType = 1;
-this.closing = false;
+this.recordMessages = false;
 this.queueCapacity = 100;
-this.lastMessage = null;
-this.errorCount = 0;
-this.fileTransferActive = false;
-this.defaultLabel = string.Empty;
+this.recordFilePath = null;
+this.recordFileDay = 0;
+this.recordToFile = false;
+this.recordDirectory = string.Empty;
 // 10485760 bytes is 10 MiB, that is 10 × 1024 × 1024.
 this.maxFileSize = 10485760;
-this.keepAliveEnabled = false;
+this.manualRecycle = false;
 this.asyncMonitorInterval = 2;
 this.keyGenerated = false;
-this.autoFlush = true;
+this.suppressErrorLog = true;
 // The pools are static and shared by all handlers; each is created lazily by the first
 // constructor. These null checks are not synchronized, so two handlers constructed at the same
 // moment may each create a pool.
@@ -141,24 +141,24 @@ if (esbMessagePool == null)
 esbMessagePool = new Pooling.ObjectPool<T2ESBMessage>();
 }
 
-if (packerPool == null)
+if (packerPoolV1 == null)
 {
-packerPool = new Pooling.ObjectPool<T2Packer>();
+packerPoolV1 = new Pooling.ObjectPool<T2Packer>();
 }
 
-if (outgoingPackerPool == null)
+if (packerPoolV2 == null)
 {
-outgoingPackerPool = new Pooling.ObjectPool<T2Packer>();
+packerPoolV2 = new Pooling.ObjectPool<T2Packer>();
 }
 
-if (incomingUnPackerPool == null)
+if (unPackerPoolV1 == null)
 {
-incomingUnPackerPool = new Pooling.ObjectPool<T2UnPacker>();
+unPackerPoolV1 = new Pooling.ObjectPool<T2UnPacker>();
 }
 
-if (unPackerPool == null)
+if (unPackerPoolV2 == null)
 {
-unPackerPool = new Pooling.ObjectPool<T2UnPacker>();
+unPackerPoolV2 = new Pooling.ObjectPool<T2UnPacker>();
 }
 
 if (handlerPool == null)
@@ -172,9 +172,9 @@ if (packerPoolV3 == null)
 packerPoolV3 = new Pooling.ObjectPool<T2Packer>();
 }
 
-if (syncUnPackerPool == null)
+if (unPackerPoolV3 == null)
 {
-syncUnPackerPool = new Pooling.ObjectPool<T2UnPacker>();
+unPackerPoolV3 = new Pooling.ObjectPool<T2UnPacker>();
 }
 
 // The mirror configuration is rebuilt before the file configuration and defaults are loaded, so
@@ -182,32 +182,32 @@ syncUnPackerPool = new Pooling.ObjectPool<T2UnPacker>();
 this.RecreateMirrorConfig();
 this.fileConfig = new CT2Configinterface();
 this.configuration = new T2Configuration();
-this.EnsureDefaultValue(TORREBEX.Communication.T2DataHandler.configDirectory, false);
+this.EnsureDefaultValue(t2SdkLogDir, false);
 this.callbackContainer = new DelegateContainer();
-this.pendingReplies = (new Hashtable(100));
+this.pendingReplies = new Hashtable(100);
 this.packerSerializer = new T2PackerSerializer();
-this.FileService = new TORREBEX.Communication.T2FileService(this);
-this.esbMessageQueue = (new List<IT2ESBMessage>(this.queueCapacity));
-this.receivedMessages = (new List<QueuedMessage>(this.queueCapacity));
-this.lastRecords = (new List<QueuedMessage>(this.queueCapacity));
-this.isActive = true;
-this.reconnectSignal = (new AutoResetEvent(false));
+this.FileService = new T2FileService(this);
+this.esbMessageQueue = new List<IT2ESBMessage>(this.queueCapacity);
+this.receivedMessages = new List<QueuedMessage>(this.queueCapacity);
+this.lastRecords = new List<QueuedMessage>(this.queueCapacity);
+this.reconnectPaused = true;
+this.reconnectSignal = new AutoResetEvent(false);
 // Background thread, so a handler that is never disposed does not keep the process alive; it waits
 // on reconnectSignal between attempts.
-this.workerThread = (new Thread(this.ReconnectLoop));
-this.workerThread.IsBackground = (true);
+this.workerThread = new Thread(this.ReconnectLoop);
+this.workerThread.IsBackground = true;
 this.workerThread.Start();
 // Incremented last, so a constructor that throws earlier never counts toward the shared-pool
 // shutdown in Dispose.
-Interlocked.Increment(ref TORREBEX.Communication.T2DataHandler.instanceCount);
+Interlocked.Increment(ref instanceCount);
 }
 
 public IT2DataHandler Clone(uint timeout = 10000)
 {
 const string category = @"T2HandlerClone";
-string message = string.Format(@"{0}正在Clone模式进入通讯服务器。。。", TORREBEX.Communication.Properties.Resources.LocalizedString45());
+string message = string.Format(@"{0}正在Clone模式进入通讯服务器。。。", Properties.Resources.LocalizedString45());
 LogHelper.LogT2.LogInfo(message, category);
-TORREBEX.Communication.T2DataHandler t2Handler = (new TORREBEX.Communication.T2DataHandler());
+T2DataHandler t2Handler = new T2DataHandler();
 try
 {
 // The clone gets its own copy of the active configuration, made through a file, so disposing
@@ -236,7 +236,7 @@ public void Dispose()
 if (this.isDisposed == true)
 return;
 this.isDisposed = true;
-this.isDisconnecting = false;
+this.reconnectOnClose = false;
 // Auto-reconnect is turned off and paused before the connection is closed, so the reconnect thread
 // does not reopen a connection that is being torn down.
 this.NeedAutoReconnect = false;
@@ -302,7 +302,7 @@ this.pendingReplies = null;
 
 // Set before ClearRecord so any record-syncing work in progress can see that clearing is under
 // way.
-this.isClearingRecords = true;
+this.recordPaused = true;
 this.ClearRecord();
 if (this.receivedMessages != null)
 {
@@ -322,11 +322,11 @@ this.esbMessageQueue.Clear();
 this.esbMessageQueue = null;
 }
 
-if (this.dispatcher != null)
+if (this.recordWorker != null)
 {
-this.dispatcher.Stop();
-this.dispatcher.Dispose();
-this.dispatcher = null;
+this.recordWorker.Stop();
+this.recordWorker.Dispose();
+this.recordWorker = null;
 }
 
 if (this.fileUpdater != null)
@@ -335,20 +335,20 @@ this.fileUpdater.Dispose();
 this.fileUpdater = null;
 }
 
-Interlocked.Decrement(ref TORREBEX.Communication.T2DataHandler.instanceCount);
+Interlocked.Decrement(ref instanceCount);
 // instanceCount is incremented at the end of every constructor and decremented once per Dispose,
 // so reaching zero means no constructed handler is still undisposed.
-if (TORREBEX.Communication.T2DataHandler.instanceCount == 0)
+if (instanceCount == 0)
 {
 // Only the last live handler drains the shared static handler pool; AcquireWithTimeout(0) returns
 // null once the pool is empty, which ends the loop, so each pooled handler is disposed exactly
 // once here.
-TORREBEX.Communication.T2DataHandler t2Handler = TORREBEX.Communication.T2DataHandler.handlerPool.AcquireWithTimeout(0);
+T2DataHandler t2Handler = handlerPool.AcquireWithTimeout(0);
 while (t2Handler != null)
 {
 t2Handler.Dispose();
 t2Handler = null;
-t2Handler = TORREBEX.Communication.T2DataHandler.handlerPool.AcquireWithTimeout(0);
+t2Handler = handlerPool.AcquireWithTimeout(0);
 }
 }
 
@@ -492,12 +492,12 @@ public static string T2SdkLogDir
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.configDirectory;
+return t2SdkLogDir;
 }
 
 set
 {
-TORREBEX.Communication.T2DataHandler.configDirectory = value;
+t2SdkLogDir = value;
 }
 }
 
@@ -707,10 +707,10 @@ return this.asyncThreadCount;
 internal set
 {
 // Clamped to the range 1 to 500; for example, 0 becomes 1 and 800 becomes 500.
-if (value < 1)
-this.asyncThreadCount = 1;
-else if (value > 500)
-this.asyncThreadCount = 500;
+if (value < Constants.MIN_ASYTHREADCOUNT)
+this.asyncThreadCount = Constants.MIN_ASYTHREADCOUNT;
+else if (value > Constants.MAX_ASYTHREADCOUNT)
+this.asyncThreadCount = Constants.MAX_ASYTHREADCOUNT;
 else
 this.asyncThreadCount = value;
 }
@@ -720,7 +720,7 @@ public static int MCAsyncProcessorCount
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.defaultLimit;
+return mcAsyncProcessorCount;
 }
 
 set
@@ -728,7 +728,7 @@ set
 // The stored value is read back from SubscribeCallback rather than copied from the input, so it
 // reflects any adjustment made there.
 SubscribeCallback.SetWorkerCount(value);
-TORREBEX.Communication.T2DataHandler.defaultLimit = SubscribeCallback.GetWorkerCount();
+mcAsyncProcessorCount = SubscribeCallback.GetWorkerCount();
 }
 
 }
@@ -737,25 +737,25 @@ public static int MCThresholdCnt
 {
 get
 {
-return TORREBEX.Communication.T2DataHandler.mcThresholdCount;
+return mcThresholdCount;
 }
 
 set
 {
 SubscribeCallback.SetWorkerThreshold(value);
 // Unlike MCAsyncProcessorCount, the threshold is stored exactly as given, not read back.
-TORREBEX.Communication.T2DataHandler.mcThresholdCount = value;
+mcThresholdCount = value;
 }
 }
 
-internal static bool GetTraceEnabled2()
+internal static bool GetThreadPoolEnabled()
 {
-return TORREBEX.Communication.T2DataHandler.enabledByDefault;
+return threadPoolEnabled;
 }
 
-internal static void SetTraceEnabled2(bool value)
+internal static void SetThreadPoolEnabled(bool value)
 {
-TORREBEX.Communication.T2DataHandler.enabledByDefault = value;
+threadPoolEnabled = value;
 }
 }
 }

@@ -31,13 +31,13 @@ namespace TORREBEX.Communication
             // return code and message instead, which are raised as T2CommunicationException.
             if (res == 0)
             {
-                T2SpeedInfo res_T2SpeedInfo = new T2SpeedInfo();
-                res_T2SpeedInfo.ConnectCount = unpack.GetInt(StringTable.StringResources.AVynxQFSHo(11380));
-                res_T2SpeedInfo.NetDelay = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11404));
-                res_T2SpeedInfo.NetSpeed = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11426));
+                T2SpeedInfo speedInfo = new T2SpeedInfo();
+                speedInfo.ConnectCount = unpack.GetInt(StringTable.StringResources.AVynxQFSHo(11380));
+                speedInfo.NetDelay = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11404));
+                speedInfo.NetSpeed = unpack.GetDouble(StringTable.StringResources.AVynxQFSHo(11426));
 
                 if (result == null) resultpack.Dispose();
-                return res_T2SpeedInfo;
+                return speedInfo;
             }
             else
             {
@@ -131,7 +131,7 @@ namespace TORREBEX.Communication
         }
 
         /// <summary>
-        /// Two entries in the section read at 122 also hold ';'-separated lists that are cached in
+        /// Two entries of the connection section also hold ';'-separated lists that are cached in
         /// memory. Empty items are dropped, so "a;;b;" gives ["a", "b"]. value must not be null for
         /// these entries, because Split is called on it.
         /// </summary>
@@ -145,8 +145,8 @@ namespace TORREBEX.Communication
             {
                 if (entry == StringTable.StringResources.AVynxQFSHo(11882))
                 {
-                    if (hiddenFieldNames != null) hiddenFieldNames.Clear();
-                    hiddenFieldNames = new List<string>(value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
+                    if (recordFunctionFilters != null) recordFunctionFilters.Clear();
+                    recordFunctionFilters = new List<string>(value.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
                 }
                 else if (entry == StringTable.StringResources.AVynxQFSHo(11906))
                 {
@@ -340,7 +340,7 @@ namespace TORREBEX.Communication
             if (!esbmsg.IsExist(15))
                 esbmsg.GetItem(15).SetInt((Int32)timeout, 0);
 
-            Int32 waitFunctionNo = -1;
+            Int32 receiveCode = -1;
             Int32 receiveLen;
 
             byte[] sendBuffer = esbmsg.MsgBuffer;
@@ -354,18 +354,18 @@ namespace TORREBEX.Communication
             unsafe {
                 fixed (void *p = sendBuffer) {
                     Int32 requestID = 0;
-                    // With keep-alive enabled, the request is sent with flag 2048u. The reply
+                    // With manual recycling enabled, the request is sent with flag 2048u. The reply
                     // buffer handed back by Receive must then be returned with RecycleDataBuf once
                     // it has been copied or consumed. Both reply branches below do this in their
                     // finally blocks, so the buffer is released even when copying fails.
-                    bool SendAndReciveAsync = this.keepAliveEnabled;
-                    if (!SendAndReciveAsync)
+                    bool recycleUsed = this.manualRecycle;
+                    if (!recycleUsed)
                     {
-                        requestID = connection.Send((void*)p, sendBuffer.Length, 0);
+                        requestID = connection.Send(p, sendBuffer.Length, 0);
                     }
                     else
                     {
-                        requestID = connection.Send((void*)p, sendBuffer.Length, 2048u);
+                        requestID = connection.Send(p, sendBuffer.Length, 2048u);
                     }
 
                     // Send returns a positive request id on success and zero or a negative code on
@@ -375,25 +375,24 @@ namespace TORREBEX.Communication
                     {
                         void* result = null;
                         // Receive waits up to timeout milliseconds for the reply that matches
-                        // requestID. A nonzero return is an error code, not a function number,
-                        // despite the variable name.
-                        if (settingss == null) waitFunctionNo = connection.Receive(requestID, &result, &receiveLen, timeout, 0u);
-                        else waitFunctionNo = connection.Receive(requestID, &result, &receiveLen, timeout, (UInt32)settingss.ReceiveFlag);
-                        if (waitFunctionNo != 0)
+                        // requestID. A nonzero return is an error code, not a function number.
+                        if (settingss == null) receiveCode = connection.Receive(requestID, &result, &receiveLen, timeout, 0u);
+                        else receiveCode = connection.Receive(requestID, &result, &receiveLen, timeout, (UInt32)settingss.ReceiveFlag);
+                        if (receiveCode != 0)
                         {
-                            errormsg = connection.GetErrorMsg(waitFunctionNo);
-                            string errmsg = String.Format(StringTable.StringResources.AVynxQFSHo(12790), Properties.Resources.LocalizedString83(), esbmsg.FunctionID, waitFunctionNo, errormsg);
+                            errormsg = connection.GetErrorMsg(receiveCode);
+                            string errmsg = String.Format(StringTable.StringResources.AVynxQFSHo(12790), Properties.Resources.LocalizedString83(), esbmsg.FunctionID, receiveCode, errormsg);
                             LogHelper.LogT2.LogError(errmsg, source);
                             // PacketID carries the request id so callers can match the failure to
                             // the request that was sent.
-                            throw new T2CommunicationException(esbmsg.FunctionID, waitFunctionNo, waitFunctionNo, errormsg) { PacketID = requestID };
+                            throw new T2CommunicationException(esbmsg.FunctionID, receiveCode, receiveCode, errormsg) { PacketID = requestID };
                         }
 
                         // Here the reply is copied into a managed array of exactly receiveLen
                         // bytes and then replaces MsgBuffer. The other branch hands the raw
                         // pointer to SetBufferRaw instead. Either way, result must not be used
                         // after RecycleDataBuf.
-                        if (closing)
+                        if (recordMessages)
                         {
                             sendBuffer = new byte[receiveLen];
                             IntPtr intPtr = new IntPtr(result);
@@ -407,11 +406,11 @@ namespace TORREBEX.Communication
                                 LogHelper.LogT2.LogError(errormsg, source);
                                 // 10001 is the code used for failures in handling the reply
                                 // locally, as opposed to codes returned by the connection.
-                                throw new T2CommunicationException(esbmsg.FunctionID, 10001, errormsg);
+                                throw new T2CommunicationException(esbmsg.FunctionID, (int)T2DataHandlerErrorNo.ReceivedDataCopyError, errormsg);
                             }
                             finally
                             {
-                                if (SendAndReciveAsync)
+                                if (recycleUsed)
                                 {
                                     connection.RecycleDataBuf(result);
                                 }
@@ -432,11 +431,11 @@ namespace TORREBEX.Communication
                             catch (T2EsbMessageException t2e)
                             {
                                 LogHelper.LogT2.LogError(t2e.ToShortString(), source);
-                                throw new T2CommunicationException(esbmsg.FunctionID, 10001, t2e.ToShortString());
+                                throw new T2CommunicationException(esbmsg.FunctionID, (int)T2DataHandlerErrorNo.ReceivedDataCopyError, t2e.ToShortString());
                             }
                             finally
                             {
-                                if (SendAndReciveAsync)
+                                if (recycleUsed)
                                 {
                                     connection.RecycleDataBuf(result);
                                 }

@@ -59,9 +59,9 @@ namespace TORREBEX.Communication
             if (TryGetInt(T2Constant.SECT_ACN, T2Constant.F_SUPPORTMULTI, ref iv)) Configuration.SupportMulti = iv;
             // The exclusion list is emptied before it is re-read, so entries from a previous
             // configuration never survive a reload in which the key is missing.
-            if (hiddenFieldNames != null) hiddenFieldNames.Clear();
+            if (recordFunctionFilters != null) recordFunctionFilters.Clear();
             if (GetStr(T2Constant.SECT_ACN, T2Constant.F_CLIENTSUBJECT_EXCLUDEFN, ref sv)) {
-                hiddenFieldNames = new List<string>(sv.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
+                recordFunctionFilters = new List<string>(sv.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries));
             }
             if (encryptFieldNames != null) { encryptFieldNames.Clear(); }
 
@@ -107,9 +107,9 @@ namespace TORREBEX.Communication
             }
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_USETHREADPOOL, ref iv))
             {
-                SetTraceEnabled2(iv > 0);
+                SetThreadPoolEnabled(iv > 0);
                 SubscribeCallback.SetThreadPoolEnabled(iv > 0);
-                Configuration.UseThreadPool = GetTraceEnabled2();
+                Configuration.UseThreadPool = GetThreadPoolEnabled();
             }
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_NEEDPUSH, ref iv)) asyncRecvMultiThread = (iv == 1);
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_ASYNCTHREADCNT, ref iv)) AsyncThreadCount = iv;
@@ -135,7 +135,7 @@ namespace TORREBEX.Communication
             }
             if (TryGetInt(T2Constant.SECT_APPLICATION, T2Constant.F_NEEDCONFIGUPDATE, ref iv))
             {
-                keepAliveEnabled = (iv == 1);
+                manualRecycle = (iv == 1);
             }
 
             if (GetStr(T2Constant.SECT_PROXY, "proxy_type", ref sv)) Configuration.ProxyType = sv;
@@ -159,18 +159,18 @@ namespace TORREBEX.Communication
         {
             if (!AsyncRecvMultiThread) return;
             // Workers are created only once; a second call does nothing until StopWorkers sets
-            // subscriptions back to null.
-            if (subscriptions != null) return;
+            // receiveWorkers back to null.
+            if (receiveWorkers != null) return;
 
-            subscriptions = new Dictionary<int, MessageDispatcher>(asyncThreadCount);
+            receiveWorkers = new Dictionary<int, MessageDispatcher>(asyncThreadCount);
             for (int i = 0; i < asyncThreadCount; i++)
             {
-                MessageDispatcher w = new MessageDispatcher();
-                w.Id = i;
-                subscriptions[i] = w;
+                MessageDispatcher worker = new MessageDispatcher();
+                worker.Id = i;
+                receiveWorkers[i] = worker;
             }
 
-            foreach (MessageDispatcher worker in subscriptions.Values)
+            foreach (MessageDispatcher worker in receiveWorkers.Values)
             {
                 // The handlers are attached only after every worker is in the map, and only then
                 // are the workers started.
@@ -182,19 +182,19 @@ namespace TORREBEX.Communication
 
         private void StopWorkers()
         {
-            if (subscriptions == null) return;
-            foreach (MessageDispatcher worker in subscriptions.Values)
+            if (receiveWorkers == null) return;
+            foreach (MessageDispatcher worker in receiveWorkers.Values)
             {
                 worker.Stop();
                 worker.Dispose();
             }
-            subscriptions.Clear();
-            subscriptions = null;
+            receiveWorkers.Clear();
+            receiveWorkers = null;
         }
 
         internal void DispatchMessage(IT2ESBMessage msg)
         {
-            MessageDispatcher w = null;
+            MessageDispatcher worker = null;
             int i = 0;
             if (msg.IsExist(11))
             {
@@ -209,20 +209,20 @@ namespace TORREBEX.Communication
                 // Messages without field 11 are spread round-robin; the counter is 64-bit and only
                 // ever grows, so the modulo result stays non-negative until it wraps after about
                 // 9.2e18 messages.
-                long cntF = Interlocked.Increment(ref this.roundRobinCounter);
-                i = (int)(cntF % AsyncThreadCount);
+                long count = Interlocked.Increment(ref this.roundRobinCounter);
+                i = (int)(count % AsyncThreadCount);
             }
-            if (subscriptions.ContainsKey(i))
+            if (receiveWorkers.ContainsKey(i))
             {
-                w = subscriptions[i];
+                worker = receiveWorkers[i];
             }
             else
             {
                 // Worker 0 is the fallback for any index that is not in the map, so routing never
                 // throws on a missing key as long as at least one worker exists.
-                w = subscriptions[0];
+                worker = receiveWorkers[0];
             }
-            w.Enqueue(msg);
+            worker.Enqueue(msg);
         }
 
         private void ReleaseDoneMessage(object s, IT2ESBMessage msg)
@@ -232,21 +232,21 @@ namespace TORREBEX.Communication
             if (msg != null && !msg.IsDisposed) ReleaseT2Esbmsg(msg);
         }
 
-        private void EnsureAutoReconnector()
+        private void EnsureAckTracker()
         {
             if (ackTracker == null)
             {
                 ackTracker = new ExpiringItemCache(asyncMonitorInterval);
-                ackTracker.RemoveExpiredHandler += new UnitsChangedHandler(OnReconnectFailed);
+                ackTracker.RemoveExpiredHandler += new UnitsChangedHandler(OnRequestsExpired);
             }
         }
 
-        private void OnReconnectFailed(object s, EventArgs e)
+        private void OnRequestsExpired(object s, EventArgs e)
         {
             // The timeout handler receives the expired requests as its sender argument. A null or
             // empty list means there is nothing to fail.
-            List<Statistics.TrafficCounters> l = s as List<Statistics.TrafficCounters>;
-            if (l == null || l.Count == 0) return;
+            List<Statistics.TrafficCounters> expired = s as List<Statistics.TrafficCounters>;
+            if (expired == null || expired.Count == 0) return;
 
             int err = -5;
             string errmsg = "CancelSubscribeInfo... ";
@@ -254,29 +254,29 @@ namespace TORREBEX.Communication
             LogHelper.LogT2.LogWarn(errmsg, title);
             // Every pending request is failed with error -5 and the connection's text for that
             // error.
-            DispatchPendingReplies(l, err, connection.GetErrorMsg(err));
+            DispatchPendingReplies(expired, err, connection.GetErrorMsg(err));
             errmsg = "CancelSubscribeInfo Success!";
             LogHelper.LogT2.LogWarn(errmsg, title);
         }
 
-        private void QueueReconnectRequest(Statistics.TrafficCounters request)
+        private void TrackRequest(Statistics.TrafficCounters request)
         {
             // The tracker is created and started before the request is added, so Add is never
             // called on a null tracker.
-            StartAutoReconnect();
+            StartAckTracker();
             ackTracker.Add(request);
         }
 
-        private void StartAutoReconnect()
+        private void StartAckTracker()
         {
-            EnsureAutoReconnector();
+            EnsureAckTracker();
             if (ackTracker != null)
             {
                 ackTracker.Start();
             }
         }
 
-        private void PauseAutoReconnect()
+        private void PauseAckTracker()
         {
             if (ackTracker != null)
             {
@@ -300,7 +300,7 @@ namespace TORREBEX.Communication
             // counts. Failing any of these throws error 10004 before anything is sent.
             if (!(msg != null && msg.FunctionID > 0 && ((fieldNames != null || values == null) && (fieldNames == null || values != null) && (fieldNames == null || values == null || fieldNames.Count == values.Count)) && timeout > 0))
             {
-                errn = 10004;
+                errn = (int)T2DataHandlerErrorNo.IllegalInparameter;
                 errmsg = Resources.LocalizedString73();
                 errLog = errmsg;
                 LogHelper.LogT2.LogError(errLog, MethodName);
@@ -320,7 +320,7 @@ namespace TORREBEX.Communication
                     // The packer is released on both the failure path and the success path, so
                     // every packer taken from GetT2Packer is returned exactly once.
                     ReleaseT2Packer(packer);
-                    errn = 10005;
+                    errn = (int)T2DataHandlerErrorNo.BuildPackerError;
                     errmsg = string.Format("{0}:{1}", Resources.LocalizedString43(), e.ToShortString());
                     errLog = errmsg;
                     LogHelper.LogT2.LogError(errLog, MethodName);
@@ -364,7 +364,7 @@ namespace TORREBEX.Communication
                 // TryParseErrorPacket uses the same 20-byte floor.
                 if (msg.MsgBody == null || msg.MsgBody.Length < 20)
                 {
-                    errn = 10006;
+                    errn = (int)T2DataHandlerErrorNo.EmptyOrIllegalMsgBody;
                     errmsg = string.Format("{0}", Resources.LocalizedString47());
                     errLog = errmsg;
                     LogHelper.LogT2.LogError(errLog, MethodName);
@@ -380,8 +380,8 @@ namespace TORREBEX.Communication
                 // Only the first column is checked; a reply counts as an error result when its
                 // first column name, compared in lower case, is one of the two error-number field
                 // names.
-                string fnm = iUnPack.GetColName(0).ToLower();
-                if (fnm == T2Constant.F_T2RETERRNO || fnm == T2Constant.F_ERRORNO)
+                string columnName = iUnPack.GetColName(0).ToLower();
+                if (columnName == T2Constant.F_T2RETERRNO || columnName == T2Constant.F_ERRORNO)
                 {
                     int errn = iUnPack.GetIntByIndex(0);
                     if (errn != 0)

@@ -27,10 +27,9 @@ namespace TORREBEX.Communication
             string errTxt = string.Empty;
             string errSourceName = StringTable.StringResources.AVynxQFSHo(12986);
 
-            int packetId = packetID;
             // The flag is read once at entry, so both branches recycle under the same setting even
             // if it changes during the receive.
-            bool recycleUsed = this.keepAliveEnabled;
+            bool recycleUsed = this.manualRecycle;
 
             unsafe
             {
@@ -40,7 +39,7 @@ namespace TORREBEX.Communication
 
                 // Blocks until the reply for this packet number arrives or the timeout passes. On
                 // success the native call sets buff to the reply bytes and size to their length.
-                ret = this.connection.Receive(packetId, &buff, &size, timeout, (uint)receiveTag);
+                ret = this.connection.Receive(packetID, &buff, &size, timeout, (uint)receiveTag);
 
                 // Any nonzero return is a failure. The connection's error text is logged, and the
                 // packet number is attached to the exception so the caller can tell which request
@@ -50,12 +49,12 @@ namespace TORREBEX.Communication
                     errTxt = this.connection.GetErrorMsg(ret);
                     string msg = string.Format(StringTable.StringResources.AVynxQFSHo(13074), Properties.Resources.LocalizedString83(), 0, ret, errTxt);
                     LogHelper.LogT2.LogError(msg, errSourceName);
-                    throw new T2CommunicationException(0, ret, ret, errTxt) { PacketID = packetId };
+                    throw new T2CommunicationException(0, ret, ret, errTxt) { PacketID = packetID };
                 }
 
-                // While the handler is closing, the reply is first copied into a managed array.
+                // While messages are recorded, the reply is first copied into a managed array.
                 // The new message then holds only managed bytes and never points at native memory.
-                if (this.closing)
+                if (this.recordMessages)
                 {
                     byte[] msgBuffer = new byte[size];
                     IntPtr msgPointer = new IntPtr(buff);
@@ -67,11 +66,11 @@ namespace TORREBEX.Communication
                     {
                         errTxt = string.Format(StringTable.StringResources.AVynxQFSHo(13202), Properties.Resources.LocalizedString10(), 0, oe.ToString());
                         LogHelper.LogT2.LogError(errTxt, errSourceName);
-                        throw new T2CommunicationException(10001, errTxt);
+                        throw new T2CommunicationException((int)T2DataHandlerErrorNo.ReceivedDataCopyError, errTxt);
                     }
                     finally
                     {
-                        // The native buffer is handed back to the connection only when keep-alive
+                        // The native buffer is handed back to the connection only when manual recycling
                         // was enabled on entry. This runs in finally, so the buffer goes back even
                         // if the copy throws.
                         if (recycleUsed) this.connection.RecycleDataBuf(buff);
@@ -101,7 +100,7 @@ namespace TORREBEX.Communication
                         LogHelper.LogT2.LogError(oe.ToShortString(), errSourceName);
                         // The parse failure is rethrown as a communication error carrying the
                         // function number that the message holds at that point.
-                        throw new T2CommunicationException(recvMsg.FunctionID, 10001, oe.ToShortString());
+                        throw new T2CommunicationException(recvMsg.FunctionID, (int)T2DataHandlerErrorNo.ReceivedDataCopyError, oe.ToShortString());
                     }
                     finally
                     {
@@ -186,8 +185,7 @@ namespace TORREBEX.Communication
                     return default(TResp);
                 }
 
-                TResp resp = DeserializeFromPacker<TResp>(esbmsg.MsgBody);
-                return resp;
+                return DeserializeFromPacker<TResp>(esbmsg.MsgBody);
             }
             finally
             {
@@ -247,19 +245,19 @@ namespace TORREBEX.Communication
                     // code. The callback is registered inside the same lock, under the packet
                     // number as a string, so a send on another thread cannot slip in between the
                     // send and the registration.
-                    int packetQueue = this.connection.Send(pBuffer, buffer.Length, 1);
-                    if (packetQueue < 1)
+                    int packetId = this.connection.Send(pBuffer, buffer.Length, 1);
+                    if (packetId < 1)
                     {
-                        string errTxt = this.connection.GetErrorMsg(packetQueue);
-                        string msg = string.Format(StringTable.StringResources.AVynxQFSHo(13310), Properties.Resources.LocalizedString42(), packetQueue, errTxt, esbmsg.FunctionID);
+                        string errTxt = this.connection.GetErrorMsg(packetId);
+                        string msg = string.Format(StringTable.StringResources.AVynxQFSHo(13310), Properties.Resources.LocalizedString42(), packetId, errTxt, esbmsg.FunctionID);
                         string errSourceName = StringTable.StringResources.AVynxQFSHo(13416);
                         LogHelper.LogT2.LogError(msg, errSourceName);
-                        throw new T2CommunicationException(esbmsg.FunctionID, packetQueue, errTxt);
+                        throw new T2CommunicationException(esbmsg.FunctionID, packetId, errTxt);
                     }
                     // The packet number is stored on the message so wrapper overloads can build
                     // keys from it or return it.
-                    esbmsg.PacketID = packetQueue;
-                    this.callbackContainer.AddOnReceivedCallbackHandler(packetQueue.ToString(), callback);
+                    esbmsg.PacketID = packetId;
+                    this.callbackContainer.AddOnReceivedCallbackHandler(packetId.ToString(), callback);
                 }
             }
         }
@@ -295,12 +293,12 @@ namespace TORREBEX.Communication
                 AsyncSend(esbmsg, callback);
                 // A counter record is filled from the packet number, the function number and the
                 // timeout, then queued. The setter names do not match the values they receive, so
-                // check QueueReconnectRequest before changing the order or types.
-                Statistics.TrafficCounters et = new Statistics.TrafficCounters();
-                et.SetBytesReceived(esbmsg.PacketID);
-                et.SetElapsedMilliseconds(functionNo);
-                et.SetSampleCount(timeout);
-                QueueReconnectRequest(et);
+                // check TrackRequest before changing the order or types.
+                Statistics.TrafficCounters request = new Statistics.TrafficCounters();
+                request.SetBytesReceived(esbmsg.PacketID);
+                request.SetElapsedMilliseconds(functionNo);
+                request.SetSampleCount(timeout);
+                TrackRequest(request);
                 // PacketID is read before the finally returns the message to the pool. Reading it
                 // after release could return a value from another user of the pooled message.
                 return esbmsg.PacketID;
@@ -328,11 +326,11 @@ namespace TORREBEX.Communication
             }
 
             AsyncSend(esbmsg, callback);
-            Statistics.TrafficCounters pk = new Statistics.TrafficCounters();
-            pk.SetBytesReceived(esbmsg.PacketID);
-            pk.SetElapsedMilliseconds(esbmsg.FunctionID);
-            pk.SetSampleCount(timeout);
-            QueueReconnectRequest(pk);
+            Statistics.TrafficCounters request = new Statistics.TrafficCounters();
+            request.SetBytesReceived(esbmsg.PacketID);
+            request.SetElapsedMilliseconds(esbmsg.FunctionID);
+            request.SetSampleCount(timeout);
+            TrackRequest(request);
             return esbmsg.PacketID;
         }
 
@@ -353,7 +351,7 @@ namespace TORREBEX.Communication
             // has to be released on this path.
             if (req == null || callback == null)
             {
-                throw new T2CommunicationException(10004, StringTable.StringResources.AVynxQFSHo(13554));
+                throw new T2CommunicationException((int)T2DataHandlerErrorNo.IllegalInparameter, StringTable.StringResources.AVynxQFSHo(13554));
             }
 
             IT2ESBMessage esbmsg = GetT2Esbmsg(functionNo, systemNo, subSystemNo, branchNo, companyNo);
@@ -379,15 +377,14 @@ namespace TORREBEX.Communication
         {
             if (req == null || callback == null)
             {
-                throw new T2CommunicationException(10004, Properties.Resources.LocalizedString73());
+                throw new T2CommunicationException((int)T2DataHandlerErrorNo.IllegalInparameter, Properties.Resources.LocalizedString73());
             }
 
             esbmsg.SetCompressID(CompressType);
 
             try
             {
-                byte[] packerBuf = SerializeToPacker<TReq>(req);
-                esbmsg.MsgBody = packerBuf;
+                esbmsg.MsgBody = SerializeToPacker<TReq>(req);
 
                 // The reply is first routed to OnObjectReceived. The caller's typed callback is
                 // stored under a second key, the packet number plus a fixed suffix, so both
@@ -404,10 +401,9 @@ namespace TORREBEX.Communication
                     // locked because replies can be handled on other threads. This is why TResp needs
                     // new().
                     TResp resp = new TResp();
-                    object objResp = resp;
                     lock (this.pendingReplies)
                     {
-                        pendingReplies[esbmsg.PacketID] = objResp;
+                        pendingReplies[esbmsg.PacketID] = resp;
                     }
                 }
             }
@@ -483,7 +479,7 @@ namespace TORREBEX.Communication
         {
             
             T2Packer p = null;
-            p = outgoingPackerPool.AcquireWithTimeout(0);
+            p = packerPoolV2.AcquireWithTimeout(0);
             if (null != p)
                 return p;
 
@@ -504,7 +500,7 @@ namespace TORREBEX.Communication
 
             if (1 == packerVer)
             {
-                T2Packer p = packerPool.AcquireWithTimeout(0);
+                T2Packer p = packerPoolV1.AcquireWithTimeout(0);
                 if (null != p)
                     return p;
 
@@ -550,15 +546,15 @@ namespace TORREBEX.Communication
                 int ver = T2PackerVersion.ResolvePackVersion(buffer[0]);
 
                 if (ver == 1)
-                    unpacker = incomingUnPackerPool.AcquireWithTimeout(0);
+                    unpacker = unPackerPoolV1.AcquireWithTimeout(0);
                 else if (ver == 2)
-                    unpacker = unPackerPool.AcquireWithTimeout(0);
+                    unpacker = unPackerPoolV2.AcquireWithTimeout(0);
                 else if (ver == 3)
-                    unpacker = syncUnPackerPool.AcquireWithTimeout(0);
+                    unpacker = unPackerPoolV3.AcquireWithTimeout(0);
             }
             else
             {
-                unpacker = unPackerPool.AcquireWithTimeout(0);
+                unpacker = unPackerPoolV2.AcquireWithTimeout(0);
             }
            
             if (null != unpacker)
@@ -606,9 +602,9 @@ namespace TORREBEX.Communication
                 int packerVersion = T2PackerVersion.ResolvePackVersion(packer.PackerVersion);
 
                 if (1 == packerVersion)
-                    packerPool.Release(packer as T2Packer);
+                    packerPoolV1.Release(packer as T2Packer);
                 else if (2 == packerVersion)
-                    outgoingPackerPool.Release(packer as T2Packer);
+                    packerPoolV2.Release(packer as T2Packer);
                 else if (3 == packerVersion)
                     packerPoolV3.Release(packer as T2Packer);
             }
@@ -625,11 +621,11 @@ namespace TORREBEX.Communication
                 int packerVersion = T2PackerVersion.ResolvePackVersion(unpacker.PackerVersion);
 
                 if (1 == packerVersion)
-                    incomingUnPackerPool.Release(unpacker as T2UnPacker);
+                    unPackerPoolV1.Release(unpacker as T2UnPacker);
                 else if (2 == packerVersion)
-                    unPackerPool.Release(unpacker as T2UnPacker);
+                    unPackerPoolV2.Release(unpacker as T2UnPacker);
                 else if (3 == packerVersion)
-                    syncUnPackerPool.Release(unpacker as T2UnPacker);
+                    unPackerPoolV3.Release(unpacker as T2UnPacker);
             }
         }
         #endregion
@@ -731,7 +727,7 @@ namespace TORREBEX.Communication
             // Otherwise nothing is sent and error 10004 is raised.
             if (esbmsg == null || esbmsg.FunctionID < 0 || callback == null || ((fieldNames == null && fieldValues != null) || (fieldNames != null && fieldValues == null) || (fieldNames != null && fieldValues != null && fieldNames.Count != fieldValues.Count)))
             {
-                errNo = 10004;
+                errNo = (int)T2DataHandlerErrorNo.IllegalInparameter;
                 errText = Properties.Resources.LocalizedString73();
                 logText = errText;
                 LogHelper.LogT2.LogWarn(logText, errSourceName);
@@ -753,7 +749,7 @@ namespace TORREBEX.Communication
                 catch (T2PackerException ex)
                 {
                     ReleaseT2Packer(p);
-                    errNo = 10005;
+                    errNo = (int)T2DataHandlerErrorNo.BuildPackerError;
                     errText = string.Format(StringTable.StringResources.AVynxQFSHo(13794), Properties.Resources.LocalizedString43(), ex.ToShortString());
                     logText = errText;
                     LogHelper.LogT2.LogError(logText, errSourceName);
@@ -864,7 +860,7 @@ namespace TORREBEX.Communication
             string logText = string.Empty;
             if (esbmsg == null || esbmsg.FunctionID < 0 || callback == null || ((fieldNames == null && fieldValues != null) || (fieldNames != null && fieldValues == null) || (fieldNames != null && fieldValues != null && fieldNames.Count != fieldValues.Count)))
             {
-                errNo = 10004;
+                errNo = (int)T2DataHandlerErrorNo.IllegalInparameter;
                 errText = Properties.Resources.LocalizedString73();
                 logText = errText;
                 LogHelper.LogT2.LogWarn(logText, errSourceName);
@@ -884,7 +880,7 @@ namespace TORREBEX.Communication
                 catch (T2PackerException ex)
                 {
                     ReleaseT2Packer(p);
-                    errNo = 10005;
+                    errNo = (int)T2DataHandlerErrorNo.BuildPackerError;
                     errText = string.Format(StringTable.StringResources.AVynxQFSHo(13794), Properties.Resources.LocalizedString43(), ex.ToShortString());
                     logText = errText;
                     LogHelper.LogT2.LogError(logText, errSourceName);
@@ -960,10 +956,10 @@ namespace TORREBEX.Communication
         {
             lock (receivedMessages)
             {
-                // The clearing flag's earlier value is saved and restored, so a nested call under
+                // The pause flag's earlier value is saved and restored, so a nested call under
                 // the same lock does not turn it off early.
-                bool cacheIsModified = isClearingRecords;
-                isClearingRecords = true;
+                bool wasPaused = recordPaused;
+                recordPaused = true;
 
                 // Each cached message is returned to the pool before its record is removed. This
                 // applies to both the snapshot list and the received list.
@@ -981,7 +977,7 @@ namespace TORREBEX.Communication
                     receivedMessages.RemoveAt(0);
                 }
 
-                isClearingRecords = cacheIsModified;
+                recordPaused = wasPaused;
             }
         }
 
@@ -1038,10 +1034,10 @@ namespace TORREBEX.Communication
 
                     newest.SetBuffer(receivedMessages[lastRecords.Count].GetMessage().MsgBuffer);
 
-                    QueuedMessage yb = new QueuedMessage();
-                    yb.SetTimestamp(receivedMessages[lastRecords.Count].GetTimestamp());
-                    yb.SetMessage(newest);
-                    lastRecords.Add(yb);
+                    QueuedMessage record = new QueuedMessage();
+                    record.SetTimestamp(receivedMessages[lastRecords.Count].GetTimestamp());
+                    record.SetMessage(newest);
+                    lastRecords.Add(record);
 
                     esbMessageQueue.Add(newest);
                 }

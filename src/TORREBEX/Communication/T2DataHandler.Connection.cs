@@ -33,8 +33,8 @@ namespace TORREBEX.Communication
             {
                 // The value is clamped to 1..1000 before the same number is applied to both worker
                 // and I/O threads.
-                if (value < 1) minThreads = 1;
-                else if (value > 1000) minThreads = 1000;
+                if (value < Constants.MIN_THREADPOOLSIZE) minThreads = Constants.MIN_THREADPOOLSIZE;
+                else if (value > Constants.MAX_THREADPOOLSIZE) minThreads = Constants.MAX_THREADPOOLSIZE;
                 else minThreads = value;
                 ThreadPool.SetMinThreads(minThreads, minThreads);
             }
@@ -56,8 +56,8 @@ namespace TORREBEX.Communication
             {
                 // The value is clamped to 1..1000 before the same number is applied to both worker
                 // and I/O threads.
-                if (value < 1) maxThreads = 1;
-                else if (value > 1000) maxThreads = 1000;
+                if (value < Constants.MIN_THREADPOOLSIZE) maxThreads = Constants.MIN_THREADPOOLSIZE;
+                else if (value > Constants.MAX_THREADPOOLSIZE) maxThreads = Constants.MAX_THREADPOOLSIZE;
                 else maxThreads = value;
                 ThreadPool.SetMaxThreads(maxThreads, maxThreads);
             }
@@ -78,15 +78,15 @@ namespace TORREBEX.Communication
         public uint AutoReconnectInterval
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return connectTimeoutMs; }
+            get { return reconnectInterval; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                if (value < 2000 || value > 60000) return;
+                if (value < Constants.MIN_AUTO_RECONNECT_INTERVAL || value > Constants.MAX_AUTO_RECONNECT_INTERVAL) return;
                 // Values outside 2000..60000 are ignored and the previous interval is kept.
                 // Accepted values are rounded down to a multiple of 500 ms, so 2750 becomes 2500
                 // and 59999 becomes 59500.
-                connectTimeoutMs = value / 500 * 500;
+                reconnectInterval = value / 500 * 500;
             }
         }
         /// <summary>
@@ -99,7 +99,7 @@ namespace TORREBEX.Communication
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                if (value < 1000 || value > 60000) return;
+                if (value < Constants.MIN_AUTO_RECONNECT_TIMEOUT || value > Constants.MAX_AUTO_RECONNECT_TIMEOUT) return;
                 // Values outside 1000..60000 are ignored and the previous timeout is kept.
                 // Accepted values are rounded down to a multiple of 500 ms, so 1999 becomes 1500.
                 reconnectTimeout = value / 500 * 500;
@@ -117,7 +117,7 @@ namespace TORREBEX.Communication
             set
             {
                 // Values outside 1000..120000 ms are ignored and the previous value is kept.
-                if (value < 1000 || value > 120000) return;
+                if (value < Constants.MIN_SYNSEND_TIMEOUT || value > Constants.MAX_SYNSEND_TIMEOUT) return;
                 recvTimeoutMs = value;
             }
         }
@@ -205,20 +205,20 @@ namespace TORREBEX.Communication
         public bool NeedRecordMsg
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return closing; }
+            get { return recordMessages; }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
-                closing = value;
-                if (closing)
+                recordMessages = value;
+                if (recordMessages)
                 {
                     // The recording worker is created and started only once. Setting the flag back
                     // to false does not stop or remove it.
-                    if (dispatcher == null)
+                    if (recordWorker == null)
                     {
-                        dispatcher = new ByteQueueWorker();
-                        dispatcher.AddChunkHandler(new MessageCallback(SetBufferLoop));
-                        dispatcher.Start();
+                        recordWorker = new ByteQueueWorker();
+                        recordWorker.AddChunkHandler(new MessageCallback(SetBufferLoop));
+                        recordWorker.Start();
                     }
                 }
             }
@@ -247,9 +247,9 @@ namespace TORREBEX.Communication
         public bool PauseRecord
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return isClearingRecords; }
+            get { return recordPaused; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { isClearingRecords = value; }
+            set { recordPaused = value; }
         }
         /// <summary>
         /// 是否需要将交互消息记录到文件中
@@ -257,9 +257,9 @@ namespace TORREBEX.Communication
         public bool NeedRecordMsgToFile
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return fileTransferActive; }
+            get { return recordToFile; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { fileTransferActive = value; }
+            set { recordToFile = value; }
         }
         /// <summary>
         /// 消息记录存放目录，可以是绝对路径也可以是相对路径
@@ -267,9 +267,9 @@ namespace TORREBEX.Communication
         public string MsgRecordDirecotory
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return defaultLabel; }
+            get { return recordDirectory; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { defaultLabel = value; }
+            set { recordDirectory = value; }
         }
         /// <summary>
         /// 每个消息记录文件的大小，单位是KByte
@@ -287,9 +287,9 @@ namespace TORREBEX.Communication
         public bool ManualRecycleSyncAnswer
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get { return keepAliveEnabled; }
+            get { return manualRecycle; }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            set { keepAliveEnabled = value; }
+            set { manualRecycle = value; }
         }
         /// <summary>
         /// 设置SDK与MC2连接上的消息监测周期
@@ -302,7 +302,7 @@ namespace TORREBEX.Communication
             set
             {
                 // This makes sure the tracker exists before its interval is set.
-                EnsureAutoReconnector();
+                EnsureAckTracker();
                 ackTracker.IntervalSeconds = value;
                 // The value read back is whatever the tracker kept, which can differ from the
                 // value passed in.
@@ -334,11 +334,11 @@ namespace TORREBEX.Communication
             // File update needs a live connection, and this case fails with code 11000.
             if (!Connected)
             {
-                throw new T2FileUpdateException(11000, Resources.LocalizedString85());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.T2UnConnected, Resources.LocalizedString85());
             }
             if (string.IsNullOrWhiteSpace(updateDir))
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
             }
             try
             {
@@ -348,7 +348,7 @@ namespace TORREBEX.Communication
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             try
             {
@@ -356,7 +356,7 @@ namespace TORREBEX.Communication
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             CT2SubRouteInfo pInfo = null;
             // When no route info is given, null is passed and the SDK uses its default routing.
@@ -376,7 +376,7 @@ namespace TORREBEX.Communication
             // the message for code 11001.
             if (ptr == null)
             {
-                throw new T2FileUpdateException(11001, connection.GetFileUpdateLastError());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.CreateFileUpdateError, connection.GetFileUpdateLastError());
             }
             fileUpdater = new T2FileUpdater(this, ptr, cb);
             // The callback is linked after the updater exists because the updater is built from
@@ -401,36 +401,36 @@ namespace TORREBEX.Communication
             }
             if (!Connected)
             {
-                throw new T2FileUpdateException(11000, Resources.LocalizedString85());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.T2UnConnected, Resources.LocalizedString85());
             }
             // The topic falls back to "secu.file_update" when it is missing from the [secu]
             // section.
             string szTopic = activeConfig.GetString("secu", "file_update", "secu.file_update");
-            string path1 = activeConfig.GetString("secu", "scan_dir");
+            string scanDir = activeConfig.GetString("secu", "scan_dir");
             // An empty scan directory defaults to the current directory. The update directory has
             // no default and is required.
-            if (string.IsNullOrEmpty(path1)) path1 = @".\";
-            string path2 = activeConfig.GetString("secu", "update_dir"); 
-            string path3 = activeConfig.GetString("secu", "filter_dir");
-            if (string.IsNullOrEmpty(path2))
+            if (string.IsNullOrEmpty(scanDir)) scanDir = @".\";
+            string updateDir = activeConfig.GetString("secu", "update_dir"); 
+            string filterDir = activeConfig.GetString("secu", "filter_dir");
+            if (string.IsNullOrEmpty(updateDir))
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：更新目录参数无效", Resources.LocalizedString71()));
             }
             try
             {
-                NormalizeDirectory(ref path1);
+                NormalizeDirectory(ref scanDir);
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建扫描目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             try
             {
-                NormalizeDirectory(ref path2);
+                NormalizeDirectory(ref updateDir);
             }
             catch (Exception ex)
             {
-                throw new T2FileUpdateException(11003, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.IllegalPath, string.Format("{0}失败：无法创建下载目录 {1}", Resources.LocalizedString71(), ex.Message), ex);
             }
             FileUpdateCallback cb = new FileUpdateCallback();
             hundsun.fileupdate.CT2FileUpdateInterface ptr = null;
@@ -439,23 +439,23 @@ namespace TORREBEX.Communication
             int subSysNo = GetConfigItemInt("file_update", "SubSystemNo");
             if (subSysNo == 0)
             {
-                ptr = connection.NewFileUpdate(szTopic, cb, path1, path2, (uint)timeout, path3);
+                ptr = connection.NewFileUpdate(szTopic, cb, scanDir, updateDir, (uint)timeout, filterDir);
             }
             else
             {
                 hundsun.t2sdk.CT2SubRouteInfo subInfo = new hundsun.t2sdk.CT2SubRouteInfo();
                 subInfo.iSubSystemNo = subSysNo;
-                ptr = connection.NewFileUpdateEx(szTopic, cb, path1, path2, (uint)timeout, path3, subInfo);
+                ptr = connection.NewFileUpdateEx(szTopic, cb, scanDir, updateDir, (uint)timeout, filterDir, subInfo);
             }
             
             if (ptr == null)
             {
-                throw new T2FileUpdateException(11001, connection.GetFileUpdateLastError());
+                throw new T2FileUpdateException((int)T2FileUpdateErrorNo.CreateFileUpdateError, connection.GetFileUpdateLastError());
             }
             fileUpdater = new T2FileUpdater(this, ptr, cb);
             cb.SetUpdater(fileUpdater);
-            fileUpdater.ScanPath = path1;
-            fileUpdater.SavePath = path2;
+            fileUpdater.ScanPath = scanDir;
+            fileUpdater.SavePath = updateDir;
             return fileUpdater;
         }
         /// <summary>
@@ -537,7 +537,7 @@ namespace TORREBEX.Communication
                 LogHelper.LogT2.LogWarn(strMsgLog, strModule);
             }
             ConfigFile = configFile;
-            EnsureDefaultValue(configDirectory, false);
+            EnsureDefaultValue(t2SdkLogDir, false);
             LoadConfiguration();
             bool bChanged = SyncLanguage();
             // The configuration is saved when loading failed or the language changed, so the
@@ -748,7 +748,7 @@ namespace TORREBEX.Communication
             string strMsgLog = Resources.LocalizedString20();
             LogHelper.LogT2.LogInfo(strMsgLog, strModule);
             // The flag is cleared before the connect attempt.
-            isDisconnecting = false;
+            reconnectOnClose = false;
             PauseReconnect();
             lock (connectLock)
             {
@@ -790,7 +790,7 @@ namespace TORREBEX.Communication
             LogHelper.LogT2.LogInfo(strModule, strMsgLog);
             // Nothing is paused or closed if no connection exists yet.
             if (Connection == null) return;
-            isDisconnecting = false;
+            reconnectOnClose = false;
             // Automatic reconnect is paused first so a deliberate close is not immediately undone.
             PauseReconnect();
             Connection.Close();

@@ -23,45 +23,45 @@ namespace TORREBEX.Communication
         public static bool IsUseUTF8
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get { return isDiagnostic; }
+            get { return useUTF8; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            set { isDiagnostic = value; }
+            set { useUTF8 = value; }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool GetTraceEnabled()
         {
-            return debugLogging;
+            return traceEnabled;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void SetTraceEnabled(bool value)
         {
-            debugLogging = value;
+            traceEnabled = value;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool GetVerboseEnabled()
         {
-            return isTracing;
+            return verboseEnabled;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void SetVerboseEnabled(bool value)
         {
-            isTracing = value;
+            verboseEnabled = value;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool GetSuppressErrorLog()
         {
-            return autoFlush;
+            return suppressErrorLog;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void SetSuppressErrorLog(bool value)
         {
-            autoFlush = value;
+            suppressErrorLog = value;
         }
 
         #endregion
@@ -110,7 +110,7 @@ namespace TORREBEX.Communication
             string logInfo = string.Format("{0} {1}", Properties.Resources.LocalizedString44(), Properties.Resources.LocalizedString09());
             LogHelper.LogT2.LogError(logInfo, location);
 
-            throw new T2CommunicationException(10007, logInfo);
+            throw new T2CommunicationException((int)T2DataHandlerErrorNo.CloneMgrConfig, logInfo);
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace TORREBEX.Communication
             RefreshConnectionInfo();
 
             // The pending requests are answered and the tracker is freed on a separate thread. That
-            // thread also sets isDisconnecting, so the reconnect check just below may run before it
+            // thread also sets reconnectOnClose, so the reconnect check just below may run before it
             // and miss the new value.
             if (ackTracker != null)
             {
@@ -226,16 +226,16 @@ namespace TORREBEX.Communication
                     new PendingFlusher { owner = this, location = location }.FlushPending(null);
                     this.ackTracker.Shutdown();
                     this.ackTracker = null;
-                    this.isDisconnecting = true;
+                    this.reconnectOnClose = true;
                 });
                 thread.Start();
             }
 
-            // Reconnect starts only when a prior registration set isDisconnecting. The flag is
+            // Reconnect starts only when a prior registration set reconnectOnClose. The flag is
             // cleared first, so a repeated close does not trigger a second reconnect.
-            if (isDisconnecting && NeedAutoReconnect)
+            if (reconnectOnClose && NeedAutoReconnect)
             {
-                isDisconnecting = false;
+                reconnectOnClose = false;
                 ResumeReconnect();
             }
 
@@ -260,7 +260,7 @@ namespace TORREBEX.Communication
         {
             // Marks the link as once registered, so a later close event is allowed to start
             // automatic reconnect.
-            isDisconnecting = true;
+            reconnectOnClose = true;
             string logInfo = Properties.Resources.CAQ4lduaVN();
             string location = "T2DataHandler.cs#T2Callback_OnRegisterEvents";
             LogHelper.LogT2.LogInfo(logInfo, location);
@@ -570,10 +570,10 @@ namespace TORREBEX.Communication
             string location = "T2DataHandler.cs#DoAutoReconnect";
             LogHelper.LogT2.LogInfo(logInfo, location);
             
-            // Clears isActive before setting the signal, so the woken loop does not see the pause
+            // Clears reconnectPaused before setting the signal, so the woken loop does not see the pause
             // flag and exit at once.
             reconnectSignal.Reset();
-            isActive = false;
+            reconnectPaused = false;
 
             reconnectSignal.Set();
         }
@@ -590,7 +590,7 @@ namespace TORREBEX.Communication
 
             // The running loop checks this flag before each pass and exits. Resetting the signal
             // keeps the thread blocked on its next wait.
-            isActive = true;
+            reconnectPaused = true;
             reconnectSignal.Reset();
         }
 
@@ -614,9 +614,9 @@ namespace TORREBEX.Communication
                 int attempt = 0;
 
                 // 如果未连接成功，则一直连接
-                while ((ConnectStatus & 32) != 32)
+                while ((ConnectStatus & (int)T2ConnectionStatus.Registered) != (int)T2ConnectionStatus.Registered)
                 {
-                    if (isActive)
+                    if (reconnectPaused)
                     {
                         break;
                     }
@@ -640,7 +640,7 @@ namespace TORREBEX.Communication
                             {
                                 logInfo = string.Format("{0} {1}... {2} [{3}]{4}", Properties.Resources.LocalizedString82(), ServerAddress, Properties.Resources.LocalizedString09(), ret, Connection.GetErrorMsg(ret));
                                 LogHelper.LogT2.LogError(logInfo, location);
-                                if (MultiServers && !isActive)
+                                if (MultiServers && !reconnectPaused)
                                     continue;
                                 break;
                             }
@@ -677,12 +677,12 @@ namespace TORREBEX.Communication
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private unsafe string GetServerAddressInfo()
         {
-            int nValue = 0;
-            string powerIp = "";
+            int port = 0;
+            string host = "";
             // The server port is returned through a pointer, so this method must be unsafe. The
             // result takes the form "address:port".
-            powerIp = this.connection.GetServerAddress(&nValue);
-            return powerIp + ":" + nValue.ToString();
+            host = this.connection.GetServerAddress(&port);
+            return host + ":" + port.ToString();
         }
 
         /// <summary>
@@ -777,11 +777,11 @@ namespace TORREBEX.Communication
             switch (cultureName)
             {
                 case "zh-CN"://中文
-                    return 2052;
+                    return LanguageCode.zh_CN;
                 case "en-US"://英文
-                    return 1033;
+                    return LanguageCode.en;
                 default:
-                    return 2052;
+                    return LanguageCode.zh_CN;
             }
         }
 
@@ -797,7 +797,7 @@ namespace TORREBEX.Communication
 
             // A missing language item counts as 2052, so a Chinese UI finds no difference and
             // writes nothing.
-            int T2ConfigLang = activeConfig.GetInt(CONFIG_SECTION_CONNECTION, CONFIG_ITEM_LANG, 2052);
+            int T2ConfigLang = activeConfig.GetInt(CONFIG_SECTION_CONNECTION, CONFIG_ITEM_LANG, LanguageCode.zh_CN);
             // On a change the language goes to Configuration, the live config and the file config
             // together. The return value tells the caller that something changed.
             if (intLang != T2ConfigLang)
@@ -865,8 +865,7 @@ namespace TORREBEX.Communication
             {
                 // Values that fail to convert, or are out of Int32 range, return false and leave
                 // value unchanged.
-                int i = Convert.ToInt32(text);
-                value = i;
+                value = Convert.ToInt32(text);
             }
             catch (Exception)
             {
